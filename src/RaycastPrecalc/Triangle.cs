@@ -1,0 +1,44 @@
+using UnityEngine;
+using System.Collections.Generic;
+
+namespace RaycastPrecalc
+{
+    [System.Serializable]
+    public class Triangle
+    {
+        public Vector3 normal;
+
+        public short index;
+
+        [SerializeField]
+        public MyRect rect;
+
+        [SerializeField]
+        public List<short> connectedTriangles = new List<short>();
+
+        /// <summary>
+        /// Plane distances stored next to the edge planes so point-in-triangle tests can skip
+        /// recomputing them.
+        /// </summary>
+        public float pDistance;
+        public float edgePlaneBCDistance;
+        public float edgePlaneCADistance;
+
+        public MyPlane edgePlaneBC;
+        public MyPlane edgePlaneCA;
+
+        public Triangle()
+        {
+        }
+    }
+
+    [System.Serializable]
+    public class TriangleList
+    {
+        [SerializeField]
+        public bool hasTrackProperty;
+
+        [SerializeField]
+        public short[] triangles;
+    }
+}
