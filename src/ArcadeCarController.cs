@@ -1,4 +1,3 @@
-using Zenvelio;
 using SimpleJson;
 using System;
 using System.Collections.Generic;

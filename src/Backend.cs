@@ -105,7 +105,7 @@ public class Backend : MonoBehaviour{
     }
     public enum DeviceType{
         NORMAL,
-        TEST_DEVICE
+        TEST_DEVICE, editor, Mobile, ANDROID
     }
     public bool IsOverridedDevice()
     {
@@ -263,7 +263,7 @@ public class Backend : MonoBehaviour{
             return refreshing;
         return false;
     }
-    public void Refresh(Action<JsonResponse> callback) {
+    public void Refresh(Action<JsonResponse> callback = null) {
         Debug.Log("Refresh player data");
         refreshing = true;
         refreshStart = Time.realtimeSinceStartup;

@@ -117,7 +117,7 @@ public class CameraController : MonoBehaviour
         {
             return;
         }
-        if (Race.Instance.RaceState == Race.State.STARTING || Race.Instance.RaceState == Race.State.WAITING_FOR_PLAYERS)
+        if (Race.Instance.RaceState == Race.State.STARTING || Race.Instance.RaceState == Race.State.WAITING)
         {
             float t = 0f;
             if (Race.Instance.RaceState == Race.State.STARTING)
@@ -143,7 +143,7 @@ public class CameraController : MonoBehaviour
     {
         if (target != null)
         {
-            if (Race.Instance.RaceState == Race.State.STARTING || Race.Instance.RaceState == Race.State.WAITING_FOR_PLAYERS)
+            if (Race.Instance.RaceState == Race.State.STARTING || Race.Instance.RaceState == Race.State.WAITING)
             {
             }
             else

@@ -71,7 +71,7 @@ public class CarPreviewController : MonoBehaviour
 
 	}
 
-	public void UpdateCar(string carName, int skinID)
+	public void UpdateCar(string carName, int skinID = 0)
 	{
 		InstantiateCar(carName, skinID);
 	}

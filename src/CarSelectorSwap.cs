@@ -182,11 +182,11 @@ public class CarSelectorSwap : MonoBehaviour
 	{
 		selectedCar = CarManager.Instance.GetCar(ID);
 
-		speedBar.UpdateStats(selectedCar.defaultValues.normalMaxSpeed, selectedCar.maxValues.normalMaxSpeed, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarManager.UPGRADES.SPEED), selectedCar.speedCount);
-		accelerationBar.UpdateStats(selectedCar.defaultValues.acceleration, selectedCar.maxValues.acceleration, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarManager.UPGRADES.ACCELERATION), selectedCar.accelerationCount);
-		handlingBar.UpdateStats(selectedCar.defaultValues.turnSpeed, selectedCar.maxValues.turnSpeed, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarManager.UPGRADES.HANDLING), selectedCar.handlingCount);
-		nitroBar.UpdateStats(selectedCar.defaultValues.boostPerSecond, selectedCar.maxValues.boostPerSecond, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarManager.UPGRADES.NITRO), selectedCar.nitroCount);
-		offroadBar.UpdateStats(selectedCar.defaultValues.offroad, selectedCar.maxValues.offroad, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarManager.UPGRADES.OFFROAD), selectedCar.offroadCount);
+		speedBar.UpdateStats(selectedCar.defaultValues.normalMaxSpeed, selectedCar.maxValues.normalMaxSpeed, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarUpgradeManager.UpgradeType.SPEED), selectedCar.speedCount);
+		accelerationBar.UpdateStats(selectedCar.defaultValues.acceleration, selectedCar.maxValues.acceleration, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarUpgradeManager.UpgradeType.ACCELERATION), selectedCar.accelerationCount);
+		handlingBar.UpdateStats(selectedCar.defaultValues.turnSpeed, selectedCar.maxValues.turnSpeed, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarUpgradeManager.UpgradeType.HANDLING), selectedCar.handlingCount);
+		nitroBar.UpdateStats(selectedCar.defaultValues.boostPerSecond, selectedCar.maxValues.boostPerSecond, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarUpgradeManager.UpgradeType.NITRO), selectedCar.nitroCount);
+		offroadBar.UpdateStats(selectedCar.defaultValues.offroad, selectedCar.maxValues.offroad, CarManager.Instance.GetUpgradeCount(selectedCar.prefabName, (int)CarUpgradeManager.UpgradeType.OFFROAD), selectedCar.offroadCount);
 
 		var parts = CarManager.Instance.GetCarParts(selectedCar.prefabName);
 

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using SimpleJson;
 
 /// <summary>
 /// Holds price multipliers and works out per-stat upgrade progress and prices for a car.

@@ -5,7 +5,7 @@ public class CarWindow : EditorWindow
 {
 
     public static CarWindow instance;
-    public static CarController car;
+    public static ArcadeCarController car;
     public static WheelEditor wheelEditor = new WheelEditor();
 
     [MenuItem("Window/Car Window")]
@@ -21,7 +21,7 @@ public class CarWindow : EditorWindow
         // a destroyed object, which then compares equal to null.
         if (car == null)
         {
-            car = (FindObjectOfType<CarController>() as CarController);
+            car = (FindObjectOfType<ArcadeCarController>() as ArcadeCarController);
         }
     }
 

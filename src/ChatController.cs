@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using VallaNex;
-using ArabicSupport;
 using System;
 
 public class ChatController : MonoBehaviour

@@ -296,7 +296,7 @@ public class CheetahImplementation : MonoBehaviour
         }
         // This sends a 4-byte int type, while the server's replies use a 2-byte type.
         byte[] type = BitConverter.GetBytes(2);
-        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", type, type.Length, alwaysSend: true);
+        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", type, type.Length, isBinary: true);
     }
 
     private void RequestPlayerData(MyPlayer player)
@@ -307,7 +307,7 @@ public class CheetahImplementation : MonoBehaviour
         byte[] bytes = new byte[type.Length + 1];
         Buffer.BlockCopy(type, 0, bytes, 0, type.Length);
         bytes[type.Length] = userId;
-        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, alwaysSend: true);
+        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, isBinary: true);
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ public class CheetahImplementation : MonoBehaviour
     {
         if (GameConnectionType == ConnectionType.TCP)
         {
-            NetHandler.Instance.postWsTask("WS_Skidstorm_Game", bytes, bytes.Length, alwaysSend: true);
+            NetHandler.Instance.postWsTask("WS_Skidstorm_Game", bytes, bytes.Length, isBinary: true);
         }
         else
         {
@@ -623,7 +623,7 @@ public class CheetahImplementation : MonoBehaviour
         Buffer.BlockCopy(typeBytes, 0, bytes, 0, typeBytes.Length);
         Buffer.BlockCopy(metaBytes, 0, bytes, typeBytes.Length, metaBytes.Length);
 
-        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, alwaysSend: true);
+        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, isBinary: true);
     }
 
     private void UpdatePlayerMetadata()
@@ -639,7 +639,7 @@ public class CheetahImplementation : MonoBehaviour
         Buffer.BlockCopy(typeBytes, 0, bytes, 0, typeBytes.Length);
         Buffer.BlockCopy(metaBytes, 0, bytes, typeBytes.Length, metaBytes.Length);
 
-        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, alwaysSend: true);
+        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, isBinary: true);
     }
 
     private void OnApplicationPause(bool isPause)
@@ -781,7 +781,7 @@ public class CheetahImplementation : MonoBehaviour
         serverTimeStart = Time.realtimeSinceStartup;
         short type = 5;
         byte[] bytes = BitConverter.GetBytes(type);
-        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, alwaysSend: true);
+        NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, isBinary: true);
     }
 
     private void ConnectUDP()

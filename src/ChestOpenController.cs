@@ -6,7 +6,6 @@ using System;
 using I2.Loc;
 using TMPro;
 using System.Linq;
-using ArabicSupport;
 
 /// <summary>
 /// Runs the reward chest sequence: show chest, offer an upgrade unless already upgraded, claim it,

@@ -3,7 +3,7 @@ using UnityEngine.UI;
 using System;
 using System.IO;
 using SimpleJson;
-using Backend;
+using static Backend;
 
 public class ClanMenuController : BaseMenuController {
     [System.Serializable]

@@ -3,7 +3,6 @@ using System.Text;
 using System.Linq;
 using SimpleJson;
 using System;
-using MilkshakeUtils;
 
 /// <summary>
 /// Static facade over the server economy: each action builds a JSON request, sends it through

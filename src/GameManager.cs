@@ -549,11 +549,11 @@ public class GameManager : MonoBehaviour {
             // instances stored there get icons. Indexing [1] and [2] needs an array of at least
             // three entries once the earlier checks fail.
             if (h == GlobalSettings.Ghosts[0]) {
-                mpc.playerName.AddIcons(medal: 1);
+                mpc.playerName.AddIcons(null, 1);
             } else if (h == GlobalSettings.Ghosts[1]) {
-                mpc.playerName.AddIcons(medal: 2);
+                mpc.playerName.AddIcons(null, 2);
             } else if (h == GlobalSettings.Ghosts[2]) {
-                mpc.playerName.AddIcons(medal: 3);
+                mpc.playerName.AddIcons(null, 3);
             }
         }
         mpc.playerName.SetActive(true);

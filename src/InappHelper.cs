@@ -140,7 +140,7 @@ public class InappHelper : MonoBehaviour, IStoreListener {
         return (int)CloudPlayerPrefs.SharedInstance.GetInt(id + "_reward", defaultVal);
     }
 
-    public int GetPrice(string id, int defaultVal) {
+    public int GetPrice(string id, int defaultVal = 0) {
         return (int)CloudPlayerPrefs.SharedInstance.GetInt(id + "_price", defaultVal);
     }
 }

@@ -259,7 +259,7 @@ public class InfocNativeUtil : MonoBehaviour
             list.Add(kvp.Key + "=" + kvp.Value);
         }
 
-        Event("reportNeituiSdkApp", SingletonHolder.instance_context, "skidstorm_games_racedata", string.Join("&", list.ToArray()), true);
+        Event("reportNeituiSdkApp", instance_context, "skidstorm_games_racedata", string.Join("&", list.ToArray()), true);
         // Reset after sending so a later event does not resend stale race results.
         SetDefaultValues();
     }

@@ -238,7 +238,7 @@ public class MultiplayerHelper : MonoBehaviour
       }
       // Only the master owns and resets room results.
       if (MyPlayer.Me.IsMaster)
-        GameRoom.CurrentRoom.Results = (SimpleJson.JsonArray) null;
+        GameRoom.CurrentRoom.Results = (SimpleJson.JsonObject) null;
       GameRoom.CurrentRoom.DisconnectedPlayers.Clear();
     }
     else
@@ -449,7 +449,7 @@ public class MultiplayerHelper : MonoBehaviour
           Debug.Log((object) ("Set allow next checkpoint miss to " + player.Username));
         }
         // Bots take our ready state so a pending start is not blocked by them.
-        if (Race.Instance.RaceState == Race.State.WAITING_FOR_PLAYERS && MyPlayer.Me.IsReadyToRace)
+        if (Race.Instance.RaceState == Race.State.WAITING && MyPlayer.Me.IsReadyToRace)
           player.IsReadyToRace = true;
       }
     }

@@ -1,6 +1,5 @@
 using SimpleJson;
 using UnityEngine;
-using UnityEngine.Purchasing.MiniJSON;
 using UnityEngine.SceneManagement;
 
 /// <summary>

@@ -331,7 +331,7 @@ public class MyPlayer : MultiplayerMetadata, IComparable<MyPlayer>
         System.Buffer.BlockCopy(carBytes, 0, serializeData, headerBytes.Length, carBytes.Length);
 
         //send timestamp
-        System.Buffer.BlockCopy(BitConverter.GetBytes(MultiplayerHelper.ServerTime), 0, serializeData, headerBytes.Length + carBytes.Length, timestampByteCount);
+        System.Buffer.BlockCopy(BitConverter.GetBytes((double)MultiplayerHelper.ServerTime), 0, serializeData, headerBytes.Length + carBytes.Length, timestampByteCount);
 
         //include data
         for (int i = 0; i < IncludePlayersInData.Count; i++)

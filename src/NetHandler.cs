@@ -1,8 +1,8 @@
 using System;
 using ALRALOR;
 using UnityEngine;
-using Debugger=U2.Debugger;
-using NetSDKBridge=U2.NetSDKBridge;
+using Debugger=ALRALOR.Debugger;
+using NetSDKBridge=ALRALOR.NetSDKBridge;
 using System.Collections.Generic;
 
 /// <summary>

@@ -25,7 +25,7 @@ public class PlayerNameController : MonoBehaviour
         renderers = root.GetComponentsInChildren<SpriteRenderer>();
     }
 
-    public void UpdateInfo(string name, LeagueDef league)
+    public void UpdateInfo(string name, LeagueDef league = null)
     {
         playerName.text = name;
     }

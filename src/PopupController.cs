@@ -236,7 +236,7 @@ public class PopupController : MonoBehaviour
 
     }
 
-    public void ShowTimeTrial(Highscore score, string playerName, string time, System.Action<bool> callback)
+    public void ShowTimeTrial(Highscore score, string playerName, string time, System.Action<bool> callback = null)
     {
         DisableContent();
         timeTrialRoot.SetActive(true);

@@ -50,7 +50,7 @@ public static class ProfileHelper
     /// Writes into the root or the nested profile object; storing a value equal to the current one,
     /// or null over null, neither marks a change nor raises OnProfileChanged.
     /// </summary>
-    public static void SetObject(string key, object obj, bool isRootObject)
+    public static void SetObject(string key, object obj, bool isRootObject = false)
     {
         Profile profile = Profile.GetProfile();
         JsonObject profileDic = isRootObject ? profile.root : profile.profile;

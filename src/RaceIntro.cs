@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.Purchasing;
 
-using UnityEngine.Analytics;
 
 /// <summary>
 /// Drives the race overlay: track name intro, countdown, final lap banner, finish banner and

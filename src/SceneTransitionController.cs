@@ -39,7 +39,7 @@ public class SceneTransitionController : MonoBehaviour {
 								callBack();
 						});
 		}
-		public void SceneTransitionOut(System.Action callBack) {
+		public void SceneTransitionOut(System.Action callBack = null) {
 				actionHandler.ClearActions();
 				enabled = true;
 				canvas.enabled = true;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using System.IO;
-using CnControls;
 using System.Collections.Generic;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using UnityEngine;
 using TMPro;
 using UnityEngine.Purchasing;
-using Backend;
+using static Backend;
 using UnityEngine.UI;
 
 public class ShopMenuController : BaseMenuController

@@ -121,7 +121,7 @@ public class SplashMenuController : BaseMenuController
 
         // New players who are not signed in and whose device type is below Mobile go straight into
         // the first career track instead of the main menu.
-        if (Backend.AccountInUse || TutorialSceneController.IsTutorialCompleted || (int)Backend.Instance.deviceType >= (int)DeviceType.Mobile)
+        if (Backend.AccountInUse || TutorialSceneController.IsTutorialCompleted || (int)Backend.Instance.deviceType >= (int)Backend.DeviceType.Mobile)
         {
             LoadMainMenu();
         }

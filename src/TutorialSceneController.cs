@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using I2.Loc;
-using TalveTec;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -86,7 +86,7 @@ public class UpgradeMenuController : BaseMenuController
 
                                 // The starting car's first engine upgrade moves on to the career
                                 // page, for the tutorial flow.
-                                if(ub.upgradeType == CarUpgradeManager.UpgradeType.ENGINE && CarManager.Instance.GetSelectedCar().prefabName == CarManager.startingCar && data.count == 1)
+                                if(ub.upgradeType == CarUpgradeManager.UpgradeType.SPEED && CarManager.Instance.GetSelectedCar().prefabName == CarManager.startingCar && data.count == 1)
                                 {
                                     upgradeScroll.enabled = true;
                                     MenuStateController.Instance.OpenMenu(MenuState.CAREER_PAGE);

@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using SimpleJson;
-using Unity.IO.Compression;
+using System.IO.Compression;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 
 public static class Utils {
@@ -141,7 +140,7 @@ public static class Utils {
 	/// </summary>
 	static StringBuilder humanTimeStr = new StringBuilder(32);
 
-	public static string HumanTime(float secs, bool showMilliseconds, bool showZeroHours = false){
+	public static string HumanTime(float secs, bool showMilliseconds = false, bool showZeroHours = false){
 		// Out-of-range seconds would make TimeSpan.FromSeconds throw, so they return "-" instead.
 		if (secs <= TimeSpan.MinValue.TotalSeconds || secs >= TimeSpan.MaxValue.TotalSeconds) return "-";
 		TimeSpan time = TimeSpan.FromSeconds(secs);

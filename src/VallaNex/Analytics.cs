@@ -88,7 +88,7 @@ namespace VallaNex
     public void Event(Analytics.EventType type, string event_data, JsonObject metadata = null)
     {
       // Events are recorded only on Android devices.
-      if (Backend.Instance.deviceType != Backend.DeviceTypes.ANDROID)
+      if (Backend.Instance.deviceType != Backend.DeviceType.ANDROID)
         return;
       long milliseconds = (long) Utils.TimestampSpan().TotalMilliseconds;
       JsonObject saveObject = new JsonObject();
@@ -137,7 +137,7 @@ namespace VallaNex
       float startTime = Time.realtimeSinceStartup;
       byte[] bytes = System.Text.Encoding.UTF8.GetBytes(dataToHash.ToString());
       Debug.Log((object) ("Uploading analytics: " + (object) bytes.Length + " bytes"));
-      HttpHelper.Instance.WebRequestJson(this.ServerUrl, bytes, (string) null, (Action<JsonObject>) (response =>
+      HttpHelper.Instance.WebRequestJson(this.ServerUrl, bytes, (System.Collections.Generic.Dictionary<string, string>) null, (Action<JsonObject>) (response =>
       {
         this.updating = false;
         if (response != null && response.GetString("status", string.Empty) == "success")

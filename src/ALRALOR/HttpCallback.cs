@@ -1,0 +1,4 @@
+namespace ALRALOR
+{
+    public delegate void HttpCallback(HttpResponse resp);
+}
