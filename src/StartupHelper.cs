@@ -161,10 +161,10 @@ public class StartupHelper : MonoBehaviour {
 				HasUsedSocial = !string.IsNullOrEmpty(Profile.GetProfile().root.GetString("social"));
 				OnBackendLogin();
 			} else {
-				// The retry runs through Invoke, which calls the method with no arguments, so the
-				// callback is not carried over. The callback is still called with false after
+				// The retry runs through Invoke, which calls only a method without parameters, so
+				// the callback is not carried over. The callback is still called with false after
 				// every failure.
-				Invoke("BackendLogin", 1.0f);
+				Invoke("RetryBackendLogin", 1.0f);
 			}
 			
 			if (callback != null) {
@@ -173,6 +173,8 @@ public class StartupHelper : MonoBehaviour {
 		});
 	}
 	
+	void RetryBackendLogin() { BackendLogin(); }
+
 	void UpdateFacebookProfilePic(string id) {
 		string profilePictureType = SettingsManager.GetString("profilePicture");
 		// "Auto" publishes both the Facebook and the social ID; any other setting clears this one.

@@ -17,5 +17,7 @@ namespace UnityEngine
             Messages.Send(so, "OnEnable");
             return so;
         }
+
+        public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
     }
 }

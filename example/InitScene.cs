@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// What the `init` scene holds, made as the engine would load it: GameInitializer with its splash image,
+/// and the `Singleton` object with the game's managers and their inspector values.
+/// </summary>
+public static class InitScene
+{
+    public static GameObject Build(string backendUrl)
+    {
+        var singleton = new GameObject("Singleton");
+        singleton.SetActive(false);
+        // The stores first: the other managers read their settings from them in Awake.
+        singleton.AddComponent<CloudPlayerPrefs>();
+        SetField(singleton.AddComponent<CloudPlayerPrefs>(), "is_shared", true);
+        singleton.AddComponent<Singleton>();
+        var backend = singleton.AddComponent<Backend>();
+        backend.ServerUrl = backendUrl;
+        backend.deviceType = Backend.DeviceType.editor;
+        singleton.AddComponent<HttpHelper>();
+        singleton.AddComponent<UnityThreadDispatcher>();
+        singleton.AddComponent<AsyncSceneManager>();
+        singleton.AddComponent<SettingsManager>().settings = Settings();
+        singleton.AddComponent<CarUpgradeManager>().settings = new CarUpgradeManager.Settings();
+        singleton.AddComponent<CarManager>().Cars = Cars();
+        singleton.AddComponent<ExperienceManager>();
+        singleton.AddComponent<CurrencyManager>();
+        singleton.AddComponent<LeagueManager>().leagues = Leagues();
+        var levels = singleton.AddComponent<LevelManager>();
+        levels.levels = Levels();
+        levels.careerCup = CareerCup();
+        singleton.AddComponent<StartupHelper>();
+        singleton.AddComponent<LoginCheck>();
+
+        // The popups, kept across scenes.
+        var popups = new GameObject("Popups");
+        popups.SetActive(false);
+        popups.AddComponent<RectTransform>();
+        popups.AddComponent<Camera>();
+        popups.AddComponent<VallaNex.ActionHandler>();
+        new GameObject("Canvas").AddComponent<Canvas>().transform.SetParent(popups.transform, false);
+        Prefab.Wire(popups.AddComponent<PopupController>());
+
+        var init = new GameObject("GameInitializer");
+        init.SetActive(false);
+        var splash = new GameObject("Splash");
+        splash.AddComponent<Image>();
+        init.AddComponent<GameInitializer>().splash = splash.GetComponent<Image>();
+
+        singleton.SetActive(true);
+        popups.SetActive(true);
+        init.SetActive(true);
+        return singleton;
+    }
+
+    /// <summary>
+    /// The shared config that the game's makers publish to the backend (/save/shared): the one the game ships
+    /// in Resources, as the backend stores it (LZF-compressed).
+    /// </summary>
+    public static void PublishSharedConfig(Servers.BackendServer backend)
+    {
+        if (backend.State.SharedSave == null)
+            backend.State.SharedSave = CLZF2.Compress(System.IO.File.ReadAllBytes(System.IO.Path.Combine(EngineLoop.ResourcesPath, "SharedPlayerPrefs.bytes")));
+    }
+
+    /// <summary>The car prefabs: name, required level, skins (the first one free).</summary>
+    static List<StoredCar> Cars()
+    {
+        var cars = new List<StoredCar>();
+        foreach (var def in new[] { "1.Mini:1:default,red,gold", "2.Datsun:1:default,red,gold", "3.Buggy:3:default,blue" })
+        {
+            string[] p = def.Split(':');
+            var go = new GameObject(p[0]);
+            go.SetActive(false);
+            var car = go.AddComponent<StoredCar>();
+            car.prefabName = car.carDisplayName = p[0];
+            car.requiredLevel = int.Parse(p[1]);
+            foreach (string id in p[2].Split(','))
+            {
+                var skin = ScriptableObject.CreateInstance<CarSkinDef>();
+                skin.uniqueID = skin.friendlyName = id;
+                skin.category = id == "default" ? CarSkinDef.SkinCategory.FREE : id == "gold" ? CarSkinDef.SkinCategory.RARE : CarSkinDef.SkinCategory.COMMON;
+                car.Skins.Add(skin);
+            }
+            cars.Add(car);
+        }
+        return cars;
+    }
+
+    static readonly string[] Tracks = { "Jungle_speedway", "Desert_canyon", "Snow_peak" };
+
+    static List<Level> Levels()
+    {
+        var list = new List<Level>();
+        for (int i = 0; i < Tracks.Length; i++)
+            list.Add(new Level { SceneName = Tracks[i], FriendlyName = Tracks[i].Replace('_', ' '), levelID = (i + 1).ToString(), Type = i == 2 ? "Snow" : "Asphalt" });
+        return list;
+    }
+
+    /// <summary>The career: each track against bots in the starting cars.</summary>
+    static CupDef CareerCup()
+    {
+        var cup = ScriptableObject.CreateInstance<CupDef>();
+        cup.cupName = "Career";
+        foreach (string name in Tracks)
+        {
+            var track = ScriptableObject.CreateInstance<TrackDef>();
+            track.trackName = name;
+            track.tutorial = cup.tracks.Count == 0 ? TrackDef.TrackTutorial.TURNING : TrackDef.TrackTutorial.NO_TUTORIAL;
+            for (int i = 0; i < 3; i++)
+                track.opponents.Add(new AIDef { car = i == 0 ? "1.Mini" : "2.Datsun", skin = "default", difficulty = 0.3f + 0.2f * i });
+            cup.tracks.Add(track);
+        }
+        return cup;
+    }
+
+    static List<LeagueDef> Leagues()
+    {
+        var list = new List<LeagueDef>();
+        int[] trophies = { 0, 300, 800, 1500 };
+        for (int i = 0; i < trophies.Length; i++)
+        {
+            var league = ScriptableObject.CreateInstance<LeagueDef>();
+            league.leagueID = "league" + (i + 1);
+            league.leagueName = "LEAGUE_" + (i + 1);
+            league.requiredTrophies = trophies[i];
+            list.Add(league);
+        }
+        return list;
+    }
+
+    static List<SettingsManager.Setting> Settings()
+    {
+        var list = new List<SettingsManager.Setting>();
+        foreach (var s in new[] {
+            "resolution:Native:", "pushNotifications:On:On,Off", "profilePicture:Auto:Auto,Facebook,Social,None",
+            "language:English:", "minimap:On:On,Off", "buttonAlpha:1:", "textureQuality:High:Low,Medium,High",
+            "shadows:On:On,Off", "swapButtons:Off:On,Off", "playernames:On:On,Off",
+            "singleRaceLapCount:3:", "singleRaceBotCount:3:", "singleRaceDifficulty:0.5:",
+            "customRaceLapCount:3:", "customRaceMaxPlayers:4:" })
+        {
+            string[] p = s.Split(':');
+            var setting = new SettingsManager.Setting { name = p[0], defaultValue = p[1] };
+            if (p[2].Length > 0) setting.values.AddRange(p[2].Split(','));
+            list.Add(setting);
+        }
+        return list;
+    }
+
+    /// <summary>Sets a private serialized field, as the scene's inspector values are.</summary>
+    public static void SetField(object target, string name, object value)
+    {
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// Starts the server stand-ins on this machine and the game from its first scene, then runs frames until the
+/// player is logged in and the splash scene is loaded (the scenes themselves are not written, so they are empty).
+/// Usage: Example [data folder] [seconds to run]
+/// </summary>
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        string dataPath = Path.GetFullPath(args.Length > 0 ? args[0] : "data");
+        float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 30f;
+        Directory.CreateDirectory(dataPath);
+        using (var backend = new Servers.BackendServer(0, Path.Combine(dataPath, "backend.json")))
+        {
+            EngineLoop.Reset(dataPath);
+            InitScene.PublishSharedConfig(backend);
+            backend.Start();
+            InitScene.Build(backend.Url);
+            bool started = EngineLoop.RunUntil(() => Backend.HasLoggedIn && SceneManager.GetActiveScene().name == Singleton.splashScene
+                && CloudPlayerPrefs.Instance.GetVersion() >= 0 && AsyncSceneManager.Instance.ItemCount() == 0, seconds);
+            // The rest of the login chain (profile upload, cloud loads, accounts) answers within the next frames.
+            started = started && EngineLoop.RunUntil(() => AccountHelper.AccountsFetchSuccess, 10f);
+            // The player leaves the app: the game writes its save file on pause.
+            EngineLoop.ApplicationPause(true);
+            Debug.Log(started ? "Started: logged in as " + Backend.Instance.myDevice + ", economy " + EconomyHelper.LatestResponse
+                : "Not started within " + seconds + " s");
+            return started ? 0 : 1;
+        }
+    }
+}

@@ -1,0 +1,74 @@
+using System.IO;
+using Servers;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>The start: from the init scene to a logged-in player, and the login's error paths.</summary>
+public class StartTests
+{
+    static BackendServer StartBackend()
+    {
+        var backend = new BackendServer();
+        InitScene.PublishSharedConfig(backend);
+        backend.Start();
+        return backend;
+    }
+
+    [Fact]
+    public void InitSceneLogsInLoadsTheSavesAndQueuesSplash()
+    {
+        using (var backend = StartBackend())
+        {
+            string dataPath = TestWorld.Reset();
+            InitScene.Build(backend.Url);
+            // The profile upload is the last step of the login chain, after the personal cloud load.
+            Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && SceneManager.GetActiveScene().name == "splash"
+                && backend.State.Players.ContainsKey(Backend.Instance.myDevice)
+                && backend.State.Players[Backend.Instance.myDevice].Profile.ContainsKey("facebook"), 20));
+
+            Player player = backend.State.Players[Backend.Instance.myDevice];
+            Assert.Equal(player.Id.ToString(), PlayerPrefs.GetString("backend_password", ""));
+            Assert.Equal(player.Coins, EconomyHelper.LatestResponse.GetInt("coins"));
+            Assert.Equal(30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
+
+            EngineLoop.ApplicationPause(true);
+            Assert.True(File.Exists(Path.Combine(dataPath, "CloudPlayerPrefs.save")));
+            Assert.Contains("\"coins\":" + player.Coins, PlayerPrefs.GetString("economyCache", ""));
+        }
+    }
+
+    [Fact]
+    public void AnOldVersionIsStoppedByLoginCheck()
+    {
+        using (var backend = StartBackend())
+        {
+            backend.Catalog.MinVersion = "99.0";
+            TestWorld.Reset();
+            InitScene.Build(backend.Url);
+            Assert.True(EngineLoop.RunUntil(() => LoginCheck.active, 10));
+
+            Assert.True(Backend.IsOldVersion);
+            Assert.False(Backend.HasLoggedIn);
+            Assert.Equal("NEW_VERSION_AVAILABLE", PopupController.Instance.popupHeader.text);
+        }
+    }
+
+    [Fact]
+    public void ALoginWithTheBackendDownIsRetriedUntilItAnswers()
+    {
+        var down = new BackendServer();
+        int port = new System.Uri(down.Url).Port;
+        down.Dispose();
+        TestWorld.Reset();
+        InitScene.Build("http://127.0.0.1:" + port);
+        Assert.False(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 2));
+        Assert.False(Backend.LoginFailed);
+
+        using (var backend = new BackendServer(port))
+        {
+            backend.Start();
+            Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 10));
+        }
+    }
+}
