@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's immediate-mode GUI (GUILayout, GUIContent, GUIStyle) and Gizmos: calls are accepted and draw nothing.
+// Stand-in for UnityEngine's immediate-mode GUI (GUILayout, GUIContent, GUIStyle) and Gizmos: nothing is drawn; label texts are kept in EngineLoop.GuiLabels.
 namespace UnityEngine
 {
     public class GUIContent
@@ -17,7 +17,7 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static void Label(string text, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) { EngineLoop.GuiLabels.Add(text); }
         public static void Space(float pixels) { }
     }
 

@@ -33,6 +33,8 @@ namespace UnityEngine
         public static bool QuitRequested { get; set; }
         // The last URL given to Application.OpenURL.
         public static string LastOpenedURL { get; set; }
+        // The texts of the labels and fields of the last OnGUI pass (an editor window's OnGUI called by a test adds to them).
+        public static List<string> GuiLabels { get; } = new List<string>();
 
         // Destroys every object, clears the scenes to one empty active scene, resets Time, Input, sign-in and billing,
         // points Application.persistentDataPath at dataPath and reloads PlayerPrefs (and the device id) from there.
@@ -50,6 +52,7 @@ namespace UnityEngine
             Purchasing.UnityPurchasing.Reset();
             QuitRequested = false;
             LastOpenedURL = null;
+            GuiLabels.Clear();
             Directory.CreateDirectory(dataPath);
             Application.persistentDataPath = Path.GetFullPath(dataPath);
             SystemInfo.Reset();
@@ -61,7 +64,7 @@ namespace UnityEngine
         internal static void Post(Action action) { lock (s_Posted) s_Posted.Add(action); }
 
         // One frame: Start for new scripts, FixedUpdate at fixedDeltaTime steps, Update, coroutines, Invoke timers,
-        // LateUpdate, then the end of the frame: WaitForEndOfFrame, pending Destroys, scene loads.
+        // LateUpdate, OnGUI, then the end of the frame: WaitForEndOfFrame, pending Destroys, scene loads.
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
@@ -93,6 +96,8 @@ namespace UnityEngine
                 try { a(); } catch (Exception e) { Debug.LogException(e); }
             }
             SendAll("LateUpdate");
+            GuiLabels.Clear();
+            SendAll("OnGUI");
 
             Coroutines.Resume(typeof(WaitForEndOfFrame));
             Lifecycle.RunPendingDestroys();

@@ -71,7 +71,10 @@ namespace UnityEngine
             }
             foreach (var so in ScriptableObject.s_All)
                 if (!so.m_Destroyed && type.IsInstanceOfType(so)) found.Add(so);
-            return found.ToArray();
+            // An array of the asked type, as Unity's, so `(Camera[])FindObjectsOfType(typeof(Camera))` holds.
+            var typed = (Object[])Array.CreateInstance(type, found.Count);
+            found.CopyTo(typed);
+            return typed;
         }
     }
 }

@@ -10,6 +10,7 @@ namespace UnityEngine
     {
         readonly byte[] m_Bytes;
         internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
+        public TextAsset(string text) { m_Bytes = System.Text.Encoding.UTF8.GetBytes(text); }
         public string text { get { return System.Text.Encoding.UTF8.GetString(m_Bytes); } }
         public byte[] bytes { get { return m_Bytes; } }
         public override string ToString() { return text; }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEditor (EditorWindow, MenuItem, InitializeOnLoad, EditorGUILayout, EditorStyles): windows are plain objects; nothing is drawn.
+// Stand-in for UnityEditor (EditorWindow, MenuItem, InitializeOnLoad, EditorGUILayout, EditorStyles): windows are plain objects; nothing is drawn, field labels go to EngineLoop.GuiLabels.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -37,7 +37,7 @@ namespace UnityEditor
 
     public static class EditorGUILayout
     {
-        public static bool Foldout(bool foldout, GUIContent content, GUIStyle style) { return foldout; }
-        public static float FloatField(string label, float value) { return value; }
+        public static bool Foldout(bool foldout, GUIContent content, GUIStyle style) { EngineLoop.GuiLabels.Add(content.text); return foldout; }
+        public static float FloatField(string label, float value) { EngineLoop.GuiLabels.Add(label + ": " + value.ToString(System.Globalization.CultureInfo.InvariantCulture)); return value; }
     }
 }
