@@ -18,22 +18,16 @@ public class StartTests
     [Fact]
     public void InitSceneLogsInLoadsTheSavesAndQueuesSplash()
     {
-        using (var backend = StartBackend())
+        using (var backend = TestWorld.StartLoggedIn())
         {
-            string dataPath = TestWorld.Reset();
-            InitScene.Build(backend.Url);
-            // The profile upload is the last step of the login chain, after the personal cloud load.
-            Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && SceneManager.GetActiveScene().name == "splash"
-                && backend.State.Players.ContainsKey(Backend.Instance.myDevice)
-                && backend.State.Players[Backend.Instance.myDevice].Profile.ContainsKey("facebook"), 20));
-
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "splash", 5));
             Player player = backend.State.Players[Backend.Instance.myDevice];
             Assert.Equal(player.Id.ToString(), PlayerPrefs.GetString("backend_password", ""));
             Assert.Equal(player.Coins, EconomyHelper.LatestResponse.GetInt("coins"));
             Assert.Equal(30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
 
             EngineLoop.ApplicationPause(true);
-            Assert.True(File.Exists(Path.Combine(dataPath, "CloudPlayerPrefs.save")));
+            Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "CloudPlayerPrefs.save")));
             Assert.Contains("\"coins\":" + player.Coins, PlayerPrefs.GetString("economyCache", ""));
         }
     }
