@@ -25,7 +25,10 @@ public static class InitScene
         singleton.AddComponent<AsyncSceneManager>();
         singleton.AddComponent<SettingsManager>().settings = Settings();
         singleton.AddComponent<CarUpgradeManager>().settings = new CarUpgradeManager.Settings();
-        singleton.AddComponent<CarManager>().Cars = Cars();
+        var carManager = singleton.AddComponent<CarManager>();
+        carManager.Cars = Cars();
+        foreach (string part in System.Enum.GetNames(typeof(CarManager.CarPart)))
+            carManager.partIcons.Add(Resources.Load<Sprite>("PartIcons/" + part)); // art: a blank placeholder
         singleton.AddComponent<ExperienceManager>();
         singleton.AddComponent<CurrencyManager>();
         singleton.AddComponent<LeagueManager>().leagues = Leagues();
@@ -34,6 +37,29 @@ public static class InitScene
         levels.careerCup = CareerCup();
         singleton.AddComponent<StartupHelper>();
         singleton.AddComponent<LoginCheck>();
+        singleton.AddComponent<StatsHelper>();
+        // The store's products: diamonds, and the bundle sold once.
+        var inapp = singleton.AddComponent<InappHelper>();
+        inapp.inappList.Add(new InappHelper.InappItem { name = "diamonds1", producType = UnityEngine.Purchasing.ProductType.Consumable, googlePlayId = "diamonds1" });
+        inapp.inappList.Add(new InappHelper.InappItem { name = "bundlepack1", producType = UnityEngine.Purchasing.ProductType.NonConsumable, googlePlayId = "bundlepack1" });
+        singleton.AddComponent<ProfilePictureHelper>();
+        singleton.AddComponent<VallaNex.Analytics>().ServerUrl = backendUrl + "/event";
+        singleton.AddComponent<AnalyticsManager>();
+        // Music and sounds, the online helper (offline races keep their finish times through it), the daily
+        // challenge and the achievements.
+        singleton.AddComponent<MusicManager>().musicSource = singleton.AddComponent<AudioSource>();
+        singleton.AddComponent<SoundManager>().sounds2D = singleton.AddComponent<AudioSource>();
+        singleton.GetComponent<SoundManager>().buttonSounds.Add(Resources.Load<AudioClip>("Sounds/Button")); // art: a blank placeholder
+        singleton.AddComponent<MultiplayerHelper>();
+        // The online parts kept across scenes: league matchmaking, the game-server transport, custom rooms, and the
+        // chat client with its controller (a race leaves its chat room when it ends).
+        singleton.AddComponent<MatchmakingHelper>();
+        singleton.AddComponent<CheetahImplementation>();
+        singleton.AddComponent<CustomRaceHelper>();
+        singleton.AddComponent<VallaNex.ChatClient>();
+        singleton.AddComponent<ChatController>();
+        singleton.AddComponent<DailyChallengeHelper>();
+        singleton.AddComponent<RewardManager>().Rewards.Add(new MyReward { name = "raceWon", googlePlayId = "achievement_first_win" });
 
         // The popups, kept across scenes.
         var popups = new GameObject("Popups");
@@ -42,7 +68,16 @@ public static class InitScene
         popups.AddComponent<Camera>();
         popups.AddComponent<VallaNex.ActionHandler>();
         new GameObject("Canvas").AddComponent<Canvas>().transform.SetParent(popups.transform, false);
-        Prefab.Wire(popups.AddComponent<PopupController>());
+        Popup(Prefab.Wire(popups.AddComponent<PopupController>()));
+        Prefab.Wire(popups.AddComponent<MenuTutorialController>());
+
+        // The fade between scenes, kept across scenes.
+        var fade = new GameObject("SceneTransition");
+        fade.SetActive(false);
+        fade.AddComponent<Camera>();
+        fade.AddComponent<VallaNex.ActionHandler>();
+        new GameObject("Canvas").AddComponent<Canvas>().transform.SetParent(fade.transform, false);
+        Prefab.Wire(fade.AddComponent<SceneTransitionController>());
 
         var init = new GameObject("GameInitializer");
         init.SetActive(false);
@@ -52,8 +87,36 @@ public static class InitScene
 
         singleton.SetActive(true);
         popups.SetActive(true);
+        fade.SetActive(true);
         init.SetActive(true);
         return singleton;
+    }
+
+    /// <summary>The popup's content roots with the helpers on them, hidden until a popup shows one.</summary>
+    static void Popup(PopupController popup)
+    {
+        Prefab.Wire(popup.waitServerRoot.AddComponent<WaitForServerPopup>());
+        Prefab.Wire(popup.currencyRoot.AddComponent<CurrencyPopupHelper>());
+        Prefab.Wire(popup.bundleRoot.AddComponent<BundlePopupHelper>());
+        Prefab.Wire(popup.shopRoot.AddComponent<ShopPopupContent>());
+        Preview(Prefab.Wire(popup.upgradeRoot.AddComponent<UpgradePopupHelper>()).carPreview);
+        Preview(Prefab.Wire(popup.partRoot.AddComponent<UpgradePopupHelper>()).carPreview);
+        var paint = Prefab.Wire(popup.paintRoot.AddComponent<PaintPopupHelper>());
+        Prefab.Wire(paint.skin);
+        Preview(paint.carPreview);
+        Preview(Prefab.Wire(popup.timeTrialRoot.AddComponent<TimeTrialPopupHelper>()).carPreview);
+        foreach (var root in new[] { popup.inputRoot, popup.plainTextRoot, popup.upgradeRoot, popup.partRoot, popup.currencyRoot,
+            popup.bundleRoot, popup.shopRoot, popup.waitServerRoot, popup.paintRoot, popup.timeTrialRoot })
+            root.SetActive(false);
+    }
+
+    /// <summary>A car preview renders through its own camera into the popup.</summary>
+    static void Preview(CarPreviewController preview)
+    {
+        preview.gameObject.AddComponent<Camera>();
+        preview.gameObject.AddComponent<RawImage>();
+        preview.gameObject.AddComponent<RenderImageRaw>();
+        Prefab.Wire(preview);
     }
 
     /// <summary>
@@ -73,10 +136,16 @@ public static class InitScene
         foreach (var def in new[] { "1.Mini:1:default,red,gold", "2.Datsun:1:default,red,gold", "3.Buggy:3:default,blue" })
         {
             string[] p = def.Split(':');
-            var go = new GameObject(p[0]);
+            var go = Resources.Load<GameObject>("Cars/" + p[0]); // a prefab: no scene holds it
             go.SetActive(false);
             var car = go.AddComponent<StoredCar>();
             car.prefabName = car.carDisplayName = p[0];
+            car.CarMesh = new GameObject("Body").transform;
+            car.CarMesh.SetParent(go.transform, false);
+            car.carSkin = new GameObject(p[0] + " skin"); // the skin prefab the atlas renders
+            car.carSkin.SetActive(false);
+            car.carSkin.AddComponent<CarBaseSkin>();
+            Object.DontDestroyOnLoad(car.carSkin);
             car.requiredLevel = int.Parse(p[1]);
             foreach (string id in p[2].Split(','))
             {
@@ -96,7 +165,7 @@ public static class InitScene
     {
         var list = new List<Level>();
         for (int i = 0; i < Tracks.Length; i++)
-            list.Add(new Level { SceneName = Tracks[i], FriendlyName = Tracks[i].Replace('_', ' '), levelID = (i + 1).ToString(), Type = i == 2 ? "Snow" : "Asphalt" });
+            list.Add(new Level { SceneName = Tracks[i], FriendlyName = Tracks[i].Replace('_', ' '), levelID = (i + 1).ToString(), Type = i == 2 ? "Snow" : "Asphalt", Country = "", Length = "" });
         return list;
     }
 
@@ -127,6 +196,7 @@ public static class InitScene
             league.leagueID = "league" + (i + 1);
             league.leagueName = "LEAGUE_" + (i + 1);
             league.requiredTrophies = trophies[i];
+            league.leagueRules = league.whatsNew = ""; // a serialized string is never null
             list.Add(league);
         }
         return list;
@@ -137,10 +207,10 @@ public static class InitScene
         var list = new List<SettingsManager.Setting>();
         foreach (var s in new[] {
             "resolution:Native:", "pushNotifications:On:On,Off", "profilePicture:Auto:Auto,Facebook,Social,None",
-            "language:English:", "minimap:On:On,Off", "buttonAlpha:1:", "textureQuality:High:Low,Medium,High",
+            "language:en:en,fr", "minimap:On:On,Off", "buttonAlpha:1:", "textureQuality:High:Low,Medium,High",
             "shadows:On:On,Off", "swapButtons:Off:On,Off", "playernames:On:On,Off",
             "singleRaceLapCount:3:", "singleRaceBotCount:3:", "singleRaceDifficulty:0.5:",
-            "customRaceLapCount:3:", "customRaceMaxPlayers:4:" })
+            "customRaceLapCount:3:", "customRaceMaxPlayers:4:", "sound_volume:1:", "music_volume:1:" })
         {
             string[] p = s.Split(':');
             var setting = new SettingsManager.Setting { name = p[0], defaultValue = p[1] };

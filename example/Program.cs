@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 /// <summary>
 /// Starts the server stand-ins on this machine and the game from its first scene, then runs frames until the
 /// player is logged in and the splash scene is loaded (the scenes themselves are not written, so they are empty).
-/// Usage: Example [data folder] [seconds to run]
+/// Usage: Example [data folder] [seconds to run]; with testclient the second player of the online jobs (SecondPlayer).
 /// </summary>
 public static class Program
 {
@@ -15,11 +15,17 @@ public static class Program
         string dataPath = Path.GetFullPath(args.Length > 0 ? args[0] : "data");
         float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 30f;
         Directory.CreateDirectory(dataPath);
+        if (args.Length > 3 && args[2] == "testclient")
+            return SecondPlayer.Run(dataPath, seconds, args[3], args.Length > 4 ? args[4] : null, args.Length > 5 ? args[5] : "");
         using (var backend = new Servers.BackendServer(0, Path.Combine(dataPath, "backend.json")))
+        using (var game = new Servers.GameServer(80))
+        using (var chat = new Servers.ChatServer(9002))
         {
             EngineLoop.Reset(dataPath);
             InitScene.PublishSharedConfig(backend);
             backend.Start();
+            game.Start();
+            chat.Start();
             InitScene.Build(backend.Url);
             bool started = EngineLoop.RunUntil(() => Backend.HasLoggedIn && SceneManager.GetActiveScene().name == Singleton.splashScene
                 && CloudPlayerPrefs.Instance.GetVersion() >= 0 && AsyncSceneManager.Instance.ItemCount() == 0, seconds);

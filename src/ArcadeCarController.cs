@@ -350,8 +350,8 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
             if (!ghost.viewOnly)
             {
                 // These are shared materials, so colour changes affect every renderer using them.
-                modelMaterial = model.GetComponentInChildren<MeshRenderer>().sharedMaterial;
-                tyreMaterial = tires[0].GetComponentInChildren<MeshRenderer>().sharedMaterial;
+                modelMaterial = model.GetComponentInChildren<MeshRenderer>(true).sharedMaterial;
+                tyreMaterial = tires[0].GetComponentInChildren<MeshRenderer>(true).sharedMaterial;
 
                 defaultColor = new Color32(99, 235, 255, 160);
                 defaultTyreColor = new Color32(99, 235, 255, 160);

@@ -548,7 +548,7 @@ public class Backend : MonoBehaviour{
 
     public void OpenWebFacebookLogin()
     { 
-        
+        Application.OpenURL(WebFacebookLoginURL + myDevice + "/" + Utils.MD5(myDevice + webFacebookSalt));
     }
     public void ChangeAccount(string facebook, string social, Action<JsonResponse> callback)
     {

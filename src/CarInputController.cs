@@ -189,6 +189,7 @@ public class CarInputController : MonoBehaviour
         if(carController.IsPlayer())
         {
             UI.Instance.SetButtons(left, right, leftButton, rightButton);
+            TutorialController.Instance.UpdateInput(left, right, leftButton, rightButton);
         }
     }
 

@@ -688,7 +688,7 @@ public class MenuStateController : MonoBehaviour
 				isOpening = false;
 			});
 
-			topBarWindow.GetComponentInChildren<TMPro.TextMeshProUGUI>().text = ScriptLocalization.Get(menu.GetComponent<BaseMenuController>().menuTitle).ToUpper();
+			topBarWindow.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text = ScriptLocalization.Get(menu.GetComponent<BaseMenuController>().menuTitle).ToUpper();
 			menu.SetActive(true);
 		});
 

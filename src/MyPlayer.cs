@@ -402,7 +402,7 @@ public class MyPlayer : MultiplayerMetadata, IComparable<MyPlayer>
     {
         // The skin follows from the id, so one bot always gets the same skin; the car needs at
         // least one skin.
-        int skinIndex = id % car.Skins.Count;
+        int skinIndex = Mathf.Abs(id % car.Skins.Count);
  
         MyPlayer bot = new MyPlayer(Type.ONLINE_BOT);
         bot.ID = id;

@@ -81,7 +81,7 @@ public class ProfilePictureRequest
                     }
                 });
         }
-        else if (type == ProfilePictureType.FACEBOOK)
+        else if (type == ProfilePictureType.SOCIAL)
         {
             if (Social.localUser.authenticated)
             {
@@ -115,7 +115,7 @@ public class ProfilePictureRequest
     {
         if (!isDone)
         {
-            if (type == ProfilePictureType.FACEBOOK)
+            if (type == ProfilePictureType.SOCIAL)
             {
                 if (socialUser != null && socialUser.image != null)
                 {

@@ -183,7 +183,7 @@ public class TestCanvas : MonoBehaviour
 		var button = newEntry.GetComponent<Button>();
 		button.onClick.RemoveAllListeners();
 		button.onClick.AddListener(() => OnItemClicked(item));
-		newEntry.GetComponentInChildren<Text>().text = text;
+		newEntry.GetComponentInChildren<Text>(true).text = text;
 		newEntry.SetActive(true);
 	}
 

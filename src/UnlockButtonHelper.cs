@@ -32,7 +32,7 @@ public class UnlockButtonHelper : ButtonHelper {
         checkIcon.SetActive(active);
         // The price text is written even when the tag is hidden, so it stays current if the part
         // is later shown again.
-        priceTag.GetComponentInChildren<TextMeshProUGUI>().text = cost.ToString();
+        priceTag.GetComponentInChildren<TextMeshProUGUI>(true).text = cost.ToString();
         if(active) {
             SetTargetState(inactiveState, 0);
         }

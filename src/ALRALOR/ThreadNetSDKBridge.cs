@@ -363,7 +363,7 @@ namespace ALRALOR
                 m_bRunningBeforePause = false;
             }
 
-            m_Thread = new Thread(_runInternal);
+            m_Thread = new Thread(_runInternal) { IsBackground = true };
             m_Thread.Start();
         }
         void IMsgLoop.Quit()

@@ -215,8 +215,8 @@ namespace Servers
 				bool ok = SameHash(pass, c.P.Id + Salt) || (SameHash(pass, Salt) && (lockId == "" || lockId == c.RealDevice));
 				if (!ok) return Error("WRONG_PASSWORD");
 			}
-			// An account locked to another phone is in use there; /account/lock takes it over.
-			if (path != "/account/lock" && c.P.LockDeviceId() != "" && c.P.LockDeviceId() != c.RealDevice) return Error("ACCOUNT_IN_USE");
+			// An account locked to another phone is in use there; /account/lock takes it over, from the account list.
+			if (path != "/account/lock" && path != "/accounts" && c.P.LockDeviceId() != "" && c.P.LockDeviceId() != c.RealDevice) return Error("ACCOUNT_IN_USE");
 
 			switch (path)
 			{

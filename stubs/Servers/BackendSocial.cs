@@ -31,7 +31,7 @@ namespace Servers
 		}
 
 		/// <summary>Takes the uploaded profile root: name (free from the default "Player" or while free changes last, else the
-		/// shared nameChangePrice in diamonds), social ids, country and the "profile" object; rank and the rest stay the server's.</summary>
+		/// shared nameChangePrice in diamonds), social ids, country, the push id and the "profile" object; rank and the rest stay the server's.</summary>
 		JsonObject ProfileUpdate(Call c)
 		{
 			Player p = c.P;
@@ -49,6 +49,7 @@ namespace Servers
 			p.Facebook = Str(c.Args, "facebook") ?? p.Facebook;
 			p.Social = Str(c.Args, "social") ?? p.Social;
 			p.Country = Str(c.Args, "country") ?? p.Country;
+			p.OneSignal = Str(c.Args, "onesignal") ?? p.OneSignal;
 			if (c.Args?["profile"] is JsonObject profile)
 				foreach (var kv in profile)
 					if (kv.Key != "lockDeviceId") p.Profile[kv.Key] = kv.Value?.DeepClone();

@@ -8,7 +8,8 @@ namespace Servers
 	/// <summary>Everything the backend remembers; written to the data file as JSON when one is given.</summary>
 	public sealed class BackendState
 	{
-		public int NextPlayerId = 2, NextScoreId = 1, NextClanId = 1, NextMessageId = 1, NextNewsId = 1, NextGameId = 1;
+		// Player ids start above the ones the client gives offline bots (2 and up) and ghost rows (100 and up).
+		public int NextPlayerId = 1001, NextScoreId = 1, NextClanId = 1, NextMessageId = 1, NextNewsId = 1, NextGameId = 1;
 		public Dictionary<string, Player> Players = new Dictionary<string, Player>();
 		public List<Score> Scores = new List<Score>();
 		public List<Clan> Clans = new List<Clan>();
@@ -23,7 +24,7 @@ namespace Servers
 	public sealed class Player
 	{
 		public int Id, Rank, LegendaryTrophies, Wins, Coins, Diamonds, Xp, LastGivenXp, FreeNameChanges, SaveVersion, DailyDone;
-		public string Device, Username = "Player", Country = "", Facebook = "", Social = "";
+		public string Device, Username = "Player", Country = "", Facebook = "", Social = "", OneSignal = "";
 		public DateTime Created, LastLogin;
 		public bool GainedLevel;
 		public JsonObject Profile = new JsonObject();
@@ -142,12 +143,12 @@ namespace Servers
 		public int UpgradeStartPrice = 200, UpgradeMaxPrice = 30000, UpgradePriceRounder = 100;
 		public float UpgradeExperiencePerGold = 1f; // shared "upgradeExperiencePerGold" (UpgradeItemController)
 		public int StartCoins = 1000, StartDiamonds = 20, StartFreeNameChanges = 1;
-		public int NameChangePrice = 50;            // shared "nameChangePrice" (ProfileMenuController)
-		public int NewClanDiamonds = 100;           // shared "newClanDiamonds" (ClanMenuController)
+		public int NameChangePrice = 100;           // shared "nameChangePrice" (ProfileMenuController)
+		public int NewClanDiamonds = 50;            // shared "newClanDiamonds" (ClanMenuController)
 		public int ClanSize = 50;
 		public int VideoReward = 5;                 // shared "videoReward" (ShopMenuController)
 		public int MatchmakingPenalty = -30;        // shared "matchmakingPenalty" (Race.OnDestroy)
-		public List<int> LeagueLimits = new List<int> { 0, 100, 300, 600, 1000, 1500 }; // shared "leagueLimits"
+		public List<int> LeagueLimits = new List<int> { 0, 300, 800, 1500 };          // shared "leagueLimits"
 		public List<int> DailyChallengeLimits = new List<int> { 0, 300, 1000 };          // shared "dailyChallengeLimits"
 		public int MaxDeltaRank = 30, MatchSize = 4, MatchWaitSeconds = 6, GameEndWaitSeconds = 60;
 		public string Region = "us";

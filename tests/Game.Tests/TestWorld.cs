@@ -11,14 +11,19 @@ using Xunit;
 /// <summary>A fresh engine world in a temporary data folder for each test.</summary>
 public static class TestWorld
 {
-    public static string Reset(string scene = "init")
+    /// <summary>A fresh world; with a data folder given, the same install started again (its saves kept).</summary>
+    public static string Reset(string scene = "init", string dataPath = null)
     {
-        string dataPath = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
+        dataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dataPath);
         EngineLoop.Reset(dataPath, scene);
         // What the game caches in statics lives as long as the process; a new install starts without it.
-        foreach (var field in new[] { (typeof(EconomyHelper), "CachedResponse"), (typeof(MyPlayer), "_me"), (typeof(Profile), "cachedProfile"), (typeof(GameManager), "_GlobalSettings") })
+        foreach (var field in new[] { (typeof(EconomyHelper), "CachedResponse"), (typeof(MyPlayer), "_me"), (typeof(Profile), "cachedProfile"), (typeof(GameManager), "_GlobalSettings"), (typeof(ClanHelper), "cachedResponse") })
             field.Item1.GetField(field.Item2, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        GameRoom.CurrentRoom = null;
+        ((System.Collections.IDictionary)typeof(HighscoreHelper).GetField("HighscoreCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+        foreach (var cache in new[] { (typeof(ClanHelper), "requestCache"), (typeof(Profile), "ProfilePictureCache") })
+            ((System.Collections.IDictionary)cache.Item1.GetField(cache.Item2, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         return dataPath;
     }
 

@@ -30,6 +30,14 @@ namespace UnityEngine
         internal virtual Bounds LocalBounds() { return new Bounds(); }
     }
 
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+
+        internal override Bounds LocalBounds() { return new Bounds(center, size); }
+    }
+
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Screen, SystemInfo, QualitySettings and SleepTimeout: a phone-like screen and a stable device id kept in the data folder.
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace UnityEngine
@@ -50,12 +51,17 @@ namespace UnityEngine
         internal static void Reset() { s_Id = null; }
     }
 
-    // Android-only JNI: not on Android here, so a call logs and returns the default.
+    // Android-only JNI: not on Android here, so a call logs, is kept in Calls ("class.method(args)") and returns the default.
     public class AndroidJavaObject : IDisposable
     {
+        public static readonly List<string> Calls = new List<string>();
         readonly string m_ClassName;
         public AndroidJavaObject(string className, params object[] args) { m_ClassName = className; }
-        public void CallStatic(string methodName, params object[] args) { Log(methodName); }
+        public void CallStatic(string methodName, params object[] args)
+        {
+            Log(methodName);
+            lock (Calls) Calls.Add(m_ClassName + "." + methodName + "(" + string.Join(", ", args ?? new object[0]) + ")");
+        }
         public void Dispose() { }
         void Log(string member) { Debug.Log("AndroidJavaObject: " + m_ClassName + "." + member + " is not available (not on Android)"); }
     }

@@ -124,6 +124,9 @@ namespace UnityEngine
             return true;
         }
 
+        // The real clock (realtimeSinceStartup) moves on by seconds at once, as if the device had waited that long.
+        public static void PassRealTime(float seconds) { Time.s_RealtimePassed += seconds; }
+
         // What the OS does when the app goes to or comes from the background: OnApplicationPause(paused) to every active script.
         public static void ApplicationPause(bool paused)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Time: frame times advanced by EngineLoop.Frame; realtimeSinceStartup is the real clock.
+// Stand-in for UnityEngine.Time: frame times advanced by EngineLoop.Frame; realtimeSinceStartup is the real clock (EngineLoop.PassRealTime moves it on).
 using System.Diagnostics;
 
 namespace UnityEngine
@@ -9,6 +9,7 @@ namespace UnityEngine
         static float s_DeltaTime, s_Time;
         internal static bool s_InFixed;
         internal static float s_LevelLoadTime;
+        internal static double s_RealtimePassed;
 
         public static float deltaTime { get { return s_InFixed ? fixedDeltaTime : s_DeltaTime; } internal set { s_DeltaTime = value; } }
         public static float unscaledDeltaTime { get; internal set; }
@@ -16,7 +17,7 @@ namespace UnityEngine
         public static float time { get { return s_InFixed ? fixedTime : s_Time; } internal set { s_Time = value; } }
         public static float fixedTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup { get { return (float)s_Clock.Elapsed.TotalSeconds; } }
+        public static float realtimeSinceStartup { get { return (float)(s_Clock.Elapsed.TotalSeconds + s_RealtimePassed); } }
         public static float timeScale { get; set; } = 1f;
         public static float timeSinceLevelLoad { get { return s_Time - s_LevelLoadTime; } }
         public static int frameCount { get; internal set; }

@@ -81,12 +81,12 @@ namespace UnityEngine
         public string text { get { return m_Done ? Encoding.UTF8.GetString(m_Bytes) : ""; } }
         public Dictionary<string, string> responseHeaders { get { return m_Done ? m_Headers : new Dictionary<string, string>(); } }
 
-        // A new texture each call, as in Unity; sized from the image data when it decodes.
+        // A new texture each call, as in Unity; sized from the image data when it decodes, else Unity's 8 x 8 placeholder (blank here).
         public Texture2D texture
         {
             get
             {
-                var tex = new Texture2D(2, 2);
+                var tex = new Texture2D(8, 8);
                 if (m_Done && m_Bytes.Length > 0) tex.LoadImage(m_Bytes);
                 return tex;
             }

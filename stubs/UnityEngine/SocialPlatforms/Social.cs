@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Social and UnityEngine.SocialPlatforms: the player is not signed in unless a test signs in (Social.TestSignIn).
 using System;
+using System.Collections.Generic;
 using UnityEngine.SocialPlatforms;
 
 namespace UnityEngine.SocialPlatforms
@@ -19,9 +20,32 @@ namespace UnityEngine.SocialPlatforms
         bool authenticated { get; }
     }
 
+    internal sealed class UserProfile : IUserProfile
+    {
+        public UserProfile(string id, Texture2D image) { this.id = userName = id; this.image = image; }
+        public string userName { get; }
+        public string id { get; }
+        public Texture2D image { get; }
+    }
+
+    public interface IAchievement
+    {
+        string id { get; set; }
+        double percentCompleted { get; set; }
+        bool completed { get; }
+    }
+
+    internal sealed class Achievement : IAchievement
+    {
+        public string id { get; set; }
+        public double percentCompleted { get; set; }
+        public bool completed { get { return percentCompleted >= 100.0; } }
+    }
+
     internal sealed class LocalUser : ILocalUser
     {
         internal bool m_SignedIn;
+        internal readonly Dictionary<string, IAchievement> m_Achievements = new Dictionary<string, IAchievement>();
         internal string m_Id = "0", m_Name = "";
         public string userName { get { return m_Name; } }
         public string id { get { return m_Id; } }
@@ -43,13 +67,25 @@ namespace UnityEngine
 
         public static ILocalUser localUser { get { return s_User; } }
 
-        public static void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback) { EngineLoop.Post(() => callback?.Invoke(new IUserProfile[0])); }
+        // Signed in, each id is a player whose picture is a blank placeholder; not signed in, no players.
+        public static void LoadUsers(string[] userIDs, Action<IUserProfile[]> callback)
+        {
+            var users = s_User.m_SignedIn ? Array.ConvertAll(userIDs, id => (IUserProfile)new UserProfile(id, new Texture2D(96, 96))) : new IUserProfile[0];
+            EngineLoop.Post(() => callback?.Invoke(users));
+        }
 
-        // Progress reported while not signed in answers false.
+        // Progress reported while not signed in answers false; signed in, it is kept for LoadAchievements.
         public static void ReportProgress(string achievementID, double progress, Action<bool> callback)
         {
             bool ok = s_User.m_SignedIn;
+            if (ok) s_User.m_Achievements[achievementID] = new Achievement { id = achievementID, percentCompleted = progress };
             EngineLoop.Post(() => callback?.Invoke(ok));
+        }
+
+        public static void LoadAchievements(Action<IAchievement[]> callback)
+        {
+            var list = new List<IAchievement>(s_User.m_Achievements.Values);
+            EngineLoop.Post(() => callback?.Invoke(list.ToArray()));
         }
 
         // Stand-in API for tests only: the player is signed in from now on as this id and name.

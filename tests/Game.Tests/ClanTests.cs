@@ -1,0 +1,331 @@
+using System;
+using System.Linq;
+using Servers;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static MenuWorld;
+
+/// <summary>Clans, the clan lobby, top players (gaps/jobs.md 19, 22) and the clan admin panel TestCanvas.</summary>
+public class ClanTests
+{
+    [Fact]
+    public void BrowsingListsClansAroundThePlayersRankSearchFindsByNameAndATapOpensTheClan()
+    {
+        using (var w = new MenuWorld())
+        {
+            NewClan(w, "Alpha", "AL", 900);
+            NewClan(w, "Speeders", "SP", 500);
+            NewClan(w, "Turtles", "TT", 100);
+            w.Me.Rank = 1000;
+            Refresh();
+            var browse = Browse(w);
+            Until(() => browse.scroll.ScrollData.Count == 3);
+            Assert.Equal(new[] { "Alpha", "Speeders", "Turtles" }, browse.scroll.ScrollData.Values.Cast<ClanBrowseItem.ClanData>().Select(c => c.name));
+
+            browse.searchInput.text = "spee";
+            browse.OnSearch();
+            Until(() => Clan(browse, 0).name == "Speeders");
+
+            Clan(browse, 0).onClick();
+            Shown(w.Menu.clanProfileMenu);
+            var profile = w.Menu.clanProfileMenu.GetComponent<ClanProfileMenuController>();
+            Assert.Equal("Speeders", profile.clanName.text);
+            Assert.Equal("MEMBERS: 1 / 50", profile.memberText.text);
+        }
+    }
+
+    [Fact]
+    public void CreatingAClanChecksDiamondsNameTagAndWordsAndRefusesATakenName()
+    {
+        using (var w = new MenuWorld())
+        {
+            NewClan(w, "Alpha", "AL", 900);
+            Filter("darn");
+            w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
+            var clans = w.Menu.clanMenu.GetComponent<ClanMenuController>();
+            clans.OnTabButton(0); // my clan
+            Assert.True(clans.notInClanContent.activeSelf);
+
+            Assert.Equal("Not enough diamonds.", Create(clans, "Racers", "RC")); // 20 of 50
+            w.Me.Diamonds = 120;
+            Refresh();
+            Assert.Equal("Clan name is too short!", Create(clans, "Rac", "RC"));
+            Assert.Equal("Clan tag is too short! Needs to be 2-4 characters", Create(clans, "Racers", "R"));
+            Assert.Equal("Clan tag contains invalid characters!", Create(clans, "Racers", "[R]"));
+            Assert.Equal("Clan name or tag inappropriate!", Create(clans, "Darn Racers", "RC"));
+            Assert.Equal("CLAN_REQUIREMENTS", Create(clans, "alpha", "XY")); // taken: NAME_NOT_AVAILABLE
+            Assert.Equal(120, w.Me.Diamonds);
+
+            Assert.Equal("CLAN_CREATED_SUCCESFULLY", Create(clans, "Racers", "RC"));
+            Assert.Equal(70, w.Me.Diamonds);
+            Assert.Equal(10, w.Backend.State.Clans.Single(c => c.Name == "Racers").Members.Single(m => m.Player == w.Me.Id).Permissions);
+            Until(() => clans.myClanContent.activeSelf);
+            Assert.Equal("RC", Profile.GetProfile().root.GetString("clanTag"));
+        }
+    }
+
+    [Fact]
+    public void AJoinRequestWaitsForTheAdminAndAMemberCanLeave()
+    {
+        using (var w = new MenuWorld())
+        {
+            var alpha = NewClan(w, "Alpha", "AL", 900);
+            var profile = OpenClan(w, "Alpha");
+            Assert.True(profile.joinButton.activeSelf);
+
+            profile.OnRequestToJoin();
+            Until(() => PopupController.Instance.plainMessage.text == "REQUEST_SENT");
+            Assert.Equal(0, alpha.Members.Single(m => m.Player == w.Me.Id).Permissions);
+            Assert.False(profile.joinButton.activeSelf);
+            Assert.False(ClanHelper.IsPlayerInClan());
+
+            alpha.Members.Single(m => m.Player == w.Me.Id).Permissions = 3; // the admin accepts
+            profile = OpenClan(w, "Alpha");
+            Assert.True(ClanHelper.IsPlayerInClan());
+            Assert.True(profile.leaveButton.activeSelf);
+            profile.OnLeaveClan();
+            PopupController.Instance.OnYesButton(); // LEAVE_CLAN_CONFIRM
+            Until(() => PopupController.Instance.plainMessage.text == "LEFT_CLAN");
+            Assert.DoesNotContain(alpha.Members, m => m.Player == w.Me.Id);
+            Assert.False(Profile.GetProfile().root.ContainsKey("clanTag"));
+        }
+    }
+
+    [Fact]
+    public void TheAdminAcceptsOneRequestAndRejectsAnother()
+    {
+        using (var w = new MenuWorld())
+        {
+            var clan = NewClan(w, "Racers", "RC", 0, w.Me);
+            Player ann = Join(w, clan, "Ann", 0);
+            Join(w, clan, "Bob", 0);
+            w.Menu.OpenMenu(MenuState.REQUEST_MENU);
+            RequestItemController[] rows = null;
+            Until(() => (rows = w.Menu.clanRequests.GetComponentsInChildren<RequestItemController>()).Length == 2);
+
+            rows[0].OnAcceptButton();
+            Until(() => rows[0] == null);
+            rows[1].OnRejectButton();
+            Until(() => rows[1] == null);
+            Assert.Equal(new[] { (w.Me.Id, 10), (ann.Id, 3) }, clan.Members.Select(m => (m.Player, m.Permissions)));
+            Assert.Equal(2, ClanHelper.GetMemberCount());
+        }
+    }
+
+    [Fact]
+    public void OnlyTheAdminSeesTheRequestsAndKicksAMemberFromTheirProfile()
+    {
+        using (var w = new MenuWorld())
+        {
+            var clan = NewClan(w, "Racers", "RC", 100);
+            Player ann = Join(w, clan, "Ann", 3);
+            Join(w, clan, "Bob", 0);
+            clan.Members.Add(new Member { Player = w.Me.Id, Permissions = 3 });
+            var lobby = OpenLobby(w, 3);
+            Assert.False(lobby.requestButton.activeSelf);
+            Assert.False(OpenMember(w, lobby, "Ann").kickRoot.activeSelf);
+
+            clan.Members.Last().Permissions = 10;
+            OpenLobby(w, 10);
+            Assert.True(lobby.requestButton.activeSelf);
+            Assert.Equal("REQUESTS (1)", lobby.requestsText.text);
+            var annProfile = OpenMember(w, lobby, "Ann");
+            Assert.True(annProfile.kickRoot.activeSelf);
+            annProfile.OnKickButton();
+            Shown(w.Menu.clanProfileMenu); // back to the clan
+            Assert.DoesNotContain(clan.Members, m => m.Player == ann.Id);
+            Assert.DoesNotContain(ClanProfileMenuController.clanJson.GetArray("players").Cast<SimpleJson.JsonObject>(), p => p.GetInt("id") == ann.Id);
+        }
+    }
+
+    [Fact]
+    public void TheClanLobbyShowsTheClanAndWhoIsOnlineInItsChat()
+    {
+        using (var chat = new ChatServer())
+        using (var w = new MenuWorld())
+        {
+            chat.Start();
+            var clan = NewClan(w, "Racers", "RC", 40, w.Me);
+            var lobby = OpenLobby(w, 10);
+            Assert.Equal("Racers", lobby.clanName.text);
+            Assert.Equal("<color=#00FF00FF>[RC]</color> ", lobby.clanTag.text);
+            Assert.Equal("REQUESTS", lobby.requestsText.text);
+            Until(() => lobby.playersOnline.text == "Players online: 1", 10);
+            Assert.Equal("clanChatChannel" + clan.Id, lobby.chatController.channelID);
+        }
+    }
+
+    [Fact]
+    public void TopPlayersListPlayersHallOfFameFriendsAndClansAndATapOpensTheRow()
+    {
+        using (var w = new MenuWorld())
+        {
+            w.Me.Rank = 50;
+            Player ann = w.NewPlayer("Ann", 300), bob = w.NewPlayer("Bob", 100);
+            ann.LegendaryTrophies = 1;
+            bob.LegendaryTrophies = 9;
+            bob.Social = "g2";
+            w.Me.Friends.Add("g2");
+            NewClan(w, "Alpha", "AL", 0, ann);
+            string al = "<color=#00FF00FF>[AL]</color> ";
+            Refresh();
+            var top = w.Menu.topPlayers.GetComponent<TopPlayersController>();
+            w.Open(MenuState.TOP_PLAYERS, w.Menu.topPlayers);
+            Assert.Equal(new[] { "1. " + al + "Ann", "2. Bob", "3. Player" }, Rows(top));
+
+            top.SelectTab(2); // hall of fame
+            Assert.Equal(new[] { "1. Bob", "2. " + al + "Ann", "3. Player" }, Rows(top));
+            top.filterDropDown.SelectItem("FRIENDS");
+            Assert.Equal("FRIENDS", (string)CloudPlayerPrefs.Instance.GetString("hallOfFameFilter"));
+            Assert.Equal(new[] { "1. Bob", "2. Player" }, Rows(top));
+
+            top.SelectTab(1); // clans
+            Assert.Equal(new[] { "1. " + al + "Alpha" }, Rows(top));
+            Row(top, 0).OnClick();
+            Shown(w.Menu.clanProfileMenu);
+
+            w.Open(MenuState.TOP_PLAYERS, w.Menu.topPlayers);
+            top.SelectTab(0);
+            Assert.Equal(3, Rows(top).Length);
+            Row(top, 1).OnClick(); // Bob
+            Shown(w.Menu.profile);
+            var data = w.Menu.profile.GetComponent<ProfileData>();
+            Assert.False(data.IsMyProfile);
+            Assert.Equal("Bob", data.Username.text);
+            Assert.Equal("100", data.Rank.text);
+        }
+    }
+
+    [Fact]
+    public void TheClanAdminPanelListsClansAndPlayersAndPromotesTheSelectedPlayer()
+    {
+        using (var w = new MenuWorld())
+        {
+            var clan = NewClan(w, "Racers", "RC", 0, w.Me);
+            Player ann = Join(w, clan, "Ann", 3);
+            var panel = TestWorld.Screen<TestCanvas>(t => {
+                foreach (var template in new[] { t.itemTemplateLeft, t.itemTemplateRight })
+                {
+                    template.transform.SetParent(new GameObject("List").transform, false); // each list holds its own rows
+                    template.AddComponent<TestCanvasItem>();
+                    template.AddComponent<Button>();
+                    new GameObject("Text").AddComponent<Text>().transform.SetParent(template.transform, false);
+                }
+            });
+            panel.OnRefresh();
+            Until(() => PanelRows(panel.itemTemplateRight).Length == 2);
+            Assert.Equal(new[] { "Racers (0) (My clan!) []" }, PanelRows(panel.itemTemplateLeft));
+            Assert.Equal("Player: 0 (10) (ME!)", PanelRows(panel.itemTemplateRight)[0]);
+
+            panel.itemTemplateRight.transform.parent.GetChild(2).GetComponent<Button>().onClick.Invoke(); // Ann
+            EngineLoop.Frame();
+            Assert.True(panel.promoteButton.interactable);
+            panel.OnPromote();
+            Until(() => PanelRows(panel.itemTemplateRight).Contains("Ann: 0 (4)"));
+            Assert.Equal(4, clan.Members.Single(m => m.Player == ann.Id).Permissions);
+        }
+    }
+
+    /// <summary>The clan screens and top players of the main menu, and the chat the lobby uses.</summary>
+    public static void Screens(MenuStateController m)
+    {
+        m.clanMenu = Part<ClanMenuController>(m.transform, c => {
+            c.priceController = Part<PriceController>(c.transform, p => new GameObject("Price").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(p.transform, false));
+            c.clanBrowseContent = Part<ClanBrowseController>(c.transform, b =>
+                b.scroll = Part<CustomScroll>(b.transform, s => s.ScrollItemPrefab = Asset<ClanBrowseItem>().gameObject)).gameObject;
+            c.myClanContent = Part<ClanLobbyController>(c.transform).gameObject;
+        }).gameObject;
+        m.clanProfileMenu = Part<ClanProfileMenuController>(m.transform, c => c.clanMemberItemPrefab = Asset<ClanMemberItemController>().gameObject).gameObject;
+        m.clanRequests = Part<RequestMenuController>(m.transform, r => r.requestItemPrefab = Asset<RequestItemController>().gameObject).gameObject;
+        m.topPlayers = Part<TopPlayersController>(m.transform, t => {
+            t.itemPrefab = Asset<TopPlayerItem>().gameObject;
+            t.filterDropDown = Part<MyDropDown>(t.transform, d => d.dropDownItemPrefab = Asset<DropDownMenuItem>().gameObject);
+            t.topBar = new GameObject("Tabs").transform;
+            t.topBar.SetParent(t.transform, false);
+            for (int i = 0; i < 3; i++) UnityEngine.Object.Instantiate(Button(), t.topBar).AddComponent<TMPro.TextMeshProUGUI>(); // tab labels
+        }).gameObject;
+        var chat = new GameObject("Chat");
+        chat.AddComponent<VallaNex.ChatClient>();
+        chat.AddComponent<ChatController>();
+    }
+
+    /// <summary>A clan with one admin: this player, or a new one of that rank.</summary>
+    static Clan NewClan(MenuWorld w, string name, string tag, int rank, Player admin = null)
+    {
+        var clan = new Clan { Id = w.Backend.State.NextClanId++, Name = name, Tag = tag };
+        clan.Members.Add(new Member { Player = (admin ?? w.NewPlayer(name + "Boss", rank)).Id, Permissions = 10, Joined = DateTime.UtcNow });
+        w.Backend.State.Clans.Add(clan);
+        return clan;
+    }
+
+    static Player Join(MenuWorld w, Clan clan, string name, int permissions)
+    {
+        Player p = w.NewPlayer(name, 0);
+        clan.Members.Add(new Member { Player = p.Id, Permissions = permissions, Joined = DateTime.UtcNow });
+        return p;
+    }
+
+    static ClanBrowseController Browse(MenuWorld w)
+    {
+        w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
+        w.Menu.clanMenu.GetComponent<ClanMenuController>().OnTabButton(1);
+        return w.Menu.clanMenu.GetComponentInChildren<ClanBrowseController>();
+    }
+
+    static ClanBrowseItem.ClanData Clan(ClanBrowseController browse, int rank) { return (ClanBrowseItem.ClanData)browse.scroll.ScrollData[rank]; }
+
+    /// <summary>Create pressed: the text of the popup it ends with.</summary>
+    static string Create(ClanMenuController clans, string name, string tag)
+    {
+        PopupController.Instance.plainMessage.text = "";
+        clans.clanName.text = name;
+        clans.clanTag.text = tag;
+        clans.OnCreateClan();
+        Until(() => PopupController.Instance.plainMessage.text != "");
+        return PopupController.Instance.plainMessage.text;
+    }
+
+    /// <summary>The browse tab, then a tap on the clan.</summary>
+    static ClanProfileMenuController OpenClan(MenuWorld w, string name)
+    {
+        var browse = Browse(w);
+        ClanBrowseItem.ClanData clan = null;
+        Until(() => (clan = browse.scroll.ScrollData.Values.Cast<ClanBrowseItem.ClanData>().FirstOrDefault(c => c.name == name)) != null);
+        clan.onClick();
+        Shown(w.Menu.clanProfileMenu);
+        return w.Menu.clanProfileMenu.GetComponent<ClanProfileMenuController>();
+    }
+
+    /// <summary>The clan menu's own tab, once the clan read again gives the player these permissions.</summary>
+    static ClanLobbyController OpenLobby(MenuWorld w, int permissions)
+    {
+        w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
+        Until(() => ClanHelper.GetPlayerPermission() == permissions);
+        w.Menu.clanMenu.GetComponent<ClanMenuController>().OnTabButton(0);
+        return w.Menu.clanMenu.GetComponentInChildren<ClanLobbyController>();
+    }
+
+    /// <summary>The lobby's profile button, then a tap on the member.</summary>
+    static ProfileMenuController OpenMember(MenuWorld w, ClanLobbyController lobby, string name)
+    {
+        lobby.OnProfileButton();
+        Shown(w.Menu.clanProfileMenu);
+        w.Menu.clanProfileMenu.GetComponentsInChildren<ClanMemberItemController>().Single(r => r.playerName.text.EndsWith(name)).OnClick();
+        Shown(w.Menu.profile);
+        return w.Menu.profile.GetComponent<ProfileMenuController>();
+    }
+
+    static string[] Rows(TopPlayersController top)
+    {
+        Until(() => !top.loadingIcon.activeSelf);
+        return top.itemRoot.GetComponentsInChildren<TopPlayerItem>().Select(r => r.name.text).ToArray();
+    }
+
+    static TopPlayerItem Row(TopPlayersController top, int row) { return top.itemRoot.GetComponentsInChildren<TopPlayerItem>()[row]; }
+
+    static string[] PanelRows(GameObject template)
+    {
+        return template.transform.parent.GetComponentsInChildren<Text>().Select(t => t.text).ToArray();
+    }
+}

@@ -1,0 +1,438 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Servers;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The garage, upgrades, paint, car unlocks and the shop (gaps/jobs.md 12-16), each from its screen's button.</summary>
+public class EconomyTests
+{
+    [Fact]
+    public void GarageSelectsOnlyACarWithAllPartsAndClosingUploadsIt()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            player.Cars["1.Mini"].Parts = new[] { true, true, true, true, true };
+            Menus.Refresh();
+            var menu = Garage();
+            var selector = menu.garage.GetComponent<GarageController>().carSelector;
+
+            selector.OnNextButton(); // 3.Buggy: no parts
+            Assert.Equal("2.Datsun", (string)CloudPlayerPrefs.Instance.GetString("selected_car"));
+            selector.OnPreviousButton();
+            selector.OnPreviousButton(); // 1.Mini: all five parts
+            Assert.Equal("1.Mini", (string)CloudPlayerPrefs.Instance.GetString("selected_car"));
+
+            menu.OpenMenu(MenuState.MAINMENU);
+            Assert.True(EngineLoop.RunUntil(() => (string)player.Profile["car"] == "1.Mini", 5));
+            Assert.Equal(2, (int)player.Profile["unlockedCarCount"]);
+        }
+    }
+
+    [Fact]
+    public void AnUpgradeIsBoughtAtItsPriceAndOneTooDearIsRefusedBeforeAnyRequest()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            var menu = Garage();
+            menu.garage.GetComponent<GarageController>().OpenUpgrade();
+            EngineLoop.RunFrames(30);
+            var upgrades = menu.upgrade.GetComponent<UpgradeMenuController>();
+            var offroad = upgrades.upgradeItems[(int)CarUpgradeManager.UpgradeType.OFFROAD];
+            Assert.Equal(200, offroad.priceController.GetPrice()); // the 5th slot's price of the 2nd car
+
+            upgrades.OnBuyUpgrade(offroad.gameObject);
+            PopupController.Instance.OnYesButton();
+            Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Upgrades[4] == 1, 5));
+            Assert.True(EngineLoop.RunUntil(() => offroad.priceController.GetPrice() == 400, 5));
+            Assert.Equal(800, player.Coins);
+            Assert.Equal("UPGRADE_COUNT: 1/25", upgrades.upgradeCount.text);
+
+            upgrades.OnBuyUpgrade(upgrades.upgradeItems[0].gameObject); // speed: 1000 coins
+            PopupController.Instance.OnYesButton();
+            Assert.Equal(I2.Loc.ScriptLocalization.Get("ERROR_CURRENCY"), PopupController.Instance.plainMessage.text);
+            EngineLoop.RunFrames(30);
+            Assert.Equal(0, player.Cars["2.Datsun"].Upgrades[0]);
+            Assert.Equal(800, player.Coins);
+        }
+    }
+
+    [Fact]
+    public void PaintSelectsAnOwnedSkinAndBuysALockedOneWithCoinsOrARareOneWithDiamonds()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            var menu = Garage();
+            menu.garage.GetComponent<GarageController>().OpenPaint();
+            EngineLoop.RunFrames(30);
+            var paint = menu.paint.GetComponent<CarPaintController>();
+            var skins = paint.commonRoot.GetComponentsInChildren<SkinItemController>().Concat(paint.rareRoot.GetComponentsInChildren<SkinItemController>()).ToArray();
+            Assert.Equal(new[] { "default", "red", "gold" }, skins.Select(k => k.paintName));
+            Assert.Equal(new[] { 0, 500, 20 }, skins.Select(k => k.price));
+
+            paint.OnSkinButton(skins[1]);
+            paint.OnSelectButton();
+            PopupController.Instance.OnYesButton();
+            Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Skins.Contains("red"), 5));
+            Assert.Equal((500, 20), (player.Coins, player.Diamonds));
+            EngineLoop.RunFrames(5);
+            paint.OnSelectButton(); // owned now: selected without a popup
+            Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("selected_skin2.Datsun"));
+
+            paint.OnSkinButton(skins[2]);
+            paint.OnSelectButton();
+            PopupController.Instance.OnYesButton();
+            Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Skins.Contains("gold"), 5));
+            Assert.Equal((500, 0), (player.Coins, player.Diamonds));
+        }
+    }
+
+    [Fact]
+    public void CarPartsAreOfferedFromTheCarsLevelAndBoughtWithDiamonds()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            player.Diamonds = 500;
+            backend.Catalog.Cars[2].PartPrice = CarManager.Instance.Cars[2].unlockPartPrice; // the backend's buggy as the game's
+            Menus.Refresh();
+            var menu = Garage();
+            var garage = menu.garage.GetComponent<GarageController>();
+            var unlock = garage.unlockRoot.GetComponent<CarUnlockMenuController>();
+            garage.carSelector.OnNextButton(); // 3.Buggy, from level 3
+            Assert.False(unlock.partRoot.activeSelf);
+            Assert.True(unlock.availableRoot.activeSelf);
+
+            player.Xp = 500; // level 3, 100 XP short of 4
+            Menus.Refresh();
+            garage.carSelector.OnPreviousButton();
+            garage.carSelector.OnNextButton();
+            Assert.True(unlock.partRoot.activeSelf);
+            var exhaust = unlock.partButtons[(int)CarManager.CarPart.EXHAUST];
+            unlock.OnPartButton(exhaust.gameObject);
+            PopupController.Instance.OnYesButton();
+            Assert.True(EngineLoop.RunUntil(() => player.Cars["3.Buggy"].Parts[2], 5));
+            Assert.Equal(500 - exhaust.cost, player.Diamonds);
+            Assert.True(EngineLoop.RunUntil(() => !exhaust.GetComponent<Button>().interactable, 5));
+            Assert.StartsWith(string.Format(I2.Loc.ScriptLocalization.Get("PARTS_GAINED"), "1/5 "), unlock.partText.text);
+            Assert.Equal("2.Datsun", (string)CloudPlayerPrefs.Instance.GetString("selected_car"));
+            Assert.Equal(MenuState.EMPTY, menu.GetMenuState()); // the part's XP gave a level: the rewards start
+        }
+    }
+
+    [Fact]
+    public void TheShopConvertsDiamondsToCoinsAndKeysAndRefusesWhatTheyDoNotCover()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            var menu = OpenShop();
+            var coins = Item(menu, "coinConversion");
+            Assert.Equal("10", coins.priceText.text);
+
+            coins.TryPurchase();
+            PopupController.Instance.OnYesButton();
+            Assert.True(EngineLoop.RunUntil(() => CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.SOFT) == 2000, 5));
+            Assert.Equal(10, player.Diamonds);
+
+            int keys = EconomyHelper.GetChestBoost().getValue();
+            Item(menu, "keyConversion").TryPurchase();
+            PopupController.Instance.OnYesButton();
+            Assert.True(EngineLoop.RunUntil(() => EconomyHelper.GetChestBoost().getValue() == keys + 1, 5));
+            Assert.Equal(5, player.Diamonds);
+
+            Item(menu, "keyConversionTimed").TryPurchase(); // 50 diamonds
+            Assert.Equal(I2.Loc.ScriptLocalization.Get("ERROR_CURRENCY"), PopupController.Instance.plainMessage.text);
+            EngineLoop.RunFrames(30);
+            Assert.Equal(5, player.Diamonds);
+            Assert.False(EconomyHelper.GetChestBoost().infiniteValue);
+        }
+    }
+
+    [Fact]
+    public void ARealMoneyPurchaseGivesNothingUnpaidNorWithAReceiptTheGameCannotValidate()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            var menu = OpenShop();
+            var diamonds = Item(menu, "diamonds1");
+            Assert.True(EngineLoop.RunUntil(() => diamonds.GetComponent<Button>().interactable, 5));
+            var results = new List<bool>();
+            Action<UnityEngine.Purchasing.Product, bool> onPurchase = (p, ok) => results.Add(ok);
+            InappHelper.OnPurchase += onPurchase;
+            try
+            {
+                diamonds.TryPurchase(); // the store answers: not paid
+                EngineLoop.RunFrames(5);
+                Assert.Equal(new[] { false }, results);
+
+                // Paid in the store with a receipt the backend would take: the game's own receipt check refuses it.
+                string receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"t1\",\"Payload\":\"{\\\"json\\\":\\\"{}\\\",\\\"signature\\\":\\\"\\\"}\"}";
+                backend.ValidReceipts.Add(receipt);
+                UnityEngine.Purchasing.UnityPurchasing.TestPayNextPurchase(receipt);
+                diamonds.TryPurchase();
+                EngineLoop.RunFrames(60);
+                Assert.Equal(new[] { false }, results);
+                Assert.Equal(20, player.Diamonds);
+                Assert.Empty(player.Purchases);
+            }
+            finally { InappHelper.OnPurchase -= onPurchase; }
+        }
+    }
+
+    [Fact]
+    public void TheFreeDiamondsVideoPaysUntilTheDaysVideosAreUsed()
+    {
+        using (var backend = TestWorld.StartLoggedIn())
+        {
+            Player player = Menus.Me(backend);
+            var shop = OpenShop().shop.GetComponent<ShopMenuController>();
+            Assert.True(shop.openRoot.activeSelf);
+            Assert.Equal("5", shop.rewardLabel.text);
+
+            for (int i = 1; i <= 3; i++)
+            {
+                shop.OnFreeVideoCompleted(); // what the ad plug-in calls when a video was watched
+                Assert.True(EngineLoop.RunUntil(() => player.Diamonds == 20 + 5 * i, 5));
+            }
+            EngineLoop.RunFrames(5);
+            Assert.False(shop.openRoot.activeSelf);
+            Assert.True(shop.closedRoot.activeSelf);
+            shop.OnFreeVideoCompleted();
+            EngineLoop.RunFrames(30);
+            Assert.Equal(35, player.Diamonds);
+        }
+    }
+
+    static MenuStateController Garage()
+    {
+        var menu = Menus.Build();
+        menu.OpenMenu(MenuState.GARAGE);
+        EngineLoop.RunFrames(30);
+        return menu;
+    }
+
+    static MenuStateController OpenShop()
+    {
+        var menu = Menus.Build();
+        Menus.Part<MenuHeaderController>(menu.topBar.transform).OnHardCurrency();
+        EngineLoop.RunFrames(30);
+        Assert.Equal(MenuState.SHOP, menu.GetMenuState());
+        return menu;
+    }
+
+    static InappItemHelper Item(MenuStateController menu, string id)
+    {
+        return menu.shop.GetComponentsInChildren<InappItemHelper>().Single(i => i.itemId == id);
+    }
+}
+
+/// <summary>
+/// What the main menu scene holds for the economy and reward screens: MenuStateController with its menus (garage,
+/// upgrades, paint, shop, messages, those a test adds, the rest plain), the rewards and chest screens, the garage car models, the skin atlas.
+/// </summary>
+static class Menus
+{
+    static readonly string[] NotMenus = { "loading", "topBar", "topBarWindow", "bottomBar", "BG", "garageRender" };
+
+    /// <summary>The menu scene loaded on a fresh start (its menu graph built again), or on coming back from a race started in a menu.</summary>
+    public static MenuStateController Build(Action<MenuStateController> screens = null, MenuState raceFrom = MenuState.MAINMENU)
+    {
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Frame();
+        MenuStateController.init = false;
+        MenuStateController.rootTabs.Clear();
+        MenuStateController.garageMenus.Clear();
+        var atlas = Part<SkinAtlasRenderer>(null, a => {
+            a.gameObject.AddComponent<Camera>();
+            a.combinedMaterial = new Material(Shader.Find("Unlit/Texture"));
+            a.combinedMaterialInGame = new Material(Shader.Find("Unlit/Texture"));
+            a.ghostMaterial = new Material(Shader.Find("Ghost"));
+        });
+        atlas.gameObject.SetActive(true);
+        foreach (var car in CarManager.Instance.Cars)
+        {
+            var model = Resources.Load<GameObject>("Cars_garage/" + car.prefabName + "_garage");
+            model.SetActive(false);
+            var body = new GameObject("Body");
+            body.transform.SetParent(model.transform, false);
+            model.AddComponent<GarageCar>().carMesh = new GameObject("Mesh").transform;
+            model.GetComponent<GarageCar>().carMesh.SetParent(body.transform, false);
+        }
+        var menu = Part<MenuStateController>(null, m => {
+            m.garage = Garage(m.transform);
+            m.rewardsController = Rewards(m.transform);
+            m.upgrade = Part<UpgradeMenuController>(m.transform, u => {
+                u.carSelector = m.garage.GetComponent<GarageController>().carSelector;
+                foreach (CarUpgradeManager.UpgradeType type in Enum.GetValues(typeof(CarUpgradeManager.UpgradeType)))
+                    u.upgradeItems.Add(Part<UpgradeItemController>(u.transform, i => {
+                        i.upgradeType = type;
+                        i.normalButton = Button<ButtonHelper>(i.transform).gameObject;
+                        i.priceController = Part<PriceController>(i.transform, price => Text(price.transform));
+                    }));
+            }).gameObject;
+            m.paint = Part<CarPaintController>(m.transform, paint => {
+                paint.carSelector = m.garage.GetComponent<GarageController>().carSelector;
+                paint.PaintItemPrefab = Button<ButtonHelper>(null, b => Prefab.Wire(b.gameObject.AddComponent<SkinItemController>())).gameObject;
+                paint.selectionButton = Button<ButtonHelper>(paint.transform, b => Prefab.Wire(b.gameObject.AddComponent<SelectionButton>())).GetComponent<SelectionButton>();
+            }).gameObject;
+            m.messageView = Part<MessageMenuController>(m.transform, v => v.messageItemPrefab = Asset<MessageItemController>()).gameObject;
+            m.shop = Part<ShopMenuController>(m.transform, shop => {
+                foreach (string item in new[] { "coinConversion:SOFT", "keyConversion:KEY", "keyConversionTimed:KEY", "diamonds1:REAL", "bundlepack1:REAL" })
+                    Button<ButtonHelper>(shop.transform, b => {
+                        var helper = Prefab.Wire(b.gameObject.AddComponent<InappItemHelper>());
+                        helper.itemId = item.Split(':')[0];
+                        helper.isRealMoney = item.EndsWith("REAL");
+                        helper.receiveCurrency = helper.isRealMoney ? CurrencyManager.CurrencyType.HARD
+                            : (CurrencyManager.CurrencyType)Enum.Parse(typeof(CurrencyManager.CurrencyType), item.Split(':')[1]);
+                    });
+            }).gameObject;
+            if (screens != null) screens(m);
+        });
+        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject) && !NotMenus.Contains(f.Name)))
+        {
+            var go = (GameObject)field.GetValue(menu);
+            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
+            screen.menuTitle = screen.menuTitle ?? field.Name.ToUpper();
+            go.SetActive(false);
+        }
+        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(menu.topBarWindow.transform, false);
+        menu.gameObject.SetActive(true);
+        if (raceFrom != MenuState.MAINMENU) MenuStateController.MenuRoot = MenuStateController.MenuRoot.nodes.First(n => n.state == raceFrom);
+        EngineLoop.Frame();
+        return menu;
+    }
+
+    static GameObject Garage(Transform parent)
+    {
+        return Part<GarageController>(parent, g => {
+            var unlock = Part<CarUnlockMenuController>(g.transform, u => {
+                u.garage = g;
+                foreach (CarManager.CarPart part in Enum.GetValues(typeof(CarManager.CarPart)))
+                    u.partButtons.Add(Button<UnlockButtonHelper>(u.transform, b => {
+                        b.partType = part;
+                        b.currencyType = CurrencyManager.CurrencyType.HARD;
+                        b.priceTag = new GameObject("Price");
+                        Text(b.priceTag.transform);
+                    }));
+            });
+            g.unlockRoot = unlock.gameObject;
+            g.carSelector = Part<CarSelectorSwap>(g.transform, s => s.carUnlock = unlock);
+        }).gameObject;
+    }
+
+    /// <summary>The after-race rewards: the chest screen (chest models, unlock panel, item display) and the level and league panels.</summary>
+    static RaceRewardsController Rewards(Transform parent)
+    {
+        var rewards = Part<RaceRewardsController>(parent, r => {
+            r.chestController = Part<ChestOpenController>(r.transform, c => {
+                c.trophyRender = Part<Button>(c.transform).gameObject;
+                c.trophyRender.AddComponent<CanvasGroup>();
+                c.upgradeRoot = Panel<ChestUnlockController>(c.transform).gameObject;
+                c.chestController = Part<ChestController>(c.transform, chests => {
+                    foreach (ChestType type in Enum.GetValues(typeof(ChestType)))
+                        chests.chests.Add(new ChestController.Reward { type = type, root = Part<Animator>(chests.transform).gameObject, openAnimationClip = "Open" });
+                });
+                c.itemDisplay = Part<ChestItemDisplayController>(c.transform, d => d.partRoot = Part<CarPreviewController>(d.transform, p => {
+                    p.gameObject.AddComponent<Camera>(); // a 3D car preview, rendered by its own camera
+                    p.gameObject.AddComponent<RawImage>();
+                    p.gameObject.AddComponent<RenderImageRaw>();
+                }).gameObject);
+            });
+            var xp = new GameObject("experienceGain", typeof(RectTransform)).AddComponent<ProfileData>(); // the player's XP bar
+            xp.gameObject.SetActive(false);
+            xp.transform.SetParent(r.transform, false);
+            xp.XpAdd = Text(xp.transform);
+            xp.XpBar = new GameObject("XpBar", typeof(RectTransform)).AddComponent<Image>();
+            xp.XpBar.transform.SetParent(xp.transform, false);
+            r.experienceGain = xp.gameObject;
+            r.levelRoot = Panel<CanvasGroup>(r.transform).gameObject;
+            r.leagueRoot = Panel<CanvasGroup>(r.transform).gameObject;
+            r.leagueProgressRoot = Part<LeagueProgressController>(r.transform).gameObject;
+            r.leagueProgressRoot.AddComponent<CanvasGroup>();
+            r.leagueProgressRoot.SetActive(false);
+        });
+        rewards.chestController.gameObject.SetActive(false);
+        return rewards;
+    }
+
+    /// <summary>A button with its look (ButtonHelper or a kind of it) and its label.</summary>
+    public static T Button<T>(Transform parent, Action<T> inspector = null) where T : ButtonHelper
+    {
+        return Part<T>(parent, b => {
+            b.gameObject.AddComponent<Button>();
+            b.normalState = ScriptableObject.CreateInstance<ButtonState>();
+            b.pressedState = ScriptableObject.CreateInstance<ButtonState>();
+            b.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
+            Text(b.transform);
+            if (inspector != null) inspector(b);
+        });
+    }
+
+    public static TMPro.TextMeshProUGUI Text(Transform parent)
+    {
+        var text = new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
+        text.transform.SetParent(parent, false);
+        return text;
+    }
+
+    /// <summary>A panel that fades in and out (ContentAnimation over a CanvasGroup).</summary>
+    static T Panel<T>(Transform parent) where T : Component
+    {
+        var panel = Part<T>(parent, p => { if (!(p is CanvasGroup)) p.gameObject.AddComponent<CanvasGroup>(); p.gameObject.AddComponent<ContentAnimation>(); });
+        panel.gameObject.SetActive(false);
+        return panel;
+    }
+
+    /// <summary>A game component on a new object (under parent, or an inactive scene root), the inspector's values set,
+    /// then its other references wired as its prefab holds them, and theirs.</summary>
+    public static T Part<T>(Transform parent, Action<T> inspector = null) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        go.AddComponent<RectTransform>();
+        if (parent != null) go.transform.SetParent(parent, false);
+        T component = go.AddComponent<T>();
+        if (inspector != null) inspector(component);
+        Wire(component, 3);
+        if (parent != null) go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>A prefab: an active object that no scene holds, wired as Part's.</summary>
+    static GameObject Asset<T>() where T : Component
+    {
+        var go = Resources.Load<GameObject>("Prefabs/" + typeof(T).Name); // no such file: a blank object outside the scenes
+        go.AddComponent<RectTransform>();
+        Wire(go.AddComponent<T>(), 3);
+        return go;
+    }
+
+    static void Wire(Component component, int depth)
+    {
+        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        var before = fields.Select(f => f.GetValue(component)).ToArray();
+        Prefab.Wire(component);
+        for (int i = 0; i < fields.Length && depth > 0; i++)
+            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Backend).Assembly)
+                Wire(made, depth - 1);
+    }
+
+    public static Player Me(BackendServer backend) { return backend.State.Players[Backend.Instance.myDevice]; }
+
+    /// <summary>The player's economy read again from the backend, as the game does after a change it did not make.</summary>
+    public static void Refresh()
+    {
+        bool done = false;
+        Backend.Instance.Refresh(r => done = true);
+        Assert.True(EngineLoop.RunUntil(() => done, 5));
+    }
+}

@@ -1,0 +1,400 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Servers;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>
+/// Online races and chat (gaps/jobs.md 9, 10, 11, 20, 35): the league race from the find-match button, league info,
+/// custom race rooms with a second game process, lobby chat, and the MultiplayerTestClient bot.
+/// </summary>
+public class OnlineTests
+{
+    [Fact]
+    public void LeagueRaceFromFindMatchAgainstTheMatchsBotsEndsWithTheNewRankAndLeague()
+    {
+        using (var w = new OnlineWorld())
+        {
+            w.Backend.Catalog.MatchWaitSeconds = 2;  // the first poll waits, a later one gets the match
+            w.SetRank(290);
+            var slots = w.FindMatch().GetComponentsInChildren<MatchMakingItem>();
+            Assert.Equal(8, slots.Length);
+            Assert.Equal("Player", slots[0].nameText.text);  // until the room is joined only this player is known
+            Assert.False(slots[1].nameText.gameObject.activeSelf);
+
+            OnlineWorld.EnterRace(30);
+            Game game = w.Backend.State.Games.Values.Single();
+            Assert.Equal(game.Scene, SceneManager.GetActiveScene().name);
+            Assert.Equal(GameManager.RaceType.RACINGLEAGUE, GameManager.GlobalSettings.raceType);
+            Assert.Equal(game.Room, GameRoom.CurrentRoom.ID);
+            Assert.True(MyPlayer.Me.IsMaster);
+            Assert.False(GameRoom.CurrentRoom.IsVisible);  // the master hides the room from matchmaking
+            var bots = GameRoom.CurrentRoom.Players.Where(p => p.IsMultiplayerBot).ToList();
+            Assert.Equal(game.Bots.Select(b => b.Username), bots.Select(b => b.Username));
+            Assert.All(bots, b => Assert.Equal(ControlType.AI, b.Car.input.controlType));
+
+            OnlineWorld.Drive(GameManager.Instance.PlayerCar, 3);
+            Assert.True(EngineLoop.RunUntil(() => RankSystem.Instance.RankReceived, 15), "no rank came");
+            Assert.Equal(320, Profile.GetProfile().root.GetInt("rank"));
+            Assert.Equal(320, w.Me.Rank);
+            Assert.Equal(30, MyPlayer.Me.DeltaRank);
+            Assert.Same(LeagueManager.Instance.leagues[1], LeagueManager.Instance.GetCurrentLeague());
+            Assert.True(LeagueManager.Instance.LeagueChanged());
+            // The rank update leaves the room; the race ends and its scene stays for the results.
+            Assert.False(MultiplayerHelper.IsInRoom);
+            EngineLoop.RunFrames(10);
+            Assert.Equal(Race.State.FINISHED, Race.Instance.RaceState);
+            Assert.Equal(game.Scene, SceneManager.GetActiveScene().name);
+        }
+    }
+
+    [Fact]
+    public void LeavingMatchmakingStopsTheSearchTellsTheServerAndGoesBackToTheMultiplayerMenu()
+    {
+        using (var w = new OnlineWorld(servers: false))
+        {
+            int left = 0;
+            Action onLeft = () => left++;
+            MatchMakingController.OnLeftMatchmaking += onLeft;
+            try
+            {
+                var matchmaking = w.FindMatch();
+                Assert.True(EngineLoop.RunUntil(() => w.Backend.State.Queue.ContainsKey(w.Me.Id), 5));
+                matchmaking.OnBackButton();
+                Assert.True(EngineLoop.RunUntil(() => !w.Backend.State.Queue.ContainsKey(w.Me.Id), 5), "the server still has the player waiting");
+                Assert.Equal(1, left);
+                Assert.False(MatchmakingHelper.Instance.IsMatchmaking);
+                Assert.True(EngineLoop.RunUntil(() => w.Menu.multiMenu.activeSelf, 5));
+                EngineLoop.RunFrames(300);  // no later poll queues the player again
+                Assert.False(w.Backend.State.Queue.ContainsKey(w.Me.Id));
+            }
+            finally { MatchMakingController.OnLeftMatchmaking -= onLeft; }
+        }
+    }
+
+    [Fact]
+    public void LeagueInfoShowsEachLeaguesTrophyRangeProgressTheSeasonTimerAndWhatIsNew()
+    {
+        using (var w = new OnlineWorld(servers: false))
+        {
+            w.SetRank(350);
+            var multi = w.Open<MultiplayerMenuController>(MenuState.MULTI, w.Menu.multiMenu);
+            var header = multi.leagueItems[0];
+            Assert.Equal("LEAGUE2", header.leagueName.text);
+            Assert.Equal("300 - 799", header.trophyRange.text);
+            Assert.Equal("10%", header.nextLeagueProgress.text);
+            Assert.True(header.progressRoot.activeSelf);
+            multi.OnNextLeague();
+            Assert.Equal("800 - 1499", header.trophyRange.text);
+            for (int i = 0; i < 3; i++) multi.OnNextLeague();  // kept at the last league
+            Assert.Equal("1500+", header.trophyRange.text);
+
+            // A player at the top: the season timer, counted on the server's clock, instead of the progress.
+            CloudPlayerPrefs.SharedInstance.SetInt("nextSeasonTimestamp", global::Backend.Instance.ServerTimeStamp + 3 * 86400 + 3600);
+            w.SetRank(1600);
+            multi.OnPreviousLeague();
+            multi.OnNextLeague();
+            Assert.True(header.timerRoot.activeSelf);
+            Assert.False(header.progressRoot.activeSelf);
+            Assert.Equal("Season ends in 3 days", header.seasonTimer.text);
+
+            multi.OnLeagueInfo();
+            Assert.True(EngineLoop.RunUntil(() => w.Menu.leagueView.activeSelf, 5));
+            EngineLoop.RunFrames(2);
+            Assert.Equal(new[] { "0 - 299", "300 - 799", "800 - 1499", "1500+" },
+                w.Menu.leagueView.GetComponentsInChildren<LeagueHeaderController>().Select(h => h.trophyRange.text));
+
+            // What a league brings: the tracks listed for it and for none before, the cars it unlocks.
+            CarManager.Instance.FindCar("3.Buggy").unlockLeague = 1;
+            var whatsNew = TestWorld.Screen<WhatsNewController>(n => {
+                n.trackItem = OnlineWorld.Prefab<WhatsNewItem>();
+                n.carItem = OnlineWorld.Prefab<WhatsNewItem>();
+            });
+            whatsNew.UpdateLeague(LeagueManager.Instance.leagues[1]);
+            Assert.Equal(new[] { "NEW_CAR: \n3.Buggy", "NEW_TRACK: \n2" },
+                whatsNew.contentRoot.GetComponentsInChildren<WhatsNewItem>().Select(i => i.text.text));
+        }
+    }
+
+    [Fact]
+    public void CustomRaceRoomWithAPasswordIsJoinedFromTheListAndStartsWithTheHostsSettingsOnceBothAreReady()
+    {
+        using (var w = new OnlineWorld())
+        {
+            var lobby = w.CreateRoom("secret");
+            using (var guest = new SecondPlayer(w.Backend, 90, GameRoom.CurrentRoom.ID, "secret"))
+            {
+                Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 2 && GameRoom.CurrentRoom.Players.All(p => p.CarName != ""), 60), "the guest did not join");
+                EngineLoop.RunFrames(2);
+                Assert.Equal(2, lobby.items.Count(i => i.gameObject.activeSelf));
+                Assert.Equal("PLAYERS: 2/4", lobby.playerCount.text);
+
+                // The host's settings: 4 laps.
+                lobby.OnSettingsButton();
+                Assert.True(EngineLoop.RunUntil(() => w.Menu.createRoom.activeSelf, 5));
+                EngineLoop.RunFrames(40);
+                w.Menu.createRoom.GetComponentsInChildren<SliderSelectionController>().Single(s => s.playerPrefsKey == "customRaceLapCount").slider.value = 4;
+                w.Menu.createRoom.GetComponent<RoomCreateController>().OnCreateRoom();
+                Assert.True(EngineLoop.RunUntil(() => lobby.isActiveAndEnabled, 5));
+                Assert.Equal(4, GameRoom.CurrentRoom.Metadata.GetInt("laps"));
+
+                Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Any(p => !p.IsMe && p.IsReadyForCustomRace), 30), "the guest did not get ready");
+                Assert.True(lobby.items[1].readyIcon.activeSelf);
+                Assert.False(GameRoom.CurrentRoom.IsAllReadyForCustomRace);
+                lobby.OnReadyButton();
+                Assert.True(EngineLoop.RunUntil(() => lobby.infoText.text.StartsWith("GAME_STARTS"), 5), "no countdown");
+                OnlineWorld.EnterRace(10);
+                Assert.Equal(GameManager.RaceType.CUSTOMRACE, GameManager.GlobalSettings.raceType);
+                Assert.Equal(4, GameManager.GlobalSettings.LapCount);
+                Assert.Equal(2, GameManager.Instance.Cars.Count);
+                Assert.True(EngineLoop.RunUntil(() => guest.Said("race CUSTOMRACE laps 4"), 20), "the guest did not race: " + guest);
+            }
+        }
+    }
+
+    [Fact]
+    public void AKickedPlayerLeavesTheRoomAndIsRefusedWhenTappingItAgain()
+    {
+        using (var w = new OnlineWorld())
+        {
+            var lobby = w.CreateRoom("");
+            using (var guest = new SecondPlayer(w.Backend, 90, GameRoom.CurrentRoom.ID))
+            {
+                Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 2 && GameRoom.CurrentRoom.Players.All(p => p.CarName != ""), 60), "the guest did not join");
+                EngineLoop.RunFrames(2);
+                var guestPlayer = GameRoom.CurrentRoom.Players.Single(p => !p.IsMe);
+                lobby.items[1].KickPlayer();  // rows go by player id: the guest came later
+                PopupController.Instance.OnYesButton();
+                Assert.True(GameRoom.CurrentRoom.IsPlayerKicked(guestPlayer));
+                Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 1, 20), "the guest stayed");
+                Assert.True(EngineLoop.RunUntil(() => guest.Said("refused: You are banned from room."), 30), "the guest was not refused: " + guest);
+                Assert.True(guest.Said("kicked"));
+                Assert.Single(GameRoom.CurrentRoom.Players);
+            }
+        }
+    }
+
+    [Fact]
+    public void ChatMessageSentFromTheChatViewComesBackThroughTheProfanityFilterAndTheRoomTellsWhoIsOnline()
+    {
+        using (var w = new OnlineWorld(bannedWords: "heck/darn"))
+        {
+            var chat = TestWorld.Screen<MenuChatController>(c => c.channelID = "lobby42");
+            chat.chatText.transform.SetParent(chat.contentRoot, false);
+            // The lobby asks for its channel every frame.
+            Assert.True(EngineLoop.RunUntil(() => { ChatController.Instance.ConnectIfNeeded("lobby42"); return ChatController.Instance.CanChatInChannel("lobby42"); }, 15), "the chat did not connect");
+            EngineLoop.RunFrames(15);
+            Assert.True(chat.inputRoot.activeSelf);
+            Assert.False(chat.connectingRoot.activeSelf);
+            chat.chatInput.text = "What the HECK";
+            chat.OnSendButton();
+            Assert.Equal("", chat.chatInput.text);
+            Assert.True(EngineLoop.RunUntil(() => chat.chatText.gameObject.activeSelf, 10), "the message did not come back");
+            Assert.Contains(">Player: </color>", chat.chatText.text);
+            Assert.EndsWith(">What the ****</color>", chat.chatText.text);
+            Assert.True(VallaNex.ChatClient.Instance.IsPlayerOnline("lobby42", global::Backend.Instance.myDevice));
+            Assert.Equal(1, VallaNex.ChatClient.Instance.GetClients("lobby42").Count);
+        }
+    }
+
+    [Fact]
+    public void MultiplayerTestClientQueuesRacesUnderAIAndReturnsToTheMenuToQueueAgain()
+    {
+        using (var w = new OnlineWorld())
+        using (var bot = new SecondPlayer(w.Backend, 150))
+        {
+            w.Backend.Catalog.MatchSize = 2;  // a match as soon as two players wait
+            Player botPlayer = null;
+            Assert.True(EngineLoop.RunUntil(() => (botPlayer = w.Backend.State.Players.Values.FirstOrDefault(p => p.Device.StartsWith("client_test"))) != null
+                && w.Backend.State.Queue.ContainsKey(botPlayer.Id), 60), "the bot did not queue: " + bot);
+            w.FindMatch();
+            OnlineWorld.EnterRace(30);
+            var rival = GameRoom.CurrentRoom.Players.Single(p => !p.IsMe);
+            Assert.Equal(botPlayer.Id, rival.ID);
+            Assert.NotEqual("Player", rival.Username);  // the bot's own random name
+            Assert.True(rival.Metadata.GetBool("isBot"));
+
+            OnlineWorld.Drive(GameManager.Instance.PlayerCar, 3);
+            Assert.True(EngineLoop.RunUntil(() => RankSystem.Instance.RankReceived, 60), "no rank came: " + bot);
+            Game game = w.Backend.State.Games.Values.Single();
+            Assert.True(game.Times["p" + botPlayer.Id] > 0, "the bot did not finish");
+            Assert.True(EngineLoop.RunUntil(() => bot.Lines.Count(l => l == "matchmaking") == 2 && w.Backend.State.Queue.ContainsKey(botPlayer.Id), 60),
+                "the bot did not queue again: " + bot);
+            Assert.True(bot.Said("scene " + Singleton.mainmenuScene));
+        }
+    }
+}
+
+/// <summary>
+/// The online world: the game server and chat stand-ins on their ports (unless servers is false), the backend, a
+/// logged-in player, and the main menu scene with the online screens (OnlineMenus), its menu graph built anew as on a
+/// fresh install. Disposing leaves any room and stops the servers.
+/// </summary>
+sealed class OnlineWorld : IDisposable
+{
+    public readonly GameServer GameServer;
+    public readonly ChatServer ChatServer;
+    public readonly BackendServer Backend;
+    public readonly Player Me;
+    public readonly MenuStateController Menu;
+
+    public OnlineWorld(string bannedWords = "", bool servers = true)
+    {
+        try
+        {
+            if (servers)
+            {
+                (GameServer = new GameServer(80)).Start();
+                (ChatServer = new ChatServer(9002)).Start();
+            }
+            Backend = TestWorld.StartLoggedIn();
+            Me = Backend.State.Players[global::Backend.Instance.myDevice];
+            SceneManager.LoadScene(Singleton.mainmenuScene);
+            EngineLoop.Frame();
+            MenuStateController.init = false;
+            MenuStateController.rootTabs.Clear();
+            MenuStateController.garageMenus.Clear();
+            Menu = OnlineMenus.Build(bannedWords);
+            EngineLoop.RunFrames(2);
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
+
+    public void Dispose()
+    {
+        // A race still on ends as the player leaves it, while the game's managers are still there.
+        if (Race.Instance != null)
+            SceneManager.LoadScene(Singleton.mainmenuScene);
+        if (MultiplayerHelper.Instance != null)
+            MultiplayerHelper.Disconnect();
+        EngineLoop.RunFrames(2);
+        Backend?.Dispose();
+        GameServer?.Dispose();
+        ChatServer?.Dispose();
+    }
+
+    /// <summary>The player's trophies on the server (and its free disconnects), loaded by a /login refresh.</summary>
+    public void SetRank(int rank, int freeDisconnects = 1)
+    {
+        Me.Rank = rank;
+        Me.FreeDisconnects.Last = freeDisconnects;
+        bool done = false;
+        global::Backend.Instance.Refresh(r => done = true);
+        Assert.True(EngineLoop.RunUntil(() => done, 5));
+    }
+
+    /// <summary>Opens a menu and waits until it is shown and its opening has run.</summary>
+    public T Open<T>(MenuState state, GameObject screen) where T : Component
+    {
+        Menu.OpenMenu(state);
+        return Shown<T>(screen);
+    }
+
+    public static T Shown<T>(GameObject screen) where T : Component
+    {
+        Assert.True(EngineLoop.RunUntil(() => screen.activeSelf, 5), screen.name + " did not open");
+        EngineLoop.RunFrames(40);
+        return screen.GetComponent<T>();
+    }
+
+    /// <summary>The multiplayer screen's find-match button: the server is up, the matchmaking screen opens.</summary>
+    public MatchMakingController FindMatch()
+    {
+        Open<MultiplayerMenuController>(MenuState.MULTI, Menu.multiMenu).OnFindMatchButton();
+        return Shown<MatchMakingController>(Menu.matchmaking);
+    }
+
+    /// <summary>The game has loaded a track: its objects are made, the intro flies, the countdown runs on the server's clock.</summary>
+    public static void EnterRace(float seconds)
+    {
+        Assert.True(EngineLoop.RunUntil(() => LevelManager.Instance.levels.Any(l => l.SceneName == SceneManager.GetActiveScene().name), seconds), "no race loaded");
+        RaceScene.Build();
+        Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 30), "the race did not start");
+    }
+
+    /// <summary>The car drives laps through every checkpoint, each lap taking a few seconds.</summary>
+    public static void Drive(ArcadeCarController car, int laps)
+    {
+        for (int i = 0; i < laps; i++)
+        {
+            EngineLoop.RunFrames(300);
+            RaceScene.Lap(car);
+        }
+    }
+
+    /// <summary>Multiplayer, custom race, create: the room settings with a password (or none), then create; the lobby
+    /// once the room is joined.</summary>
+    public CustomRaceController CreateRoom(string password)
+    {
+        Open<MultiplayerMenuController>(MenuState.MULTI, Menu.multiMenu).OnCustomButton();
+        Shown<RoomMenuController>(Menu.joinCreate).OnCreateRoom();
+        Shown<RoomCreateController>(Menu.createRoom);
+        var pass = Menu.createRoom.GetComponentInChildren<RoomPasswordController>();
+        pass.UsePassword(password != "");
+        pass.passwordEdit.text = password;
+        pass.OnEndEdit();
+        Menu.createRoom.GetComponent<RoomCreateController>().OnCreateRoom();
+        Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && Menu.customRaceLobby.activeSelf, 15), "the room was not made");
+        EngineLoop.RunFrames(40);
+        return Menu.customRaceLobby.GetComponent<CustomRaceController>();
+    }
+
+    /// <summary>A prefab: a wired component on an object under an inactive holder, so only its copies run.</summary>
+    public static GameObject Prefab<T>(Action<T> inspector = null) where T : Component
+    {
+        var holder = new GameObject(typeof(T).Name + " prefab");
+        holder.SetActive(false);
+        var part = new GameObject(typeof(T).Name, typeof(RectTransform));
+        part.transform.SetParent(holder.transform, false);
+        T component = part.AddComponent<T>();
+        if (inspector != null) inspector(component);
+        global::Prefab.Wire(component);
+        return part;
+    }
+}
+
+/// <summary>
+/// A second game process (example/SecondPlayer) on this test's servers, with a device of its own; the lines it tells
+/// (### ...) are collected. Disposing kills it.
+/// </summary>
+sealed class SecondPlayer : IDisposable
+{
+    readonly Process process;
+    public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+
+    public SecondPlayer(BackendServer backend, int seconds, params string[] room)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+        start.ArgumentList.Add(Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N")));
+        start.ArgumentList.Add(seconds.ToString());
+        start.ArgumentList.Add("testclient");
+        start.ArgumentList.Add(backend.Url);
+        foreach (string arg in room) start.ArgumentList.Add(arg);
+        process = new Process { StartInfo = start };
+        process.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("### ")) Lines.Enqueue(e.Data.Substring(4)); };
+        process.ErrorDataReceived += (s, e) => { };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public bool Said(string line) { return Lines.Contains(line); }
+
+    public override string ToString() { return string.Join(" | ", Lines); }
+
+    public void Dispose()
+    {
+        try { process.Kill(true); } catch (InvalidOperationException) { }
+        process.WaitForExit(5000);
+        process.Dispose();
+    }
+}

@@ -1,0 +1,484 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GameAnalyticsSDK;
+using Servers;
+using SimpleJson;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using static MenuWorld;
+
+/// <summary>Profile, pictures, sign-in, cloud save, accounts, options, push, analytics (gaps/jobs.md 23-25, 28, 29).</summary>
+public class ProfileTests
+{
+    [Fact]
+    public void TheProfileShowsThePlayerAndARenameIsFilteredFreeOnceThenPriced()
+    {
+        using (var w = new MenuWorld())
+        {
+            w.Me.Username = "Racer";
+            w.Me.Wins = 7;
+            Refresh();
+            Filter("darn");
+            var data = w.OwnProfile();
+            var profile = data.GetComponent<ProfileMenuController>();
+            Assert.Equal("Racer", data.Username.text);
+            Assert.Equal("7", data.statsRoot.GetChild(2).GetComponentsInChildren<TMPro.TextMeshProUGUI>()[1].text); // wins
+
+            profile.OnEditButton();
+            Assert.Equal("FREE", profile.namePrice.text);
+            profile.nameInput.text = "DarnFast";
+            profile.OnNameChange();
+            PopupController.Instance.OnYesButton();
+            Until(() => EconomyHelper.LatestResponse.GetInt("freeNameChanges") == 0);
+            Assert.Equal("****Fast", w.Me.Username);
+
+            profile.OnEditButton();
+            Assert.Equal("100", profile.namePrice.text);
+            profile.nameInput.text = "Slow";
+            profile.OnNameChange();
+            PopupController.Instance.OnYesButton(); // 20 diamonds
+            Assert.Equal("ERROR_CURRENCY", PopupController.Instance.plainMessage.text);
+
+            w.Me.Diamonds = 150;
+            Refresh();
+            profile.OnNameChange();
+            PopupController.Instance.OnYesButton();
+            Until(() => EconomyHelper.LatestResponse.GetInt("diamonds") == 50);
+            Assert.Equal("Slow", w.Me.Username);
+            Assert.Equal("Slow", data.Username.text);
+        }
+    }
+
+    [Fact]
+    public void TheWordFilterMasksListedWordsOfThreeLettersOrMoreInAnyCase()
+    {
+        TestWorld.Reset();
+        var filter = Filter("darn/heck", "ab", " BLAST ");
+        Assert.Equal("**** it, ****! ab *****", filter.Filter("Darn it, HECK! ab blast"));
+        Assert.False(filter.IsAcceptable("xxblastxx"));
+        Assert.True(filter.IsAcceptable("Fab racer"));
+    }
+
+    [Fact]
+    public void WebFacebookLoginOpensTheSignInPageAndTheLinkedPictureIsCachedOnDisk()
+    {
+        using (var w = new MenuWorld())
+        {
+            var data = w.OwnProfile();
+            data.GetComponent<ProfileMenuController>().OnFacebookButton();
+            string device = Backend.Instance.myDevice;
+            Assert.Equal("https://backend.racing.example/fblogin/" + device + "/" + Utils.MD5(device), EngineLoop.LastOpenedURL);
+
+            w.Me.Facebook = "fb77"; // what the sign-in page does; then the game comes back
+            EngineLoop.ApplicationPause(false);
+            Until(() => (string)w.Me.Profile["facebook"] == "fb77");
+            Assert.Equal("fb77", Profile.GetProfile().root.GetString("facebook"));
+
+            // The picture's address answers nothing here: Unity's 8 x 8 placeholder is shown and cached on disk.
+            Until(() => data.PlayerIcon.sprite != null);
+            Assert.Equal(8, data.PlayerIcon.sprite.texture.width);
+            string file = Path.Combine(Application.persistentDataPath, "profilepics", "fb77_FACEBOOK_LARGE.png");
+            Assert.True(File.Exists(file));
+            File.WriteAllBytes(file, new Texture2D(50, 50).EncodeToPNG());
+            ((System.Collections.IDictionary)typeof(Profile).GetField("ProfilePictureCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+            Assert.Equal(50, Picture("fb77", null, ProfilePictureSize.LARGE).texture.width); // a later start reads the file
+        }
+    }
+
+    [Fact]
+    public void SocialSignInLinksTheAccountNamesThePlayerAndShowsTheServicesPicture()
+    {
+        using (var w = new MenuWorld())
+        {
+            var profile = w.Menu.profile.GetComponent<ProfileMenuController>();
+            profile.OnSocialButton(); // not signed in: refused
+            EngineLoop.RunFrames(5);
+            Assert.Equal("", Profile.GetProfile().root.GetString("social"));
+            Assert.Null(Picture(null, "g42"));
+
+            Social.TestSignIn("g42", "Gina");
+            profile.OnSocialButton();
+            Until(() => w.Me.Social == "g42" && (string)w.Me.Profile["social"] == "g42");
+            Assert.Equal("Gina", w.Me.Username);
+            Assert.Equal(96, Picture(null, "g42").texture.width); // the sign-in service's picture
+        }
+    }
+
+    [Fact]
+    public void ReturningToTheMenuSavesToTheCloudAndOnlyANewerCloudSaveIsLoaded()
+    {
+        using (var w = new MenuWorld())
+        {
+            var prefs = CloudPlayerPrefs.Instance;
+            prefs.SetInt("laps", 3);
+            SceneManager.LoadScene("Jungle_speedway");
+            EngineLoop.Frame();
+            SceneManager.LoadScene(Singleton.mainmenuScene);
+            Until(() => prefs.GetVersion() == 1);
+            Assert.Equal(1, w.Me.SaveVersion);
+
+            prefs.SetInt("laps", 9); // another phone saved version 5 with 9 laps
+            w.Me.Save = CLZF2.Compress(prefs.CreateBytes());
+            w.Me.SaveVersion = 5;
+            prefs.SetInt("laps", 3);
+            prefs.Save();
+            Load(prefs);
+            Assert.Equal(9, (int)prefs.GetInt("laps"));
+            Assert.Equal(5, prefs.GetVersion());
+            prefs.SetInt("laps", 0);
+            prefs.LoadFromBytes(File.ReadAllBytes(Path.Combine(Application.persistentDataPath, "CloudPlayerPrefs.save")));
+            Assert.Equal(9, (int)prefs.GetInt("laps")); // the local file was written
+
+            w.Me.SaveVersion = 4; // older than the local one: kept as it is
+            prefs.SetInt("laps", 2);
+            Load(prefs);
+            Assert.Equal(2, (int)prefs.GetInt("laps"));
+        }
+    }
+
+    [Fact]
+    public void TheSaveFormatReadsBackEveryKindOfValue()
+    {
+        TestWorld.Reset();
+        var prefs = new GameObject("Prefs").AddComponent<CloudPlayerPrefs>();
+        prefs.SetFloat("f", 0.25f);
+        prefs.SetInt("i", -7);
+        prefs.SetString("s", "ä/\"x\"");
+        prefs.AddFloatToList("fl", 1.5f);
+        prefs.AddIntToList("il", 3);
+        prefs.AddIntToList("il", 4);
+        prefs.AddStringToList("sl", "a");
+        prefs.SetJson("j", new JsonObject { { "k", 1 } });
+        byte[] bytes = prefs.CreateBytes();
+        prefs.ClearAll();
+
+        Assert.True(prefs.LoadFromBytes(bytes));
+        Assert.Equal(0.25f, (float)prefs.GetFloat("f"));
+        Assert.Equal(-7, (int)prefs.GetInt("i"));
+        Assert.Equal("ä/\"x\"", (string)prefs.GetString("s"));
+        Assert.Equal(1.5f, (float)prefs.GetFloatList("fl").Single());
+        Assert.Equal(new[] { 3, 4 }, prefs.GetIntList("il").Select(x => (int)x));
+        Assert.Equal("a", (string)prefs.GetStringList("sl").Single());
+        Assert.Equal(1, prefs.GetJson("j").GetInt("k"));
+    }
+
+    [Fact]
+    public void AnAccountInUseElsewhereIsTakenBackFromTheAccountList()
+    {
+        using (var w = new MenuWorld())
+        {
+            w.Me.Profile["lockDeviceId"] = "another-phone";
+            Refresh();
+            Assert.True(Backend.AccountInUse);
+            Until(() => PopupController.Instance.popupHeader.text == "ACCOUNT_IN_USE");
+            PopupController.Instance.OnYesButton();
+
+            var item = w.AccountRow(w.Me.Id);
+            Assert.EndsWith("(IN USE!)</color>", item.Username.text);
+            Assert.True(AccountHelper.AccountsFetchSuccess);
+            item.OnUseButton();
+            Until(() => item == null); // logged in: the list is made again
+            Assert.EndsWith("(CURRENT)</color>", w.AccountRow(w.Me.Id).Username.text);
+            Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)w.Me.Profile["lockDeviceId"]);
+        }
+    }
+
+    [Fact]
+    public void AccountsSharingASignInAreListedAndUseSwitchesToTheOther()
+    {
+        using (var w = new MenuWorld())
+        {
+            w.Me.Social = "g42";
+            Player other = w.NewPlayer("Oldie", 500);
+            other.Social = "g42";
+            w.Menu.OpenMenu(MenuState.ACCOUNT_SELECT);
+            var item = w.AccountRow(other.Id);
+            Assert.Equal("500", item.Rank.text);
+
+            item.OnUseButton();
+            Until(() => Profile.GetProfile().GetUsername() == "Oldie");
+            Assert.Equal(other.Device, PlayerPrefs.GetString("backend_device", ""));
+            Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)other.Profile["lockDeviceId"]);
+        }
+    }
+
+    [Fact]
+    public void PushIsOnWithItsIdInTheProfileAndOptionsStoreEachSettingTellingItsListeners()
+    {
+        using (var w = new MenuWorld())
+        {
+            Assert.Equal(PlayerPrefs.GetString("OneSignalPlayerId", ""), w.Me.OneSignal);
+            Assert.True(OneSignal.Subscribed);
+            var options = w.Menu.options.GetComponent<OptionsController>();
+            w.Open(MenuState.OPTIONS, w.Menu.options);
+            try
+            {
+                Click(options.languageSelect, 1); // fr
+                Assert.Equal("fr", (string)CloudPlayerPrefs.Instance.GetString("settinglanguage"));
+                Assert.Equal("French", I2.Loc.LocalizationManager.CurrentLanguage);
+
+                Click(options.generalRoot.GetComponentInChildren<SelectionButtonController>(), 1); // push Off
+                Assert.False(OneSignal.Subscribed);
+
+                options.soundSlider.slider.value = 0.3f;
+                options.soundSlider.OnValueUpdate();
+                Assert.Equal("0.3", (string)CloudPlayerPrefs.Instance.GetString("settingsound_volume"));
+                Assert.Equal(0.3f, SoundManager.Instance.sounds2D.volume);
+            }
+            finally { I2.Loc.LocalizationManager.CurrentLanguage = "English"; }
+        }
+    }
+
+    [Fact]
+    public void AnalyticsEventsGoToGameAnalyticsAndToTheBackendAndWaitWhileItIsDown()
+    {
+        using (var w = new MenuWorld())
+        {
+            Backend.Instance.deviceType = Backend.DeviceType.ANDROID; // events are kept on Android only
+            var analytics = VallaNex.Analytics.Instance;
+            string url = analytics.ServerUrl;
+            var down = new BackendServer();
+            analytics.ServerUrl = down.Url + "/event";
+            down.Dispose();
+
+            bool logged = false;
+            StartupHelper.Instance.BackendLogin(ok => logged = ok);
+            Until(() => logged);
+            AnalyticsManager.Instance.SendEvent("Shop:Opened");
+            Assert.Contains("design Shop:Opened", GameAnalytics.Events);
+            Assert.Equal("ok", Crasheye.ExtraData["backendLogin"]);
+            Assert.Equal(new[] { "BackendLogin:Success", "Shop:Opened" }, analytics.cache.Cast<JsonObject>().Select(e => e.GetString("event_data")));
+
+            EngineLoop.RunFrames(6 * 60); // an upload every 5 s; no answer
+            Until(() => CloudPlayerPrefs.Instance.GetString("analytics_cache").ToString().Contains("Shop:Opened"));
+            Assert.Equal(2, analytics.cache.Count);
+
+            analytics.ServerUrl = url;
+            Until(() => analytics.cache.Count == 0, 10);
+            Assert.Equal(2, w.Backend.State.AnalyticsEvents);
+        }
+    }
+
+    [Fact]
+    public void PerformanceSamplesOfBackendCallsAreReportedEveryHalfMinute()
+    {
+        var report = new System.Net.HttpListener();
+        report.Prefixes.Add("http://report.example:80/agent/");
+        report.Start();
+        using (var w = new MenuWorld())
+        {
+            var request = report.GetContextAsync();
+            Singleton.Instance.gameObject.AddComponent<CheetahImplementation>(); // runs the network library
+            Singleton.Instance.gameObject.AddComponent<CheetahPerformance>();
+            Refresh(); // a /login call
+            EngineLoop.RunFrames(30 * 60);
+            Until(() => request.IsCompleted);
+            string body = new StreamReader(request.Result.Request.InputStream).ReadToEnd();
+            report.Close();
+
+            int sign = body.LastIndexOf("&Sign=");
+            Assert.Equal(Utils.MD5(body.Substring(0, sign)).ToUpper(), body.Substring(sign + 6));
+            Assert.StartsWith("appId=YOUR_APP_ID&protocolVer=1001&hardid=" + Backend.Instance.myDevice + "&", body);
+            Assert.Contains("\"state\":\"200\"", body);
+        }
+    }
+
+    [Fact]
+    public void InfocReportsThroughTheAndroidClassOnceTheSharedConfigAllowsIt()
+    {
+        TestWorld.Reset();
+        AndroidJavaObject.Calls.Clear();
+        var singleton = InitScene.Build("http://127.0.0.1:9");
+        var infoc = new GameObject("InfoC");
+        infoc.SetActive(false);
+        infoc.AddComponent<InfocNativeUtil>();
+        singleton.AddComponent<InfocDisabler>().InfoC = infoc;
+        ExperienceManager.Instance.GetExperienceLevel(); // as the menu's header reads it
+        CloudPlayerPrefs.SharedInstance.Load(); // the shared config has no DisableInfoc
+        Assert.Equal("com.cmplay.kinfoc.report.UnityInfocUtil.onResume()", AndroidJavaObject.Calls.Single());
+
+        new GameObject("PauseMenu").AddComponent<PauseMenu>().Exit();
+        Assert.StartsWith("com.cmplay.kinfoc.report.UnityInfocUtil.reportNeituiSdkApp(, skidstorm_games_racedata, uptime=", AndroidJavaObject.Calls.Last());
+        Assert.Contains("&race_status=4&", AndroidJavaObject.Calls.Last());
+    }
+
+    /// <summary>A profile picture as the game's lists fetch it.</summary>
+    static Sprite Picture(string facebook, string social, ProfilePictureSize size = ProfilePictureSize.SMALL)
+    {
+        Sprite picture = null;
+        bool done = false;
+        Profile.GetProfilePic(facebook, social, s => { picture = s; done = true; }, size);
+        Until(() => done);
+        return picture;
+    }
+
+    static void Load(CloudPlayerPrefs prefs)
+    {
+        bool? ok = null;
+        prefs.LoadFromBackend(r => ok = r);
+        Until(() => ok == true);
+    }
+
+    static void Click(SelectionButtonController select, int button)
+    {
+        select.buttonRoot.GetChild(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+    }
+}
+
+/// <summary>The game logged in, in the main menu scene with its menus and the social screens.</summary>
+sealed class MenuWorld : IDisposable
+{
+    public readonly BackendServer Backend = TestWorld.StartLoggedIn();
+    public readonly MenuStateController Menu;
+    public readonly Player Me;
+
+    public MenuWorld()
+    {
+        Me = Backend.State.Players[global::Backend.Instance.myDevice];
+        SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Frame();
+        MenuStateController.init = false; // a fresh start builds the menu graph again
+        MenuStateController.rootTabs.Clear();
+        MenuStateController.garageMenus.Clear();
+        Part<SkinAtlasRenderer>(new GameObject("Atlas").transform, a => { // what the car previews draw with
+            a.gameObject.AddComponent<Camera>();
+            a.combinedMaterial = a.combinedMaterialInGame = a.ghostMaterial = new Material(Shader.Find("Unlit/Texture"));
+        });
+        Menu = Part<MenuStateController>(null, Screens, 0);
+        var notMenus = new[] { "loading", "topBar", "topBarWindow", "bottomBar", "BG", "garageRender" };
+        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject) && !notMenus.Contains(f.Name)))
+        {
+            var go = (GameObject)field.GetValue(Menu);
+            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
+            screen.menuTitle = screen.menuTitle ?? ""; // a serialized string is never null
+            go.SetActive(false);
+        }
+        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(Menu.topBarWindow.transform, false);
+        Menu.gameObject.SetActive(true);
+        EngineLoop.Frame();
+    }
+
+    public void Dispose() { Backend.Dispose(); }
+
+    /// <summary>A component on a new object (a scene root left inactive, if no parent): inspector values set, then its
+    /// references wired as its prefab holds them, and theirs.</summary>
+    public static T Part<T>(Transform parent, Action<T> inspector = null, int depth = 3) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name);
+        go.SetActive(false);
+        go.AddComponent<RectTransform>();
+        if (parent != null) go.transform.SetParent(parent, false);
+        T component = go.AddComponent<T>();
+        if (inspector != null) inspector(component);
+        Wire(component, depth);
+        if (parent != null) go.SetActive(true);
+        return component;
+    }
+
+    static void Wire(Component component, int depth)
+    {
+        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        var before = fields.Select(f => f.GetValue(component)).ToArray();
+        Prefab.Wire(component);
+        for (int i = 0; i < fields.Length && depth > 0; i++)
+            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Profile).Assembly)
+                Wire(made, depth - 1);
+    }
+
+    /// <summary>The player read again, as the game does after a change it did not make.</summary>
+    public static void Refresh()
+    {
+        bool done = false;
+        global::Backend.Instance.Refresh(r => done = true);
+        Until(() => done);
+    }
+
+    static void Screens(MenuStateController m)
+    {
+        var icon = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
+        m.clanIcons.AddRange(new[] { icon, icon, icon });
+        m.clanBGColors.AddRange(new[] { Color.red, Color.blue });
+        m.profile = Part<ProfileData>(m.transform, d => {
+            d.showLocalPlayerOnly = false;
+            d.statsItem = new GameObject("Stat");
+            for (int i = 0; i < 2; i++) new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(d.statsItem.transform, false);
+            Prefab.Wire(d.gameObject.AddComponent<ProfileMenuController>());
+        }).gameObject;
+        m.accountSelect = Part<AccountSelectMenu>(m.transform, a => a.itemPrefab = Asset<AccountMenuItem>().gameObject).gameObject;
+        m.options = Part<OptionsController>(m.transform, o => {
+            o.languageSelect = Part<SelectionButtonController>(o.transform, s => { s.settingsKey = "language"; s.buttonPrefab = Button(); });
+            o.generalRoot = Part<SelectionButtonController>(o.transform, s => { s.settingsKey = "pushNotifications"; s.buttonPrefab = Button(); }).gameObject;
+            o.soundSlider = Part<SliderSelectionController>(o.transform, s => s.playerPrefsKey = "sound_volume");
+            o.musicSlider = Part<SliderSelectionController>(o.transform, s => s.playerPrefsKey = "music_volume");
+        }).gameObject;
+        ClanTests.Screens(m);
+    }
+
+    /// <summary>Opens a menu and waits until its opening has run (no menu opens meanwhile).</summary>
+    public void Open(MenuState state, GameObject screen)
+    {
+        Menu.OpenMenu(state);
+        Shown(screen);
+    }
+
+    public static void Shown(GameObject screen)
+    {
+        Until(() => screen.activeSelf);
+        EngineLoop.RunFrames(40);
+    }
+
+    public static void Until(Func<bool> condition, float seconds = 5) { Assert.True(EngineLoop.RunUntil(condition, seconds)); }
+
+    /// <summary>The header's profile button.</summary>
+    public ProfileData OwnProfile()
+    {
+        new GameObject("Header").AddComponent<MenuHeaderController>().OnProfile();
+        Shown(Menu.profile);
+        return Menu.profile.GetComponent<ProfileData>();
+    }
+
+    public AccountMenuItem AccountRow(int id)
+    {
+        AccountMenuItem row = null;
+        Until(() => (row = Menu.accountSelect.GetComponentsInChildren<AccountMenuItem>().FirstOrDefault(r => r.accountInfo.GetInt("id") == id)) != null);
+        return row;
+    }
+
+    /// <summary>The word filter with these lists.</summary>
+    public static ProfanityFilter Filter(params string[] lists)
+    {
+        return Part<ProfanityFilter>(new GameObject("Filter").transform, f => f.source.AddRange(lists.Select(l => new TextAsset(l))));
+    }
+
+    /// <summary>A prefab: an active object under an inactive holder, so its copies start active.</summary>
+    public static T Asset<T>(Action<T> inspector = null) where T : Component
+    {
+        var holder = new GameObject(typeof(T).Name + " prefab");
+        holder.SetActive(false);
+        return Part<T>(holder.transform, inspector);
+    }
+
+    /// <summary>A labelled button with the helper's colour states.</summary>
+    public static GameObject Button()
+    {
+        return Asset<ButtonHelper>(h => {
+            h.normalState = h.inactiveState = h.pressedState = ScriptableObject.CreateInstance<ButtonState>();
+            h.rootTransform = (RectTransform)h.transform;
+            h.gameObject.AddComponent<UnityEngine.UI.Button>();
+            new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(h.transform, false);
+        }).gameObject;
+    }
+
+    /// <summary>Another player, made as a new device's first login makes one.</summary>
+    public Player NewPlayer(string name, int rank)
+    {
+        var p = (Player)typeof(BackendServer).GetMethod("NewPlayer", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(Backend, new object[] { "device-" + name, DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+        p.Username = name;
+        p.Rank = rank;
+        return p;
+    }
+}

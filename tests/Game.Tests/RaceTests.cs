@@ -1,0 +1,485 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Servers;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// Offline races from the menus' entries (gaps/jobs.md 2, 3, 7, 8, 26, 27): single race, track select, career, daily
+/// challenge, the in-race tutorial and achievements; and the rules they rest on.
+/// </summary>
+public class RaceTests
+{
+    [Fact]
+    public void SingleRaceAgainstBotsPlacesThePlayerByFinishTimeAndStoresTheStats()
+    {
+        using (var backend = Races.World())
+        {
+            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.Enter("Jungle_speedway");
+            var cars = GameManager.Instance.Cars;
+            var player = GameManager.Instance.PlayerCar;
+            var bots = cars.Where(c => c.IsBot()).ToList();
+            Assert.Equal(4, cars.Count);
+            Assert.All(bots, b => Assert.Equal(0.5f, b.aiController.difficultySettings.difficulty));
+
+            Races.Drive(bots[0], 3, 20f);  // finishes at 60 s
+            Races.Drive(player, 3, 2f);    // finishes at 66 s
+            Assert.InRange(MyPlayer.Me.TotalTime, 66f, 76f);
+            Assert.Equal(1, MyPlayer.Me.Placement);
+            Races.Wait(8f);
+
+            // The bots still driving got times behind the player; the one that finished kept its own.
+            Assert.Equal(Race.State.FINISHED, Race.Instance.RaceState);
+            Assert.InRange(bots[0].player.TotalTime, 60f, MyPlayer.Me.TotalTime - 6f);
+            Assert.All(bots.Skip(1), b => Assert.True(b.player.TotalTime >= MyPlayer.Me.TotalTime));
+            Assert.Equal(4, UI.Instance.resultsScreen.Root.GetComponentsInChildren<ResultsItem>().Length);
+            Assert.True(CloudPlayerPrefs.Instance.GetFloat("stats_car_time_2.Datsun") > 0);
+            Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("stats_car_wins_2.Datsun"));
+            Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("rewardraceWon"));
+            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Assert.True(EngineLoop.RunUntil(() => stored.Profile["timePlayed"] != null, 5));
+            Races.AssertNoExceptions();
+        }
+    }
+
+    [Fact]
+    public void ALapCountsOnlyThroughEveryCheckpointInOrderAndLapsPastTheLastAreIgnored()
+    {
+        using (Races.World())
+        {
+            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.Enter("Jungle_speedway");
+            var player = GameManager.Instance.PlayerCar;
+            var lap = player.lapCheck;
+
+            RaceScene.Pass(player, 0);  // the finish line right after the start counts nothing
+            RaceScene.Pass(player, 1);
+            RaceScene.Pass(player, 3);  // checkpoint 2 skipped: the car is put back at checkpoint 1
+            Assert.Equal(1, lap.CurrentLap);
+            Assert.True(player.isSleeping);
+            Assert.Equal(SceneReferences.Instance.Checkpoints[1].SpawnPosition, player.transform.position);
+            RaceScene.Pass(player, 0);
+            Assert.Equal(1, lap.CurrentLap);
+            RaceScene.Pass(player, 2);
+            RaceScene.Pass(player, 3);
+            RaceScene.Pass(player, 0);
+            Assert.Equal(2, lap.CurrentLap);
+            Assert.False(Races.Intro().finalLap.activeSelf);
+            RaceScene.Lap(player);
+            Assert.True(Races.Intro().finalLap.activeSelf);  // two of three laps done: the final lap banner
+
+            var bot = GameManager.Instance.Cars.First(c => c.IsBot());
+            Races.Drive(bot, 3, 10f);
+            float finish = bot.player.TotalTime;
+            Races.Drive(bot, 1, 10f);  // a fourth lap is not another finish
+            Assert.Equal(finish, bot.player.TotalTime);
+            Assert.False(MyPlayer.Me.IsFinished);
+            Races.AssertNoExceptions();
+        }
+    }
+
+    [Fact]
+    public void PauseMenuRestartsTheRaceAndExitsToTheMenu()
+    {
+        using (Races.World())
+        {
+            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.Enter("Jungle_speedway");
+            var player = GameManager.Instance.PlayerCar;
+            Races.Drive(player, 1, 5f);
+            Assert.Equal(2, player.lapCheck.CurrentLap);
+
+            UI.Instance.pauseButton.GetComponent<Button>().onClick.Invoke();
+            Assert.True(PauseMenu.IsOpen());
+            Races.Tap("Restart");
+            Assert.False(PauseMenu.IsOpen());
+            Assert.Equal(Race.State.STARTING, Race.Instance.RaceState);
+            Assert.Equal(1, player.lapCheck.CurrentLap);
+            Races.Wait(5.5f);
+            Assert.Equal(Race.State.STARTED, Race.Instance.RaceState);
+
+            UI.Instance.pauseButton.GetComponent<Button>().onClick.Invoke();
+            Races.Tap("Exit");
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 5));
+            Assert.True(Race.Instance == null);
+            Races.AssertNoExceptions();
+        }
+    }
+
+    [Fact]
+    public void TrackSelectStoresTheTappedTrackOrARandomPick()
+    {
+        using (Races.World())
+        {
+            var menu = RaceMenus.Build(m => m.trackSelect = RaceMenus.Part<TrackSelectController>(null, t => {
+                t.TrackSelectorPrefab = RaceMenus.Prefab<LevelButton>();
+                t.Selectors = new GameObject("Selectors", typeof(RectTransform)).transform;
+                t.Selectors.SetParent(t.transform, false);
+            }).gameObject);
+            RaceMenus.Open(menu, MenuState.SINGLE, MenuState.SINGLE_RACE, MenuState.TRACK_SELECT);
+            var buttons = menu.trackSelect.GetComponent<TrackSelectController>().Selectors.GetComponentsInChildren<LevelButton>();
+            Assert.Equal(4, buttons.Length);  // three tracks and the random pick
+
+            buttons[2].Click();
+            Assert.Equal(2, (int)CloudPlayerPrefs.Instance.GetInt("selected_level"));
+            Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("selected_level_is_random"));
+            EngineLoop.RunFrames(30);
+            Assert.Equal(MenuState.SINGLE_RACE, menu.GetMenuState());
+
+            RaceMenus.Open(menu, MenuState.TRACK_SELECT);
+            buttons[3].Click();
+            Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("selected_level_is_random"));
+            Assert.True(LevelManager.Instance.IsSelectedLevelRandom);
+            Races.AssertNoExceptions();
+        }
+    }
+
+    [Fact]
+    public void CareerRaceGivesStarsForThePlaceAndTheCrownsBeatenAndReportsThem()
+    {
+        using (var backend = Races.World())
+        {
+            var track = LevelManager.Instance.careerCup.tracks[0];
+            foreach (float time in new[] { 50f, 90f, 70f }) track.crownGhosts.Add(Ghosts.Crown(track.trackName, time));
+            CloudPlayerPrefs.Instance.SetInt("TUTORIAL_1", 1);  // the steering tutorial seen before
+            var page = FirstCareerTrack(CareerMenus());
+            Assert.Equal(Utils.HumanTime(90f, true), page.ghostTimes[0].text);  // slowest crown first
+
+            page.OnRaceButton();
+            Races.Enter("Jungle_speedway");
+            var bots = GameManager.Instance.Cars.Where(c => c.IsBot()).Select(c => c.aiController.difficultySettings);
+            Assert.Equal(track.opponents, bots.OrderBy(d => d.difficulty));
+            Assert.Equal(3, GameManager.Instance.ghostCars.Count);
+            Races.Drive(GameManager.Instance.PlayerCar, 3, 20f);  // 60 s: first, faster than two crowns
+            Races.Wait(8f);
+
+            Assert.Equal(Race.State.FINISHED, Race.Instance.RaceState);
+            Assert.Equal(0, MyPlayer.Me.Placement);
+            Assert.Equal(5, (int)CloudPlayerPrefs.Instance.GetInt("career_track0_stars"));
+            Assert.Equal(5, (int)CloudPlayerPrefs.Instance.GetInt("latest_track_stars"));
+            Assert.True(TutorialSceneController.IsTutorialCompleted);
+            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Assert.True(EngineLoop.RunUntil(() => stored.CareerStars.ContainsKey(0), 5));
+            Assert.Equal(5, stored.CareerStars[0]);
+            // The beginner league's rank change for first place (shared RankSystem.fixedranks).
+            Assert.Equal(30, MyPlayer.Me.DeltaRank);
+            // Achievements: the win counts, and with no one signed in it is only kept.
+            Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("rewardraceWon"));
+            Assert.Empty(Races.Achievements());
+            Races.AssertNoExceptions();
+        }
+    }
+
+    [Fact]
+    public void CareerStarsComeFromThePlacePlusCrownsAndOnlyTheBestIsKept()
+    {
+        using (var backend = Races.World())
+        {
+            var track = LevelManager.Instance.careerCup.tracks[0];
+            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            CareerMenuController.CompleteTrack(track, 4, 0);  // fourth: no stars, nothing to report
+            Assert.Equal(0, CareerMenuController.GetTrackStars(0));
+            Assert.False(TutorialSceneController.IsTutorialCompleted);
+            CareerMenuController.CompleteTrack(track, 2, 1);  // second with one crown: 2 + 1
+            Assert.Equal(3, CareerMenuController.GetTrackStars(0));
+            Assert.True(EngineLoop.RunUntil(() => stored.CareerStars.ContainsKey(0) && stored.CareerStars[0] == 3, 5));
+            CareerMenuController.CompleteTrack(track, 3, 0);  // third: one star, the best kept
+            Assert.Equal(3, CareerMenuController.GetTrackStars(0));
+            Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("latest_track_stars"));
+            CareerMenuController.CompleteTrack(track, 1, 3);  // first with all crowns: 3 stars and 3 crowns
+            Assert.Equal(3, CareerMenuController.GetTrackStars(0));
+            Assert.Equal(3, CareerMenuController.GetTrackCrowns(0));
+            Assert.True(EngineLoop.RunUntil(() => stored.CareerStars[0] == 6, 5));
+        }
+    }
+
+    [Fact]
+    public void TheFirstCareerRaceStopsForTheSteeringTutorialAndTheCareerPageThenHintsTheGarage()
+    {
+        using (Races.World())
+        {
+            var menu = CareerMenus();
+            RaceMenus.Open(menu, MenuState.CAREER);
+            menu.careerMenu.GetComponent<CareerMenuController>().StartCareer();
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Jungle_speedway", 5));
+            RaceScene.Build();
+            Races.Wait(6.5f);  // the intro, then the countdown starts with the tutorial
+            Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("TUTORIAL_1"));
+            Assert.Equal(0f, Time.timeScale);
+            Assert.Equal("TUTORIAL_LEFT", MenuTutorialController.currentID);
+            Assert.True(MenuTutorialController.Instance.window.activeSelf);
+            Races.Wait(3f);
+            Assert.Equal(Race.State.STARTING, Race.Instance.RaceState);  // the countdown waits
+
+            Races.Touch(100f);  // left
+            Assert.Equal("TUTORIAL_RIGHT", MenuTutorialController.currentID);
+            Races.Touch(Screen.width - 100f);  // right
+            Assert.Equal(1f, Time.timeScale);
+            Assert.False(MenuTutorialController.Instance.isOpen);
+            Races.Wait(5.5f);
+            Assert.Equal(Race.State.STARTED, Race.Instance.RaceState);
+
+            Races.Drive(GameManager.Instance.PlayerCar, 3, 20f);
+            Races.Wait(8f);
+            UI.Instance.OnContinueButton();
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 5));
+            FirstCareerTrack(CareerMenus());
+            Races.Wait(0.5f);
+            Assert.Equal("TUTORIAL_GARAGE", MenuTutorialController.currentID);
+            Assert.True(MenuTutorialController.Instance.window.activeSelf);
+        }
+    }
+
+    [Fact]
+    public void DailyChallengeRacesTheServersCarTrackAndLapsAndAFinishInTimeIsRewarded()
+    {
+        using (var backend = Races.World())
+        {
+            var daily = DailyChallengeHelper.Instance;
+            Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5));
+            var menu = RaceMenus.Build(m => m.dailyChallenge = RaceMenus.Part<DailyChallengeMenuController>(null).gameObject);
+            RaceMenus.Open(menu, MenuState.DAILY_CHALLENGE);
+            menu.dailyChallenge.GetComponent<DailyChallengeMenuController>().StartRaceButton();
+            Races.Enter(daily.LevelName);
+            var player = GameManager.Instance.PlayerCar;
+            Assert.Equal(daily.CarName, player.storedCar.prefabName);
+            Assert.Equal(daily.Laps, GameManager.Instance.Settings.LapCount);
+            Assert.Equal(daily.CarUpgrades.acceleration, player.upgradeLevels.acceleration);
+            Assert.Single(GameManager.Instance.Cars);
+            Races.Drive(player, daily.Laps, daily.TargetTime / daily.Laps - 10f);
+
+            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Assert.True(EngineLoop.RunUntil(() => stored.DailyDone == daily.ID, 5));
+            Assert.Contains(stored.Chests, c => c.Source == "dailychallenge");
+            // The results continue to the menu by themselves.
+            Assert.True(Races.Until(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 10f));
+        }
+    }
+
+    [Fact]
+    public void ADailyChallengePastItsTargetTimeIsEndedAsFailedWithoutAReward()
+    {
+        using (var backend = Races.World())
+        {
+            var daily = DailyChallengeHelper.Instance;
+            Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5));
+            daily.OpenGame();
+            Races.Enter(daily.LevelName);
+            RaceScene.Lap(GameManager.Instance.PlayerCar);
+            Assert.True(Races.Until(() => Race.Instance.RaceState == Race.State.FINISHED, daily.TargetTime + 5f));
+            Assert.True(GameManager.Instance.PlayerCar.lapCheck.TotalTime >= daily.TargetTime);
+            Assert.False(MyPlayer.Me.IsFinished);
+            Assert.True(Races.Until(() => Races.Intro().titleText.text == "DAILY_CHALLENGE_FAILED", 3f));
+            Assert.Equal(0, backend.State.Players[Backend.Instance.myDevice].DailyDone);
+            Races.AssertNoExceptions();
+        }
+    }
+
+    [Fact]
+    public void AWinCountsTowardItsAchievementWhichIsReportedToTheSignedInPlayer()
+    {
+        using (Races.World())
+        {
+            Social.TestSignIn("g-1", "Racer");
+            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.Enter("Jungle_speedway");
+            Races.Drive(GameManager.Instance.PlayerCar, 3, 10f);
+            Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("rewardraceWon"));
+            var reported = Races.Achievements();
+            Assert.Equal("achievement_first_win", reported.Single().id);
+            Assert.True(reported[0].completed);
+        }
+    }
+
+    /// <summary>The main menu with the career screens: the list of tracks and a track's page with its crown times.</summary>
+    static MenuStateController CareerMenus()
+    {
+        return RaceMenus.Build(m => {
+            m.careerMenu = RaceMenus.Part<CareerMenuController>(null, c => c.levelPrefab = RaceMenus.Prefab<CareerButton>()).gameObject;
+            m.careerPage = RaceMenus.Part<CareerPageMenuController>(null, p => {
+                for (int i = 0; i < 3; i++) p.ghostTimes.Add(new GameObject("Crown" + i).AddComponent<TMPro.TextMeshProUGUI>());
+            }).gameObject;
+        });
+    }
+
+    /// <summary>The player opens the career and taps the first track.</summary>
+    static CareerPageMenuController FirstCareerTrack(MenuStateController menu)
+    {
+        RaceMenus.Open(menu, MenuState.CAREER);
+        menu.careerMenu.GetComponent<CareerMenuController>().levelRoot.GetComponentsInChildren<CareerButton>()[0].OnClick();
+        EngineLoop.RunFrames(40);
+        Assert.Equal(MenuState.CAREER_PAGE, menu.GetMenuState());
+        return menu.careerPage.GetComponent<CareerPageMenuController>();
+    }
+}
+
+/// <summary>Shared steps of a race: entering the track scene, time passing, cars driving through checkpoints.</summary>
+static class Races
+{
+    static readonly List<string> exceptions = new List<string>();
+
+    static Races()
+    {
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
+    }
+
+    /// <summary>No exception was logged since the world started.</summary>
+    public static void AssertNoExceptions() { Assert.True(exceptions.Count == 0, string.Join("\n", exceptions)); }
+
+    /// <summary>A logged-in player past the start: the splash scene up and the init scene gone.</summary>
+    public static BackendServer World()
+    {
+        var backend = TestWorld.StartLoggedIn();
+        Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0, 5));
+        exceptions.Clear();
+        return backend;
+    }
+
+    /// <summary>Time passes: the real clock and the frames move on together, 0.1 s at a time.</summary>
+    public static void Wait(float seconds)
+    {
+        for (int i = 0; i < Mathf.RoundToInt(seconds * 10f); i++)
+        {
+            EngineLoop.PassRealTime(0.1f);
+            EngineLoop.Frame(0.1f);
+        }
+    }
+
+    /// <summary>Time passes until the condition holds, at most the seconds given.</summary>
+    public static bool Until(Func<bool> condition, float seconds)
+    {
+        for (int i = 0; i < seconds * 10f && !condition(); i++)
+            Wait(0.1f);
+        return condition();
+    }
+
+    /// <summary>The menu has loaded the track by name: the scene's objects are made, the intro flies, the countdown runs.</summary>
+    public static void Enter(string track)
+    {
+        Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == track, 5), "the track did not load");
+        RaceScene.Build();
+        Wait(6f);
+        Assert.Equal(Race.State.STARTING, Race.Instance.RaceState);
+        Wait(5f);
+        Assert.Equal(Race.State.STARTED, Race.Instance.RaceState);
+    }
+
+    /// <summary>The car drives laps through every checkpoint, each lap taking the seconds given.</summary>
+    public static void Drive(ArcadeCarController car, int laps, float lapSeconds)
+    {
+        for (int i = 0; i < laps; i++)
+        {
+            Wait(lapSeconds);
+            RaceScene.Lap(car);
+        }
+    }
+
+    public static RaceIntro Intro() { return UnityEngine.Object.FindObjectOfType<RaceIntro>(); }
+
+    /// <summary>A finger on the lower (steering) band of the screen at x for a moment, then lifted.</summary>
+    public static void Touch(float x)
+    {
+        Input.SetTouches(new Touch { position = new Vector2(x, 50f), phase = TouchPhase.Began });
+        EngineLoop.RunFrames(15);
+        Input.SetTouches();
+        EngineLoop.Frame();
+    }
+
+    /// <summary>The achievements the sign-in service holds for the player.</summary>
+    public static UnityEngine.SocialPlatforms.IAchievement[] Achievements()
+    {
+        UnityEngine.SocialPlatforms.IAchievement[] result = null;
+        Social.LoadAchievements(a => result = a);
+        Assert.True(EngineLoop.RunUntil(() => result != null, 5));
+        return result;
+    }
+
+    /// <summary>A tap on a button of the open pause menu.</summary>
+    public static void Tap(string button)
+    {
+        PauseMenu.Instance.GetComponentsInChildren<Button>().First(b => b.name == button).onClick.Invoke();
+    }
+}
+
+/// <summary>
+/// What the main menu scene holds for these jobs: MenuStateController with the screens a test gives (a plain screen
+/// for each other menu), each screen's references wired as its prefab holds them.
+/// </summary>
+static class RaceMenus
+{
+    static readonly string[] NotMenus = { "loading", "topBar", "topBarWindow", "bottomBar", "BG", "garageRender" };
+
+    public static MenuStateController Build(Action<MenuStateController> screens)
+    {
+        // A fresh start of the game: the menu graph is built again from the main menu.
+        MenuStateController.init = false;
+        MenuStateController.rootTabs.Clear();
+        MenuStateController.garageMenus.Clear();
+        if (SkinAtlasRenderer.Instance == null)
+            Part<SkinAtlasRenderer>(null, a => {
+                a.gameObject.AddComponent<Camera>();
+                a.combinedMaterial = a.combinedMaterialInGame = a.ghostMaterial = new Material(Shader.Find("Unlit/Texture"));
+            }).gameObject.SetActive(true);
+        var menu = Part<MenuStateController>(null, screens, 0);
+        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject) && !NotMenus.Contains(f.Name)))
+        {
+            var go = (GameObject)field.GetValue(menu);
+            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
+            screen.menuTitle = screen.menuTitle ?? "";  // a serialized string is never null
+            go.transform.SetParent(menu.transform, false);
+            go.SetActive(false);
+        }
+        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(menu.topBarWindow.transform, false);
+        menu.gameObject.SetActive(true);
+        EngineLoop.Frame();
+        return menu;
+    }
+
+    /// <summary>The player taps through the menus, each opening once the one before has animated in.</summary>
+    public static void Open(MenuStateController menu, params MenuState[] path)
+    {
+        foreach (var state in path)
+        {
+            menu.OpenMenu(state);
+            EngineLoop.RunFrames(40);
+            Assert.Equal(state, menu.GetMenuState());
+        }
+    }
+
+    /// <summary>A game component on a new (inactive) object, inspector values set, then its references and theirs wired.</summary>
+    public static T Part<T>(Transform parent, Action<T> inspector = null, int depth = 2) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name, typeof(RectTransform));
+        go.SetActive(false);
+        if (parent != null) go.transform.SetParent(parent, false);
+        T component = go.AddComponent<T>();
+        if (inspector != null) inspector(component);
+        Wire(component, depth);
+        return component;
+    }
+
+    /// <summary>A prefab: a wired component on an object that never runs itself (its copies do).</summary>
+    public static GameObject Prefab<T>() where T : Component
+    {
+        var holder = new GameObject("Prefab");
+        holder.SetActive(false);
+        var part = Part<T>(holder.transform);
+        part.gameObject.SetActive(true);
+        return part.gameObject;
+    }
+
+    static void Wire(Component component, int depth)
+    {
+        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        var before = fields.Select(f => f.GetValue(component)).ToArray();
+        global::Prefab.Wire(component);
+        for (int i = 0; i < fields.Length && depth > 0; i++)
+            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Backend).Assembly)
+                Wire(made, depth - 1);
+    }
+}
