@@ -126,7 +126,7 @@ namespace Servers
 		public List<CarDef> Cars = new List<CarDef> {
 			new CarDef { Name = "1.Mini", Skins = { ["default"] = 0, ["red"] = 500, ["gold"] = 20 }, RareSkins = { "gold" } },
 			new CarDef { Name = "2.Datsun", Skins = { ["default"] = 0, ["red"] = 500, ["gold"] = 20 }, RareSkins = { "gold" } },
-			new CarDef { Name = "3.Buggy", RequiredLevel = 3, PartPrice = 80, UnlockXp = 150, Skins = { ["default"] = 0, ["blue"] = 800 } },
+			new CarDef { Name = "3.Buggy", RequiredLevel = 3, Skins = { ["default"] = 0, ["blue"] = 800 } },
 		};
 		public List<string> Tracks = new List<string> { "Jungle_speedway" };
 		public Dictionary<string, ItemDef> Conversions = new Dictionary<string, ItemDef> {
@@ -149,7 +149,7 @@ namespace Servers
 		public int VideoReward = 5;                 // shared "videoReward" (ShopMenuController)
 		public int MatchmakingPenalty = -30;        // shared "matchmakingPenalty" (Race.OnDestroy)
 		public List<int> LeagueLimits = new List<int> { 0, 300, 800, 1500 };          // shared "leagueLimits"
-		public List<int> DailyChallengeLimits = new List<int> { 0, 300, 1000 };          // shared "dailyChallengeLimits"
+		public List<int> DailyChallengeLimits = new List<int> { 0, 300, 800, 1500 };          // shared "dailyChallengeLimits"
 		public int MaxDeltaRank = 30, MatchSize = 4, MatchWaitSeconds = 6, GameEndWaitSeconds = 60;
 		public string Region = "us";
 		public string MinVersion = ""; // clients older than this get OLD_VERSION; empty: no minimum

@@ -101,7 +101,6 @@ public class EconomyTests
         {
             Player player = Menus.Me(backend);
             player.Diamonds = 500;
-            backend.Catalog.Cars[2].PartPrice = CarManager.Instance.Cars[2].unlockPartPrice; // the backend's buggy as the game's
             Menus.Refresh();
             var menu = Garage();
             var garage = menu.garage.GetComponent<GarageController>();

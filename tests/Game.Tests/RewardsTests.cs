@@ -237,7 +237,7 @@ public class RewardsTests
         InitScene.Build("http://127.0.0.1:9"); // nothing listens
         EngineLoop.RunFrames(60);
         Assert.False(Backend.HasLoggedIn);
-        Assert.Equal(30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
+        Assert.Equal(-30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
         Assert.Equal(10, InappHelper.Instance.GetPrice("coinConversion"));
         Assert.Equal(3, CarManager.Instance.FindCar("3.Buggy").requiredLevel);
     }

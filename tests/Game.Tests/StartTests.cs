@@ -24,7 +24,7 @@ public class StartTests
             Player player = backend.State.Players[Backend.Instance.myDevice];
             Assert.Equal(player.Id.ToString(), PlayerPrefs.GetString("backend_password", ""));
             Assert.Equal(player.Coins, EconomyHelper.LatestResponse.GetInt("coins"));
-            Assert.Equal(30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
+            Assert.Equal(-30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
 
             EngineLoop.ApplicationPause(true);
             Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "CloudPlayerPrefs.save")));
