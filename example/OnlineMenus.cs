@@ -1,4 +1,4 @@
-using System.Linq;
+using System;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,108 +11,62 @@ using UnityEngine.UI;
 /// </summary>
 public static class OnlineMenus
 {
-    public static MenuStateController Build(string bannedWords = "")
+    /// <summary>The scene loaded on a fresh start (fresh), or made in the scene the game has loaded (the second player).</summary>
+    public static MenuStateController Build(string bannedWords = "", bool fresh = false)
     {
-        var filter = Inactive<ProfanityFilter>(null);
-        filter.source.Add(new TextAsset(bannedWords));
-        filter.gameObject.SetActive(true);
+        Action<MenuStateController> screens = menu => Screens(menu, bannedWords);
+        return fresh ? MainMenuScene.Build(screens) : MainMenuScene.Menu(screens);
+    }
 
-        var menu = Inactive<MenuStateController>(null);
-        menu.multiMenu = Inactive<MultiplayerMenuController>(menu.transform, m => m.leagueItems.Add(Header(m.transform))).gameObject;
-        menu.matchmaking = Screen<MatchMakingController>(menu, m => m.itemPrefab = Prefab<MatchMakingItem>());
-        menu.joinCreate = Screen<RoomMenuController>(menu, r => {
-            r.roomPrefab = Prefab<RoomItemHelper>(i => i.gameObject.AddComponent<Button>());
-            r.dropDownFilter = Wired(Inactive<MyDropDown>(r.transform, d => d.dropDownItemPrefab = Prefab<DropDownMenuItem>()));
-            r.dropDownFilter.gameObject.SetActive(true);
+    static void Screens(MenuStateController menu, string bannedWords)
+    {
+        Prefab.Part<ProfanityFilter>(null, f => f.source.Add(new TextAsset(bannedWords))).gameObject.SetActive(true);
+
+        // The screens' own references are wired one level deep; the multiplayer screen holds only its league header.
+        menu.multiMenu = Prefab.Part<MultiplayerMenuController>(menu.transform, m => m.leagueItems.Add(Header(m.transform)), -1).gameObject;
+        menu.matchmaking = Prefab.Part<MatchMakingController>(menu.transform, m => m.itemPrefab = Prefab.Asset<MatchMakingItem>(), 0).gameObject;
+        menu.joinCreate = Prefab.Part<RoomMenuController>(menu.transform, r => {
+            r.roomPrefab = Prefab.Asset<RoomItemHelper>(i => i.gameObject.AddComponent<Button>());
+            r.dropDownFilter = Prefab.Part<MyDropDown>(r.transform, d => d.dropDownItemPrefab = Prefab.Asset<DropDownMenuItem>());
             r.topBar = new GameObject("Tabs", typeof(RectTransform)).transform;
             r.topBar.SetParent(r.transform, false);
             for (int i = 0; i < 2; i++)
             {
-                var tab = Wired(Inactive<ButtonHelper>(r.topBar, b => b.normalState = ScriptableObject.CreateInstance<ButtonState>()));
+                var tab = Prefab.Part<ButtonHelper>(r.topBar, b => b.normalState = ScriptableObject.CreateInstance<ButtonState>());
                 tab.gameObject.AddComponent<Button>();
                 tab.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-                tab.gameObject.SetActive(true);
             }
-        });
-        menu.createRoom = Screen<RoomCreateController>(menu, c => {
+        }, 0).gameObject;
+        menu.createRoom = Prefab.Part<RoomCreateController>(menu.transform, c => {
             foreach (string key in new[] { "customRaceLapCount", "customRaceMaxPlayers" })
-            {
-                var slider = Inactive<SliderSelectionController>(c.transform, s => s.playerPrefsKey = key);
-                slider.slider = slider.gameObject.AddComponent<Slider>();
-                slider.slider.minValue = key == "customRaceLapCount" ? 1 : 2;
-                slider.slider.maxValue = key == "customRaceLapCount" ? 5 : 8;
-                slider.slider.onValueChanged.AddListener(v => slider.OnValueUpdate());
-                Wired(slider).gameObject.SetActive(true);
-            }
-            Wired(Inactive<RoomPasswordController>(c.transform)).gameObject.SetActive(true);
-        });
-        menu.customRaceLobby = Screen<CustomRaceController>(menu, l => {
+                Prefab.Part<SliderSelectionController>(c.transform, s => {
+                    s.playerPrefsKey = key;
+                    s.slider = s.gameObject.AddComponent<Slider>();
+                    s.slider.minValue = key == "customRaceLapCount" ? 1 : 2;
+                    s.slider.maxValue = key == "customRaceLapCount" ? 5 : 8;
+                    s.slider.onValueChanged.AddListener(v => s.OnValueUpdate());
+                });
+            Prefab.Part<RoomPasswordController>(c.transform);
+        }, 0).gameObject;
+        menu.customRaceLobby = Prefab.Part<CustomRaceController>(menu.transform, l => {
             for (int i = 0; i < 8; i++)
             {
-                var row = Wired(Inactive<CustomRacePlayerItem>(l.transform));
+                var row = Prefab.Part<CustomRacePlayerItem>(l.transform);
                 row.gameObject.AddComponent<Image>();
-                row.gameObject.SetActive(true);
                 l.items.Add(row);
             }
-            l.customSettingsButton = Wired(Inactive<CustomRaceSettingsButton>(l.transform));
-            l.customSettingsButton.gameObject.SetActive(true);
-            l.chatController = Wired(Inactive<MenuChatController>(l.transform));
+            l.customSettingsButton = Prefab.Part<CustomRaceSettingsButton>(l.transform);
+            l.chatController = Prefab.Part<MenuChatController>(l.transform);
             l.chatController.chatText.transform.SetParent(l.chatController.contentRoot, false);
-            l.chatController.gameObject.SetActive(true);
-        });
-        menu.leagueView = Screen<LeagueViewController>(menu, v => v.leagueListPrefab = Prefab<LeagueHeaderController>(h => { h.manualUpdate = true; h.showTimer = true; }));
-        menu.rewardsController = Inactive<RaceRewardsController>(menu.transform);
-        Wired(menu);
-        // Every other menu is a plain screen here.
-        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject)))
-        {
-            var go = (GameObject)field.GetValue(menu);
-            if (field.Name == "loading" || field.Name.StartsWith("topBar") || field.Name == "bottomBar" || field.Name == "BG" || field.Name == "garageRender")
-                continue;
-            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
-            screen.menuTitle = screen.menuTitle ?? "";
-            go.SetActive(false);
-        }
-        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(menu.topBarWindow.transform, false);
-        menu.gameObject.SetActive(true);
-        return menu;
+        }, 0).gameObject;
+        menu.leagueView = Prefab.Part<LeagueViewController>(menu.transform, v => v.leagueListPrefab = Prefab.Asset<LeagueHeaderController>(h => { h.manualUpdate = true; h.showTimer = true; }), 0).gameObject;
+        menu.rewardsController = Prefab.Part<RaceRewardsController>(menu.transform, null, -1);
+        menu.rewardsController.gameObject.SetActive(false);  // held for the menu to call; it never runs here
     }
 
     /// <summary>A league header that shows the league it is given (trophy range, progress, season timer, what's new).</summary>
     static LeagueHeaderController Header(Transform parent)
     {
-        var header = Wired(Inactive<LeagueHeaderController>(parent, h => { h.manualUpdate = true; h.showTimer = true; }));
-        header.gameObject.SetActive(true);
-        return header;
+        return Prefab.Part<LeagueHeaderController>(parent, h => { h.manualUpdate = true; h.showTimer = true; });
     }
-
-    /// <summary>A menu screen: its component on a hidden child of the menu, inspector values set, its references wired.</summary>
-    static GameObject Screen<T>(MenuStateController menu, System.Action<T> inspector) where T : BaseMenuController
-    {
-        var screen = Wired(Inactive(menu.transform, inspector));
-        screen.menuTitle = "";
-        return screen.gameObject;
-    }
-
-    /// <summary>A prefab: a wired component on an object under an inactive holder, so only its copies run.</summary>
-    static GameObject Prefab<T>(System.Action<T> inspector = null) where T : Component
-    {
-        var holder = new GameObject(typeof(T).Name + " prefab");
-        holder.SetActive(false);
-        var part = Wired(Inactive(holder.transform, inspector));
-        part.gameObject.SetActive(true);
-        return part.gameObject;
-    }
-
-    static T Inactive<T>(Transform parent, System.Action<T> inspector = null) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name, typeof(RectTransform));
-        go.SetActive(false);
-        if (parent != null) go.transform.SetParent(parent, false);
-        T component = go.AddComponent<T>();
-        if (inspector != null) inspector(component);
-        return component;
-    }
-
-    static T Wired<T>(T component) where T : Component { return global::Prefab.Wire(component); }
 }

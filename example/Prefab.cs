@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
 /// <summary>
 /// Plays the part of a prefab's wiring, which is not here: each object reference that a game component's
 /// inspector holds (a GameObject or a component) gets a child object of its own with that component; a button gets its label, and
-/// the children of a UI object are UI objects.
+/// the children of a UI object are UI objects. Part and Asset make a component on a new object, wired so.
 /// </summary>
 public static class Prefab
 {
@@ -29,9 +30,49 @@ public static class Prefab
                 field.SetValue(component, t == typeof(GameObject) ? (object)child : t == typeof(Transform) ? child.transform : child.AddComponent(t));
                 // A button carries its label, as Unity's button does.
                 if (typeof(UnityEngine.UI.Button).IsAssignableFrom(t))
-                    new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(child.transform, false);
+                    Text(child.transform);
             }
         }
         return component;
+    }
+
+    /// <summary>A game component on a new object (under parent, or an inactive scene root), the inspector's values set,
+    /// then its other references wired as its prefab holds them, and theirs, to the depth given (below 0: not wired);
+    /// activated if it has a parent.</summary>
+    public static T Part<T>(Transform parent, Action<T> inspector = null, int depth = 3) where T : Component
+    {
+        var go = new GameObject(typeof(T).Name, typeof(RectTransform));
+        go.SetActive(false);
+        if (parent != null) go.transform.SetParent(parent, false);
+        T component = go.AddComponent<T>();
+        if (inspector != null) inspector(component);
+        if (depth >= 0) Wire(component, depth);
+        if (parent != null) go.SetActive(true);
+        return component;
+    }
+
+    /// <summary>A prefab: an active Part under an inactive holder, so no scene runs it and its copies start active.</summary>
+    public static GameObject Asset<T>(Action<T> inspector = null, int depth = 3) where T : Component
+    {
+        var holder = new GameObject(typeof(T).Name + " prefab");
+        holder.SetActive(false);
+        return Part(holder.transform, inspector, depth).gameObject;
+    }
+
+    public static TMPro.TextMeshProUGUI Text(Transform parent)
+    {
+        var text = new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
+        text.transform.SetParent(parent, false);
+        return text;
+    }
+
+    static void Wire(Component component, int depth)
+    {
+        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        var before = fields.Select(f => f.GetValue(component)).ToArray();
+        Wire(component);
+        for (int i = 0; i < fields.Length && depth > 0; i++)
+            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Backend).Assembly)
+                Wire(made, depth - 1);
     }
 }

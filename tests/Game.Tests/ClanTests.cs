@@ -5,6 +5,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using static MenuWorld;
+using static Prefab;
+using static TestWorld;
 
 /// <summary>Clans, the clan lobby, top players (gaps/jobs.md 19, 22) and the clan admin panel TestCanvas.</summary>
 public class ClanTests
@@ -233,14 +235,14 @@ public class ClanTests
         m.clanMenu = Part<ClanMenuController>(m.transform, c => {
             c.priceController = Part<PriceController>(c.transform, p => new GameObject("Price").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(p.transform, false));
             c.clanBrowseContent = Part<ClanBrowseController>(c.transform, b =>
-                b.scroll = Part<CustomScroll>(b.transform, s => s.ScrollItemPrefab = Asset<ClanBrowseItem>().gameObject)).gameObject;
+                b.scroll = Part<CustomScroll>(b.transform, s => s.ScrollItemPrefab = Asset<ClanBrowseItem>())).gameObject;
             c.myClanContent = Part<ClanLobbyController>(c.transform).gameObject;
         }).gameObject;
-        m.clanProfileMenu = Part<ClanProfileMenuController>(m.transform, c => c.clanMemberItemPrefab = Asset<ClanMemberItemController>().gameObject).gameObject;
-        m.clanRequests = Part<RequestMenuController>(m.transform, r => r.requestItemPrefab = Asset<RequestItemController>().gameObject).gameObject;
+        m.clanProfileMenu = Part<ClanProfileMenuController>(m.transform, c => c.clanMemberItemPrefab = Asset<ClanMemberItemController>()).gameObject;
+        m.clanRequests = Part<RequestMenuController>(m.transform, r => r.requestItemPrefab = Asset<RequestItemController>()).gameObject;
         m.topPlayers = Part<TopPlayersController>(m.transform, t => {
-            t.itemPrefab = Asset<TopPlayerItem>().gameObject;
-            t.filterDropDown = Part<MyDropDown>(t.transform, d => d.dropDownItemPrefab = Asset<DropDownMenuItem>().gameObject);
+            t.itemPrefab = Asset<TopPlayerItem>();
+            t.filterDropDown = Part<MyDropDown>(t.transform, d => d.dropDownItemPrefab = Asset<DropDownMenuItem>());
             t.topBar = new GameObject("Tabs").transform;
             t.topBar.SetParent(t.transform, false);
             for (int i = 0; i < 3; i++) UnityEngine.Object.Instantiate(Button(), t.topBar).AddComponent<TMPro.TextMeshProUGUI>(); // tab labels

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Servers;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Prefab;
+using static TestWorld;
 
 /// <summary>The garage, upgrades, paint, car unlocks and the shop (gaps/jobs.md 12-16), each from its screen's button.</summary>
 public class EconomyTests
@@ -16,9 +16,9 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             player.Cars["1.Mini"].Parts = new[] { true, true, true, true, true };
-            Menus.Refresh();
+            Refresh();
             var menu = Garage();
             var selector = menu.garage.GetComponent<GarageController>().carSelector;
 
@@ -39,7 +39,7 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             var menu = Garage();
             menu.garage.GetComponent<GarageController>().OpenUpgrade();
             EngineLoop.RunFrames(30);
@@ -68,7 +68,7 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             var menu = Garage();
             menu.garage.GetComponent<GarageController>().OpenPaint();
             EngineLoop.RunFrames(30);
@@ -99,9 +99,9 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             player.Diamonds = 500;
-            Menus.Refresh();
+            Refresh();
             var menu = Garage();
             var garage = menu.garage.GetComponent<GarageController>();
             var unlock = garage.unlockRoot.GetComponent<CarUnlockMenuController>();
@@ -110,7 +110,7 @@ public class EconomyTests
             Assert.True(unlock.availableRoot.activeSelf);
 
             player.Xp = 500; // level 3, 100 XP short of 4
-            Menus.Refresh();
+            Refresh();
             garage.carSelector.OnPreviousButton();
             garage.carSelector.OnNextButton();
             Assert.True(unlock.partRoot.activeSelf);
@@ -131,7 +131,7 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             var menu = OpenShop();
             var coins = Item(menu, "coinConversion");
             Assert.Equal("10", coins.priceText.text);
@@ -160,7 +160,7 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             var menu = OpenShop();
             var diamonds = Item(menu, "diamonds1");
             Assert.True(EngineLoop.RunUntil(() => diamonds.GetComponent<Button>().interactable, 5));
@@ -192,7 +192,7 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = Me(backend);
             var shop = OpenShop().shop.GetComponent<ShopMenuController>();
             Assert.True(shop.openRoot.activeSelf);
             Assert.Equal("5", shop.rewardLabel.text);
@@ -222,7 +222,7 @@ public class EconomyTests
     static MenuStateController OpenShop()
     {
         var menu = Menus.Build();
-        Menus.Part<MenuHeaderController>(menu.topBar.transform).OnHardCurrency();
+        Part<MenuHeaderController>(menu.topBar.transform).OnHardCurrency();
         EngineLoop.RunFrames(30);
         Assert.Equal(MenuState.SHOP, menu.GetMenuState());
         return menu;
@@ -240,33 +240,19 @@ public class EconomyTests
 /// </summary>
 static class Menus
 {
-    static readonly string[] NotMenus = { "loading", "topBar", "topBarWindow", "bottomBar", "BG", "garageRender" };
-
     /// <summary>The menu scene loaded on a fresh start (its menu graph built again), or on coming back from a race started in a menu.</summary>
     public static MenuStateController Build(Action<MenuStateController> screens = null, MenuState raceFrom = MenuState.MAINMENU)
     {
-        SceneManager.LoadScene(Singleton.mainmenuScene);
-        EngineLoop.Frame();
-        MenuStateController.init = false;
-        MenuStateController.rootTabs.Clear();
-        MenuStateController.garageMenus.Clear();
-        var atlas = Part<SkinAtlasRenderer>(null, a => {
-            a.gameObject.AddComponent<Camera>();
-            a.combinedMaterial = new Material(Shader.Find("Unlit/Texture"));
-            a.combinedMaterialInGame = new Material(Shader.Find("Unlit/Texture"));
-            a.ghostMaterial = new Material(Shader.Find("Ghost"));
-        });
-        atlas.gameObject.SetActive(true);
-        foreach (var car in CarManager.Instance.Cars)
-        {
-            var model = Resources.Load<GameObject>("Cars_garage/" + car.prefabName + "_garage");
-            model.SetActive(false);
-            var body = new GameObject("Body");
-            body.transform.SetParent(model.transform, false);
-            model.AddComponent<GarageCar>().carMesh = new GameObject("Mesh").transform;
-            model.GetComponent<GarageCar>().carMesh.SetParent(body.transform, false);
-        }
-        var menu = Part<MenuStateController>(null, m => {
+        var menu = MainMenuScene.Build(m => {
+            foreach (var car in CarManager.Instance.Cars)
+            {
+                var model = Resources.Load<GameObject>("Cars_garage/" + car.prefabName + "_garage");
+                model.SetActive(false);
+                var body = new GameObject("Body");
+                body.transform.SetParent(model.transform, false);
+                model.AddComponent<GarageCar>().carMesh = new GameObject("Mesh").transform;
+                model.GetComponent<GarageCar>().carMesh.SetParent(body.transform, false);
+            }
             m.garage = Garage(m.transform);
             m.rewardsController = Rewards(m.transform);
             m.upgrade = Part<UpgradeMenuController>(m.transform, u => {
@@ -295,16 +281,7 @@ static class Menus
                     });
             }).gameObject;
             if (screens != null) screens(m);
-        });
-        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject) && !NotMenus.Contains(f.Name)))
-        {
-            var go = (GameObject)field.GetValue(menu);
-            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
-            screen.menuTitle = screen.menuTitle ?? field.Name.ToUpper();
-            go.SetActive(false);
-        }
-        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(menu.topBarWindow.transform, false);
-        menu.gameObject.SetActive(true);
+        }, 3);
         if (raceFrom != MenuState.MAINMENU) MenuStateController.MenuRoot = MenuStateController.MenuRoot.nodes.First(n => n.state == raceFrom);
         EngineLoop.Frame();
         return menu;
@@ -363,75 +340,11 @@ static class Menus
         return rewards;
     }
 
-    /// <summary>A button with its look (ButtonHelper or a kind of it) and its label.</summary>
-    public static T Button<T>(Transform parent, Action<T> inspector = null) where T : ButtonHelper
-    {
-        return Part<T>(parent, b => {
-            b.gameObject.AddComponent<Button>();
-            b.normalState = ScriptableObject.CreateInstance<ButtonState>();
-            b.pressedState = ScriptableObject.CreateInstance<ButtonState>();
-            b.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
-            Text(b.transform);
-            if (inspector != null) inspector(b);
-        });
-    }
-
-    public static TMPro.TextMeshProUGUI Text(Transform parent)
-    {
-        var text = new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();
-        text.transform.SetParent(parent, false);
-        return text;
-    }
-
     /// <summary>A panel that fades in and out (ContentAnimation over a CanvasGroup).</summary>
     static T Panel<T>(Transform parent) where T : Component
     {
         var panel = Part<T>(parent, p => { if (!(p is CanvasGroup)) p.gameObject.AddComponent<CanvasGroup>(); p.gameObject.AddComponent<ContentAnimation>(); });
         panel.gameObject.SetActive(false);
         return panel;
-    }
-
-    /// <summary>A game component on a new object (under parent, or an inactive scene root), the inspector's values set,
-    /// then its other references wired as its prefab holds them, and theirs.</summary>
-    public static T Part<T>(Transform parent, Action<T> inspector = null) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
-        go.AddComponent<RectTransform>();
-        if (parent != null) go.transform.SetParent(parent, false);
-        T component = go.AddComponent<T>();
-        if (inspector != null) inspector(component);
-        Wire(component, 3);
-        if (parent != null) go.SetActive(true);
-        return component;
-    }
-
-    /// <summary>A prefab: an active object that no scene holds, wired as Part's.</summary>
-    static GameObject Asset<T>() where T : Component
-    {
-        var go = Resources.Load<GameObject>("Prefabs/" + typeof(T).Name); // no such file: a blank object outside the scenes
-        go.AddComponent<RectTransform>();
-        Wire(go.AddComponent<T>(), 3);
-        return go;
-    }
-
-    static void Wire(Component component, int depth)
-    {
-        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        var before = fields.Select(f => f.GetValue(component)).ToArray();
-        Prefab.Wire(component);
-        for (int i = 0; i < fields.Length && depth > 0; i++)
-            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Backend).Assembly)
-                Wire(made, depth - 1);
-    }
-
-    public static Player Me(BackendServer backend) { return backend.State.Players[Backend.Instance.myDevice]; }
-
-    /// <summary>The player's economy read again from the backend, as the game does after a change it did not make.</summary>
-    public static void Refresh()
-    {
-        bool done = false;
-        Backend.Instance.Refresh(r => done = true);
-        Assert.True(EngineLoop.RunUntil(() => done, 5));
     }
 }

@@ -182,7 +182,7 @@ public class NetworkRulesTests
     {
         var room = new GameRoom("7");
         room.SetMetadata(SimpleJson.SimpleJson.DeserializeObject<SimpleJson.JsonObject>(metadata));
-        var item = UnityEngine.Object.Instantiate(OnlineWorld.Prefab<RoomItemHelper>(b => b.gameObject.AddComponent<UnityEngine.UI.Button>())).GetComponent<RoomItemHelper>();
+        var item = UnityEngine.Object.Instantiate(Prefab.Asset<RoomItemHelper>(b => b.gameObject.AddComponent<UnityEngine.UI.Button>())).GetComponent<RoomItemHelper>();
         item.SetInfo(room);
         PopupController.Instance.plainMessage.text = "";
         item.OnJoin();

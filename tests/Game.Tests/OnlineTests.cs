@@ -111,8 +111,8 @@ public class OnlineTests
             // What a league brings: the tracks listed for it and for none before, the cars it unlocks.
             CarManager.Instance.FindCar("3.Buggy").unlockLeague = 1;
             var whatsNew = TestWorld.Screen<WhatsNewController>(n => {
-                n.trackItem = OnlineWorld.Prefab<WhatsNewItem>();
-                n.carItem = OnlineWorld.Prefab<WhatsNewItem>();
+                n.trackItem = Prefab.Asset<WhatsNewItem>();
+                n.carItem = Prefab.Asset<WhatsNewItem>();
             });
             whatsNew.UpdateLeague(LeagueManager.Instance.leagues[1]);
             Assert.Equal(new[] { "NEW_CAR: \n3.Buggy", "NEW_TRACK: \n2" },
@@ -252,13 +252,8 @@ sealed class OnlineWorld : IDisposable
                 (ChatServer = new ChatServer(9002)).Start();
             }
             Backend = TestWorld.StartLoggedIn();
-            Me = Backend.State.Players[global::Backend.Instance.myDevice];
-            SceneManager.LoadScene(Singleton.mainmenuScene);
-            EngineLoop.Frame();
-            MenuStateController.init = false;
-            MenuStateController.rootTabs.Clear();
-            MenuStateController.garageMenus.Clear();
-            Menu = OnlineMenus.Build(bannedWords);
+            Me = TestWorld.Me(Backend);
+            Menu = OnlineMenus.Build(bannedWords, fresh: true);
             EngineLoop.RunFrames(2);
         }
         catch
@@ -286,9 +281,7 @@ sealed class OnlineWorld : IDisposable
     {
         Me.Rank = rank;
         Me.FreeDisconnects.Last = freeDisconnects;
-        bool done = false;
-        global::Backend.Instance.Refresh(r => done = true);
-        Assert.True(EngineLoop.RunUntil(() => done, 5));
+        TestWorld.Refresh();
     }
 
     /// <summary>Opens a menu and waits until it is shown and its opening has run.</summary>
@@ -345,19 +338,6 @@ sealed class OnlineWorld : IDisposable
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && Menu.customRaceLobby.activeSelf, 15), "the room was not made");
         EngineLoop.RunFrames(40);
         return Menu.customRaceLobby.GetComponent<CustomRaceController>();
-    }
-
-    /// <summary>A prefab: a wired component on an object under an inactive holder, so only its copies run.</summary>
-    public static GameObject Prefab<T>(Action<T> inspector = null) where T : Component
-    {
-        var holder = new GameObject(typeof(T).Name + " prefab");
-        holder.SetActive(false);
-        var part = new GameObject(typeof(T).Name, typeof(RectTransform));
-        part.transform.SetParent(holder.transform, false);
-        T component = part.AddComponent<T>();
-        if (inspector != null) inspector(component);
-        global::Prefab.Wire(component);
-        return part;
     }
 }
 

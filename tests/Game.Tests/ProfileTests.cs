@@ -9,6 +9,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using static MenuWorld;
+using static Prefab;
+using static TestWorld;
 
 /// <summary>Profile, pictures, sign-in, cloud save, accounts, options, push, analytics (gaps/jobs.md 23-25, 28, 29).</summary>
 public class ProfileTests
@@ -337,64 +339,12 @@ sealed class MenuWorld : IDisposable
 
     public MenuWorld()
     {
-        Me = Backend.State.Players[global::Backend.Instance.myDevice];
-        SceneManager.LoadScene(Singleton.mainmenuScene);
-        EngineLoop.Frame();
-        MenuStateController.init = false; // a fresh start builds the menu graph again
-        MenuStateController.rootTabs.Clear();
-        MenuStateController.garageMenus.Clear();
-        Part<SkinAtlasRenderer>(new GameObject("Atlas").transform, a => { // what the car previews draw with
-            a.gameObject.AddComponent<Camera>();
-            a.combinedMaterial = a.combinedMaterialInGame = a.ghostMaterial = new Material(Shader.Find("Unlit/Texture"));
-        });
-        Menu = Part<MenuStateController>(null, Screens, 0);
-        var notMenus = new[] { "loading", "topBar", "topBarWindow", "bottomBar", "BG", "garageRender" };
-        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject) && !notMenus.Contains(f.Name)))
-        {
-            var go = (GameObject)field.GetValue(Menu);
-            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
-            screen.menuTitle = screen.menuTitle ?? ""; // a serialized string is never null
-            go.SetActive(false);
-        }
-        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(Menu.topBarWindow.transform, false);
-        Menu.gameObject.SetActive(true);
+        Me = TestWorld.Me(Backend);
+        Menu = MainMenuScene.Build(Screens);
         EngineLoop.Frame();
     }
 
     public void Dispose() { Backend.Dispose(); }
-
-    /// <summary>A component on a new object (a scene root left inactive, if no parent): inspector values set, then its
-    /// references wired as its prefab holds them, and theirs.</summary>
-    public static T Part<T>(Transform parent, Action<T> inspector = null, int depth = 3) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name);
-        go.SetActive(false);
-        go.AddComponent<RectTransform>();
-        if (parent != null) go.transform.SetParent(parent, false);
-        T component = go.AddComponent<T>();
-        if (inspector != null) inspector(component);
-        Wire(component, depth);
-        if (parent != null) go.SetActive(true);
-        return component;
-    }
-
-    static void Wire(Component component, int depth)
-    {
-        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        var before = fields.Select(f => f.GetValue(component)).ToArray();
-        Prefab.Wire(component);
-        for (int i = 0; i < fields.Length && depth > 0; i++)
-            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Profile).Assembly)
-                Wire(made, depth - 1);
-    }
-
-    /// <summary>The player read again, as the game does after a change it did not make.</summary>
-    public static void Refresh()
-    {
-        bool done = false;
-        global::Backend.Instance.Refresh(r => done = true);
-        Until(() => done);
-    }
 
     static void Screens(MenuStateController m)
     {
@@ -404,10 +354,10 @@ sealed class MenuWorld : IDisposable
         m.profile = Part<ProfileData>(m.transform, d => {
             d.showLocalPlayerOnly = false;
             d.statsItem = new GameObject("Stat");
-            for (int i = 0; i < 2; i++) new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(d.statsItem.transform, false);
+            for (int i = 0; i < 2; i++) Text(d.statsItem.transform);
             Prefab.Wire(d.gameObject.AddComponent<ProfileMenuController>());
         }).gameObject;
-        m.accountSelect = Part<AccountSelectMenu>(m.transform, a => a.itemPrefab = Asset<AccountMenuItem>().gameObject).gameObject;
+        m.accountSelect = Part<AccountSelectMenu>(m.transform, a => a.itemPrefab = Asset<AccountMenuItem>()).gameObject;
         m.options = Part<OptionsController>(m.transform, o => {
             o.languageSelect = Part<SelectionButtonController>(o.transform, s => { s.settingsKey = "language"; s.buttonPrefab = Button(); });
             o.generalRoot = Part<SelectionButtonController>(o.transform, s => { s.settingsKey = "pushNotifications"; s.buttonPrefab = Button(); }).gameObject;
@@ -430,8 +380,6 @@ sealed class MenuWorld : IDisposable
         EngineLoop.RunFrames(40);
     }
 
-    public static void Until(Func<bool> condition, float seconds = 5) { Assert.True(EngineLoop.RunUntil(condition, seconds)); }
-
     /// <summary>The header's profile button.</summary>
     public ProfileData OwnProfile()
     {
@@ -453,23 +401,10 @@ sealed class MenuWorld : IDisposable
         return Part<ProfanityFilter>(new GameObject("Filter").transform, f => f.source.AddRange(lists.Select(l => new TextAsset(l))));
     }
 
-    /// <summary>A prefab: an active object under an inactive holder, so its copies start active.</summary>
-    public static T Asset<T>(Action<T> inspector = null) where T : Component
-    {
-        var holder = new GameObject(typeof(T).Name + " prefab");
-        holder.SetActive(false);
-        return Part<T>(holder.transform, inspector);
-    }
-
-    /// <summary>A labelled button with the helper's colour states.</summary>
+    /// <summary>A labelled button prefab with the helper's colour states.</summary>
     public static GameObject Button()
     {
-        return Asset<ButtonHelper>(h => {
-            h.normalState = h.inactiveState = h.pressedState = ScriptableObject.CreateInstance<ButtonState>();
-            h.rootTransform = (RectTransform)h.transform;
-            h.gameObject.AddComponent<UnityEngine.UI.Button>();
-            new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(h.transform, false);
-        }).gameObject;
+        return TestWorld.Button<ButtonHelper>(null, h => h.rootTransform = (RectTransform)h.transform).gameObject;
     }
 
     /// <summary>Another player, made as a new device's first login makes one.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Servers;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -41,7 +40,7 @@ public class RaceTests
             Assert.True(CloudPlayerPrefs.Instance.GetFloat("stats_car_time_2.Datsun") > 0);
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("stats_car_wins_2.Datsun"));
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("rewardraceWon"));
-            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Player stored = TestWorld.Me(backend);
             Assert.True(EngineLoop.RunUntil(() => stored.Profile["timePlayed"] != null, 5));
             Races.AssertNoExceptions();
         }
@@ -116,8 +115,8 @@ public class RaceTests
     {
         using (Races.World())
         {
-            var menu = RaceMenus.Build(m => m.trackSelect = RaceMenus.Part<TrackSelectController>(null, t => {
-                t.TrackSelectorPrefab = RaceMenus.Prefab<LevelButton>();
+            var menu = RaceMenus.Build(m => m.trackSelect = Prefab.Part<TrackSelectController>(null, t => {
+                t.TrackSelectorPrefab = Prefab.Asset<LevelButton>();
                 t.Selectors = new GameObject("Selectors", typeof(RectTransform)).transform;
                 t.Selectors.SetParent(t.transform, false);
             }).gameObject);
@@ -163,7 +162,7 @@ public class RaceTests
             Assert.Equal(5, (int)CloudPlayerPrefs.Instance.GetInt("career_track0_stars"));
             Assert.Equal(5, (int)CloudPlayerPrefs.Instance.GetInt("latest_track_stars"));
             Assert.True(TutorialSceneController.IsTutorialCompleted);
-            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Player stored = TestWorld.Me(backend);
             Assert.True(EngineLoop.RunUntil(() => stored.CareerStars.ContainsKey(0), 5));
             Assert.Equal(5, stored.CareerStars[0]);
             // The beginner league's rank change for first place (shared RankSystem.fixedranks).
@@ -181,7 +180,7 @@ public class RaceTests
         using (var backend = Races.World())
         {
             var track = LevelManager.Instance.careerCup.tracks[0];
-            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Player stored = TestWorld.Me(backend);
             CareerMenuController.CompleteTrack(track, 4, 0);  // fourth: no stars, nothing to report
             Assert.Equal(0, CareerMenuController.GetTrackStars(0));
             Assert.False(TutorialSceneController.IsTutorialCompleted);
@@ -242,7 +241,7 @@ public class RaceTests
         {
             var daily = DailyChallengeHelper.Instance;
             Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5));
-            var menu = RaceMenus.Build(m => m.dailyChallenge = RaceMenus.Part<DailyChallengeMenuController>(null).gameObject);
+            var menu = RaceMenus.Build(m => m.dailyChallenge = Prefab.Part<DailyChallengeMenuController>(null).gameObject);
             RaceMenus.Open(menu, MenuState.DAILY_CHALLENGE);
             menu.dailyChallenge.GetComponent<DailyChallengeMenuController>().StartRaceButton();
             Races.Enter(daily.LevelName);
@@ -253,7 +252,7 @@ public class RaceTests
             Assert.Single(GameManager.Instance.Cars);
             Races.Drive(player, daily.Laps, daily.TargetTime / daily.Laps - 10f);
 
-            Player stored = backend.State.Players[Backend.Instance.myDevice];
+            Player stored = TestWorld.Me(backend);
             Assert.True(EngineLoop.RunUntil(() => stored.DailyDone == daily.ID, 5));
             Assert.Contains(stored.Chests, c => c.Source == "dailychallenge");
             // The results continue to the menu by themselves.
@@ -275,7 +274,7 @@ public class RaceTests
             Assert.True(GameManager.Instance.PlayerCar.lapCheck.TotalTime >= daily.TargetTime);
             Assert.False(MyPlayer.Me.IsFinished);
             Assert.True(Races.Until(() => Races.Intro().titleText.text == "DAILY_CHALLENGE_FAILED", 3f));
-            Assert.Equal(0, backend.State.Players[Backend.Instance.myDevice].DailyDone);
+            Assert.Equal(0, TestWorld.Me(backend).DailyDone);
             Races.AssertNoExceptions();
         }
     }
@@ -300,8 +299,8 @@ public class RaceTests
     static MenuStateController CareerMenus()
     {
         return RaceMenus.Build(m => {
-            m.careerMenu = RaceMenus.Part<CareerMenuController>(null, c => c.levelPrefab = RaceMenus.Prefab<CareerButton>()).gameObject;
-            m.careerPage = RaceMenus.Part<CareerPageMenuController>(null, p => {
+            m.careerMenu = Prefab.Part<CareerMenuController>(null, c => c.levelPrefab = Prefab.Asset<CareerButton>()).gameObject;
+            m.careerPage = Prefab.Part<CareerPageMenuController>(null, p => {
                 for (int i = 0; i < 3; i++) p.ghostTimes.Add(new GameObject("Crown" + i).AddComponent<TMPro.TextMeshProUGUI>());
             }).gameObject;
         });
@@ -406,36 +405,12 @@ static class Races
     }
 }
 
-/// <summary>
-/// What the main menu scene holds for these jobs: MenuStateController with the screens a test gives (a plain screen
-/// for each other menu), each screen's references wired as its prefab holds them.
-/// </summary>
+/// <summary>The main menu scene for these jobs (MainMenuScene with the screens a test gives), and taps through its menus.</summary>
 static class RaceMenus
 {
-    static readonly string[] NotMenus = { "loading", "topBar", "topBarWindow", "bottomBar", "BG", "garageRender" };
-
     public static MenuStateController Build(Action<MenuStateController> screens)
     {
-        // A fresh start of the game: the menu graph is built again from the main menu.
-        MenuStateController.init = false;
-        MenuStateController.rootTabs.Clear();
-        MenuStateController.garageMenus.Clear();
-        if (SkinAtlasRenderer.Instance == null)
-            Part<SkinAtlasRenderer>(null, a => {
-                a.gameObject.AddComponent<Camera>();
-                a.combinedMaterial = a.combinedMaterialInGame = a.ghostMaterial = new Material(Shader.Find("Unlit/Texture"));
-            }).gameObject.SetActive(true);
-        var menu = Part<MenuStateController>(null, screens, 0);
-        foreach (var field in typeof(MenuStateController).GetFields().Where(f => f.FieldType == typeof(GameObject) && !NotMenus.Contains(f.Name)))
-        {
-            var go = (GameObject)field.GetValue(menu);
-            var screen = go.GetComponent<BaseMenuController>() ?? go.AddComponent<BaseMenuController>();
-            screen.menuTitle = screen.menuTitle ?? "";  // a serialized string is never null
-            go.transform.SetParent(menu.transform, false);
-            go.SetActive(false);
-        }
-        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(menu.topBarWindow.transform, false);
-        menu.gameObject.SetActive(true);
+        var menu = MainMenuScene.Build(screens);
         EngineLoop.Frame();
         return menu;
     }
@@ -449,37 +424,5 @@ static class RaceMenus
             EngineLoop.RunFrames(40);
             Assert.Equal(state, menu.GetMenuState());
         }
-    }
-
-    /// <summary>A game component on a new (inactive) object, inspector values set, then its references and theirs wired.</summary>
-    public static T Part<T>(Transform parent, Action<T> inspector = null, int depth = 2) where T : Component
-    {
-        var go = new GameObject(typeof(T).Name, typeof(RectTransform));
-        go.SetActive(false);
-        if (parent != null) go.transform.SetParent(parent, false);
-        T component = go.AddComponent<T>();
-        if (inspector != null) inspector(component);
-        Wire(component, depth);
-        return component;
-    }
-
-    /// <summary>A prefab: a wired component on an object that never runs itself (its copies do).</summary>
-    public static GameObject Prefab<T>() where T : Component
-    {
-        var holder = new GameObject("Prefab");
-        holder.SetActive(false);
-        var part = Part<T>(holder.transform);
-        part.gameObject.SetActive(true);
-        return part.gameObject;
-    }
-
-    static void Wire(Component component, int depth)
-    {
-        var fields = component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        var before = fields.Select(f => f.GetValue(component)).ToArray();
-        global::Prefab.Wire(component);
-        for (int i = 0; i < fields.Length && depth > 0; i++)
-            if (before[i] == null && fields[i].GetValue(component) is Component made && made.GetType().Assembly == typeof(Backend).Assembly)
-                Wire(made, depth - 1);
     }
 }

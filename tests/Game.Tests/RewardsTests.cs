@@ -14,7 +14,7 @@ public class RewardsTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = TestWorld.Me(backend);
             var chest = StartRewards(player, new Chest { Source = "matchmaking", Placement = 0 });
             var unlock = chest.upgradeRoot.GetComponent<ChestUnlockController>();
             Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 5));
@@ -44,7 +44,7 @@ public class RewardsTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = TestWorld.Me(backend);
             player.Keys = new Interval(0, 3, 4 * 3600, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             CloudPlayerPrefs.Instance.SetInt("chestVideoCount", 1); // one video left, none coming back soon
             CloudPlayerPrefs.Instance.SetInt("lastVideoTimeStamp", Utils.TimestampInt());
@@ -79,7 +79,7 @@ public class RewardsTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = TestWorld.Me(backend);
             var chest = StartRewards(player, new Chest { Source = "bonus", Placement = 2 }, new Chest { Source = "career_sack", Placement = 0 },
                 new Chest { Source = "matchmaking", Placement = 2 });
             var unlock = chest.upgradeRoot.GetComponent<ChestUnlockController>();
@@ -105,7 +105,7 @@ public class RewardsTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = TestWorld.Me(backend);
             player.Xp = player.LastGivenXp = 150; // a race gave 150 XP: level 2
             player.GainedLevel = true;
             var chest = StartRewards(player, new Chest { Source = "levelUp", Placement = 1 }, new Chest { Source = "leagueUp", Placement = 0 });
@@ -138,9 +138,9 @@ public class RewardsTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = TestWorld.Me(backend);
             var chest = Menus.Build().rewardsController.chestController;
-            var tester = Menus.Part<ChestTester>(null);
+            var tester = Prefab.Part<ChestTester>(null);
             tester.placementSlider.maxValue = 3;
             tester.placementSlider.value = 2;
             tester.SliderValueChanged(tester.placementSlider.value);
@@ -162,9 +162,9 @@ public class RewardsTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
-            Player player = Menus.Me(backend);
+            Player player = TestWorld.Me(backend);
             backend.Gift(Backend.Instance.myDevice, "diamonds", 50, "");
-            Menus.Refresh(); // an economy update: PopupController.CheckMessages
+            TestWorld.Refresh(); // an economy update: PopupController.CheckMessages
             var popup = PopupController.Instance;
             Assert.True(popup.currencyRoot.activeSelf);
             Assert.Equal(string.Format(I2.Loc.ScriptLocalization.Get("RECEIVED_DIAMONDS"), "50"), popup.currencyRoot.GetComponent<CurrencyPopupHelper>().titleText.text);
@@ -175,12 +175,12 @@ public class RewardsTests
 
             // The same message delivered again (as if the clear had not reached the backend) is not shown again.
             player.Messages.Add(new Message { Id = 1, Type = "diamonds", Amount = 50, Source = "admin", Text = "" });
-            Menus.Refresh();
+            TestWorld.Refresh();
             Assert.False(popup.enabled);
             Assert.True(EngineLoop.RunUntil(() => player.Messages.Count == 0, 5));
 
             backend.Gift(Backend.Instance.myDevice, "text", 0, "Welcome back!");
-            Menus.Refresh();
+            TestWorld.Refresh();
             Assert.True(popup.plainTextRoot.activeSelf);
             Assert.Equal("Welcome back!", popup.plainMessage.text);
         }
@@ -194,12 +194,12 @@ public class RewardsTests
             backend.AddNews("1.1", "Snow peak is open");
             backend.AddNews("1.2", "The buggy is here");
             var menu = Menus.Build();
-            var news = Menus.Part<NewsHelper>(null);
+            var news = Prefab.Part<NewsHelper>(null);
             news.gameObject.SetActive(true); // fetches in Awake
             Assert.True(EngineLoop.RunUntil(() => news.FetchCompleted, 5));
             Assert.True(news.HasNewMessages());
 
-            Menus.Part<ProfileMenuController>(null).OnMessagesButton();
+            Prefab.Part<ProfileMenuController>(null).OnMessagesButton();
             EngineLoop.RunFrames(30);
             var rows = menu.messageView.GetComponent<MessageMenuController>().messageRoot.GetComponentsInChildren<MessageItemController>();
             Assert.Equal(new[] { "1.2", "1.1" }, rows.Select(r => r.header.text));
@@ -246,7 +246,7 @@ public class RewardsTests
     static ChestOpenController StartRewards(Player player, params Chest[] chests)
     {
         player.Chests.AddRange(chests);
-        Menus.Refresh();
+        TestWorld.Refresh();
         return Menus.Build(raceFrom: MenuState.MULTI).rewardsController.chestController;
     }
 

@@ -21,7 +21,7 @@ public class StartTests
         using (var backend = TestWorld.StartLoggedIn())
         {
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "splash", 5));
-            Player player = backend.State.Players[Backend.Instance.myDevice];
+            Player player = TestWorld.Me(backend);
             Assert.Equal(player.Id.ToString(), PlayerPrefs.GetString("backend_password", ""));
             Assert.Equal(player.Coins, EconomyHelper.LatestResponse.GetInt("coins"));
             Assert.Equal(-30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));

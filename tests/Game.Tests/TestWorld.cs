@@ -21,6 +21,7 @@ public static class TestWorld
         foreach (var field in new[] { (typeof(EconomyHelper), "CachedResponse"), (typeof(MyPlayer), "_me"), (typeof(Profile), "cachedProfile"), (typeof(GameManager), "_GlobalSettings"), (typeof(ClanHelper), "cachedResponse") })
             field.Item1.GetField(field.Item2, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         GameRoom.CurrentRoom = null;
+        PopupController.ForceKeepOpen = false; // LoginCheck's blocking popup (an old version) holds it for the process
         ((System.Collections.IDictionary)typeof(HighscoreHelper).GetField("HighscoreCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         foreach (var cache in new[] { (typeof(ClanHelper), "requestCache"), (typeof(Profile), "ProfilePictureCache") })
             ((System.Collections.IDictionary)cache.Item1.GetField(cache.Item2, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
@@ -39,9 +40,22 @@ public static class TestWorld
         Reset();
         InitScene.Build(backend.Url);
         Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && backend.State.Players.ContainsKey(Backend.Instance.myDevice)
-            && backend.State.Players[Backend.Instance.myDevice].Profile.ContainsKey("facebook"), 20), "the game did not log in");
+            && Me(backend).Profile.ContainsKey("facebook"), 20), "the game did not log in");
         return backend;
     }
+
+    /// <summary>The player as the backend stand-in holds it.</summary>
+    public static Player Me(BackendServer backend) { return backend.State.Players[Backend.Instance.myDevice]; }
+
+    /// <summary>The player read again from the backend, as the game does after a change it did not make.</summary>
+    public static void Refresh()
+    {
+        bool done = false;
+        Backend.Instance.Refresh(r => done = true);
+        Until(() => done);
+    }
+
+    public static void Until(Func<bool> condition, float seconds = 5) { Assert.True(EngineLoop.RunUntil(condition, seconds)); }
 
     /// <summary>A screen's component, with the references its prefab would hold wired, made active.</summary>
     public static T Screen<T>(Action<T> inspector = null) where T : Component
@@ -53,5 +67,19 @@ public static class TestWorld
         if (inspector != null) inspector(component);
         go.SetActive(true);
         return component;
+    }
+
+    /// <summary>A button with its look (ButtonHelper or a kind of it) and its label, under parent; without one, a prefab.</summary>
+    public static T Button<T>(Transform parent, Action<T> inspector = null) where T : ButtonHelper
+    {
+        Action<T> button = b => {
+            b.gameObject.AddComponent<UnityEngine.UI.Button>();
+            b.normalState = ScriptableObject.CreateInstance<ButtonState>();
+            b.pressedState = ScriptableObject.CreateInstance<ButtonState>();
+            b.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
+            Prefab.Text(b.transform);
+            if (inspector != null) inspector(b);
+        };
+        return parent != null ? Prefab.Part(parent, button) : Prefab.Asset(button).GetComponent<T>();
     }
 }

@@ -147,23 +147,19 @@ public class TimeTrialTests
     /// <summary>The leaderboard screen with its row prefab, car/all-cars tabs and filter drop-down, opened.</summary>
     static LeaderboardController Leaderboard()
     {
-        var board = RaceMenus.Part<LeaderboardController>(null, b => {
+        var board = Prefab.Part<LeaderboardController>(null, b => {
             b.menuTitle = "";
-            b.itemPrefab = RaceMenus.Prefab<LeaderboardItem>();
-            b.dropDownFilter = RaceMenus.Part<MyDropDown>(b.transform, d => d.dropDownItemPrefab = RaceMenus.Prefab<DropDownMenuItem>());
+            b.itemPrefab = Prefab.Asset<LeaderboardItem>();
+            b.dropDownFilter = Prefab.Part<MyDropDown>(b.transform, d => d.dropDownItemPrefab = Prefab.Asset<DropDownMenuItem>());
             b.topBar = new GameObject("Tabs", typeof(RectTransform)).transform;
             b.topBar.SetParent(b.transform, false);
             for (int i = 0; i < 2; i++)
-            {
-                var tab = RaceMenus.Part<ButtonHelper>(b.topBar, h => {
+                Prefab.Part<ButtonHelper>(b.topBar, h => {
                     h.normalState = h.pressedState = h.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
                     h.gameObject.AddComponent<Button>();
                     h.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
                 });
-                tab.gameObject.SetActive(true);
-            }
         });
-        board.dropDownFilter.gameObject.SetActive(true);
         board.gameObject.SetActive(true);
         return board;
     }
@@ -210,14 +206,12 @@ static class Ghosts
     /// <summary>The server places the player in a country; the game reads it at its next login refresh.</summary>
     public static Player InCountry(BackendServer backend, string country)
     {
-        Player me = backend.State.Players[Backend.Instance.myDevice];
+        Player me = TestWorld.Me(backend);
         // Again while a profile upload of the login chain, still on its way, puts back the old one.
         for (int i = 0; i < 10 && Profile.GetProfile().root.GetString("country", "") != country; i++)
         {
             me.Country = country;
-            bool done = false;
-            Backend.Instance.Refresh(r => done = true);
-            Assert.True(EngineLoop.RunUntil(() => done, 5));
+            TestWorld.Refresh();
         }
         Assert.Equal(country, Profile.GetProfile().root.GetString("country", ""));
         return me;
