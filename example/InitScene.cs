@@ -119,6 +119,15 @@ public static class InitScene
         Prefab.Wire(preview);
     }
 
+    /// <summary>The backend stand-in on 127.0.0.1, answering, with the shared config published.</summary>
+    public static Servers.BackendServer StartBackend(int port = 0, string dataFile = null)
+    {
+        var backend = new Servers.BackendServer(port, dataFile);
+        PublishSharedConfig(backend);
+        backend.Start();
+        return backend;
+    }
+
     /// <summary>
     /// The shared config that the game's makers publish to the backend (/save/shared): the one the game ships
     /// in Resources, as the backend stores it (LZF-compressed).

@@ -43,7 +43,7 @@ public static class MainMenuScene
             go.transform.SetParent(menu.transform, false);
             go.SetActive(false);
         }
-        new GameObject("Title").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(menu.topBarWindow.transform, false);
+        Prefab.Text(menu.topBarWindow.transform);
         menu.gameObject.SetActive(true);
         return menu;
     }

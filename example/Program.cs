@@ -17,18 +17,16 @@ public static class Program
         Directory.CreateDirectory(dataPath);
         if (args.Length > 3 && args[2] == "testclient")
             return SecondPlayer.Run(dataPath, seconds, args[3], args.Length > 4 ? args[4] : null, args.Length > 5 ? args[5] : "");
-        using (var backend = new Servers.BackendServer(0, Path.Combine(dataPath, "backend.json")))
+        using (var backend = InitScene.StartBackend(0, Path.Combine(dataPath, "backend.json")))
         using (var game = new Servers.GameServer(80))
         using (var chat = new Servers.ChatServer(9002))
         {
             EngineLoop.Reset(dataPath);
-            InitScene.PublishSharedConfig(backend);
-            backend.Start();
             game.Start();
             chat.Start();
             InitScene.Build(backend.Url);
             bool started = EngineLoop.RunUntil(() => Backend.HasLoggedIn && SceneManager.GetActiveScene().name == Singleton.splashScene
-                && CloudPlayerPrefs.Instance.GetVersion() >= 0 && AsyncSceneManager.Instance.ItemCount() == 0, seconds);
+                && AsyncSceneManager.Instance.ItemCount() == 0, seconds);
             // The rest of the login chain (profile upload, cloud loads, accounts) answers within the next frames.
             started = started && EngineLoop.RunUntil(() => AccountHelper.AccountsFetchSuccess, 10f);
             // The player leaves the app: the game writes its save file on pause.

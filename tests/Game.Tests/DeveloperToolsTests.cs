@@ -340,7 +340,7 @@ public class DeveloperToolsTests
     {
         var singleton = Inactive("Singleton");
         singleton.AddComponent<CloudPlayerPrefs>();
-        typeof(CloudPlayerPrefs).GetField("is_shared", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(singleton.AddComponent<CloudPlayerPrefs>(), true);
+        InitScene.SetField(singleton.AddComponent<CloudPlayerPrefs>(), "is_shared", true);
         var backend = singleton.AddComponent<Backend>();
         backend.ServerUrl = "http://127.0.0.1:9";
         backend.deviceType = deviceType;

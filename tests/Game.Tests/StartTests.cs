@@ -7,14 +7,6 @@ using Xunit;
 /// <summary>The start: from the init scene to a logged-in player, and the login's error paths.</summary>
 public class StartTests
 {
-    static BackendServer StartBackend()
-    {
-        var backend = new BackendServer();
-        InitScene.PublishSharedConfig(backend);
-        backend.Start();
-        return backend;
-    }
-
     [Fact]
     public void InitSceneLogsInLoadsTheSavesAndQueuesSplash()
     {
@@ -35,7 +27,7 @@ public class StartTests
     [Fact]
     public void AnOldVersionIsStoppedByLoginCheck()
     {
-        using (var backend = StartBackend())
+        using (var backend = InitScene.StartBackend())
         {
             backend.Catalog.MinVersion = "99.0";
             TestWorld.Reset();

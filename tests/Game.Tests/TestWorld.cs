@@ -34,9 +34,7 @@ public static class TestWorld
     /// </summary>
     public static BackendServer StartLoggedIn()
     {
-        var backend = new BackendServer();
-        InitScene.PublishSharedConfig(backend);
-        backend.Start();
+        var backend = InitScene.StartBackend();
         Reset();
         InitScene.Build(backend.Url);
         Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && backend.State.Players.ContainsKey(Backend.Instance.myDevice)

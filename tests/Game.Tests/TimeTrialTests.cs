@@ -53,10 +53,8 @@ public class TimeTrialTests
     {
         string state = Path.GetTempFileName();
         File.Delete(state);
-        var backend = new BackendServer(0, state);
+        var backend = InitScene.StartBackend(0, state);
         int port = new Uri(backend.Url).Port;
-        InitScene.PublishSharedConfig(backend);
-        backend.Start();
         string data = TestWorld.Reset();
         InitScene.Build(backend.Url);
         Assert.True(EngineLoop.RunUntil(() => AccountHelper.AccountsFetchSuccess, 20));
