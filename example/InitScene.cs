@@ -59,6 +59,8 @@ public static class InitScene
         singleton.AddComponent<VallaNex.ChatClient>();
         singleton.AddComponent<ChatController>();
         singleton.AddComponent<DailyChallengeHelper>();
+        singleton.AddComponent<NewsHelper>();
+        singleton.AddComponent<RegionSelector>();
         singleton.AddComponent<RewardManager>().Rewards.Add(new MyReward { name = "raceWon", googlePlayId = "achievement_first_win" });
 
         // The popups, kept across scenes.
@@ -138,7 +140,7 @@ public static class InitScene
             backend.State.SharedSave = CLZF2.Compress(System.IO.File.ReadAllBytes(System.IO.Path.Combine(EngineLoop.ResourcesPath, "SharedPlayerPrefs.bytes")));
     }
 
-    /// <summary>The car prefabs: name, required level, skins (the first one free).</summary>
+    /// <summary>The car prefabs (name, required level, skins, the first one free) and their garage models.</summary>
     static List<StoredCar> Cars()
     {
         var cars = new List<StoredCar>();
@@ -156,6 +158,12 @@ public static class InitScene
             car.carSkin.AddComponent<CarBaseSkin>();
             Object.DontDestroyOnLoad(car.carSkin);
             car.requiredLevel = int.Parse(p[1]);
+            var model = Resources.Load<GameObject>("Cars_garage/" + p[0] + "_garage"); // the garage's model of the car
+            model.SetActive(false);
+            var body = new GameObject("Body");
+            body.transform.SetParent(model.transform, false);
+            model.AddComponent<GarageCar>().carMesh = new GameObject("Mesh").transform;
+            model.GetComponent<GarageCar>().carMesh.SetParent(body.transform, false);
             foreach (string id in p[2].Split(','))
             {
                 var skin = ScriptableObject.CreateInstance<CarSkinDef>();

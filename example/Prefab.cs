@@ -59,6 +59,20 @@ public static class Prefab
         return Part(holder.transform, inspector, depth).gameObject;
     }
 
+    /// <summary>A button with its look (ButtonHelper or a kind of it) and its label, under parent; without one, a prefab.</summary>
+    public static T Button<T>(Transform parent, Action<T> inspector = null) where T : ButtonHelper
+    {
+        Action<T> button = b => {
+            b.gameObject.AddComponent<UnityEngine.UI.Button>();
+            b.normalState = ScriptableObject.CreateInstance<ButtonState>();
+            b.pressedState = ScriptableObject.CreateInstance<ButtonState>();
+            b.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
+            Text(b.transform);
+            if (inspector != null) inspector(b);
+        };
+        return parent != null ? Part(parent, button) : Asset(button).GetComponent<T>();
+    }
+
     public static TMPro.TextMeshProUGUI Text(Transform parent)
     {
         var text = new GameObject("Text").AddComponent<TMPro.TextMeshProUGUI>();

@@ -4,8 +4,9 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 /// <summary>
-/// Starts the server stand-ins on this machine and the game from its first scene, then runs frames until the
-/// player is logged in and the splash scene is loaded (the scenes themselves are not written, so they are empty).
+/// Starts the server stand-ins on this machine and the game from its first scene; each scene the game loads is built as
+/// it loads (Scenes). Runs frames until the splash screen shows its Play button (tapping it is the player's part) and
+/// prints what it reached.
 /// Usage: Example [data folder] [seconds to run]; with testclient the second player of the online jobs (SecondPlayer).
 /// </summary>
 public static class Program
@@ -24,15 +25,13 @@ public static class Program
             EngineLoop.Reset(dataPath);
             game.Start();
             chat.Start();
-            InitScene.Build(backend.Url);
-            bool started = EngineLoop.RunUntil(() => Backend.HasLoggedIn && SceneManager.GetActiveScene().name == Singleton.splashScene
-                && AsyncSceneManager.Instance.ItemCount() == 0, seconds);
-            // The rest of the login chain (profile upload, cloud loads, accounts) answers within the next frames.
-            started = started && EngineLoop.RunUntil(() => AccountHelper.AccountsFetchSuccess, 10f);
+            Scenes.Start(backend.Url);
+            bool started = EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0
+                && SplashMenuController.Instance.playButton.gameObject.activeInHierarchy, seconds);
             // The player leaves the app: the game writes its save file on pause.
             EngineLoop.ApplicationPause(true);
-            Debug.Log(started ? "Started: logged in as " + Backend.Instance.myDevice + ", economy " + EconomyHelper.LatestResponse
-                : "Not started within " + seconds + " s");
+            Debug.Log(started ? "Reached: the " + SceneManager.GetActiveScene().name + " screen with its Play button, " + Singleton.mainmenuScene + " loaded behind it; logged in as "
+                + Backend.Instance.myDevice + ", economy " + EconomyHelper.LatestResponse : "Not started within " + seconds + " s");
             return started ? 0 : 1;
         }
     }

@@ -3,10 +3,10 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// What a track scene holds for a race, made as the engine would load it once the game has loaded the track by name:
+/// What a track scene holds for a race, made as the engine loads the track by name:
 /// the race managers (GameManager, Race, RankSystem, ResultsHelper), the track (its spline, spawn grid, checkpoints,
 /// surfaces and the ground baked for the tires' raycasts), the race camera with its intro path,
-/// the race UI (HUD, intro, tutorial, results, pause menu) and the skin atlas. The car prefabs (CarManager.BaseCar
+/// the race UI (HUD, intro, tutorial, results with their Continue button, pause menu) and the skin atlas. The car prefabs (CarManager.BaseCar
 /// and the parts of each Resources "Cars/name" prefab) are made on first use; the cars themselves are spawned by
 /// GameManager. The track is a loop of 64 spline points, radius 100, with checkpoints at points 0 (the finish
 /// line), 16, 32 and 48.
@@ -124,6 +124,7 @@ public static class RaceScene
                 for (int i = 1; i <= 4; i++) p.trophies.Add(Child(p.gameObject, "Trophy" + i).transform);
             });
         });
+        ui.resultsScreen.ContinueButton.onClick.AddListener(ui.OnContinueButton);
         ui.resultsScreen.gameObject.SetActive(false);  // shown when the results are in
         var pause = UIPart<PauseMenu>(canvas);
         pause.gameObject.SetActive(false);

@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 /// Without a room it is the developer tool MultiplayerTestClient, a bot that queues for league races, races under AI
 /// and returns to the menu. With a room it taps that room in the custom race room list, answers the password prompt
 /// and gets ready once another player is in; kicked, it taps the room once more.
-/// It plays the engine's part: each scene's objects are made once the game has loaded it and, as no physics engine
+/// It plays the engine's part: each scene's objects are made as the game loads it (Scenes) and, as no physics engine
 /// moves the car, its car passes the next checkpoint every second of a race. Lines starting with ### tell the steps.
 /// </summary>
 public static class SecondPlayer
@@ -19,7 +19,7 @@ public static class SecondPlayer
     public static int Run(string dataPath, float seconds, string backendUrl, string room, string password)
     {
         EngineLoop.Reset(dataPath);
-        InitScene.Build(backendUrl);
+        Scenes.Start(backendUrl);
         if (room == null)
             new GameObject("MultiplayerTestClient").AddComponent<MultiplayerTestClient>();
         int tries = 0;
@@ -43,7 +43,9 @@ public static class SecondPlayer
                 built = scene;
                 sceneTime = 0f;
                 checkpoint = 0;
-                Build(scene);
+                Say("scene " + scene);
+                if (Race.Instance != null)
+                    Say("race " + GameManager.GlobalSettings.raceType + " laps " + GameManager.GlobalSettings.LapCount);
             }
             if (Race.Instance != null && Race.Instance.RaceState == Race.State.STARTED && GameManager.Instance.PlayerCar != null
                 && (raceTime += Time.deltaTime) >= 1f)
@@ -99,26 +101,6 @@ public static class SecondPlayer
             }
         }
         return 0;
-    }
-
-    /// <summary>What the scene holds, made when the game has loaded it: the splash screen, the main menu, a track.</summary>
-    static void Build(string scene)
-    {
-        Say("scene " + scene);
-        if (scene == Singleton.splashScene)
-        {
-            var splash = new GameObject("Splash");
-            splash.SetActive(false);
-            Prefab.Wire(splash.AddComponent<SplashMenuController>()).startFade.AddComponent<UnityEngine.UI.Image>();
-            splash.SetActive(true);
-        }
-        else if (scene == Singleton.mainmenuScene)
-            OnlineMenus.Build();
-        else if (LevelManager.Instance.levels.Any(l => l.SceneName == scene))
-        {
-            RaceScene.Build();
-            Say("race " + GameManager.GlobalSettings.raceType + " laps " + GameManager.GlobalSettings.LapCount);
-        }
     }
 
     static void Say(string line)

@@ -125,10 +125,16 @@ public class UI : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The results Continue button: back to the menu, which shows the rewards.
+	/// The results Continue button: back to the menu, which shows the rewards. The first race, started from the
+	/// splash, returns to the career as the menu opened from the splash does (MenuStateController's initMainMenu).
 	/// </summary>
 	public void OnContinueButton()
 	{
+		if (CloudPlayerPrefs.Instance.GetInt("firstRace", 0) > 0)
+		{
+			MenuStateController.MenuRoot = MenuStateController.career;
+			MenuStateController.initMainMenu = true;
+		}
 		FadeToBlack(Singleton.mainmenuScene);
 	}
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using static MenuWorld;
-using static Prefab;
 using static TestWorld;
 
 /// <summary>Clans, the clan lobby, top players (gaps/jobs.md 19, 22) and the clan admin panel TestCanvas.</summary>
@@ -43,7 +42,6 @@ public class ClanTests
         using (var w = new MenuWorld())
         {
             NewClan(w, "Alpha", "AL", 900);
-            Filter("darn");
             w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
             var clans = w.Menu.clanMenu.GetComponent<ClanMenuController>();
             clans.OnTabButton(0); // my clan
@@ -227,29 +225,6 @@ public class ClanTests
             Until(() => PanelRows(panel.itemTemplateRight).Contains("Ann: 0 (4)"));
             Assert.Equal(4, clan.Members.Single(m => m.Player == ann.Id).Permissions);
         }
-    }
-
-    /// <summary>The clan screens and top players of the main menu, and the chat the lobby uses.</summary>
-    public static void Screens(MenuStateController m)
-    {
-        m.clanMenu = Part<ClanMenuController>(m.transform, c => {
-            c.priceController = Part<PriceController>(c.transform, p => new GameObject("Price").AddComponent<TMPro.TextMeshProUGUI>().transform.SetParent(p.transform, false));
-            c.clanBrowseContent = Part<ClanBrowseController>(c.transform, b =>
-                b.scroll = Part<CustomScroll>(b.transform, s => s.ScrollItemPrefab = Asset<ClanBrowseItem>())).gameObject;
-            c.myClanContent = Part<ClanLobbyController>(c.transform).gameObject;
-        }).gameObject;
-        m.clanProfileMenu = Part<ClanProfileMenuController>(m.transform, c => c.clanMemberItemPrefab = Asset<ClanMemberItemController>()).gameObject;
-        m.clanRequests = Part<RequestMenuController>(m.transform, r => r.requestItemPrefab = Asset<RequestItemController>()).gameObject;
-        m.topPlayers = Part<TopPlayersController>(m.transform, t => {
-            t.itemPrefab = Asset<TopPlayerItem>();
-            t.filterDropDown = Part<MyDropDown>(t.transform, d => d.dropDownItemPrefab = Asset<DropDownMenuItem>());
-            t.topBar = new GameObject("Tabs").transform;
-            t.topBar.SetParent(t.transform, false);
-            for (int i = 0; i < 3; i++) UnityEngine.Object.Instantiate(Button(), t.topBar).AddComponent<TMPro.TextMeshProUGUI>(); // tab labels
-        }).gameObject;
-        var chat = new GameObject("Chat");
-        chat.AddComponent<VallaNex.ChatClient>();
-        chat.AddComponent<ChatController>();
     }
 
     /// <summary>A clan with one admin: this player, or a new one of that rank.</summary>

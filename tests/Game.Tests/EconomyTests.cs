@@ -5,7 +5,6 @@ using Servers;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using static Prefab;
 using static TestWorld;
 
 /// <summary>The garage, upgrades, paint, car unlocks and the shop (gaps/jobs.md 12-16), each from its screen's button.</summary>
@@ -213,7 +212,7 @@ public class EconomyTests
 
     static MenuStateController Garage()
     {
-        var menu = Menus.Build();
+        var menu = MainMenu();
         menu.OpenMenu(MenuState.GARAGE);
         EngineLoop.RunFrames(30);
         return menu;
@@ -221,8 +220,8 @@ public class EconomyTests
 
     static MenuStateController OpenShop()
     {
-        var menu = Menus.Build();
-        Part<MenuHeaderController>(menu.topBar.transform).OnHardCurrency();
+        var menu = MainMenu();
+        menu.topBar.GetComponent<MenuHeaderController>().OnHardCurrency();
         EngineLoop.RunFrames(30);
         Assert.Equal(MenuState.SHOP, menu.GetMenuState());
         return menu;
@@ -231,120 +230,5 @@ public class EconomyTests
     static InappItemHelper Item(MenuStateController menu, string id)
     {
         return menu.shop.GetComponentsInChildren<InappItemHelper>().Single(i => i.itemId == id);
-    }
-}
-
-/// <summary>
-/// What the main menu scene holds for the economy and reward screens: MenuStateController with its menus (garage,
-/// upgrades, paint, shop, messages, those a test adds, the rest plain), the rewards and chest screens, the garage car models, the skin atlas.
-/// </summary>
-static class Menus
-{
-    /// <summary>The menu scene loaded on a fresh start (its menu graph built again), or on coming back from a race started in a menu.</summary>
-    public static MenuStateController Build(Action<MenuStateController> screens = null, MenuState raceFrom = MenuState.MAINMENU)
-    {
-        var menu = MainMenuScene.Build(m => {
-            foreach (var car in CarManager.Instance.Cars)
-            {
-                var model = Resources.Load<GameObject>("Cars_garage/" + car.prefabName + "_garage");
-                model.SetActive(false);
-                var body = new GameObject("Body");
-                body.transform.SetParent(model.transform, false);
-                model.AddComponent<GarageCar>().carMesh = new GameObject("Mesh").transform;
-                model.GetComponent<GarageCar>().carMesh.SetParent(body.transform, false);
-            }
-            m.garage = Garage(m.transform);
-            m.rewardsController = Rewards(m.transform);
-            m.upgrade = Part<UpgradeMenuController>(m.transform, u => {
-                u.carSelector = m.garage.GetComponent<GarageController>().carSelector;
-                foreach (CarUpgradeManager.UpgradeType type in Enum.GetValues(typeof(CarUpgradeManager.UpgradeType)))
-                    u.upgradeItems.Add(Part<UpgradeItemController>(u.transform, i => {
-                        i.upgradeType = type;
-                        i.normalButton = Button<ButtonHelper>(i.transform).gameObject;
-                        i.priceController = Part<PriceController>(i.transform, price => Text(price.transform));
-                    }));
-            }).gameObject;
-            m.paint = Part<CarPaintController>(m.transform, paint => {
-                paint.carSelector = m.garage.GetComponent<GarageController>().carSelector;
-                paint.PaintItemPrefab = Button<ButtonHelper>(null, b => Prefab.Wire(b.gameObject.AddComponent<SkinItemController>())).gameObject;
-                paint.selectionButton = Button<ButtonHelper>(paint.transform, b => Prefab.Wire(b.gameObject.AddComponent<SelectionButton>())).GetComponent<SelectionButton>();
-            }).gameObject;
-            m.messageView = Part<MessageMenuController>(m.transform, v => v.messageItemPrefab = Asset<MessageItemController>()).gameObject;
-            m.shop = Part<ShopMenuController>(m.transform, shop => {
-                foreach (string item in new[] { "coinConversion:SOFT", "keyConversion:KEY", "keyConversionTimed:KEY", "diamonds1:REAL", "bundlepack1:REAL" })
-                    Button<ButtonHelper>(shop.transform, b => {
-                        var helper = Prefab.Wire(b.gameObject.AddComponent<InappItemHelper>());
-                        helper.itemId = item.Split(':')[0];
-                        helper.isRealMoney = item.EndsWith("REAL");
-                        helper.receiveCurrency = helper.isRealMoney ? CurrencyManager.CurrencyType.HARD
-                            : (CurrencyManager.CurrencyType)Enum.Parse(typeof(CurrencyManager.CurrencyType), item.Split(':')[1]);
-                    });
-            }).gameObject;
-            if (screens != null) screens(m);
-        }, 3);
-        if (raceFrom != MenuState.MAINMENU) MenuStateController.MenuRoot = MenuStateController.MenuRoot.nodes.First(n => n.state == raceFrom);
-        EngineLoop.Frame();
-        return menu;
-    }
-
-    static GameObject Garage(Transform parent)
-    {
-        return Part<GarageController>(parent, g => {
-            var unlock = Part<CarUnlockMenuController>(g.transform, u => {
-                u.garage = g;
-                foreach (CarManager.CarPart part in Enum.GetValues(typeof(CarManager.CarPart)))
-                    u.partButtons.Add(Button<UnlockButtonHelper>(u.transform, b => {
-                        b.partType = part;
-                        b.currencyType = CurrencyManager.CurrencyType.HARD;
-                        b.priceTag = new GameObject("Price");
-                        Text(b.priceTag.transform);
-                    }));
-            });
-            g.unlockRoot = unlock.gameObject;
-            g.carSelector = Part<CarSelectorSwap>(g.transform, s => s.carUnlock = unlock);
-        }).gameObject;
-    }
-
-    /// <summary>The after-race rewards: the chest screen (chest models, unlock panel, item display) and the level and league panels.</summary>
-    static RaceRewardsController Rewards(Transform parent)
-    {
-        var rewards = Part<RaceRewardsController>(parent, r => {
-            r.chestController = Part<ChestOpenController>(r.transform, c => {
-                c.trophyRender = Part<Button>(c.transform).gameObject;
-                c.trophyRender.AddComponent<CanvasGroup>();
-                c.upgradeRoot = Panel<ChestUnlockController>(c.transform).gameObject;
-                c.chestController = Part<ChestController>(c.transform, chests => {
-                    foreach (ChestType type in Enum.GetValues(typeof(ChestType)))
-                        chests.chests.Add(new ChestController.Reward { type = type, root = Part<Animator>(chests.transform).gameObject, openAnimationClip = "Open" });
-                });
-                c.itemDisplay = Part<ChestItemDisplayController>(c.transform, d => d.partRoot = Part<CarPreviewController>(d.transform, p => {
-                    p.gameObject.AddComponent<Camera>(); // a 3D car preview, rendered by its own camera
-                    p.gameObject.AddComponent<RawImage>();
-                    p.gameObject.AddComponent<RenderImageRaw>();
-                }).gameObject);
-            });
-            var xp = new GameObject("experienceGain", typeof(RectTransform)).AddComponent<ProfileData>(); // the player's XP bar
-            xp.gameObject.SetActive(false);
-            xp.transform.SetParent(r.transform, false);
-            xp.XpAdd = Text(xp.transform);
-            xp.XpBar = new GameObject("XpBar", typeof(RectTransform)).AddComponent<Image>();
-            xp.XpBar.transform.SetParent(xp.transform, false);
-            r.experienceGain = xp.gameObject;
-            r.levelRoot = Panel<CanvasGroup>(r.transform).gameObject;
-            r.leagueRoot = Panel<CanvasGroup>(r.transform).gameObject;
-            r.leagueProgressRoot = Part<LeagueProgressController>(r.transform).gameObject;
-            r.leagueProgressRoot.AddComponent<CanvasGroup>();
-            r.leagueProgressRoot.SetActive(false);
-        });
-        rewards.chestController.gameObject.SetActive(false);
-        return rewards;
-    }
-
-    /// <summary>A panel that fades in and out (ContentAnimation over a CanvasGroup).</summary>
-    static T Panel<T>(Transform parent) where T : Component
-    {
-        var panel = Part<T>(parent, p => { if (!(p is CanvasGroup)) p.gameObject.AddComponent<CanvasGroup>(); p.gameObject.AddComponent<ContentAnimation>(); });
-        panel.gameObject.SetActive(false);
-        return panel;
     }
 }

@@ -15,11 +15,10 @@ public class NetworkRulesTests
     [Fact]
     public void ACarRecordIsItsIdSeventeenCarBytesAndTheTimeTheMastersBotsFollowFromTheEndAndItReadsBackIntoAnotherCar()
     {
-        using (new OnlineWorld(servers: false))
+        using (var w = new OnlineWorld(servers: false))
         {
-            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.SingleRace(w.Menu);
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Jungle_speedway", 5));
-            RaceScene.Build();
             EngineLoop.RunFrames(2);
             var me = GameManager.Instance.PlayerCar;
             var bots = GameManager.Instance.Cars.Where(c => c.IsBot()).ToList();
@@ -60,8 +59,13 @@ public class NetworkRulesTests
     {
         using (new OnlineWorld())
         {
+            // The network library's name for the control socket: the one the server's time arrives on.
+            controlLoop = null;
+            Action<string, byte[], long> received = (loop, data, at) => { if (data.Length == 10 && BitConverter.ToInt16(data, 0) == 5) controlLoop = loop; };
+            ReceiveSocketData.OnReceivedData += received;
             MultiplayerHelper.JoinRoom("us", "4242");
-            Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom, 10), "not in the room");
+            Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && controlLoop != null, 10), "not in the room");
+            ReceiveSocketData.OnReceivedData -= received;
             EngineLoop.RunFrames(5);
             Assert.True(MyPlayer.Me.IsMaster);
 
@@ -153,11 +157,13 @@ public class NetworkRulesTests
         Assert.True(Vector3.Distance(expected, actual) <= tolerance, "expected " + expected + ", got " + actual);
     }
 
+    static string controlLoop;
+
     /// <summary>A frame of the given type from the game server's control socket, as the network library hands it on.</summary>
     static void Control(short type, byte[] payload)
     {
         var frame = new ReceiveSocketData();
-        frame.SetOriginData("WS_Skidstorm_OutSide", BitConverter.GetBytes(type).Concat(payload).ToArray(), 0);
+        frame.SetOriginData(controlLoop, BitConverter.GetBytes(type).Concat(payload).ToArray(), 0);
         frame.Execute();
     }
 
@@ -170,7 +176,6 @@ public class NetworkRulesTests
         GameRoom.CurrentRoom.MasterClient = MyPlayer.Me;
         GameManager.Multiplayer(GameManager.RaceType.RACINGLEAGUE, "Jungle_speedway");
         Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Jungle_speedway", 5));
-        RaceScene.Build();
         EngineLoop.RunFrames(30);
         SceneManager.LoadScene(Singleton.mainmenuScene);
         EngineLoop.Frame();

@@ -179,14 +179,13 @@ public class OnlineTests
     }
 
     [Fact]
-    public void ChatMessageSentFromTheChatViewComesBackThroughTheProfanityFilterAndTheRoomTellsWhoIsOnline()
+    public void ChatMessageSentFromTheLobbyChatComesBackThroughTheProfanityFilterAndTheRoomTellsWhoIsOnline()
     {
-        using (var w = new OnlineWorld(bannedWords: "heck/darn"))
+        using (var w = new OnlineWorld())
         {
-            var chat = TestWorld.Screen<MenuChatController>(c => c.channelID = "lobby42");
-            chat.chatText.transform.SetParent(chat.contentRoot, false);
-            // The lobby asks for its channel every frame.
-            Assert.True(EngineLoop.RunUntil(() => { ChatController.Instance.ConnectIfNeeded("lobby42"); return ChatController.Instance.CanChatInChannel("lobby42"); }, 15), "the chat did not connect");
+            var chat = w.CreateRoom("").chatController;  // the lobby's chat: its channel is the room
+            string room = GameRoom.CurrentRoom.ID;
+            Assert.True(EngineLoop.RunUntil(() => ChatController.Instance.CanChatInChannel(room), 15), "the chat did not connect");
             EngineLoop.RunFrames(15);
             Assert.True(chat.inputRoot.activeSelf);
             Assert.False(chat.connectingRoot.activeSelf);
@@ -195,9 +194,9 @@ public class OnlineTests
             Assert.Equal("", chat.chatInput.text);
             Assert.True(EngineLoop.RunUntil(() => chat.chatText.gameObject.activeSelf, 10), "the message did not come back");
             Assert.Contains(">Player: </color>", chat.chatText.text);
-            Assert.EndsWith(">What the ****</color>", chat.chatText.text);
-            Assert.True(VallaNex.ChatClient.Instance.IsPlayerOnline("lobby42", global::Backend.Instance.myDevice));
-            Assert.Equal(1, VallaNex.ChatClient.Instance.GetClients("lobby42").Count);
+            Assert.EndsWith(">What the ****</color>", chat.chatText.text);  // the word list shipped with the game
+            Assert.True(VallaNex.ChatClient.Instance.IsPlayerOnline(room, global::Backend.Instance.myDevice));
+            Assert.Equal(1, VallaNex.ChatClient.Instance.GetClients(room).Count);
         }
     }
 
@@ -231,8 +230,7 @@ public class OnlineTests
 
 /// <summary>
 /// The online world: the game server and chat stand-ins on their ports (unless servers is false), the backend, a
-/// logged-in player, and the main menu scene with the online screens (OnlineMenus), its menu graph built anew as on a
-/// fresh install. Disposing leaves any room and stops the servers.
+/// logged-in player past the splash screen in the main menu. Disposing leaves any room and stops the servers.
 /// </summary>
 sealed class OnlineWorld : IDisposable
 {
@@ -242,7 +240,7 @@ sealed class OnlineWorld : IDisposable
     public readonly Player Me;
     public readonly MenuStateController Menu;
 
-    public OnlineWorld(string bannedWords = "", bool servers = true)
+    public OnlineWorld(bool servers = true)
     {
         try
         {
@@ -253,8 +251,7 @@ sealed class OnlineWorld : IDisposable
             }
             Backend = TestWorld.StartLoggedIn();
             Me = TestWorld.Me(Backend);
-            Menu = OnlineMenus.Build(bannedWords, fresh: true);
-            EngineLoop.RunFrames(2);
+            Menu = TestWorld.MainMenu();
         }
         catch
         {
@@ -305,11 +302,10 @@ sealed class OnlineWorld : IDisposable
         return Shown<MatchMakingController>(Menu.matchmaking);
     }
 
-    /// <summary>The game has loaded a track: its objects are made, the intro flies, the countdown runs on the server's clock.</summary>
+    /// <summary>The game has loaded a track (its objects made as it loads): the intro flies, the countdown runs on the server's clock.</summary>
     public static void EnterRace(float seconds)
     {
         Assert.True(EngineLoop.RunUntil(() => LevelManager.Instance.levels.Any(l => l.SceneName == SceneManager.GetActiveScene().name), seconds), "no race loaded");
-        RaceScene.Build();
         Assert.True(EngineLoop.RunUntil(() => Race.Instance.RaceState == Race.State.STARTED, 30), "the race did not start");
     }
 

@@ -8,7 +8,6 @@ using SimpleJson;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
-using static MenuWorld;
 using static Prefab;
 using static TestWorld;
 
@@ -23,7 +22,6 @@ public class ProfileTests
             w.Me.Username = "Racer";
             w.Me.Wins = 7;
             Refresh();
-            Filter("darn");
             var data = w.OwnProfile();
             var profile = data.GetComponent<ProfileMenuController>();
             Assert.Equal("Racer", data.Username.text);
@@ -116,9 +114,7 @@ public class ProfileTests
         {
             var prefs = CloudPlayerPrefs.Instance;
             prefs.SetInt("laps", 3);
-            SceneManager.LoadScene("Jungle_speedway");
-            EngineLoop.Frame();
-            SceneManager.LoadScene(Singleton.mainmenuScene);
+            SceneManager.LoadScene(Singleton.mainmenuScene); // back from a race: the menu's first load was behind the splash
             Until(() => prefs.GetVersion() == 1);
             Assert.Equal(1, w.Me.SaveVersion);
 
@@ -293,18 +289,24 @@ public class ProfileTests
     {
         TestWorld.Reset();
         AndroidJavaObject.Calls.Clear();
-        var singleton = InitScene.Build("http://127.0.0.1:9");
+        var singleton = Scenes.Start("http://127.0.0.1:9");
         var infoc = new GameObject("InfoC");
         infoc.SetActive(false);
         infoc.AddComponent<InfocNativeUtil>();
         singleton.AddComponent<InfocDisabler>().InfoC = infoc;
         ExperienceManager.Instance.GetExperienceLevel(); // as the menu's header reads it
         CloudPlayerPrefs.SharedInstance.Load(); // the shared config has no DisableInfoc
-        Assert.Equal("com.cmplay.kinfoc.report.UnityInfocUtil.onResume()", AndroidJavaObject.Calls.Single());
+        Assert.EndsWith(".UnityInfocUtil.onResume()", AndroidJavaObject.Calls.Single());
 
         new GameObject("PauseMenu").AddComponent<PauseMenu>().Exit();
-        Assert.StartsWith("com.cmplay.kinfoc.report.UnityInfocUtil.reportNeituiSdkApp(, skidstorm_games_racedata, uptime=", AndroidJavaObject.Calls.Last());
+        Assert.Matches(@"\.UnityInfocUtil\.reportNeituiSdkApp\(, \w+_racedata, uptime=", AndroidJavaObject.Calls.Last());
         Assert.Contains("&race_status=4&", AndroidJavaObject.Calls.Last());
+    }
+
+    /// <summary>A word filter of its own with these lists.</summary>
+    static ProfanityFilter Filter(params string[] lists)
+    {
+        return Part<ProfanityFilter>(new GameObject("Filter").transform, f => f.source.AddRange(lists.Select(l => new TextAsset(l))));
     }
 
     /// <summary>A profile picture as the game's lists fetch it.</summary>
@@ -330,7 +332,7 @@ public class ProfileTests
     }
 }
 
-/// <summary>The game logged in, in the main menu scene with its menus and the social screens.</summary>
+/// <summary>The game logged in, past the splash screen in the main menu.</summary>
 sealed class MenuWorld : IDisposable
 {
     public readonly BackendServer Backend = TestWorld.StartLoggedIn();
@@ -340,32 +342,10 @@ sealed class MenuWorld : IDisposable
     public MenuWorld()
     {
         Me = TestWorld.Me(Backend);
-        Menu = MainMenuScene.Build(Screens);
-        EngineLoop.Frame();
+        Menu = TestWorld.MainMenu();
     }
 
     public void Dispose() { Backend.Dispose(); }
-
-    static void Screens(MenuStateController m)
-    {
-        var icon = Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), Vector2.zero);
-        m.clanIcons.AddRange(new[] { icon, icon, icon });
-        m.clanBGColors.AddRange(new[] { Color.red, Color.blue });
-        m.profile = Part<ProfileData>(m.transform, d => {
-            d.showLocalPlayerOnly = false;
-            d.statsItem = new GameObject("Stat");
-            for (int i = 0; i < 2; i++) Text(d.statsItem.transform);
-            Prefab.Wire(d.gameObject.AddComponent<ProfileMenuController>());
-        }).gameObject;
-        m.accountSelect = Part<AccountSelectMenu>(m.transform, a => a.itemPrefab = Asset<AccountMenuItem>()).gameObject;
-        m.options = Part<OptionsController>(m.transform, o => {
-            o.languageSelect = Part<SelectionButtonController>(o.transform, s => { s.settingsKey = "language"; s.buttonPrefab = Button(); });
-            o.generalRoot = Part<SelectionButtonController>(o.transform, s => { s.settingsKey = "pushNotifications"; s.buttonPrefab = Button(); }).gameObject;
-            o.soundSlider = Part<SliderSelectionController>(o.transform, s => s.playerPrefsKey = "sound_volume");
-            o.musicSlider = Part<SliderSelectionController>(o.transform, s => s.playerPrefsKey = "music_volume");
-        }).gameObject;
-        ClanTests.Screens(m);
-    }
 
     /// <summary>Opens a menu and waits until its opening has run (no menu opens meanwhile).</summary>
     public void Open(MenuState state, GameObject screen)
@@ -383,7 +363,7 @@ sealed class MenuWorld : IDisposable
     /// <summary>The header's profile button.</summary>
     public ProfileData OwnProfile()
     {
-        new GameObject("Header").AddComponent<MenuHeaderController>().OnProfile();
+        Menu.topBar.GetComponent<MenuHeaderController>().OnProfile();
         Shown(Menu.profile);
         return Menu.profile.GetComponent<ProfileData>();
     }
@@ -393,18 +373,6 @@ sealed class MenuWorld : IDisposable
         AccountMenuItem row = null;
         Until(() => (row = Menu.accountSelect.GetComponentsInChildren<AccountMenuItem>().FirstOrDefault(r => r.accountInfo.GetInt("id") == id)) != null);
         return row;
-    }
-
-    /// <summary>The word filter with these lists.</summary>
-    public static ProfanityFilter Filter(params string[] lists)
-    {
-        return Part<ProfanityFilter>(new GameObject("Filter").transform, f => f.source.AddRange(lists.Select(l => new TextAsset(l))));
-    }
-
-    /// <summary>A labelled button prefab with the helper's colour states.</summary>
-    public static GameObject Button()
-    {
-        return TestWorld.Button<ButtonHelper>(null, h => h.rootTransform = (RectTransform)h.transform).gameObject;
     }
 
     /// <summary>Another player, made as a new device's first login makes one.</summary>

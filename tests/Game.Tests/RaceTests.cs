@@ -18,7 +18,7 @@ public class RaceTests
     {
         using (var backend = Races.World())
         {
-            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.SingleRace(TestWorld.MainMenu());
             Races.Enter("Jungle_speedway");
             var cars = GameManager.Instance.Cars;
             var player = GameManager.Instance.PlayerCar;
@@ -51,7 +51,7 @@ public class RaceTests
     {
         using (Races.World())
         {
-            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.SingleRace(TestWorld.MainMenu());
             Races.Enter("Jungle_speedway");
             var player = GameManager.Instance.PlayerCar;
             var lap = player.lapCheck;
@@ -87,7 +87,7 @@ public class RaceTests
     {
         using (Races.World())
         {
-            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.SingleRace(TestWorld.MainMenu());
             Races.Enter("Jungle_speedway");
             var player = GameManager.Instance.PlayerCar;
             Races.Drive(player, 1, 5f);
@@ -115,11 +115,7 @@ public class RaceTests
     {
         using (Races.World())
         {
-            var menu = RaceMenus.Build(m => m.trackSelect = Prefab.Part<TrackSelectController>(null, t => {
-                t.TrackSelectorPrefab = Prefab.Asset<LevelButton>();
-                t.Selectors = new GameObject("Selectors", typeof(RectTransform)).transform;
-                t.Selectors.SetParent(t.transform, false);
-            }).gameObject);
+            var menu = TestWorld.MainMenu();
             RaceMenus.Open(menu, MenuState.SINGLE, MenuState.SINGLE_RACE, MenuState.TRACK_SELECT);
             var buttons = menu.trackSelect.GetComponent<TrackSelectController>().Selectors.GetComponentsInChildren<LevelButton>();
             Assert.Equal(4, buttons.Length);  // three tracks and the random pick
@@ -146,7 +142,7 @@ public class RaceTests
             var track = LevelManager.Instance.careerCup.tracks[0];
             foreach (float time in new[] { 50f, 90f, 70f }) track.crownGhosts.Add(Ghosts.Crown(track.trackName, time));
             CloudPlayerPrefs.Instance.SetInt("TUTORIAL_1", 1);  // the steering tutorial seen before
-            var page = FirstCareerTrack(CareerMenus());
+            var page = FirstCareerTrack(TestWorld.MainMenu());
             Assert.Equal(Utils.HumanTime(90f, true), page.ghostTimes[0].text);  // slowest crown first
 
             page.OnRaceButton();
@@ -198,15 +194,12 @@ public class RaceTests
     }
 
     [Fact]
-    public void TheFirstCareerRaceStopsForTheSteeringTutorialAndTheCareerPageThenHintsTheGarage()
+    public void ANewPlayersPlayStartsTheFirstCareerRaceWithTheSteeringTutorialWhichReturnsToTheCareerWithItsRewards()
     {
         using (Races.World())
         {
-            var menu = CareerMenus();
-            RaceMenus.Open(menu, MenuState.CAREER);
-            menu.careerMenu.GetComponent<CareerMenuController>().StartCareer();
+            TestWorld.Splash().OnPlayButton();  // a new player: straight into the first career track
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Jungle_speedway", 5));
-            RaceScene.Build();
             Races.Wait(6.5f);  // the intro, then the countdown starts with the tutorial
             Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("TUTORIAL_1"));
             Assert.Equal(0f, Time.timeScale);
@@ -225,9 +218,20 @@ public class RaceTests
 
             Races.Drive(GameManager.Instance.PlayerCar, 3, 20f);
             Races.Wait(8f);
-            UI.Instance.OnContinueButton();
+            UI.Instance.resultsScreen.ContinueButton.onClick.Invoke();
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 5));
-            FirstCareerTrack(CareerMenus());
+            // The career's chest for the stars, then the XP, then the career.
+            var menu = MenuStateController.Instance;
+            var chest = menu.rewardsController.chestController;
+            Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10), "no chest shown");
+            Assert.Equal("career_sack", chest.chestHelper.Chest.chestSource);
+            chest.OnCancelChest();
+            RewardsTests.TapThrough(chest);
+            Assert.True(EngineLoop.RunUntil(() => menu.GetMenuState() == MenuState.CAREER && menu.careerMenu.activeSelf, 20), "the career did not open");
+            Assert.True(menu.uiCamera.enabled);
+            Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("firstRace"));
+
+            FirstCareerTrack(menu);
             Races.Wait(0.5f);
             Assert.Equal("TUTORIAL_GARAGE", MenuTutorialController.currentID);
             Assert.True(MenuTutorialController.Instance.window.activeSelf);
@@ -241,7 +245,7 @@ public class RaceTests
         {
             var daily = DailyChallengeHelper.Instance;
             Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5));
-            var menu = RaceMenus.Build(m => m.dailyChallenge = Prefab.Part<DailyChallengeMenuController>(null).gameObject);
+            var menu = TestWorld.MainMenu();
             RaceMenus.Open(menu, MenuState.DAILY_CHALLENGE);
             menu.dailyChallenge.GetComponent<DailyChallengeMenuController>().StartRaceButton();
             Races.Enter(daily.LevelName);
@@ -285,7 +289,7 @@ public class RaceTests
         using (Races.World())
         {
             Social.TestSignIn("g-1", "Racer");
-            TestWorld.Screen<SingleRaceMenuController>().LoadRace();
+            Races.SingleRace(TestWorld.MainMenu());
             Races.Enter("Jungle_speedway");
             Races.Drive(GameManager.Instance.PlayerCar, 3, 10f);
             Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("rewardraceWon"));
@@ -293,17 +297,6 @@ public class RaceTests
             Assert.Equal("achievement_first_win", reported.Single().id);
             Assert.True(reported[0].completed);
         }
-    }
-
-    /// <summary>The main menu with the career screens: the list of tracks and a track's page with its crown times.</summary>
-    static MenuStateController CareerMenus()
-    {
-        return RaceMenus.Build(m => {
-            m.careerMenu = Prefab.Part<CareerMenuController>(null, c => c.levelPrefab = Prefab.Asset<CareerButton>()).gameObject;
-            m.careerPage = Prefab.Part<CareerPageMenuController>(null, p => {
-                for (int i = 0; i < 3; i++) p.ghostTimes.Add(new GameObject("Crown" + i).AddComponent<TMPro.TextMeshProUGUI>());
-            }).gameObject;
-        });
     }
 
     /// <summary>The player opens the career and taps the first track.</summary>
@@ -330,11 +323,11 @@ static class Races
     /// <summary>No exception was logged since the world started.</summary>
     public static void AssertNoExceptions() { Assert.True(exceptions.Count == 0, string.Join("\n", exceptions)); }
 
-    /// <summary>A logged-in player past the start: the splash scene up and the init scene gone.</summary>
+    /// <summary>A logged-in player past the start: the splash screen showing Play.</summary>
     public static BackendServer World()
     {
         var backend = TestWorld.StartLoggedIn();
-        Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0, 5));
+        TestWorld.Splash();
         exceptions.Clear();
         return backend;
     }
@@ -357,11 +350,10 @@ static class Races
         return condition();
     }
 
-    /// <summary>The menu has loaded the track by name: the scene's objects are made, the intro flies, the countdown runs.</summary>
+    /// <summary>The menu has loaded the track by name (its objects made as it loads): the intro flies, the countdown runs.</summary>
     public static void Enter(string track)
     {
         Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == track, 5), "the track did not load");
-        RaceScene.Build();
         Wait(6f);
         Assert.Equal(Race.State.STARTING, Race.Instance.RaceState);
         Wait(5f);
@@ -376,6 +368,13 @@ static class Races
             Wait(lapSeconds);
             RaceScene.Lap(car);
         }
+    }
+
+    /// <summary>From the main menu: single player, single race, and its race button.</summary>
+    public static void SingleRace(MenuStateController menu)
+    {
+        RaceMenus.Open(menu, MenuState.SINGLE, MenuState.SINGLE_RACE);
+        menu.singleRace.GetComponent<SingleRaceMenuController>().LoadRace();
     }
 
     public static RaceIntro Intro() { return UnityEngine.Object.FindObjectOfType<RaceIntro>(); }
@@ -405,16 +404,9 @@ static class Races
     }
 }
 
-/// <summary>The main menu scene for these jobs (MainMenuScene with the screens a test gives), and taps through its menus.</summary>
+/// <summary>Taps through the main menu's screens.</summary>
 static class RaceMenus
 {
-    public static MenuStateController Build(Action<MenuStateController> screens)
-    {
-        var menu = MainMenuScene.Build(screens);
-        EngineLoop.Frame();
-        return menu;
-    }
-
     /// <summary>The player taps through the menus, each opening once the one before has animated in.</summary>
     public static void Open(MenuStateController menu, params MenuState[] path)
     {

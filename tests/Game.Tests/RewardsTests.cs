@@ -139,7 +139,7 @@ public class RewardsTests
         using (var backend = TestWorld.StartLoggedIn())
         {
             Player player = TestWorld.Me(backend);
-            var chest = Menus.Build().rewardsController.chestController;
+            var chest = TestWorld.MainMenu().rewardsController.chestController;
             var tester = Prefab.Part<ChestTester>(null);
             tester.placementSlider.maxValue = 3;
             tester.placementSlider.value = 2;
@@ -187,19 +187,21 @@ public class RewardsTests
     }
 
     [Fact]
-    public void NewsAreFetchedAndTheMessagesScreenListsThemAndMarksThemRead()
+    public void NewsAreFetchedAtTheStartAndTheMessagesScreenListsThemAndMarksThemRead()
     {
-        using (var backend = TestWorld.StartLoggedIn())
+        var server = InitScene.StartBackend();
+        server.AddNews("1.1", "Snow peak is open");
+        server.AddNews("1.2", "The buggy is here");
+        using (var backend = TestWorld.StartLoggedIn(server))
         {
-            backend.AddNews("1.1", "Snow peak is open");
-            backend.AddNews("1.2", "The buggy is here");
-            var menu = Menus.Build();
-            var news = Prefab.Part<NewsHelper>(null);
-            news.gameObject.SetActive(true); // fetches in Awake
+            var news = NewsHelper.Instance;
             Assert.True(EngineLoop.RunUntil(() => news.FetchCompleted, 5));
             Assert.True(news.HasNewMessages());
 
-            Prefab.Part<ProfileMenuController>(null).OnMessagesButton();
+            var menu = TestWorld.MainMenu();
+            menu.topBar.GetComponent<MenuHeaderController>().OnProfile();
+            EngineLoop.RunFrames(40);
+            menu.profile.GetComponent<ProfileMenuController>().OnMessagesButton();
             EngineLoop.RunFrames(30);
             var rows = menu.messageView.GetComponent<MessageMenuController>().messageRoot.GetComponentsInChildren<MessageItemController>();
             Assert.Equal(new[] { "1.2", "1.1" }, rows.Select(r => r.header.text));
@@ -226,7 +228,7 @@ public class RewardsTests
             backend.State.SharedSave = CLZF2.Compress(CloudPlayerPrefs.SharedInstance.CreateBytes());
             backend.Start();
             TestWorld.Reset();
-            InitScene.Build(backend.Url);
+            Scenes.Start(backend.Url);
             Assert.Equal(200, CarUpgradeManager.Instance.settings.startPrice); // the shipped config, until the backend answers
             Assert.True(EngineLoop.RunUntil(() => CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty") == 45, 20));
             Assert.Equal(300, CarUpgradeManager.Instance.settings.startPrice);
@@ -234,7 +236,7 @@ public class RewardsTests
         }
 
         TestWorld.Reset();
-        InitScene.Build("http://127.0.0.1:9"); // nothing listens
+        Scenes.Start("http://127.0.0.1:9"); // nothing listens
         EngineLoop.RunFrames(60);
         Assert.False(Backend.HasLoggedIn);
         Assert.Equal(-30, (int)CloudPlayerPrefs.SharedInstance.GetInt("matchmakingPenalty"));
@@ -247,7 +249,11 @@ public class RewardsTests
     {
         player.Chests.AddRange(chests);
         TestWorld.Refresh();
-        return Menus.Build(raceFrom: MenuState.MULTI).rewardsController.chestController;
+        TestWorld.MainMenu();
+        MenuStateController.MenuRoot = MenuStateController.multiPlayer; // as an online race leaves it
+        UnityEngine.SceneManagement.SceneManager.LoadScene(Singleton.mainmenuScene);
+        EngineLoop.Frame();
+        return MenuStateController.Instance.rewardsController.chestController;
     }
 
     static bool BackInTheMenu()
@@ -256,7 +262,7 @@ public class RewardsTests
     }
 
     /// <summary>Once the chest is claimed, taps it as the player does until it closes; returns what each item showed.</summary>
-    static List<string> TapThrough(ChestOpenController chest)
+    internal static List<string> TapThrough(ChestOpenController chest)
     {
         var tap = chest.trophyRender.GetComponent<Button>();
         Assert.True(EngineLoop.RunUntil(() => tap.interactable, 10), "the chest was not claimed");

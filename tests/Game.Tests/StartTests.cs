@@ -8,11 +8,15 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void InitSceneLogsInLoadsTheSavesAndQueuesSplash()
+    public void InitSceneLogsInLoadsTheSavesAndTheRegionAndTheSplashShowsPlayWithTheMenuLoadedBehind()
     {
-        using (var backend = TestWorld.StartLoggedIn())
+        var server = InitScene.StartBackend();
+        server.Catalog.Region = "asia";
+        using (var backend = TestWorld.StartLoggedIn(server))
         {
-            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "splash", 5));
+            TestWorld.Splash();
+            Assert.False(MenuStateController.Instance.mainMenu.activeSelf);  // loaded, waiting for Play
+            Assert.Equal("asia", RegionSelector.ClosestRegion);
             Player player = TestWorld.Me(backend);
             Assert.Equal(player.Id.ToString(), PlayerPrefs.GetString("backend_password", ""));
             Assert.Equal(player.Coins, EconomyHelper.LatestResponse.GetInt("coins"));
@@ -31,7 +35,7 @@ public class StartTests
         {
             backend.Catalog.MinVersion = "99.0";
             TestWorld.Reset();
-            InitScene.Build(backend.Url);
+            Scenes.Start(backend.Url);
             Assert.True(EngineLoop.RunUntil(() => LoginCheck.active, 10));
 
             Assert.True(Backend.IsOldVersion);
@@ -47,7 +51,7 @@ public class StartTests
         int port = new System.Uri(down.Url).Port;
         down.Dispose();
         TestWorld.Reset();
-        InitScene.Build("http://127.0.0.1:" + port);
+        Scenes.Start("http://127.0.0.1:" + port);
         Assert.False(EngineLoop.RunUntil(() => Backend.HasLoggedIn, 2));
         Assert.False(Backend.LoginFailed);
 

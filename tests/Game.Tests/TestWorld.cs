@@ -21,6 +21,10 @@ public static class TestWorld
         foreach (var field in new[] { (typeof(EconomyHelper), "CachedResponse"), (typeof(MyPlayer), "_me"), (typeof(Profile), "cachedProfile"), (typeof(GameManager), "_GlobalSettings"), (typeof(ClanHelper), "cachedResponse") })
             field.Item1.GetField(field.Item2, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         GameRoom.CurrentRoom = null;
+        // The menu graph is built again by the first main menu of a new install.
+        MenuStateController.init = MenuStateController.initMainMenu = false;
+        MenuStateController.rootTabs.Clear();
+        MenuStateController.garageMenus.Clear();
         PopupController.ForceKeepOpen = false; // LoginCheck's blocking popup (an old version) holds it for the process
         ((System.Collections.IDictionary)typeof(HighscoreHelper).GetField("HighscoreCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         foreach (var cache in new[] { (typeof(ClanHelper), "requestCache"), (typeof(Profile), "ProfilePictureCache") })
@@ -29,17 +33,34 @@ public static class TestWorld
     }
 
     /// <summary>
-    /// A backend stand-in with the shared config published, and the game started from the init scene until the
-    /// player is logged in and the login chain has finished. The caller disposes the backend.
+    /// A backend stand-in with the shared config published (or the one given), and the game started from the init
+    /// scene until the player is logged in and the login chain has finished. The caller disposes the backend.
     /// </summary>
-    public static BackendServer StartLoggedIn()
+    public static BackendServer StartLoggedIn(BackendServer backend = null)
     {
-        var backend = InitScene.StartBackend();
+        backend = backend ?? InitScene.StartBackend();
         Reset();
-        InitScene.Build(backend.Url);
+        Scenes.Start(backend.Url);
         Assert.True(EngineLoop.RunUntil(() => Backend.HasLoggedIn && backend.State.Players.ContainsKey(Backend.Instance.myDevice)
             && Me(backend).Profile.ContainsKey("facebook"), 20), "the game did not log in");
         return backend;
+    }
+
+    /// <summary>The splash screen once the init scene is gone, the main menu loaded behind it and its Play button shown.</summary>
+    public static SplashMenuController Splash()
+    {
+        Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0
+            && SplashMenuController.Instance.playButton.gameObject.activeInHierarchy, 10);
+        return SplashMenuController.Instance;
+    }
+
+    /// <summary>The splash screen's Play button, as a returning player taps it: the main menu opens.</summary>
+    public static MenuStateController MainMenu()
+    {
+        Splash().LoadMainMenu();
+        Until(() => MenuStateController.Instance != null && MenuStateController.Instance.mainMenu.activeSelf);
+        EngineLoop.RunFrames(40);
+        return MenuStateController.Instance;
     }
 
     /// <summary>The player as the backend stand-in holds it.</summary>
@@ -65,19 +86,5 @@ public static class TestWorld
         if (inspector != null) inspector(component);
         go.SetActive(true);
         return component;
-    }
-
-    /// <summary>A button with its look (ButtonHelper or a kind of it) and its label, under parent; without one, a prefab.</summary>
-    public static T Button<T>(Transform parent, Action<T> inspector = null) where T : ButtonHelper
-    {
-        Action<T> button = b => {
-            b.gameObject.AddComponent<UnityEngine.UI.Button>();
-            b.normalState = ScriptableObject.CreateInstance<ButtonState>();
-            b.pressedState = ScriptableObject.CreateInstance<ButtonState>();
-            b.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
-            Prefab.Text(b.transform);
-            if (inspector != null) inspector(b);
-        };
-        return parent != null ? Prefab.Part(parent, button) : Prefab.Asset(button).GetComponent<T>();
     }
 }

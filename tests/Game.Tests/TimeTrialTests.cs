@@ -23,7 +23,9 @@ public class TimeTrialTests
             Player me = Ghosts.InCountry(backend, "FI");
             Ghosts.Rival(backend, "Fast", "SE", "1.Mini", 50f);        // the world record, in another car
             Ghosts.Rival(backend, "Local", me.Country, "2.Datsun", 75f); // the ghost to race
-            TestWorld.Screen<TimeTrialMenuController>().LoadRace();
+            var menu = TestWorld.MainMenu();
+            RaceMenus.Open(menu, MenuState.SINGLE, MenuState.TIME_TRIAL);
+            menu.timeTrial.GetComponent<TimeTrialMenuController>().LoadRace();
             Races.Enter("Jungle_speedway");
             Assert.Equal("Local", GameManager.GlobalSettings.Ghost.player);
             var ghost = GameManager.Instance.GetGhost();
@@ -56,7 +58,7 @@ public class TimeTrialTests
         var backend = InitScene.StartBackend(0, state);
         int port = new Uri(backend.Url).Port;
         string data = TestWorld.Reset();
-        InitScene.Build(backend.Url);
+        Scenes.Start(backend.Url);
         Assert.True(EngineLoop.RunUntil(() => AccountHelper.AccountsFetchSuccess, 20));
         backend.Dispose();
 
@@ -73,7 +75,7 @@ public class TimeTrialTests
         {
             again.Start();
             TestWorld.Reset("init", data);
-            InitScene.Build(again.Url);
+            Scenes.Start(again.Url);
             Assert.True(EngineLoop.RunUntil(() => again.State.Scores.Count == 1 && HighscoreHelper.GetPostScoreCache().Count == 0, 20));
             Assert.Equal(61.5, again.State.Scores[0].Time, 3);
         }
@@ -85,13 +87,11 @@ public class TimeTrialTests
         using (var backend = Races.World())
         {
             Ghosts.Rival(backend, "Rival", "FI", "2.Datsun", 70f, samples: 150);
-            List<Highscore> scores = null;
-            HighscoreHelper.FetchHighscores("Jungle_speedway", "ALL", 1, 100, "0", list => scores = list);
-            Assert.True(EngineLoop.RunUntil(() => scores != null, 5));
-            Assert.Null(scores[0].metadata);  // the list carries no ghost
-            RaceMenus.Build(m => { });
-            PopupController.Instance.ShowTimeTrial(scores[0], scores[0].player, "1:10");
+            var board = Leaderboard();
+            Assert.Equal(new[] { "1. Rival" }, Rows(board));
+            board.itemRoot.GetComponentInChildren<LeaderboardItem>().Click();
             var popup = PopupController.Instance.timeTrialRoot.GetComponent<TimeTrialPopupHelper>();
+            Assert.True(popup.gameObject.activeSelf);
 
             popup.OnWatchButton();
             Races.Enter("Jungle_speedway");
@@ -142,24 +142,12 @@ public class TimeTrialTests
         }
     }
 
-    /// <summary>The leaderboard screen with its row prefab, car/all-cars tabs and filter drop-down, opened.</summary>
+    /// <summary>The main menu's leaderboard, opened from the time trial screen.</summary>
     static LeaderboardController Leaderboard()
     {
-        var board = Prefab.Part<LeaderboardController>(null, b => {
-            b.menuTitle = "";
-            b.itemPrefab = Prefab.Asset<LeaderboardItem>();
-            b.dropDownFilter = Prefab.Part<MyDropDown>(b.transform, d => d.dropDownItemPrefab = Prefab.Asset<DropDownMenuItem>());
-            b.topBar = new GameObject("Tabs", typeof(RectTransform)).transform;
-            b.topBar.SetParent(b.transform, false);
-            for (int i = 0; i < 2; i++)
-                Prefab.Part<ButtonHelper>(b.topBar, h => {
-                    h.normalState = h.pressedState = h.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
-                    h.gameObject.AddComponent<Button>();
-                    h.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-                });
-        });
-        board.gameObject.SetActive(true);
-        return board;
+        var menu = TestWorld.MainMenu();
+        RaceMenus.Open(menu, MenuState.SINGLE, MenuState.TIME_TRIAL, MenuState.LEADERBOARDS);
+        return menu.leaderboards.GetComponent<LeaderboardController>();
     }
 
     /// <summary>The rows the board shows once its answer is in.</summary>

@@ -18,7 +18,7 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            m_Scene = SceneManagement.SceneManager.ActiveSceneData;
+            m_Scene = SceneManagement.SceneManager.NewObjectScene;
             bool rect = components.Contains(typeof(RectTransform));
             m_Transform = rect ? new RectTransform() : new Transform();
             m_Transform.m_GameObject = this;

@@ -34,13 +34,15 @@ namespace UnityEngine.SceneManagement
     {
         static readonly List<SceneData> s_Loaded = new List<SceneData>();
         static readonly List<(string name, LoadSceneMode mode, AsyncOperation op)> s_Pending = new List<(string, LoadSceneMode, AsyncOperation)>();
-        static SceneData s_Active;
+        static SceneData s_Active, s_Loading;
         internal static readonly SceneData DontDestroyScene = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1, isLoaded = true };
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static SceneData ActiveSceneData { get { if (s_Active == null) Reset("init"); return s_Active; } }
+        // Where a new object goes: the scene being loaded while its sceneLoaded handlers run (they make its contents), else the active one.
+        internal static SceneData NewObjectScene { get { return s_Loading ?? ActiveSceneData; } }
 
         public static Scene GetActiveScene() { return new Scene(ActiveSceneData); }
 
@@ -110,7 +112,9 @@ namespace UnityEngine.SceneManagement
                 Time.s_LevelLoadTime = Time.time;
                 Raise(activeSceneChanged, h => ((UnityAction<Scene, Scene>)h)(new Scene(old), new Scene(scene)));
             }
-            Raise(sceneLoaded, h => ((UnityAction<Scene, LoadSceneMode>)h)(new Scene(scene), mode));
+            s_Loading = scene;
+            try { Raise(sceneLoaded, h => ((UnityAction<Scene, LoadSceneMode>)h)(new Scene(scene), mode)); }
+            finally { s_Loading = null; }
             if (mode == LoadSceneMode.Single)
                 foreach (var mb in Lifecycle.s_Behaviours.ToArray())
                     if (mb.isActiveAndEnabled) Messages.Send(mb, "OnLevelWasLoaded", scene.buildIndex);

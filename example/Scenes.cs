@@ -1,0 +1,43 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// The engine's part in loading a scene, for the start and the tests alike: the first scene (init) is built as the game
+/// starts, and each scene the game loads by name later (splash, mainmenuNew, a track) is built once, when it loads
+/// (SceneManager.sceneLoaded), into the scene being loaded, before the game's own sceneLoaded handlers run.
+/// </summary>
+public static class Scenes
+{
+    static bool hooked;
+
+    /// <summary>The game starts: the init scene with the backend at this address; later scenes are built as they load.</summary>
+    public static GameObject Start(string backendUrl)
+    {
+        if (!hooked)
+        {
+            hooked = true;
+            SceneManager.sceneLoaded += (scene, mode) => Build(scene.name);
+        }
+        return InitScene.Build(backendUrl);
+    }
+
+    static void Build(string scene)
+    {
+        if (scene == Singleton.splashScene)
+            Splash();
+        else if (scene == Singleton.mainmenuScene)
+            MainMenuScene.Build();
+        else if (LevelManager.Instance != null && LevelManager.Instance.levels.Any(l => l.SceneName == scene))
+            RaceScene.Build();
+    }
+
+    /// <summary>What the `splash` scene holds: SplashMenuController with its Play button, fade and loading texts.</summary>
+    static void Splash()
+    {
+        var splash = new GameObject("Splash");
+        splash.SetActive(false);
+        Prefab.Wire(splash.AddComponent<SplashMenuController>()).startFade.AddComponent<UnityEngine.UI.Image>();
+        splash.SetActive(true);
+    }
+}
