@@ -137,7 +137,8 @@ namespace Servers
 			switch (Str(a, "action"))
 			{
 				case "conversion":
-					if (!Catalog.Conversions.TryGetValue(type ?? "", out ItemDef conv)) err = "UNKNOWN_ITEM";
+					ItemDef conv = Conversion(type);
+					if (conv == null) err = "UNKNOWN_ITEM";
 					else if ((err = Pay(p, conv.Price, true)) == null) Credit(p, conv, c.Now);
 					break;
 				case "inapp":
@@ -154,16 +155,30 @@ namespace Servers
 				case "dailychallenge": err = CompleteChallenge(p, Num(a["time"]), c.Now); break;
 				case "freeDiamonds":
 					if (!p.FreeDiamonds.Use(c.Now)) err = "NO_FREE_DIAMONDS";
-					else p.Diamonds += Catalog.VideoReward;
+					else p.Diamonds += Shared().Int("videoReward", 0);
 					break;
 				case "bonusChest":
 					if (p.Chests.Exists(x => x.Source == "bonus")) err = "HAS_BONUS_CHEST";
 					else p.Chests.Add(new Chest { Source = "bonus", Placement = 2 });
 					break;
-				case "useChestBoost": if (!p.Keys.Use(c.Now)) err = "NO_KEYS"; break;
 				default: err = "UNKNOWN_ACTION"; break;
 			}
 			return err != null ? Error(err) : Ok(new JsonObject { ["economy"] = Economy(p, c.Now, opened) });
+		}
+
+		/// <summary>A diamond conversion from the shop: the shared "<id>_price" and "<id>_reward" (InappHelper's defaults 0 and
+		/// 100; the timed key's minutes KeyIAPHelper's 60).</summary>
+		ItemDef Conversion(string id)
+		{
+			var shared = Shared();
+			int price = shared.Int(id + "_price", 0), reward = shared.Int(id + "_reward", id == "keyConversionTimed" ? 60 : 100);
+			switch (id)
+			{
+				case "coinConversion": return new ItemDef { Price = price, Coins = reward };
+				case "keyConversion": return new ItemDef { Price = price, Keys = reward };
+				case "keyConversionTimed": return new ItemDef { Price = price, KeyMinutes = reward };
+			}
+			return null;
 		}
 
 		string BuySkin(Player p, string carName, string skin)
@@ -191,7 +206,7 @@ namespace Servers
 			string err = Pay(p, price, false);
 			if (err != null) return err;
 			car.Upgrades[slot]++;
-			GiveXp(p, (int)(price * Catalog.UpgradeExperiencePerGold));
+			GiveXp(p, (int)(price * Shared().Float("upgradeExperiencePerGold", 1f)));
 			return null;
 		}
 
@@ -293,27 +308,29 @@ namespace Servers
 			return Ok();
 		}
 
-		/// <summary>The rank tier, by the same limits as the client's shared "dailyChallengeLimits".</summary>
+		/// <summary>The rank tier, by the shared "dailyChallengeLimits" (DailyChallengeHelper).</summary>
 		int Tier(Player p)
 		{
+			var limits = Shared().Ints("dailyChallengeLimits");
 			int tier = 0;
-			for (int i = 1; i < Catalog.DailyChallengeLimits.Count; i++) if (p.Rank >= Catalog.DailyChallengeLimits[i]) tier = i;
+			for (int i = 1; i < limits.Count; i++) if (p.Rank >= limits[i]) tier = i;
 			return tier;
 		}
 
 		int ChallengeId(Player p, long now) { return (int)(now / 86400) * 10 + Tier(p); }
 
-		/// <summary>One challenge per UTC day and rank tier: car, track and laps follow the day; stats and target the tier.</summary>
+		/// <summary>One challenge per UTC day and rank tier: car, track (of the player's league) and laps follow the day; stats and target the tier.</summary>
 		JsonObject Challenge(Player p, long now)
 		{
 			long day = now / 86400;
 			int tier = Tier(p), laps = 2 + (int)(day % 2);
+			var tracks = Tracks(League(p.Rank));
 			var stats = new byte[32];
 			for (int i = 0; i < 8; i++) BitConverter.GetBytes(0.5f + 0.1f * tier).CopyTo(stats, i * 4); // CarProperties.Values.Serialize layout
 			return new JsonObject {
 				["id"] = ChallengeId(p, now),
 				["car"] = new JsonObject { ["car"] = Catalog.Cars[(int)((day + tier) % Catalog.Cars.Count)].Name, ["upgrades"] = Convert.ToBase64String(stats) },
-				["track"] = Catalog.Tracks[(int)(day % Catalog.Tracks.Count)],
+				["track"] = tracks[(int)(day % tracks.Count)],
 				["timetarget"] = ChallengeTarget(p, now), ["laps"] = laps,
 				["isCompleted"] = p.DailyDone == ChallengeId(p, now), ["timeleft"] = (day + 1) * 86400 - now,
 			};

@@ -8,11 +8,21 @@ namespace Servers
 {
 	public sealed partial class BackendServer
 	{
+		/// <summary>The league by the shared "leagueLimits" (LeagueManager); without them every rank is in the first.</summary>
 		int League(int rank)
 		{
+			var limits = Shared().Ints("leagueLimits");
 			int league = 0;
-			for (int i = 0; i < Catalog.LeagueLimits.Count; i++) if (rank >= Catalog.LeagueLimits[i]) league = i;
+			for (int i = 0; i < limits.Count; i++) if (rank >= limits[i]) league = i;
 			return league;
+		}
+
+		/// <summary>The tracks raced in a league: the shared "leagueLevels<i>" of it, or of the highest league below that has them.</summary>
+		List<string> Tracks(int league)
+		{
+			var shared = Shared();
+			for (int i = league; i > 0; i--) if (shared.Strings("leagueLevels" + i).Count > 0) return shared.Strings("leagueLevels" + i);
+			return shared.Strings("leagueLevels0");
 		}
 
 		/// <summary>Players of the same version wait together; a match forms when MatchSize wait or the first has waited
@@ -49,9 +59,10 @@ namespace Servers
 
 		void NewGame(List<int> players, string car, long now)
 		{
-			int n = State.NextGameId++;
-			var game = new Game { Id = "game" + n, Room = (100000 + n).ToString(), Scene = Catalog.Tracks[rnd.Next(Catalog.Tracks.Count)], Server = Catalog.Region, Players = players };
-			int rank = (int)players.Average(id => ById(id).Rank), carIndex = Math.Max(0, Catalog.Cars.FindIndex(d => d.Name == car));
+			int n = State.NextGameId++, rank = (int)players.Average(id => ById(id).Rank);
+			var tracks = Tracks(League(rank));
+			var game = new Game { Id = "game" + n, Room = (100000 + n).ToString(), Scene = tracks[rnd.Next(tracks.Count)], Server = Catalog.Region, Players = players };
+			int carIndex = Math.Max(0, Catalog.Cars.FindIndex(d => d.Name == car));
 			for (int i = 1; i <= Catalog.MatchSize - players.Count; i++)
 				game.Bots.Add(new Bot {
 					Id = -10 * i, Username = "Racer" + rnd.Next(100, 1000), Rank = Math.Max(0, rank + rnd.Next(-50, 51)),
@@ -79,7 +90,7 @@ namespace Servers
 		}
 
 		/// <summary>Finishing order by time, those without a time last. Rank change: +MaxDeltaRank for the winner down to
-		/// -MaxDeltaRank for the last; not finishing costs matchmakingPenalty unless a free disconnect is left or the league is
+		/// -MaxDeltaRank for the last; not finishing costs the shared matchmakingPenalty unless a free disconnect is left or the league is
 		/// 0 or 1 (Race.OnDestroy's rule). Rank never drops below 0; each finisher gets a chest by place and XP.</summary>
 		void TryFinish(Game game, long now)
 		{
@@ -88,19 +99,20 @@ namespace Servers
 				.Concat(game.Bots.Select(b => new { Key = "b" + b.Id, Player = (Player)null, Bot = b }))
 				.Select(r => new { r.Player, r.Bot, Time = game.Times.TryGetValue(r.Key, out double t) ? t : 0 })
 				.OrderBy(r => r.Time > 0 ? 0 : 1).ThenBy(r => r.Time).ToList();
+			int penalty = Shared().Int("matchmakingPenalty", -30), legends = Shared().Ints("leagueLimits").Count - 1;
 			var data = new JsonArray();
 			for (int i = 0; i < racers.Count; i++)
 			{
 				var r = racers[i];
 				int delta = (int)Math.Round(Catalog.MaxDeltaRank * (racers.Count - 1 - 2.0 * i) / Math.Max(1, racers.Count - 1));
 				int oldRank = r.Player?.Rank ?? r.Bot.Rank;
-				if (r.Time <= 0) delta = r.Player != null && (League(oldRank) <= 1 || r.Player.FreeDisconnects.Use(now)) ? 0 : Catalog.MatchmakingPenalty;
+				if (r.Time <= 0) delta = r.Player != null && (League(oldRank) <= 1 || r.Player.FreeDisconnects.Use(now)) ? 0 : penalty;
 				var row = new JsonObject { ["deltaRank"] = delta, ["time"] = r.Time, ["seconds"] = (int)r.Time, ["rank"] = oldRank };
 				if (r.Player != null)
 				{
 					var p = r.Player;
 					p.Rank = Math.Max(0, oldRank + delta);
-					if (delta > 0 && League(oldRank) == Catalog.LeagueLimits.Count - 1) p.LegendaryTrophies += delta;
+					if (delta > 0 && League(oldRank) == legends) p.LegendaryTrophies += delta;
 					if (League(p.Rank) > League(oldRank)) p.Chests.Add(new Chest { Source = "leagueUp", Placement = 0 });
 					if (r.Time > 0)
 					{

@@ -27,10 +27,6 @@ namespace Servers
 
 		public BackendState State { get; private set; } = new BackendState();
 		public Catalog Catalog = new Catalog();
-		/// <summary>Backend.requestSalt, empty unless the game's inspector sets one.</summary>
-		public string Salt = "";
-		/// <summary>What /status/check reports: 1 up, 0 down for maintenance.</summary>
-		public int ServerStatus = 1;
 		/// <summary>Store receipts counted as paid; empty, so in-app purchases are refused unless a test adds one.</summary>
 		public HashSet<string> ValidReceipts = new HashSet<string>();
 		public string Url { get; }
@@ -59,14 +55,13 @@ namespace Servers
 
 		public void Dispose() { listener.Stop(); }
 
-		/// <summary>Sends a gift: the amount is credited and a message of that type ("coins", "diamonds", "text")
+		/// <summary>Sends a gift: the amount is credited and a message of that type ("diamonds", "text")
 		/// waits in the player's economy until /messages/clear.</summary>
 		public void Gift(string device, string type, int amount, string text)
 		{
 			lock (sync)
 			{
 				var p = State.Players[device];
-				if (type == "coins") p.Coins += amount;
 				if (type == "diamonds") p.Diamonds += amount;
 				p.Messages.Add(new Message { Id = State.NextMessageId++, Type = type, Amount = amount, Source = "admin", Text = text });
 			}
@@ -88,7 +83,7 @@ namespace Servers
 			public Dictionary<string, byte[]> Parts;
 		}
 
-		/// <summary>One HTTP/1.1 request as the game's WWW sends it: a body by Content-Length or chunks, gzip when so marked.</summary>
+		/// <summary>One HTTP/1.1 request as the game's WWW sends it: a body by Content-Length, gzip when so marked.</summary>
 		sealed class Request
 		{
 			public string Target;
@@ -117,9 +112,7 @@ namespace Servers
 						if (colon > 0) req.Headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
 					}
 					var body = new MemoryStream();
-					if (req.Header("transfer-encoding").Contains("chunked"))
-						for (int n; (n = Convert.ToInt32(ReadLine(stream).Split(';')[0], 16)) > 0; ReadLine(stream)) Copy(stream, body, n);
-					else if (int.TryParse(req.Header("content-length"), out int length)) Copy(stream, body, length);
+					if (int.TryParse(req.Header("content-length"), out int length)) Copy(stream, body, length);
 					req.Body = body.ToArray();
 					if (req.Header("content-encoding").Contains("gzip"))
 						using (var gz = new GZipStream(new MemoryStream(req.Body), CompressionMode.Decompress)) { var o = new MemoryStream(); gz.CopyTo(o); req.Body = o.ToArray(); }
@@ -171,12 +164,11 @@ namespace Servers
 		{
 			raw = null;
 			byte[] body = req.Body;
-			string target = req.Target.Contains("://") ? new Uri(req.Target).PathAndQuery : req.Target;
-			string path = "/" + string.Join("/", WebUtility.UrlDecode(target.Split('?')[0]).Split('/', StringSplitOptions.RemoveEmptyEntries));
+			string path = "/" + string.Join("/", WebUtility.UrlDecode(req.Target.Split('?')[0]).Split('/', StringSplitOptions.RemoveEmptyEntries));
 			var c = new Call { Seg = path.Split('/', StringSplitOptions.RemoveEmptyEntries), Now = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
 			// Paths the game calls without the login header.
 			if (path == "/region") return Ok(new JsonObject { ["region"] = Catalog.Region });
-			if (path == "/load/shared") { raw = State.SharedSave ?? new byte[0]; return null; }
+			if (path == "/load/shared") { raw = State.SharedSave == null ? new byte[0] : ServedConfig(); return null; }
 			if (path == "/event") return Analytics(Encoding.UTF8.GetString(body));
 
 			// The envelope Backend.RequestJSON sends: the login header, then JSON (gzip) or a multipart form.
@@ -185,7 +177,7 @@ namespace Servers
 			string device = Str(login, "device"), version = Str(login, "version") ?? "";
 			c.RealDevice = Str(login, "realDevice") ?? "";
 			if (OlderThan(version, Catalog.MinVersion)) return Error("OLD_VERSION");
-			if (!SameHash(Str(login, "hash"), device + (long)Num(login["platform"]) + (long)Num(login["timestamp"]) + version + Salt))
+			if (!SameHash(Str(login, "hash"), device + (long)Num(login["platform"]) + (long)Num(login["timestamp"]) + version))
 				return Error("INVALID_HASH");
 
 			string argsText = null;
@@ -199,7 +191,7 @@ namespace Servers
 			{
 				c.Args = ParseObject(argsText);
 				if (c.Args == null) return Error("INVALID_JSON");
-				if (!SameHash(Str(login, "request_hash"), argsText + Salt)) return Error("INVALID_REQUEST_HASH");
+				if (!SameHash(Str(login, "request_hash"), argsText)) return Error("INVALID_REQUEST_HASH");
 			}
 
 			// A new device gets a new player at /login; a known one must bring its password, MD5(player id), or an
@@ -212,7 +204,7 @@ namespace Servers
 			else
 			{
 				string pass = Str(login, "pass"), lockId = c.P.LockDeviceId();
-				bool ok = SameHash(pass, c.P.Id + Salt) || (SameHash(pass, Salt) && (lockId == "" || lockId == c.RealDevice));
+				bool ok = SameHash(pass, c.P.Id.ToString()) || (SameHash(pass, "") && (lockId == "" || lockId == c.RealDevice));
 				if (!ok) return Error("WRONG_PASSWORD");
 			}
 			// An account locked to another phone is in use there; /account/lock takes it over, from the account list.
@@ -229,15 +221,14 @@ namespace Servers
 				case "/matchmaking": return Matchmaking(c);
 				case "/matchmaking/cancel": State.Queue.Remove(c.P.Id); return Ok();
 				case "/challenge/daily": return Ok(new JsonObject { ["challenge"] = Challenge(c.P, c.Now) });
-				case "/status/check": return Ok(new JsonObject { ["server_status"] = ServerStatus });
+				case "/status/check": return Ok(new JsonObject { ["server_status"] = 1 });
 				case "/career/finish": return CareerFinish(c);
 				case "/clan": return ClanCall(c);
 				case "/messages/clear": c.P.Messages.Clear(); return Ok();
 				case "/account/lock": return LockAccount(c);
 				case "/accounts": return Accounts(c);
-				case "/accounts/change": return ChangeAccount(c);
 				case "/news": return News();
-				case "/save": case "/save/shared": return Save(c, path == "/save/shared");
+				case "/save": return Save(c);
 				case "/load": return Ok(c.P.Save == null ? null : new JsonObject { ["save"] = new JsonObject { ["version"] = c.P.SaveVersion } });
 				case "/load/binary": raw = c.P.Save ?? new byte[0]; return null;
 				case "/test/chest": return TestChest(c);
@@ -248,18 +239,28 @@ namespace Servers
 			if (s.Length == 5 && s[0] == "highscores" && s[1] == "list") return ListScores(c, s[2], s[3], s[4]);
 			if (s.Length == 3 && s[0] == "highscores" && s[1] == "metadata") return Metadata(s[2]);
 			if (s.Length == 4 && s[0] == "highscores" && s[1] == "ghost") return Ghost(c, s[2], s[3]);
-			if (s.Length == 4 && s[0] == "highscores" && s[1] == "show") return ShowScore(s[2], s[3]);
 			if (s.Length >= 4 && s[0] == "rank" && s[1] == "list") return RankList(s[2], s[3], s.Length > 4 && s[4] == "true");
 			if (s.Length == 2 && s[0] == "profile") return PlayerProfile(s[1]);
 			return Error("UNKNOWN_PATH");
 		}
 
-		JsonObject Save(Call c, bool shared)
+		JsonObject Save(Call c)
 		{
 			if (c.Parts == null || !c.Parts.TryGetValue("save", out byte[] data)) return Error("NO_SAVE_DATA");
-			if (shared) State.SharedSave = data;
-			else { c.P.Save = data; c.P.SaveVersion = Int(c.Args, "version"); }
+			c.P.Save = data;
+			c.P.SaveVersion = Int(c.Args, "version");
 			return Ok();
+		}
+
+		SharedConfig Shared() { return new SharedConfig(State.SharedSave); }
+
+		/// <summary>The published shared config with the season's end on the server's clock: the end of the month (UTC).</summary>
+		byte[] ServedConfig()
+		{
+			var config = Shared();
+			var now = DateTime.UtcNow;
+			config.SetInt("nextSeasonTimestamp", (int)new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero).AddMonths(1).ToUnixTimeSeconds());
+			return config.Compressed();
 		}
 
 		/// <summary>VallaNex.Analytics: the hash is MD5 of the JSON as it was before "hash" was appended, plus its key.</summary>
@@ -304,13 +305,7 @@ namespace Servers
 			return -1;
 		}
 
-		static bool OlderThan(string version, string min)
-		{
-			if (string.IsNullOrEmpty(min)) return false;
-			Func<string, Version> parse = v => Version.TryParse(v.Contains('.') ? v : v + ".0", out Version r) ? r : null;
-			Version a = parse(version), b = parse(min);
-			return a == null || b == null ? string.CompareOrdinal(version, min) < 0 : a < b;
-		}
+		static bool OlderThan(string version, string min) { return min != "" && Version.Parse(version) < Version.Parse(min); }
 
 		static bool SameHash(string hash, string text)
 		{

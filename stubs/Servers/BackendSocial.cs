@@ -42,7 +42,7 @@ namespace Servers
 				if (p.Username != "Player")
 				{
 					if (p.FreeNameChanges > 0) p.FreeNameChanges--;
-					else { string err = Pay(p, Catalog.NameChangePrice, true); if (err != null) return Error(err); }
+					else { string err = Pay(p, Shared().Int("nameChangePrice", 0), true); if (err != null) return Error(err); }
 				}
 				p.Username = name;
 			}
@@ -76,16 +76,6 @@ namespace Servers
 		JsonObject Accounts(Call c)
 		{
 			return Ok(new JsonObject { ["accounts"] = new JsonArray(Linked(c.P, c.RealDevice).Select(q => (JsonNode)AccountRow(q, c.Now)).ToArray()) });
-		}
-
-		/// <summary>The other account that carries the given Facebook or social id, when the caller carries it too.</summary>
-		JsonObject ChangeAccount(Call c)
-		{
-			string fb = Str(c.Args, "facebook") ?? "", social = Str(c.Args, "social") ?? "";
-			bool mine = (fb != "" && fb == c.P.Facebook) || (social != "" && social == c.P.Social);
-			var other = State.Players.Values.FirstOrDefault(q => q != c.P && ((fb != "" && q.Facebook == fb) || (social != "" && q.Social == social)));
-			if (!mine || other == null) return Error("NOT_FOUND");
-			return Ok(new JsonObject { ["account"] = AccountRow(other, c.Now) });
 		}
 
 		JsonObject FriendsUpdate(Call c)
@@ -219,12 +209,6 @@ namespace Servers
 			return pick == null ? Error("NO_GHOST") : Ok(new JsonObject { ["score"] = ScoreRow(pick, true) });
 		}
 
-		JsonObject ShowScore(string board, string playerId)
-		{
-			var s = BestPerPlayer(State.Scores.Where(x => x.Board == board && x.PlayerId.ToString() == playerId)).FirstOrDefault();
-			return s == null ? Error("NOT_FOUND") : Ok(new JsonObject { ["score"] = ScoreRow(s, true) });
-		}
-
 		// ---- Clans: /clan takes flag-keyed actions (ClanHelper); every answer carries the caller's own "clan".
 
 		Clan ClanOf(Player p, bool accepted)
@@ -295,8 +279,11 @@ namespace Servers
 			}
 			else if (Bool(a, "searchClan") && a.ContainsKey("searchString"))
 			{
+				// "start" is the list's place where ClanBrowseController puts the answer (startRank): an empty text pages the
+				// ranked clans from it, a name's matches are listed from the first.
 				string text = Str(a, "searchString") ?? "";
-				reply = ClanPage(RankedClans().Where(cl => cl.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || cl.Tag.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList(), Int(a, "start"), Int(a, "count"));
+				reply = ClanPage(RankedClans().Where(cl => cl.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || cl.Tag.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList(), text == "" ? Int(a, "start") : 0, Int(a, "count"));
+				reply["startRank"] = Math.Max(0, Int(a, "start"));
 			}
 			else if (Bool(a, "searchClan"))
 			{
@@ -319,7 +306,7 @@ namespace Servers
 			if (name.Length < 4 || tag.Length < 2 || tag.Length > 4 || tag.IndexOfAny("[]()".ToCharArray()) >= 0) return "INVALID_NAME";
 			if (State.Clans.Any(cl => string.Equals(cl.Name, name, StringComparison.OrdinalIgnoreCase) || string.Equals(cl.Tag, tag, StringComparison.OrdinalIgnoreCase)))
 				return "ER_DUP_ENTRY";
-			string err = Pay(p, Catalog.NewClanDiamonds, true);
+			string err = Pay(p, Shared().Int("newClanDiamonds", 100), true);
 			if (err != null) return err;
 			ClanOf(p, false)?.Members.RemoveAll(m => m.Player == p.Id);
 			State.Clans.Add(new Clan { Id = State.NextClanId++, Name = name, Tag = tag, Icon = (JsonObject)icon?.DeepClone() ?? new JsonObject(),

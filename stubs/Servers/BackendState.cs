@@ -118,8 +118,8 @@ namespace Servers
 
 	public sealed class ItemDef { public int Price, Coins, Diamonds, Keys, KeyMinutes; public bool NonConsumable; }
 
-	/// <summary>The backend's side of the shared config: the same names and defaults as the client's shared keys
-	/// where the client has one. Public so a test or the example can match its own cars, items and tracks.</summary>
+	/// <summary>The backend's own rules; the values that the shared config holds are read from the config it serves
+	/// (SharedConfig). Public so a test or the example can match its own cars and items.</summary>
 	public sealed class Catalog
 	{
 		public string StartingCar = "2.Datsun";
@@ -128,12 +128,6 @@ namespace Servers
 			new CarDef { Name = "2.Datsun", Skins = { ["default"] = 0, ["red"] = 500, ["gold"] = 20 }, RareSkins = { "gold" } },
 			new CarDef { Name = "3.Buggy", RequiredLevel = 3, Skins = { ["default"] = 0, ["blue"] = 800 } },
 		};
-		public List<string> Tracks = new List<string> { "Jungle_speedway" };
-		public Dictionary<string, ItemDef> Conversions = new Dictionary<string, ItemDef> {
-			["coinConversion"] = new ItemDef { Price = 10, Coins = 1000 },
-			["keyConversion"] = new ItemDef { Price = 5, Keys = 1 },
-			["keyConversionTimed"] = new ItemDef { Price = 50, KeyMinutes = 60 },
-		};
 		public Dictionary<string, ItemDef> InappItems = new Dictionary<string, ItemDef> {
 			["diamonds1"] = new ItemDef { Diamonds = 100 },
 			["bundlepack1"] = new ItemDef { Coins = 5000, Diamonds = 50, NonConsumable = true },
@@ -141,15 +135,8 @@ namespace Servers
 		// CarUpgradeManager.Settings defaults: the price rule's inputs.
 		public float[] UpgradePriceMultipliers = { 2.5f, 1.25f, 0.75f, 1f, 0.5f };
 		public int UpgradeStartPrice = 200, UpgradeMaxPrice = 30000, UpgradePriceRounder = 100;
-		public float UpgradeExperiencePerGold = 1f; // shared "upgradeExperiencePerGold" (UpgradeItemController)
 		public int StartCoins = 1000, StartDiamonds = 20, StartFreeNameChanges = 1;
-		public int NameChangePrice = 100;           // shared "nameChangePrice" (ProfileMenuController)
-		public int NewClanDiamonds = 50;            // shared "newClanDiamonds" (ClanMenuController)
 		public int ClanSize = 50;
-		public int VideoReward = 5;                 // shared "videoReward" (ShopMenuController)
-		public int MatchmakingPenalty = -30;        // shared "matchmakingPenalty" (Race.OnDestroy)
-		public List<int> LeagueLimits = new List<int> { 0, 300, 800, 1500 };          // shared "leagueLimits"
-		public List<int> DailyChallengeLimits = new List<int> { 0, 300, 800, 1500 };          // shared "dailyChallengeLimits"
 		public int MaxDeltaRank = 30, MatchSize = 4, MatchWaitSeconds = 6, GameEndWaitSeconds = 60;
 		public string Region = "us";
 		public string MinVersion = ""; // clients older than this get OLD_VERSION; empty: no minimum

@@ -31,13 +31,10 @@ namespace Servers
 		readonly TcpListener listener;
 		readonly object sync = new object();
 		readonly List<Client> clients = new List<Client>();
-		public int Port { get; }
-
 		public ChatServer(int port = 9002)
 		{
 			listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
-			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
 		}
 
 		public void Start()

@@ -53,16 +53,14 @@ namespace Servers
 		readonly object sync = new object();
 		readonly Dictionary<string, Room> rooms = new Dictionary<string, Room>();
 		readonly HashSet<TcpClient> open = new HashSet<TcpClient>();
-		public int HttpPort { get; }
-		public int UdpPort { get; }
+		readonly int udpPort;
 
-		public GameServer(int httpPort = 80, int udpPort = 0)
+		public GameServer(int httpPort = 80)
 		{
 			listener = new TcpListener(IPAddress.Loopback, httpPort);
 			listener.Start();
-			HttpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-			udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, udpPort));
-			UdpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+			udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			udpPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
 		}
 
 		public void Start()
@@ -106,12 +104,6 @@ namespace Servers
 			}
 			var args = new Dictionary<string, string>();
 			Form(target.Contains('?') ? target.Substring(target.IndexOf('?') + 1) : "", args);
-			if (headers.TryGetValue("Content-Length", out string length) && int.TryParse(length, out int n) && n > 0)
-			{
-				var body = new byte[n];
-				for (int read = 0, r; read < n && (r = net.Read(body, read, n - read)) > 0; read += r) { }
-				Form(Encoding.UTF8.GetString(body), args);
-			}
 			string host = headers.TryGetValue("Host", out string h) ? h.Split(':')[0] : "127.0.0.1";
 			JsonObject reply;
 			lock (sync) reply = Call(args, host);
@@ -156,7 +148,7 @@ namespace Servers
 					}
 					return list;
 				case "5":
-					return room == null ? new JsonObject { ["code"] = 1, ["msg"] = "no such room" } : new JsonObject { ["code"] = 0, ["ip"] = host + ":" + UdpPort };
+					return room == null ? new JsonObject { ["code"] = 1, ["msg"] = "no such room" } : new JsonObject { ["code"] = 0, ["ip"] = host + ":" + udpPort };
 				case "6":
 					if (!long.TryParse(Arg("userId"), out long user) || user <= 0 || Arg("roomId") == "") return new JsonObject { ["code"] = 1, ["msg"] = "bad user or room" };
 					if (room == null)

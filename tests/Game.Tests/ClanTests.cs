@@ -19,17 +19,18 @@ public class ClanTests
             NewClan(w, "Alpha", "AL", 900);
             NewClan(w, "Speeders", "SP", 500);
             NewClan(w, "Turtles", "TT", 100);
-            w.Me.Rank = 1000;
+            w.Me.Rank = 300;
             Refresh();
             var browse = Browse(w);
             Until(() => browse.scroll.ScrollData.Count == 3);
             Assert.Equal(new[] { "Alpha", "Speeders", "Turtles" }, browse.scroll.ScrollData.Values.Cast<ClanBrowseItem.ClanData>().Select(c => c.name));
 
+            // The search's answer goes to the place browsing reached (Turtles', the player's rank).
             browse.searchInput.text = "spee";
             browse.OnSearch();
-            Until(() => Clan(browse, 0).name == "Speeders");
+            Until(() => Clan(browse, 2).name == "Speeders");
 
-            Clan(browse, 0).onClick();
+            Clan(browse, 2).onClick();
             Shown(w.Menu.clanProfileMenu);
             var profile = w.Menu.clanProfileMenu.GetComponent<ClanProfileMenuController>();
             Assert.Equal("Speeders", profile.clanName.text);
@@ -106,6 +107,7 @@ public class ClanTests
             RequestItemController[] rows = null;
             Until(() => (rows = w.Menu.clanRequests.GetComponentsInChildren<RequestItemController>()).Length == 2);
 
+            Assert.StartsWith("Ann wants to join", rows[0].text.text);
             rows[0].OnAcceptButton();
             Until(() => rows[0] == null);
             rows[1].OnRejectButton();

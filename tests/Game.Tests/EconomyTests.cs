@@ -192,22 +192,25 @@ public class EconomyTests
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
+            // The makers publish a config with another reward: the shop shows it and the backend pays it.
+            CloudPlayerPrefs.SharedInstance.SetInt("videoReward", 8);
+            backend.State.SharedSave = CLZF2.Compress(CloudPlayerPrefs.SharedInstance.CreateBytes());
             Player player = Me(backend);
             var shop = OpenShop().shop.GetComponent<ShopMenuController>();
             Assert.True(shop.openRoot.activeSelf);
-            Assert.Equal("5", shop.rewardLabel.text);
+            Assert.Equal("8", shop.rewardLabel.text);
 
             for (int i = 1; i <= 3; i++)
             {
                 shop.OnFreeVideoCompleted(); // what the ad plug-in calls when a video was watched
-                Assert.True(EngineLoop.RunUntil(() => player.Diamonds == 20 + 5 * i, 5));
+                Assert.True(EngineLoop.RunUntil(() => player.Diamonds == 20 + 8 * i, 5));
             }
             EngineLoop.RunFrames(5);
             Assert.False(shop.openRoot.activeSelf);
             Assert.True(shop.closedRoot.activeSelf);
             shop.OnFreeVideoCompleted();
             EngineLoop.RunFrames(30);
-            Assert.Equal(35, player.Diamonds);
+            Assert.Equal(44, player.Diamonds);
         }
     }
 

@@ -93,14 +93,17 @@ public class OnlineTests
             for (int i = 0; i < 3; i++) multi.OnNextLeague();  // kept at the last league
             Assert.Equal("1500+", header.trophyRange.text);
 
-            // A player at the top: the season timer, counted on the server's clock, instead of the progress.
-            CloudPlayerPrefs.SharedInstance.SetInt("nextSeasonTimestamp", global::Backend.Instance.ServerTimeStamp + 3 * 86400 + 3600);
+            // A player at the top: the season timer instead of the progress, counted on the server's clock to the season's
+            // end that the backend serves in the shared config (the month's end).
+            var now = DateTime.UtcNow;
+            long end = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero).AddMonths(1).ToUnixTimeSeconds();
+            Assert.Equal(end, (int)CloudPlayerPrefs.SharedInstance.GetInt("nextSeasonTimestamp"));
             w.SetRank(1600);
             multi.OnPreviousLeague();
             multi.OnNextLeague();
             Assert.True(header.timerRoot.activeSelf);
             Assert.False(header.progressRoot.activeSelf);
-            Assert.Equal("Season ends in 3 days", header.seasonTimer.text);
+            Assert.Equal("Season ends in " + (end - global::Backend.Instance.ServerTimeStamp) / 86400 + " days", header.seasonTimer.text);
 
             multi.OnLeagueInfo();
             Assert.True(EngineLoop.RunUntil(() => w.Menu.leagueView.activeSelf, 5));
