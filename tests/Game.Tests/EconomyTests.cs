@@ -189,11 +189,12 @@ public class EconomyTests
     [Fact]
     public void TheFreeDiamondsVideoPaysUntilTheDaysVideosAreUsed()
     {
-        using (var backend = TestWorld.StartLoggedIn())
+        // The makers publish a config with another reward: the shop shows it and the backend pays it.
+        var server = new BackendServer();
+        Publish(server, config => config.SetInt("videoReward", 8));
+        server.Start();
+        using (var backend = TestWorld.StartLoggedIn(server))
         {
-            // The makers publish a config with another reward: the shop shows it and the backend pays it.
-            CloudPlayerPrefs.SharedInstance.SetInt("videoReward", 8);
-            backend.State.SharedSave = CLZF2.Compress(CloudPlayerPrefs.SharedInstance.CreateBytes());
             Player player = Me(backend);
             var shop = OpenShop().shop.GetComponent<ShopMenuController>();
             Assert.True(shop.openRoot.activeSelf);

@@ -215,17 +215,13 @@ public class RewardsTests
     public void TheSharedConfigFromTheBackendFillsTheManagersAndTheShippedOneServesWhenItIsDown()
     {
         // The makers publish a config that changes the upgrade prices' start, the buggy's level and the penalty.
-        TestWorld.Reset();
-        var maker = new GameObject("Prefs");
-        maker.SetActive(false);
-        InitScene.SetField(maker.AddComponent<CloudPlayerPrefs>(), "is_shared", true);
-        maker.SetActive(true); // holds the shipped config
-        CloudPlayerPrefs.SharedInstance.SetString("CarUpgradeManager", "{\"settings\":{\"startPrice\":300}}");
-        CloudPlayerPrefs.SharedInstance.SetString("cars", "{\"3.Buggy\":{\"requiredLevel\":2}}");
-        CloudPlayerPrefs.SharedInstance.SetInt("matchmakingPenalty", 45);
         using (var backend = new BackendServer())
         {
-            backend.State.SharedSave = CLZF2.Compress(CloudPlayerPrefs.SharedInstance.CreateBytes());
+            TestWorld.Publish(backend, config => {
+                config.SetString("CarUpgradeManager", "{\"settings\":{\"startPrice\":300}}");
+                config.SetString("cars", "{\"3.Buggy\":{\"requiredLevel\":2}}");
+                config.SetInt("matchmakingPenalty", 45);
+            });
             backend.Start();
             TestWorld.Reset();
             Scenes.Start(backend.Url);

@@ -63,6 +63,18 @@ public static class TestWorld
         return MenuStateController.Instance;
     }
 
+    /// <summary>The makers publish the shipped shared config to the backend, changed as given (in a world of its own).</summary>
+    public static void Publish(BackendServer backend, Action<CloudPlayerPrefs> change)
+    {
+        Reset();
+        var maker = new GameObject("Prefs");
+        maker.SetActive(false);
+        InitScene.SetField(maker.AddComponent<CloudPlayerPrefs>(), "is_shared", true);
+        maker.SetActive(true); // holds the shipped config
+        change(CloudPlayerPrefs.SharedInstance);
+        backend.State.SharedSave = CLZF2.Compress(CloudPlayerPrefs.SharedInstance.CreateBytes());
+    }
+
     /// <summary>The player as the backend stand-in holds it.</summary>
     public static Player Me(BackendServer backend) { return backend.State.Players[Backend.Instance.myDevice]; }
 
