@@ -11,8 +11,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Routine;
-        internal string m_Method;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal float m_ResumeAt;
@@ -26,9 +24,6 @@ namespace UnityEngine
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -45,29 +40,15 @@ namespace UnityEngine
         public override bool keepWaiting { get { return Time.realtimeSinceStartup < m_Until; } }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return m_Predicate(); } }
-    }
-
     internal static class Coroutines
     {
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
 
         internal static IEnumerable<Coroutine> Of(MonoBehaviour owner) { return s_Running.Where(c => c.m_Owner == (object)owner).ToArray(); }
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string method)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_Owner = owner, m_Routine = routine, m_Method = method };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Push(routine);
             s_Running.Add(co);
             Step(co);
@@ -122,20 +103,17 @@ namespace UnityEngine
                 case WaitForSeconds _: return Time.time >= co.m_ResumeAt;
                 case Coroutine c: return c.m_Done;
                 case AsyncOperation op: return op.isDone;
-                case WaitForEndOfFrame _: return false;
-                case WaitForFixedUpdate _: return false;
                 default: return true;
             }
         }
 
-        // phase: null for the Update phase, else the yield instruction type that is resumed now.
-        internal static void Resume(Type phase)
+        internal static void Resume()
         {
             foreach (var co in s_Running.ToArray())
             {
                 if (co.m_Done) continue;
                 if (co.m_Owner.m_Destroyed) { co.m_Done = true; continue; }
-                bool due = phase == null ? co.m_StepFrame != Time.frameCount && Ready(co) : phase.IsInstanceOfType(co.m_Wait);
+                bool due = co.m_StepFrame != Time.frameCount && Ready(co);
                 if (due) Step(co);
             }
             s_Running.RemoveAll(c => c.m_Done);
@@ -146,20 +124,16 @@ namespace UnityEngine
 
     internal static class Invokes
     {
-        class Entry { public MonoBehaviour owner; public string method; public float time, rate; public bool done; }
+        class Entry { public MonoBehaviour owner; public string method; public float time; public bool done; }
         static readonly List<Entry> s_List = new List<Entry>();
 
-        internal static void Add(MonoBehaviour owner, string method, float time, float rate)
+        internal static void Add(MonoBehaviour owner, string method, float time)
         {
-            s_List.Add(new Entry { owner = owner, method = method, time = Time.time + time, rate = rate });
+            s_List.Add(new Entry { owner = owner, method = method, time = Time.time + time });
         }
-        internal static void Cancel(MonoBehaviour owner, string method)
+        internal static void Cancel(MonoBehaviour owner)
         {
-            foreach (var e in s_List) if (e.owner == (object)owner && (method == null || e.method == method)) e.done = true;
-        }
-        internal static bool Pending(MonoBehaviour owner, string method)
-        {
-            return s_List.Any(e => !e.done && e.owner == (object)owner && (method == null || e.method == method));
+            foreach (var e in s_List) if (e.owner == (object)owner) e.done = true;
         }
 
         internal static void Run()
@@ -169,7 +143,7 @@ namespace UnityEngine
                 if (e.done) continue;
                 if (e.owner.m_Destroyed) { e.done = true; continue; }
                 if (Time.time < e.time) continue;
-                if (e.rate > 0) e.time += e.rate; else e.done = true;
+                e.done = true;
                 if (Messages.Find(e.owner.GetType(), e.method, 0) == null)
                     Debug.LogError("Trying to Invoke method: " + e.owner.GetType().Name + "." + e.method + " couldn't be called.");
                 else Messages.Send(e.owner, e.method);

@@ -26,7 +26,6 @@ namespace UnityEngine
                     if (Directory.Exists(Path.Combine(d.FullName, "src", "Resources"))) return s_ResourcesPath = Path.Combine(d.FullName, "src", "Resources");
                 return null;
             }
-            set { s_ResourcesPath = value; }
         }
 
         // Set by Application.Quit (which never ends the process).
@@ -64,7 +63,7 @@ namespace UnityEngine
         internal static void Post(Action action) { lock (s_Posted) s_Posted.Add(action); }
 
         // One frame: Start for new scripts, FixedUpdate at fixedDeltaTime steps, Update, coroutines, Invoke timers,
-        // LateUpdate, OnGUI, then the end of the frame: WaitForEndOfFrame, pending Destroys, scene loads.
+        // LateUpdate, OnGUI, then the end of the frame: pending Destroys, scene loads.
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
@@ -81,13 +80,12 @@ namespace UnityEngine
                 try
                 {
                     SendAll("FixedUpdate");
-                    Coroutines.Resume(typeof(WaitForFixedUpdate));
                 }
                 finally { Time.s_InFixed = false; }
             }
             RunStarts();
             SendAll("Update");
-            Coroutines.Resume(null);
+            Coroutines.Resume();
             Invokes.Run();
             Action[] posted;
             lock (s_Posted) { posted = s_Posted.ToArray(); s_Posted.Clear(); }
@@ -99,15 +97,14 @@ namespace UnityEngine
             GuiLabels.Clear();
             SendAll("OnGUI");
 
-            Coroutines.Resume(typeof(WaitForEndOfFrame));
             Lifecycle.RunPendingDestroys();
             SceneManager.EndOfFrame();
             Input.EndFrame();
         }
 
-        public static void RunFrames(int n, float deltaTime = 1f / 60f)
+        public static void RunFrames(int n)
         {
-            for (int i = 0; i < n; i++) Frame(deltaTime);
+            for (int i = 0; i < n; i++) Frame();
         }
 
         // Runs frames (sleeping a little between them so real network I/O can complete) until the condition holds

@@ -145,7 +145,7 @@ namespace UnityEngine
             if (c is MonoBehaviour mb)
             {
                 mb.StopAllCoroutines();
-                Invokes.Cancel(mb, null);
+                Invokes.Cancel(mb);
                 s_Behaviours.Remove(mb);
             }
         }

@@ -15,7 +15,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            return Coroutines.Start(this, routine, null);
+            return Coroutines.Start(this, routine);
         }
         public Coroutine StartCoroutine(string methodName) { return StartCoroutine(methodName, null); }
         public Coroutine StartCoroutine(string methodName, object value)
@@ -23,20 +23,10 @@ namespace UnityEngine
             var m = Messages.Find(GetType(), methodName, value == null ? 0 : 1);
             if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
             var routine = (IEnumerator)m.Invoke(this, value == null ? null : new[] { value });
-            var co = StartCoroutine(routine);
-            if (co != null) co.m_Method = methodName;
-            return co;
+            return StartCoroutine(routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_Done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in Coroutines.Of(this)) if (c.m_Routine == routine) c.m_Done = true; }
-        public void StopCoroutine(string methodName) { foreach (var c in Coroutines.Of(this)) if (c.m_Method == methodName) c.m_Done = true; }
         public void StopAllCoroutines() { foreach (var c in Coroutines.Of(this)) c.m_Done = true; }
 
-        public void Invoke(string methodName, float time) { Invokes.Add(this, methodName, time, -1); }
-        public void InvokeRepeating(string methodName, float time, float repeatRate) { Invokes.Add(this, methodName, time, repeatRate); }
-        public void CancelInvoke() { Invokes.Cancel(this, null); }
-        public void CancelInvoke(string methodName) { Invokes.Cancel(this, methodName); }
-        public bool IsInvoking() { return Invokes.Pending(this, null); }
-        public bool IsInvoking(string methodName) { return Invokes.Pending(this, methodName); }
+        public void Invoke(string methodName, float time) { Invokes.Add(this, methodName, time); }
     }
 }
