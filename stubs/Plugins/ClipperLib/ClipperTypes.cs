@@ -10,7 +10,6 @@ namespace ClipperLib
 
     public struct IntPoint
     {
-        public long X;
         public long Y;
     }
 

@@ -7,7 +7,6 @@ namespace GameAnalyticsSDK
     public static class GameAnalytics
     {
         public static readonly List<string> Events = new List<string>();
-        public static string FacebookId;
 
         public static void NewDesignEvent(string eventName)
         {
@@ -26,7 +25,6 @@ namespace GameAnalyticsSDK
 
         public static void SetFacebookId(string facebookId)
         {
-            FacebookId = facebookId;
         }
 
         static void Record(string e)

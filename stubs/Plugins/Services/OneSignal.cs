@@ -8,12 +8,10 @@ public static class OneSignal
     public delegate void NotificationReceived(string message, Dictionary<string, object> additionalData, bool isActive);
     public delegate void IdsAvailable(string playerID, string pushToken);
 
-    public static string AppId;
     public static bool Subscribed;
 
     public static void Init(string appId, string googleProjectNumber, NotificationReceived inNotificationDelegate)
     {
-        AppId = appId;
     }
 
     public static void SetSubscription(bool enable)

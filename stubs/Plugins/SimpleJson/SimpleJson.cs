@@ -1,7 +1,6 @@
 // Stand-in for SimpleJson's static SimpleJson class: parsing is handed to System.Text.Json, writing is compact and in insertion order.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.Serialization;
 using System.Text;

@@ -23,7 +23,7 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public float volume { get; set; } = 1f;
 
-        // Playing from Play() until Stop(), or until a non-looping clip has run its length (unscaled time, like audio).
+        // Playing from Play() until a non-looping clip has run its length (unscaled time, like audio).
         public bool isPlaying
         {
             get
@@ -40,8 +40,6 @@ namespace UnityEngine
             m_Playing = true;
             m_StartTime = Time.unscaledTime;
         }
-
-        public void Stop() { m_Playing = false; }
 
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }

@@ -9,11 +9,11 @@ namespace UnityEngine
         bool m_AspectSet;
 
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
+        public float depth { get; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public bool orthographic { get; set; }
+        public bool orthographic { get; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
 
         // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
@@ -54,7 +54,7 @@ namespace UnityEngine
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float halfH = orthographic ? orthographicSize : local.z * (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float halfH = local.z * (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float nx = local.x / (halfH * aspect), ny = local.y / halfH;
             Rect p = pixelRect;
             return new Vector3(p.x + (nx + 1f) * 0.5f * p.width, p.y + (ny + 1f) * 0.5f * p.height, local.z);

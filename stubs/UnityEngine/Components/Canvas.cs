@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Canvas, CanvasGroup and CanvasRenderer: settings kept; ForceUpdateCanvases rebuilds dirty UI graphics' meshes (nothing draws).
+// Stand-in for UnityEngine.Canvas, CanvasGroup and CanvasRenderer: group settings and renderer colour kept; ForceUpdateCanvases rebuilds dirty UI graphics' meshes (nothing draws).
 using System;
 
 namespace UnityEngine
@@ -8,9 +8,9 @@ namespace UnityEngine
         // Set by the UI layer: rebuilds every dirty Graphic (UnityEngine.UI registers it).
         internal static Action s_WillRenderCanvases;
 
-        public RenderMode renderMode { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public Camera worldCamera { get; set; }
+        public RenderMode renderMode { get; }
+        public float scaleFactor { get; } = 1f;
+        public Camera worldCamera { get; }
 
         public static void ForceUpdateCanvases() { s_WillRenderCanvases?.Invoke(); }
     }
@@ -19,8 +19,6 @@ namespace UnityEngine
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component

@@ -16,14 +16,11 @@ namespace UnityEngine
         {
             public string name;
             public Color color;
-            public float number;
             public Texture texture;
         }
 
         // A list (not a dictionary) so Instantiate copies it like any serialized field.
         List<Property> m_Properties = new List<Property>();
-
-        Material() { }
 
         public Material(Shader shader) { this.shader = shader; }
 
@@ -55,7 +52,5 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { var p = Get(name); p.color = value; Set(p); }
         public Texture GetTexture(string name) { return Get(name).texture; }
         public void SetTexture(string name, Texture value) { var p = Get(name); p.texture = value; Set(p); }
-        public float GetFloat(string name) { return Get(name).number; }
-        public void SetFloat(string name, float value) { var p = Get(name); p.number = value; Set(p); }
     }
 }

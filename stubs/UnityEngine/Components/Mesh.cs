@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Mesh and MeshFilter: arrays kept (reads return copies, as Unity's do); `mesh` makes the per-filter instance.
+// Stand-in for UnityEngine.Mesh and MeshFilter: arrays kept (reads return copies, as Unity's do; colours are never read, so not kept); `mesh` makes the per-filter instance.
 using System;
 using System.Collections.Generic;
 
@@ -10,23 +10,21 @@ namespace UnityEngine
         int[] m_Triangles = new int[0];
         Vector2[] m_Uv = new Vector2[0];
         Vector2[] m_Uv2 = new Vector2[0];
-        Color[] m_Colors = new Color[0];
 
         public Vector3[] vertices { get { return (Vector3[])m_Vertices.Clone(); } set { m_Vertices = Copy(value); RecalculateBounds(); } }
         public int[] triangles { get { return (int[])m_Triangles.Clone(); } set { m_Triangles = Copy(value); } }
         public Vector2[] uv { get { return (Vector2[])m_Uv.Clone(); } set { m_Uv = Copy(value); } }
         public Vector2[] uv2 { get { return (Vector2[])m_Uv2.Clone(); } set { m_Uv2 = Copy(value); } }
-        public Color[] colors { get { return (Color[])m_Colors.Clone(); } set { m_Colors = Copy(value); } }
         public Bounds bounds { get; set; }
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
-        public void SetColors(List<Color> inColors) { colors = inColors.ToArray(); }
+        public void SetColors(List<Color> inColors) { }
         public void SetTriangles(List<int> inTriangles, int submesh) { triangles = inTriangles.ToArray(); }
         public void MarkDynamic() { }
 
         public void Clear()
         {
-            m_Vertices = new Vector3[0]; m_Triangles = new int[0]; m_Uv = new Vector2[0]; m_Uv2 = new Vector2[0]; m_Colors = new Color[0];
+            m_Vertices = new Vector3[0]; m_Triangles = new int[0]; m_Uv = new Vector2[0]; m_Uv2 = new Vector2[0];
             bounds = new Bounds();
         }
 
@@ -46,7 +44,7 @@ namespace UnityEngine
 
         internal Mesh Copy()
         {
-            return new Mesh { name = name, m_Vertices = m_Vertices, m_Triangles = m_Triangles, m_Uv = m_Uv, m_Uv2 = m_Uv2, m_Colors = m_Colors, bounds = bounds };
+            return new Mesh { name = name, m_Vertices = m_Vertices, m_Triangles = m_Triangles, m_Uv = m_Uv, m_Uv2 = m_Uv2, bounds = bounds };
         }
     }
 

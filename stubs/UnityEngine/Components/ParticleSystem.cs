@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         [System.NonSerialized] List<float> m_DeathTimes = new List<float>();
 
-        public float startLifetime { get; set; } = 5f;
+        public float startLifetime { get; } = 5f;
 
         public int particleCount
         {
@@ -23,7 +23,6 @@ namespace UnityEngine
 
         void Add(float lifetime, int count)
         {
-            if (m_DeathTimes == null) m_DeathTimes = new List<float>();
             for (int i = 0; i < count; i++) m_DeathTimes.Add(Time.time + lifetime);
         }
 

@@ -32,10 +32,9 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
-        internal override Bounds LocalBounds() { return new Bounds(center, size); }
+        internal override Bounds LocalBounds() { return new Bounds(Vector3.zero, size); }
     }
 
     public class MeshCollider : Collider
@@ -47,19 +46,18 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public Collider otherCollider { get; set; }
+        public Vector3 point { get; }
+        public Vector3 normal { get; }
+        public Collider otherCollider { get; }
     }
 
-    // Filled by whoever plays the engine's part (no physics engine makes these).
+    // No physics engine makes these.
     public class Collision
     {
-        public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
-        public Collider collider { get; set; }
-        public Vector3 impulse { get; set; }
-        public Vector3 relativeVelocity { get; set; }
-        public GameObject gameObject { get { return collider != null ? collider.gameObject : null; } }
+        public ContactPoint[] contacts { get; } = new ContactPoint[0];
+        public Vector3 impulse { get; }
+        public Vector3 relativeVelocity { get; }
+        public GameObject gameObject { get { return null; } }
     }
 
     // Forces change the velocities at once by Unity's ForceMode rules; nothing integrates them into motion.

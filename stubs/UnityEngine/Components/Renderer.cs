@@ -38,15 +38,6 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        Vector3[] m_Positions = new Vector3[0];
-
-        public int positionCount { get { return m_Positions.Length; } set { Array.Resize(ref m_Positions, value); } }
-        public Vector3 GetPosition(int index) { return m_Positions[index]; }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(positions, m_Positions, n);
-        }
+        public void SetPositions(Vector3[] positions) { }
     }
 }

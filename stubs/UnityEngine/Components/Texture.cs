@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.Texture, Texture2D, RenderTexture and Sprite: sizes kept; PNG encode writes a real blank PNG, decode reads the size.
-using System;
 using System.IO;
 using System.IO.Compression;
 
@@ -121,12 +120,8 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
 
         public bool Create() { m_Created = true; return true; }

@@ -30,7 +30,7 @@ namespace UnityEngine
     {
         static string s_Id;
 
-        // A random id made once and kept in Application.persistentDataPath (device_id.txt); settable by a test.
+        // A random id made once and kept in Application.persistentDataPath (device_id.txt).
         public static string deviceUniqueIdentifier
         {
             get
@@ -43,7 +43,6 @@ namespace UnityEngine
                 File.WriteAllText(file, s_Id);
                 return s_Id;
             }
-            set { s_Id = value; }
         }
         public static string deviceModel { get { return "Stand-in device"; } }
         public static int processorCount { get { return Environment.ProcessorCount; } }
@@ -56,7 +55,7 @@ namespace UnityEngine
     {
         public static readonly List<string> Calls = new List<string>();
         readonly string m_ClassName;
-        public AndroidJavaObject(string className, params object[] args) { m_ClassName = className; }
+        public AndroidJavaObject(string className) { m_ClassName = className; }
         public void CallStatic(string methodName, params object[] args)
         {
             Log(methodName);

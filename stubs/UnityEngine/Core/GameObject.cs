@@ -91,10 +91,5 @@ namespace UnityEngine
                     foreach (var c in t.m_GameObject.m_Components) if (c is T found) return found;
             return default(T);
         }
-
-        public static GameObject Find(string name)
-        {
-            return s_All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
-        }
     }
 }

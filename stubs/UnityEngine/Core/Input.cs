@@ -3,18 +3,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Return = 13, Space = 32, G = 103, F1 = 282, F2 = 283, Joystick1Button0 = 350 }
+    public enum KeyCode { Return = 13, Space = 32, G = 103, F1 = 282, F2 = 283, Joystick1Button0 = 350 }
 
     public static class Input
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
         static Touch[] s_Touches = new Touch[0];
 
         public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { return s_Up.Contains(key); }
-        public static float GetAxis(string axisName) { return s_Axes.TryGetValue(axisName, out var v) ? v : 0f; }
+        public static float GetAxis(string axisName) { return 0f; }
         public static int touchCount { get { return s_Touches.Length; } }
         public static Touch[] touches { get { return (Touch[])s_Touches.Clone(); } }
 
@@ -24,10 +23,9 @@ namespace UnityEngine
             if (pressed && s_Held.Add(key)) s_Down.Add(key);
             if (!pressed && s_Held.Remove(key)) s_Up.Add(key);
         }
-        public static void SetAxis(string axisName, float value) { s_Axes[axisName] = value; }
         public static void SetTouches(params Touch[] touches) { s_Touches = touches ?? new Touch[0]; }
 
         internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); }
-        internal static void Reset() { s_Held.Clear(); EndFrame(); s_Axes.Clear(); s_Touches = new Touch[0]; }
+        internal static void Reset() { s_Held.Clear(); EndFrame(); s_Touches = new Touch[0]; }
     }
 }

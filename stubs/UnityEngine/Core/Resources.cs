@@ -43,7 +43,7 @@ namespace UnityEngine
                 file = Directory.GetFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == Path.GetFileName(path));
             bool image = file != null && s_ImageExtensions.Contains(Path.GetExtension(file).ToLowerInvariant());
             if (file != null && !image && type.IsAssignableFrom(typeof(TextAsset))) return new TextAsset(File.ReadAllBytes(file));
-            if (type == typeof(Texture) || type == typeof(Texture2D) || type == typeof(Sprite) || image && type == typeof(Object))
+            if (type == typeof(Texture) || type == typeof(Sprite) || image && type == typeof(Object))
             {
                 var tex = new Texture2D(2, 2);
                 if (image) tex.LoadImage(File.ReadAllBytes(file));
@@ -57,7 +57,6 @@ namespace UnityEngine
                 return go;
             }
             if (type == typeof(AudioClip)) return AudioClip.Create(Path.GetFileName(path), 1, 1, 44100, false);
-            if (type == typeof(Material)) return new Material((Shader)null);
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) return ScriptableObject.CreateInstance(type);
             return null;
         }

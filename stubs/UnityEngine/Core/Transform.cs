@@ -68,7 +68,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
         public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = value; } }
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
-        public Vector3 localEulerAngles { get { return m_LocalRotation.eulerAngles; } set { m_LocalRotation = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -80,13 +79,12 @@ namespace UnityEngine
             get { return m_Parent == null ? m_LocalRotation : Mul(m_Parent.rotation, m_LocalRotation); }
             set { m_LocalRotation = m_Parent == null ? value : Mul(Inv(m_Parent.rotation), value); }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale
         {
             get { var s = m_Parent == null ? new Vector3(1, 1, 1) : m_Parent.lossyScale; return new Vector3(s.x * m_LocalScale.x, s.y * m_LocalScale.y, s.z * m_LocalScale.z); }
         }
 
-        public Vector3 forward { get { return Rot(rotation, new Vector3(0, 0, 1)); } set { rotation = Quaternion.LookRotation(value); } }
+        public Vector3 forward { get { return Rot(rotation, new Vector3(0, 0, 1)); } }
         public Vector3 right { get { return Rot(rotation, new Vector3(1, 0, 0)); } }
         public Vector3 up { get { return Rot(rotation, new Vector3(0, 1, 0)); } }
 

@@ -22,8 +22,6 @@ namespace UnityEngine
         string m_Error;
         Dictionary<string, string> m_Headers = new Dictionary<string, string>();
 
-        public WWW(string url) : this(url, null, null) { }
-        public WWW(string url, WWWForm form) : this(url, form.data, form.headers) { }
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
         {
             this.url = url;
@@ -74,7 +72,6 @@ namespace UnityEngine
         }
 
         public string url { get; private set; }
-        public bool isDone { get { return m_Done; } }
         public override bool keepWaiting { get { return !m_Done; } }
         public string error { get { return m_Done ? m_Error : null; } }
         public byte[] bytes { get { return m_Done ? m_Bytes : new byte[0]; } }

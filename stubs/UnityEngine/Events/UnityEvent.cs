@@ -14,21 +14,17 @@ namespace UnityEngine.Events
         // Not copied by Instantiate, as Unity does not copy runtime listeners.
         [NonSerialized] List<Delegate> m_Calls = new List<Delegate>();
 
-        List<Delegate> Calls { get { return m_Calls ?? (m_Calls = new List<Delegate>()); } }
-
-        protected void Add(Delegate call) { Calls.Add(call); }
-        protected void Remove(Delegate call) { Calls.RemoveAll(d => d.Equals(call)); }
-        public void RemoveAllListeners() { Calls.Clear(); }
+        protected void Add(Delegate call) { m_Calls.Add(call); }
+        public void RemoveAllListeners() { m_Calls.Clear(); }
 
         // Listeners added or removed while invoking take effect on the next Invoke.
-        protected Delegate[] Snapshot() { return Calls.ToArray(); }
+        protected Delegate[] Snapshot() { return m_Calls.ToArray(); }
     }
 
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { Add(call); }
-        public void RemoveListener(UnityAction call) { Remove(call); }
         public void Invoke() { foreach (UnityAction a in Snapshot()) a(); }
     }
 
@@ -36,15 +32,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { Remove(call); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Snapshot()) a(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) { Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { Remove(call); }
-        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> a in Snapshot()) a(arg0, arg1); }
     }
 }

@@ -1,15 +1,14 @@
 // Stand-in for UnityEngine.Purchasing (Unity IAP): the store holds the configured products without prices; a purchase is not paid unless a test pays it (UnityPurchasing.TestPayNextPurchase).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.Purchasing
 {
-    public enum ProductType { Consumable = 0, NonConsumable = 1, Subscription = 2 }
-    public enum InitializationFailureReason { PurchasingUnavailable = 0, NoProductsAvailable = 1, AppNotKnown = 2 }
-    public enum PurchaseFailureReason { PurchasingUnavailable = 0, ExistingPurchasePending = 1, ProductUnavailable = 2, SignatureInvalid = 3, UserCancelled = 4, PaymentDeclined = 5, DuplicateTransaction = 6, Unknown = 7 }
-    public enum PurchaseProcessingResult { Complete = 0, Pending = 1 }
+    public enum ProductType { Consumable = 0, NonConsumable = 1 }
+    public enum InitializationFailureReason { }
+    public enum PurchaseFailureReason { ProductUnavailable = 2, UserCancelled = 4 }
+    public enum PurchaseProcessingResult { Pending = 1 }
 
     public interface IPurchasingModule { }
     public interface IExtensionProvider { }
@@ -23,7 +22,6 @@ namespace UnityEngine.Purchasing
 
     public interface IStoreListener
     {
-        void OnInitializeFailed(InitializationFailureReason error);
         PurchaseProcessingResult ProcessPurchase(PurchaseEventArgs e);
         void OnPurchaseFailed(Product i, PurchaseFailureReason p);
         void OnInitialized(IStoreController controller, IExtensionProvider extensions);
@@ -42,24 +40,22 @@ namespace UnityEngine.Purchasing
     {
         readonly Dictionary<string, string> m_Ids = new Dictionary<string, string>();
         public void Add(string id, params string[] stores) { foreach (var s in stores) m_Ids[s] = id; }
-        internal string For(string store) { return m_Ids.TryGetValue(store, out var id) ? id : null; }
         public IEnumerator<KeyValuePair<string, string>> GetEnumerator() { return m_Ids.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class ProductDefinition
     {
-        internal ProductDefinition(string id, string storeSpecificId, ProductType type) { this.id = id; this.storeSpecificId = storeSpecificId; this.type = type; }
+        internal ProductDefinition(string id, ProductType type) { this.id = id; this.type = type; }
         public string id { get; private set; }
-        public string storeSpecificId { get; private set; }
         public ProductType type { get; private set; }
     }
 
     public class ProductMetadata
     {
-        public string localizedPriceString { get; private set; } = "";
-        public string isoCurrencyCode { get; private set; } = "";
-        public decimal localizedPrice { get; private set; }
+        public string localizedPriceString { get; } = "";
+        public string isoCurrencyCode { get; } = "";
+        public decimal localizedPrice { get; }
     }
 
     public class Product
@@ -68,7 +64,6 @@ namespace UnityEngine.Purchasing
         public ProductDefinition definition { get; private set; }
         public ProductMetadata metadata { get; } = new ProductMetadata();
         public string receipt { get; internal set; }
-        public string transactionID { get; internal set; }
     }
 
     public class ProductCollection
@@ -89,11 +84,11 @@ namespace UnityEngine.Purchasing
         internal readonly List<ProductDefinition> m_Products = new List<ProductDefinition>();
         ConfigurationBuilder() { }
 
-        public static ConfigurationBuilder Instance(IPurchasingModule first, params IPurchasingModule[] rest) { return new ConfigurationBuilder(); }
+        public static ConfigurationBuilder Instance(IPurchasingModule first) { return new ConfigurationBuilder(); }
 
         public ConfigurationBuilder AddProduct(string id, ProductType type, IDs storeIDs)
         {
-            m_Products.Add(new ProductDefinition(id, storeIDs?.For(GooglePlay.Name) ?? id, type));
+            m_Products.Add(new ProductDefinition(id, type));
             return this;
         }
     }
@@ -109,9 +104,8 @@ namespace UnityEngine.Purchasing
             EngineLoop.Post(() => listener.OnInitialized(controller, controller));
         }
 
-        // Stand-in API for tests only: the next purchase is paid and delivered with this receipt
-        // (by default an unsigned Google Play receipt in Unity's unified format).
-        public static void TestPayNextPurchase(string receipt = null) { s_PaidReceipts.Enqueue(receipt ?? ""); }
+        // Stand-in API for tests only: the next purchase is paid and delivered with this receipt.
+        public static void TestPayNextPurchase(string receipt) { s_PaidReceipts.Enqueue(receipt); }
 
         internal static void Reset() { s_PaidReceipts.Clear(); }
 
@@ -127,24 +121,14 @@ namespace UnityEngine.Purchasing
                 if (p == null) { EngineLoop.Post(() => m_Listener.OnPurchaseFailed(null, PurchaseFailureReason.ProductUnavailable)); return; }
                 if (s_PaidReceipts.Count == 0) { EngineLoop.Post(() => m_Listener.OnPurchaseFailed(p, PurchaseFailureReason.UserCancelled)); return; }
                 string receipt = s_PaidReceipts.Dequeue();
-                string tx = Guid.NewGuid().ToString("N");
-                if (receipt == "")
-                {
-                    var json = "{\"orderId\":\"" + tx + "\",\"productId\":\"" + p.definition.storeSpecificId + "\",\"purchaseState\":0}";
-                    var payload = "{\"json\":" + Quote(json) + ",\"signature\":\"\"}";
-                    receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"" + tx + "\",\"Payload\":" + Quote(payload) + "}";
-                }
                 EngineLoop.Post(() =>
                 {
                     p.receipt = receipt;
-                    p.transactionID = tx;
                     m_Listener.ProcessPurchase(new PurchaseEventArgs(p));
                 });
             }
 
             public void ConfirmPendingPurchase(Product product) { }
-
-            static string Quote(string s) { return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
         }
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine.SceneManagement
     {
         internal string name;
         internal int buildIndex;
-        internal bool isLoaded;
     }
 
     public struct Scene
@@ -21,8 +20,6 @@ namespace UnityEngine.SceneManagement
 
         public string name { get { return m_Data?.name; } }
         public int buildIndex { get { return m_Data == null ? -1 : m_Data.buildIndex; } }
-        public bool isLoaded { get { return m_Data != null && m_Data.isLoaded; } }
-        public bool IsValid() { return m_Data != null; }
 
         public static bool operator ==(Scene a, Scene b) { return a.m_Data == b.m_Data; }
         public static bool operator !=(Scene a, Scene b) { return a.m_Data != b.m_Data; }
@@ -35,7 +32,7 @@ namespace UnityEngine.SceneManagement
         static readonly List<SceneData> s_Loaded = new List<SceneData>();
         static readonly List<(string name, LoadSceneMode mode, AsyncOperation op)> s_Pending = new List<(string, LoadSceneMode, AsyncOperation)>();
         static SceneData s_Active;
-        internal static readonly SceneData DontDestroyScene = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1, isLoaded = true };
+        internal static readonly SceneData DontDestroyScene = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1 };
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
@@ -68,7 +65,6 @@ namespace UnityEngine.SceneManagement
         {
             foreach (var go in GameObject.s_All.Where(g => g.transform.m_Parent == null && g.m_Scene == d).ToArray())
                 Lifecycle.DestroyNow(go);
-            d.isLoaded = false;
             s_Loaded.Remove(d);
             if (s_Active == d) s_Active = s_Loaded.FirstOrDefault();
         }
@@ -77,7 +73,7 @@ namespace UnityEngine.SceneManagement
         {
             int index = EngineLoop.BuildScenes.IndexOf(name);
             if (index < 0) { EngineLoop.BuildScenes.Add(name); index = EngineLoop.BuildScenes.Count - 1; }
-            var d = new SceneData { name = name, buildIndex = index, isLoaded = true };
+            var d = new SceneData { name = name, buildIndex = index };
             s_Loaded.Add(d);
             return d;
         }

@@ -30,8 +30,7 @@ namespace UnityEngine.SocialPlatforms
 
     public interface IAchievement
     {
-        string id { get; set; }
-        double percentCompleted { get; set; }
+        string id { get; }
         bool completed { get; }
     }
 
@@ -50,7 +49,7 @@ namespace UnityEngine.SocialPlatforms
         public string userName { get { return m_Name; } }
         public string id { get { return m_Id; } }
         public Texture2D image { get { return null; } }
-        public IUserProfile[] friends { get; internal set; } = new IUserProfile[0];
+        public IUserProfile[] friends { get; } = new IUserProfile[0];
         public bool authenticated { get { return m_SignedIn; } }
 
         // Answers on a later frame, as a store sign-in dialog would.

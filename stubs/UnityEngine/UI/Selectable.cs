@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine.UI's selectables (Selectable, Button, Toggle, Slider, InputField): values kept and events raised as Unity does; no input drives them.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -12,19 +11,16 @@ namespace UnityEngine.UI
 
         public bool interactable { get { return m_Interactable; } set { m_Interactable = value; } }
 
-        // Interactable unless it is switched off or an enabled CanvasGroup above it (up to one ignoring its parents) says no.
+        // Interactable unless it is switched off or an enabled CanvasGroup above it says no.
         public virtual bool IsInteractable()
         {
             if (!m_Interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
             {
-                bool stop = false;
                 foreach (var g in t.GetComponents<CanvasGroup>())
                 {
                     if (g.enabled && !g.interactable) return false;
-                    if (g.ignoreParentGroups) stop = true;
                 }
-                if (stop) break;
             }
             return true;
         }
@@ -37,7 +33,7 @@ namespace UnityEngine.UI
 
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
-        public ButtonClickedEvent onClick { get { return m_OnClick; } set { m_OnClick = value; } }
+        public ButtonClickedEvent onClick { get { return m_OnClick; } }
     }
 
     public class Toggle : Selectable
@@ -63,26 +59,23 @@ namespace UnityEngine.UI
 
         [SerializeField] float m_MinValue;
         [SerializeField] float m_MaxValue = 1f;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] float m_Value;
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public SliderEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
+        public SliderEvent onValueChanged { get { return m_OnValueChanged; } }
 
         public float minValue { get { return m_MinValue; } set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value); } }
         public float maxValue { get { return m_MaxValue; } set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); } }
-        public bool wholeNumbers { get { return m_WholeNumbers; } set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value); } }
 
         public virtual float value
         {
-            get { return m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; }
+            get { return m_Value; }
             set { Set(value); }
         }
 
         void Set(float input)
         {
             float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers) v = Mathf.Round(v);
             if (m_Value == v) return;
             m_Value = v;
             m_OnValueChanged.Invoke(v);
@@ -91,28 +84,14 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        [Serializable]
-        public class SubmitEvent : UnityEvent<string> { }
-
-        [Serializable]
-        public class OnChangeEvent : UnityEvent<string> { }
-
         [SerializeField] string m_Text = "";
-        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
-        [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-
-        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
-        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
 
         public string text
         {
             get { return m_Text; }
             set
             {
-                value = value ?? "";
-                if (m_Text == value) return;
-                m_Text = value;
-                m_OnValueChanged.Invoke(m_Text);
+                m_Text = value ?? "";
             }
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Matrix4x4: a 4x4 transform (row-major fields mRC, as Unity names them) applied to points.
+// Stand-in for UnityEngine.Matrix4x4: a 4x4 transform (row-major fields mRC, as Unity names them; m30, m31, m32 are always 0, so not kept) applied to points.
 using System;
 
 namespace UnityEngine
@@ -9,12 +9,12 @@ namespace UnityEngine
         public float m00, m01, m02, m03;
         public float m10, m11, m12, m13;
         public float m20, m21, m22, m23;
-        public float m30, m31, m32, m33;
+        public float m33;
 
         public Vector3 MultiplyPoint(Vector3 p)
         {
             Vector3 v = MultiplyPoint3x4(p);
-            float w = 1f / (m30 * p.x + m31 * p.y + m32 * p.z + m33);
+            float w = 1f / m33;
             return v * w;
         }
 

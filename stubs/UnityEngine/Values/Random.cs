@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine.Random: Unity's ranges (float max inclusive, int max exclusive) on a shared generator.
-using System;
-
 namespace UnityEngine
 {
     public static class Random

@@ -1,24 +1,16 @@
-// Stand-in for UnityEngine.Ray and RaycastHit: plain values (no physics scene fills a hit).
-using System;
-
+// Stand-in for UnityEngine.Ray and RaycastHit: nothing reads a ray, so it keeps nothing; no physics scene fills a hit.
 namespace UnityEngine
 {
     public struct Ray
     {
-        Vector3 m_Origin;
-        Vector3 m_Direction;
-
-        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-
-        public Vector3 origin { get { return m_Origin; } }
-        public Vector3 direction { get { return m_Direction; } }
+        public Ray(Vector3 origin, Vector3 direction) { }
     }
 
     public struct RaycastHit
     {
-        public Collider collider { get; set; }
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
+        public Collider collider { get; }
+        public Vector3 point { get; }
+        public Vector3 normal { get; }
+        public float distance { get; }
     }
 }
