@@ -159,7 +159,7 @@ public static class MainMenuScene
         m.leaderboards = Part<LeaderboardController>(m.transform, b => {
             b.itemPrefab = Asset<LeaderboardItem>();
             b.dropDownFilter = Part<MyDropDown>(b.transform, d => d.dropDownItemPrefab = Asset<DropDownMenuItem>());
-            b.topBar = Tabs(b.transform, 2, h => h.normalState = h.pressedState = h.inactiveState = ScriptableObject.CreateInstance<ButtonState>());
+            b.topBar = Tabs(b.transform, 2, Look);
         }).gameObject;
     }
 
@@ -198,9 +198,7 @@ public static class MainMenuScene
         m.topPlayers = Part<TopPlayersController>(m.transform, t => {
             t.itemPrefab = Asset<TopPlayerItem>();
             t.filterDropDown = Part<MyDropDown>(t.transform, d => d.dropDownItemPrefab = Asset<DropDownMenuItem>());
-            t.topBar = new GameObject("Tabs").transform;
-            t.topBar.SetParent(t.transform, false);
-            for (int i = 0; i < 3; i++) UnityEngine.Object.Instantiate(Button(), t.topBar).AddComponent<TMPro.TextMeshProUGUI>(); // tab labels
+            t.topBar = Tabs(t.transform, 3, Look);
         }).gameObject;
     }
 
@@ -256,6 +254,9 @@ public static class MainMenuScene
             });
         return bar;
     }
+
+    /// <summary>A tab's look: one state for pressed, inactive and normal.</summary>
+    static void Look(ButtonHelper tab) { tab.normalState = tab.pressedState = tab.inactiveState = ScriptableObject.CreateInstance<ButtonState>(); }
 
     /// <summary>A labelled button prefab with the helper's colour states.</summary>
     static GameObject Button()

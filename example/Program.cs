@@ -26,8 +26,7 @@ public static class Program
             game.Start();
             chat.Start();
             Scenes.Start(backend.Url);
-            bool started = EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0
-                && SplashMenuController.Instance.playButton.gameObject.activeInHierarchy, seconds);
+            bool started = EngineLoop.RunUntil(Scenes.SplashShowsPlay, seconds);
             // The player leaves the app: the game writes its save file on pause.
             EngineLoop.ApplicationPause(true);
             Debug.Log(started ? "Reached: the " + SceneManager.GetActiveScene().name + " screen with its Play button, " + Singleton.mainmenuScene + " loaded behind it; logged in as "

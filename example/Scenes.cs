@@ -22,6 +22,14 @@ public static class Scenes
         return InitScene.Build(backendUrl);
     }
 
+    /// <summary>The start has run its course: the init scene is gone, the main menu loaded behind the splash screen, and
+    /// the splash shows its Play button.</summary>
+    public static bool SplashShowsPlay()
+    {
+        return SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0
+            && SplashMenuController.Instance.playButton.gameObject.activeInHierarchy;
+    }
+
     static void Build(string scene)
     {
         if (scene == Singleton.splashScene)

@@ -49,8 +49,7 @@ public static class TestWorld
     /// <summary>The splash screen once the init scene is gone, the main menu loaded behind it and its Play button shown.</summary>
     public static SplashMenuController Splash()
     {
-        Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == Singleton.splashScene && AsyncSceneManager.Instance.ItemCount() == 0
-            && SplashMenuController.Instance.playButton.gameObject.activeInHierarchy, 10);
+        Until(Scenes.SplashShowsPlay, 10);
         return SplashMenuController.Instance;
     }
 
