@@ -94,9 +94,12 @@ public static class InitScene
         return singleton;
     }
 
-    /// <summary>The popup's content roots with the helpers on them, hidden until a popup shows one.</summary>
+    /// <summary>The popup's yes and no buttons, its content roots with the helpers (and the time trial's buttons) on them,
+    /// hidden until a popup shows one.</summary>
     static void Popup(PopupController popup)
     {
+        Prefab.Tap(popup.YesButton.gameObject, popup.OnYesButton);
+        Prefab.Tap(popup.NoButton.gameObject, popup.OnNoButton);
         Prefab.Wire(popup.waitServerRoot.AddComponent<WaitForServerPopup>());
         Prefab.Wire(popup.currencyRoot.AddComponent<CurrencyPopupHelper>());
         Prefab.Wire(popup.bundleRoot.AddComponent<BundlePopupHelper>());
@@ -106,7 +109,10 @@ public static class InitScene
         var paint = Prefab.Wire(popup.paintRoot.AddComponent<PaintPopupHelper>());
         Prefab.Wire(paint.skin);
         Preview(paint.carPreview);
-        Preview(Prefab.Wire(popup.timeTrialRoot.AddComponent<TimeTrialPopupHelper>()).carPreview);
+        var timeTrial = Prefab.Wire(popup.timeTrialRoot.AddComponent<TimeTrialPopupHelper>());
+        Preview(timeTrial.carPreview);
+        Prefab.Tap(timeTrial.transform, timeTrial.OnRaceButton);
+        Prefab.Tap(timeTrial.transform, timeTrial.OnWatchButton);
         foreach (var root in new[] { popup.inputRoot, popup.plainTextRoot, popup.upgradeRoot, popup.partRoot, popup.currencyRoot,
             popup.bundleRoot, popup.shopRoot, popup.waitServerRoot, popup.paintRoot, popup.timeTrialRoot })
             root.SetActive(false);

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using UnityEditor.Events;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
 
 /// <summary>
 /// Plays the part of a prefab's wiring, which is not here: each object reference that a game component's
@@ -29,7 +32,7 @@ public static class Prefab
                 child.transform.SetParent(component.transform, false);
                 field.SetValue(component, t == typeof(GameObject) ? (object)child : t == typeof(Transform) ? child.transform : child.AddComponent(t));
                 // A button carries its label, as Unity's button does.
-                if (typeof(UnityEngine.UI.Button).IsAssignableFrom(t))
+                if (typeof(Button).IsAssignableFrom(t))
                     Text(child.transform);
             }
         }
@@ -63,7 +66,7 @@ public static class Prefab
     public static T Button<T>(Transform parent, Action<T> inspector = null) where T : ButtonHelper
     {
         Action<T> button = b => {
-            b.gameObject.AddComponent<UnityEngine.UI.Button>();
+            b.gameObject.AddComponent<Button>();
             b.normalState = ScriptableObject.CreateInstance<ButtonState>();
             b.pressedState = ScriptableObject.CreateInstance<ButtonState>();
             b.inactiveState = ScriptableObject.CreateInstance<ButtonState>();
@@ -71,6 +74,26 @@ public static class Prefab
             if (inspector != null) inspector(b);
         };
         return parent != null ? Part(parent, button) : Asset(button).GetComponent<T>();
+    }
+
+    /// <summary>A labelled button under parent, named as its handler unless a label is given, its onClick joined to the
+    /// handler as a prefab's inspector joins it.</summary>
+    public static Button Tap(Transform parent, UnityAction handler, string label = null)
+    {
+        var go = new GameObject(label ?? handler.Method.Name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        Text(go.transform).text = go.name;
+        return Tap(go, handler);
+    }
+
+    /// <summary>The object as a button (made one if it is not), its onClick joined to the handler (if one is given) by a
+    /// persistent call, which a copy of the prefab keeps, pointing at the copy's own components.</summary>
+    public static Button Tap(GameObject go, UnityAction handler)
+    {
+        var button = go.GetComponent<Button>();
+        if (button == null) button = go.AddComponent<Button>();
+        if (handler != null) UnityEventTools.AddVoidPersistentListener(button.onClick, handler);
+        return button;
     }
 
     public static TMPro.TextMeshProUGUI Text(Transform parent)

@@ -40,12 +40,17 @@ public static class Scenes
             RaceScene.Build();
     }
 
-    /// <summary>What the `splash` scene holds: SplashMenuController with its Play button, fade and loading texts.</summary>
+    /// <summary>What the `splash` scene holds: SplashMenuController with its Play, Facebook and Twitter buttons, fade and
+    /// loading texts.</summary>
     static void Splash()
     {
         var splash = new GameObject("Splash");
         splash.SetActive(false);
-        Prefab.Wire(splash.AddComponent<SplashMenuController>()).startFade.AddComponent<UnityEngine.UI.Image>();
+        var controller = Prefab.Wire(splash.AddComponent<SplashMenuController>());
+        controller.startFade.AddComponent<UnityEngine.UI.Image>();
+        Prefab.Tap(controller.playButton.gameObject, controller.OnPlayButton);
+        Prefab.Tap(controller.contentWindow.transform, controller.OnFacebookButton);
+        Prefab.Tap(controller.contentWindow.transform, controller.OnTwitterButton);
         splash.SetActive(true);
     }
 }

@@ -277,22 +277,23 @@ namespace Servers
 				var cl = State.Clans.FirstOrDefault(x => x.Id == Int(a, "clanId"));
 				if (cl == null) err = "NOT_FOUND"; else reply = ClanProfile(cl);
 			}
-			else if (Bool(a, "searchClan") && a.ContainsKey("searchString"))
-			{
-				// "start" is the list's place where ClanBrowseController puts the answer (startRank): an empty text pages the
-				// ranked clans from it, a name's matches are listed from the first.
-				string text = Str(a, "searchString") ?? "";
-				reply = ClanPage(RankedClans().Where(cl => cl.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || cl.Tag.Contains(text, StringComparison.OrdinalIgnoreCase)).ToList(), text == "" ? Int(a, "start") : 0, Int(a, "count"));
-				reply["startRank"] = Math.Max(0, Int(a, "start"));
-			}
+			else if (Bool(a, "searchClan") && Str(a, "searchString") == "") reply = ClanPage(RankedClans(), Int(a, "start"), Int(a, "count"));
 			else if (Bool(a, "searchClan"))
 			{
-				// Around the first clan whose score is at or below the given rank (ClanBrowseController scrolls to it).
+				// The ranked page around the first clan whose name or tag holds the text, or else whose score is at or below the
+				// given rank (the last if none is); ClanBrowseController places it from startRank and scrolls to searchedRank.
 				var ranked = RankedClans();
-				int count = Math.Max(1, Int(a, "count")), at = ranked.FindIndex(cl => ClanScore(cl) <= Int(a, "rank"));
-				at = Math.Max(0, at < 0 ? ranked.Count - 1 : at);
-				reply = ClanPage(ranked, at - count / 2, count);
-				reply["searchedRank"] = at;
+				string text = Str(a, "searchString");
+				int count = Math.Max(1, Int(a, "count")), at;
+				if (text != null)
+					at = ranked.FindIndex(cl => cl.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || cl.Tag.Contains(text, StringComparison.OrdinalIgnoreCase));
+				else
+				{
+					at = ranked.FindIndex(cl => ClanScore(cl) <= Int(a, "rank"));
+					at = Math.Max(0, at < 0 ? ranked.Count - 1 : at);
+				}
+				reply = at < 0 ? new JsonObject { ["clans"] = new JsonArray() } : ClanPage(ranked, at - count / 2, count);
+				if (at >= 0) reply["searchedRank"] = at;
 			}
 			if (err != null) return Error(err);
 			reply["clan"] = MyClan(p);

@@ -11,28 +11,35 @@ using static TestWorld;
 public class ClanTests
 {
     [Fact]
-    public void BrowsingListsClansAroundThePlayersRankSearchFindsByNameAndATapOpensTheClan()
+    public void BrowsingListsClansAroundThePlayersRankSearchScrollsToTheBestRankedNameMatchAndATapOpensTheClan()
     {
         using (var w = new MenuWorld())
         {
-            NewClan(w, "Alpha", "AL", 900);
-            NewClan(w, "Speeders", "SP", 500);
-            NewClan(w, "Turtles", "TT", 100);
+            NewClan(w, "Night Owls", "NO", 900);
+            NewClan(w, "Iron Vipers", "IV", 500);
+            NewClan(w, "Viper Squad", "VS", 100);
             w.Me.Rank = 300;
             Refresh();
             var browse = Browse(w);
             Until(() => browse.scroll.ScrollData.Count == 3);
-            Assert.Equal(new[] { "Alpha", "Speeders", "Turtles" }, browse.scroll.ScrollData.Values.Cast<ClanBrowseItem.ClanData>().Select(c => c.name));
+            string[] ranked = { "Night Owls", "Iron Vipers", "Viper Squad" };
+            Assert.Equal(ranked, browse.scroll.ScrollData.Values.Cast<ClanBrowseItem.ClanData>().Select(c => c.name));
+            Assert.Equal(2, browse.scroll.currentIndex); // Viper Squad's, at the player's rank
 
-            // The search's answer goes to the place browsing reached (Turtles', the player's rank).
-            browse.searchInput.text = "spee";
-            browse.OnSearch();
-            Until(() => Clan(browse, 2).name == "Speeders");
+            // The ranked page around the best-ranked clan whose name holds the text, scrolled to it; no match changes nothing.
+            browse.searchInput.text = "vip";
+            Tap(browse, "OnSearch");
+            Until(() => browse.scroll.currentIndex == 1);
+            Assert.Equal(ranked, browse.scroll.ScrollDataKeysSorted.Select(rank => Clan(browse, rank).name));
+            browse.searchInput.text = "zzz";
+            Tap(browse, "OnSearch");
+            EngineLoop.RunFrames(30);
+            Assert.Equal((1, 3), (browse.scroll.currentIndex, browse.scroll.ScrollData.Count));
 
-            Clan(browse, 2).onClick();
+            Clan(browse, 1).onClick();
             Shown(w.Menu.clanProfileMenu);
             var profile = w.Menu.clanProfileMenu.GetComponent<ClanProfileMenuController>();
-            Assert.Equal("Speeders", profile.clanName.text);
+            Assert.Equal("Iron Vipers", profile.clanName.text);
             Assert.Equal("MEMBERS: 1 / 50", profile.memberText.text);
         }
     }
@@ -43,9 +50,9 @@ public class ClanTests
         using (var w = new MenuWorld())
         {
             NewClan(w, "Alpha", "AL", 900);
-            w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
+            w.FromMulti("OnChestUpgradeButton", w.Menu.clanMenu);
             var clans = w.Menu.clanMenu.GetComponent<ClanMenuController>();
-            clans.OnTabButton(0); // my clan
+            Tap(clans.topBar, "Tab0"); // my clan
             Assert.True(clans.notInClanContent.activeSelf);
 
             Assert.Equal("Not enough diamonds.", Create(clans, "Racers", "RC")); // 20 of 50
@@ -75,7 +82,7 @@ public class ClanTests
             var profile = OpenClan(w, "Alpha");
             Assert.True(profile.joinButton.activeSelf);
 
-            profile.OnRequestToJoin();
+            Tap(profile.joinButton.GetComponent<Button>());
             Until(() => PopupController.Instance.plainMessage.text == "REQUEST_SENT");
             Assert.Equal(0, alpha.Members.Single(m => m.Player == w.Me.Id).Permissions);
             Assert.False(profile.joinButton.activeSelf);
@@ -85,8 +92,8 @@ public class ClanTests
             profile = OpenClan(w, "Alpha");
             Assert.True(ClanHelper.IsPlayerInClan());
             Assert.True(profile.leaveButton.activeSelf);
-            profile.OnLeaveClan();
-            PopupController.Instance.OnYesButton(); // LEAVE_CLAN_CONFIRM
+            Tap(profile.leaveButton.GetComponent<Button>());
+            Yes(); // LEAVE_CLAN_CONFIRM
             Until(() => PopupController.Instance.plainMessage.text == "LEFT_CLAN");
             Assert.DoesNotContain(alpha.Members, m => m.Player == w.Me.Id);
             Assert.False(Profile.GetProfile().root.ContainsKey("clanTag"));
@@ -101,15 +108,16 @@ public class ClanTests
             var clan = NewClan(w, "Racers", "RC", 0, w.Me);
             Player ann = Join(w, clan, "Ann", 0);
             Join(w, clan, "Bob", 0);
-            w.Menu.OpenMenu(MenuState.REQUEST_MENU);
-            RequestItemController[] rows = null;
-            Until(() => (rows = w.Menu.clanRequests.GetComponentsInChildren<RequestItemController>()).Length == 2);
+            Tap(OpenLobby(w, 10).requestButton.GetComponent<Button>());
+            Shown(w.Menu.clanRequests); // the rows from the cached clan, then again from its refresh
+            Func<string, RequestItemController> row = name => w.Menu.clanRequests.GetComponentsInChildren<RequestItemController>()
+                .SingleOrDefault(r => r.text.text.StartsWith(name + " wants to join"));
+            Until(() => row("Ann") != null && row("Bob") != null);
 
-            Assert.StartsWith("Ann wants to join", rows[0].text.text);
-            rows[0].OnAcceptButton();
-            Until(() => rows[0] == null);
-            rows[1].OnRejectButton();
-            Until(() => rows[1] == null);
+            Tap(row("Ann").acceptButton.GetComponent<Button>());
+            Until(() => row("Ann") == null);
+            Tap(row("Bob"), "OnRejectButton");
+            Until(() => row("Bob") == null);
             Assert.Equal(new[] { (w.Me.Id, 10), (ann.Id, 3) }, clan.Members.Select(m => (m.Player, m.Permissions)));
             Assert.Equal(2, ClanHelper.GetMemberCount());
         }
@@ -134,7 +142,7 @@ public class ClanTests
             Assert.Equal("REQUESTS (1)", lobby.requestsText.text);
             var annProfile = OpenMember(w, lobby, "Ann");
             Assert.True(annProfile.kickRoot.activeSelf);
-            annProfile.OnKickButton();
+            Tap(annProfile, "OnKickButton");
             Shown(w.Menu.clanProfileMenu); // back to the clan
             Assert.DoesNotContain(clan.Members, m => m.Player == ann.Id);
             Assert.DoesNotContain(ClanProfileMenuController.clanJson.GetArray("players").Cast<SimpleJson.JsonObject>(), p => p.GetInt("id") == ann.Id);
@@ -173,24 +181,24 @@ public class ClanTests
             string al = "<color=#00FF00FF>[AL]</color> ";
             Refresh();
             var top = w.Menu.topPlayers.GetComponent<TopPlayersController>();
-            w.Open(MenuState.TOP_PLAYERS, w.Menu.topPlayers);
+            w.FromMulti("OnLeaderboardsButton", w.Menu.topPlayers);
             Assert.Equal(new[] { "1. " + al + "Ann", "2. Bob", "3. Player" }, Rows(top));
 
-            top.SelectTab(2); // hall of fame
+            Tap(top.topBar, "Tab2"); // hall of fame
             Assert.Equal(new[] { "1. Bob", "2. " + al + "Ann", "3. Player" }, Rows(top));
-            top.filterDropDown.SelectItem("FRIENDS");
+            Pick(top.filterDropDown, "FRIENDS");
             Assert.Equal("FRIENDS", (string)CloudPlayerPrefs.Instance.GetString("hallOfFameFilter"));
             Assert.Equal(new[] { "1. Bob", "2. Player" }, Rows(top));
 
-            top.SelectTab(1); // clans
+            Tap(top.topBar, "Tab1"); // clans
             Assert.Equal(new[] { "1. " + al + "Alpha" }, Rows(top));
-            Row(top, 0).OnClick();
+            Tap(Row(top, 0).GetComponent<Button>());
             Shown(w.Menu.clanProfileMenu);
 
-            w.Open(MenuState.TOP_PLAYERS, w.Menu.topPlayers);
-            top.SelectTab(0);
+            w.FromMulti("OnLeaderboardsButton", w.Menu.topPlayers);
+            Tap(top.topBar, "Tab0");
             Assert.Equal(3, Rows(top).Length);
-            Row(top, 1).OnClick(); // Bob
+            Tap(Row(top, 1).GetComponent<Button>()); // Bob
             Shown(w.Menu.profile);
             var data = w.Menu.profile.GetComponent<ProfileData>();
             Assert.False(data.IsMyProfile);
@@ -247,8 +255,8 @@ public class ClanTests
 
     static ClanBrowseController Browse(MenuWorld w)
     {
-        w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
-        w.Menu.clanMenu.GetComponent<ClanMenuController>().OnTabButton(1);
+        w.FromMulti("OnChestUpgradeButton", w.Menu.clanMenu);
+        Tap(w.Menu.clanMenu.GetComponent<ClanMenuController>().topBar, "Tab1");
         return w.Menu.clanMenu.GetComponentInChildren<ClanBrowseController>();
     }
 
@@ -260,7 +268,7 @@ public class ClanTests
         PopupController.Instance.plainMessage.text = "";
         clans.clanName.text = name;
         clans.clanTag.text = tag;
-        clans.OnCreateClan();
+        Tap(clans.notInClanContent, "OnCreateClan");
         Until(() => PopupController.Instance.plainMessage.text != "");
         return PopupController.Instance.plainMessage.text;
     }
@@ -279,18 +287,18 @@ public class ClanTests
     /// <summary>The clan menu's own tab, once the clan read again gives the player these permissions.</summary>
     static ClanLobbyController OpenLobby(MenuWorld w, int permissions)
     {
-        w.Open(MenuState.CLAN_MENU, w.Menu.clanMenu);
+        w.FromMulti("OnChestUpgradeButton", w.Menu.clanMenu);
         Until(() => ClanHelper.GetPlayerPermission() == permissions);
-        w.Menu.clanMenu.GetComponent<ClanMenuController>().OnTabButton(0);
+        Tap(w.Menu.clanMenu.GetComponent<ClanMenuController>().topBar, "Tab0");
         return w.Menu.clanMenu.GetComponentInChildren<ClanLobbyController>();
     }
 
     /// <summary>The lobby's profile button, then a tap on the member.</summary>
     static ProfileMenuController OpenMember(MenuWorld w, ClanLobbyController lobby, string name)
     {
-        lobby.OnProfileButton();
+        Tap(lobby.profileButton.GetComponent<Button>());
         Shown(w.Menu.clanProfileMenu);
-        w.Menu.clanProfileMenu.GetComponentsInChildren<ClanMemberItemController>().Single(r => r.playerName.text.EndsWith(name)).OnClick();
+        Tap(w.Menu.clanProfileMenu.GetComponentsInChildren<ClanMemberItemController>().Single(r => r.playerName.text.EndsWith(name)).GetComponent<Button>());
         Shown(w.Menu.profile);
         return w.Menu.profile.GetComponent<ProfileMenuController>();
     }

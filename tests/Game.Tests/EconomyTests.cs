@@ -21,13 +21,13 @@ public class EconomyTests
             var menu = Garage();
             var selector = menu.garage.GetComponent<GarageController>().carSelector;
 
-            selector.OnNextButton(); // 3.Buggy: no parts
+            Tap(selector, "OnNextButton"); // 3.Buggy: no parts
             Assert.Equal("2.Datsun", (string)CloudPlayerPrefs.Instance.GetString("selected_car"));
-            selector.OnPreviousButton();
-            selector.OnPreviousButton(); // 1.Mini: all five parts
+            Tap(selector, "OnPreviousButton");
+            Tap(selector, "OnPreviousButton"); // 1.Mini: all five parts
             Assert.Equal("1.Mini", (string)CloudPlayerPrefs.Instance.GetString("selected_car"));
 
-            menu.OpenMenu(MenuState.MAINMENU);
+            Open(menu.topBarWindow, "Back", MenuState.MAINMENU);
             Assert.True(EngineLoop.RunUntil(() => (string)player.Profile["car"] == "1.Mini", 5));
             Assert.Equal(2, (int)player.Profile["unlockedCarCount"]);
         }
@@ -40,21 +40,20 @@ public class EconomyTests
         {
             Player player = Me(backend);
             var menu = Garage();
-            menu.garage.GetComponent<GarageController>().OpenUpgrade();
-            EngineLoop.RunFrames(30);
+            Open(menu.garage, "OpenUpgrade", MenuState.UPGRADE);
             var upgrades = menu.upgrade.GetComponent<UpgradeMenuController>();
             var offroad = upgrades.upgradeItems[(int)CarUpgradeManager.UpgradeType.OFFROAD];
             Assert.Equal(200, offroad.priceController.GetPrice()); // the 5th slot's price of the 2nd car
 
-            upgrades.OnBuyUpgrade(offroad.gameObject);
-            PopupController.Instance.OnYesButton();
+            Tap(offroad.normalButton.GetComponent<Button>());
+            Yes();
             Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Upgrades[4] == 1, 5));
             Assert.True(EngineLoop.RunUntil(() => offroad.priceController.GetPrice() == 400, 5));
             Assert.Equal(800, player.Coins);
             Assert.Equal("UPGRADE_COUNT: 1/25", upgrades.upgradeCount.text);
 
-            upgrades.OnBuyUpgrade(upgrades.upgradeItems[0].gameObject); // speed: 1000 coins
-            PopupController.Instance.OnYesButton();
+            Tap(upgrades.upgradeItems[0].normalButton.GetComponent<Button>()); // speed: 1000 coins
+            Yes();
             Assert.Equal(I2.Loc.ScriptLocalization.Get("ERROR_CURRENCY"), PopupController.Instance.plainMessage.text);
             EngineLoop.RunFrames(30);
             Assert.Equal(0, player.Cars["2.Datsun"].Upgrades[0]);
@@ -69,25 +68,25 @@ public class EconomyTests
         {
             Player player = Me(backend);
             var menu = Garage();
-            menu.garage.GetComponent<GarageController>().OpenPaint();
-            EngineLoop.RunFrames(30);
+            Open(menu.garage, "OpenPaint", MenuState.PAINT);
             var paint = menu.paint.GetComponent<CarPaintController>();
             var skins = paint.commonRoot.GetComponentsInChildren<SkinItemController>().Concat(paint.rareRoot.GetComponentsInChildren<SkinItemController>()).ToArray();
             Assert.Equal(new[] { "default", "red", "gold" }, skins.Select(k => k.paintName));
             Assert.Equal(new[] { 0, 500, 20 }, skins.Select(k => k.price));
 
-            paint.OnSkinButton(skins[1]);
-            paint.OnSelectButton();
-            PopupController.Instance.OnYesButton();
+            var select = paint.selectionButton.GetComponent<Button>();
+            Tap(skins[1].GetComponent<Button>());
+            Tap(select);
+            Yes();
             Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Skins.Contains("red"), 5));
             Assert.Equal((500, 20), (player.Coins, player.Diamonds));
             EngineLoop.RunFrames(5);
-            paint.OnSelectButton(); // owned now: selected without a popup
+            Tap(select); // owned now: selected without a popup
             Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("selected_skin2.Datsun"));
 
-            paint.OnSkinButton(skins[2]);
-            paint.OnSelectButton();
-            PopupController.Instance.OnYesButton();
+            Tap(skins[2].GetComponent<Button>());
+            Tap(select);
+            Yes();
             Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Skins.Contains("gold"), 5));
             Assert.Equal((500, 0), (player.Coins, player.Diamonds));
         }
@@ -104,18 +103,18 @@ public class EconomyTests
             var menu = Garage();
             var garage = menu.garage.GetComponent<GarageController>();
             var unlock = garage.unlockRoot.GetComponent<CarUnlockMenuController>();
-            garage.carSelector.OnNextButton(); // 3.Buggy, from level 3
+            Tap(garage.carSelector, "OnNextButton"); // 3.Buggy, from level 3
             Assert.False(unlock.partRoot.activeSelf);
             Assert.True(unlock.availableRoot.activeSelf);
 
             player.Xp = 500; // level 3, 100 XP short of 4
             Refresh();
-            garage.carSelector.OnPreviousButton();
-            garage.carSelector.OnNextButton();
+            Tap(garage.carSelector, "OnPreviousButton");
+            Tap(garage.carSelector, "OnNextButton");
             Assert.True(unlock.partRoot.activeSelf);
             var exhaust = unlock.partButtons[(int)CarManager.CarPart.EXHAUST];
-            unlock.OnPartButton(exhaust.gameObject);
-            PopupController.Instance.OnYesButton();
+            Tap(exhaust.GetComponent<Button>());
+            Yes();
             Assert.True(EngineLoop.RunUntil(() => player.Cars["3.Buggy"].Parts[2], 5));
             Assert.Equal(500 - exhaust.cost, player.Diamonds);
             Assert.True(EngineLoop.RunUntil(() => !exhaust.GetComponent<Button>().interactable, 5));
@@ -126,27 +125,35 @@ public class EconomyTests
     }
 
     [Fact]
-    public void TheShopConvertsDiamondsToCoinsAndKeysAndRefusesWhatTheyDoNotCover()
+    public void TheShopOpensOnItsTabsPagesConvertsDiamondsToCoinsAndKeysAndRefusesWhatTheyDoNotCover()
     {
         using (var backend = TestWorld.StartLoggedIn())
         {
             Player player = Me(backend);
-            var menu = OpenShop();
+            // The bottom bar's shop opens on the recommended page; the coins tab turns to the coins' page.
+            var menu = MainMenu();
+            Open(menu.bottomBar, "SHOP", MenuState.SHOP);
+            var pages = menu.shop.GetComponentInChildren<ScrollSnap>();
+            Assert.Equal(0, pages.GetTargetPage());
+            Tap(menu.shop.GetComponentInChildren<ShopTabController>(), "COINS");
+            EngineLoop.RunFrames(60);
+            Assert.Equal(1, pages.GetTargetPage());
+            Assert.Equal(1 / 3f, pages.GetComponent<ScrollRect>().horizontalNormalizedPosition, 3);
+
             var coins = Item(menu, "coinConversion");
             Assert.Equal("10", coins.priceText.text);
-
-            coins.TryPurchase();
-            PopupController.Instance.OnYesButton();
+            Tap(coins.GetComponent<Button>());
+            Yes();
             Assert.True(EngineLoop.RunUntil(() => CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.SOFT) == 2000, 5));
             Assert.Equal(10, player.Diamonds);
 
             int keys = EconomyHelper.GetChestBoost().getValue();
-            Item(menu, "keyConversion").TryPurchase();
-            PopupController.Instance.OnYesButton();
+            Tap(Item(menu, "keyConversion").GetComponent<Button>());
+            Yes();
             Assert.True(EngineLoop.RunUntil(() => EconomyHelper.GetChestBoost().getValue() == keys + 1, 5));
             Assert.Equal(5, player.Diamonds);
 
-            Item(menu, "keyConversionTimed").TryPurchase(); // 50 diamonds
+            Tap(Item(menu, "keyConversionTimed").GetComponent<Button>()); // 50 diamonds
             Assert.Equal(I2.Loc.ScriptLocalization.Get("ERROR_CURRENCY"), PopupController.Instance.plainMessage.text);
             EngineLoop.RunFrames(30);
             Assert.Equal(5, player.Diamonds);
@@ -168,7 +175,7 @@ public class EconomyTests
             InappHelper.OnPurchase += onPurchase;
             try
             {
-                diamonds.TryPurchase(); // the store answers: not paid
+                Tap(diamonds.GetComponent<Button>()); // the store answers: not paid
                 EngineLoop.RunFrames(5);
                 Assert.Equal(new[] { false }, results);
 
@@ -176,7 +183,7 @@ public class EconomyTests
                 string receipt = "{\"Store\":\"GooglePlay\",\"TransactionID\":\"t1\",\"Payload\":\"{\\\"json\\\":\\\"{}\\\",\\\"signature\\\":\\\"\\\"}\"}";
                 backend.ValidReceipts.Add(receipt);
                 UnityEngine.Purchasing.UnityPurchasing.TestPayNextPurchase(receipt);
-                diamonds.TryPurchase();
+                Tap(diamonds.GetComponent<Button>());
                 EngineLoop.RunFrames(60);
                 Assert.Equal(new[] { false }, results);
                 Assert.Equal(20, player.Diamonds);
@@ -202,13 +209,13 @@ public class EconomyTests
 
             for (int i = 1; i <= 3; i++)
             {
-                shop.OnFreeVideoCompleted(); // what the ad plug-in calls when a video was watched
+                Tap(shop.openRoot, "OnFreeVideoCompleted"); // the video, watched
                 Assert.True(EngineLoop.RunUntil(() => player.Diamonds == 20 + 8 * i, 5));
             }
             EngineLoop.RunFrames(5);
             Assert.False(shop.openRoot.activeSelf);
             Assert.True(shop.closedRoot.activeSelf);
-            shop.OnFreeVideoCompleted();
+            shop.OnFreeVideoCompleted(); // a late video's callback
             EngineLoop.RunFrames(30);
             Assert.Equal(44, player.Diamonds);
         }
@@ -217,17 +224,16 @@ public class EconomyTests
     static MenuStateController Garage()
     {
         var menu = MainMenu();
-        menu.OpenMenu(MenuState.GARAGE);
-        EngineLoop.RunFrames(30);
+        Open(menu.mainMenu, "OnGarageButton", MenuState.GARAGE);
         return menu;
     }
 
+    /// <summary>The header's diamonds: the shop on the diamonds' page.</summary>
     static MenuStateController OpenShop()
     {
         var menu = MainMenu();
-        menu.topBar.GetComponent<MenuHeaderController>().OnHardCurrency();
-        EngineLoop.RunFrames(30);
-        Assert.Equal(MenuState.SHOP, menu.GetMenuState());
+        Open(menu.topBar, "OnHardCurrency", MenuState.SHOP);
+        Assert.Equal(2, menu.shop.GetComponentInChildren<ScrollSnap>().GetTargetPage());
         return menu;
     }
 

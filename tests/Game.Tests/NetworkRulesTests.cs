@@ -137,7 +137,7 @@ public class NetworkRulesTests
             Assert.Equal("Room is full", Tap("{\"playerCount\":4,\"maxPlayers\":4}"));
             Assert.Equal("You are banned from room.", Tap("{\"playerCount\":1,\"maxPlayers\":4,\"kickPlayers\":[" + MyPlayer.Me.ID + "]}"));
             Assert.Equal("Invalid password!", Tap("{\"playerCount\":1,\"maxPlayers\":4,\"password\":\"secret\"}", "guess"));
-            Assert.Equal("", Tap("{\"playerCount\":1,\"maxPlayers\":4,\"isOpen\":false}"));  // a race in progress: the tap does nothing
+            Assert.Null(Tap("{\"playerCount\":1,\"maxPlayers\":4,\"isOpen\":false}"));  // a race in progress: the row takes no tap
             Assert.False(MultiplayerHelper.IsJoiningRoom);
             Assert.Equal("", Tap("{\"playerCount\":1,\"maxPlayers\":4,\"password\":\"secret\"}", "secret"));
             Assert.True(MultiplayerHelper.IsJoiningRoom);
@@ -182,20 +182,23 @@ public class NetworkRulesTests
         return Profile.GetProfile().root.GetInt("rank");
     }
 
-    /// <summary>A tap on a room of the room list with this metadata; with a password typed into the prompt. The popup's text after.</summary>
+    /// <summary>A tap on a row of the room list for a room with this metadata; with a password typed into the prompt. The
+    /// popup's text after, or null if the row takes no tap.</summary>
     static string Tap(string metadata, string typed = null)
     {
         var room = new GameRoom("7");
         room.SetMetadata(SimpleJson.SimpleJson.DeserializeObject<SimpleJson.JsonObject>(metadata));
-        var item = UnityEngine.Object.Instantiate(Prefab.Asset<RoomItemHelper>(b => b.gameObject.AddComponent<UnityEngine.UI.Button>())).GetComponent<RoomItemHelper>();
+        var item = UnityEngine.Object.Instantiate(MenuStateController.Instance.joinCreate.GetComponent<RoomMenuController>().roomPrefab).GetComponent<RoomItemHelper>();
         item.SetInfo(room);
+        if (!item.GetComponent<UnityEngine.UI.Button>().interactable)
+            return null;
         PopupController.Instance.plainMessage.text = "";
-        item.OnJoin();
+        TestWorld.Tap(item.GetComponent<UnityEngine.UI.Button>());
         if (typed != null)
         {
             Assert.True(PopupController.Instance.inputRoot.activeSelf);
             PopupController.Instance.inputField.text = typed;
-            PopupController.Instance.OnYesButton();
+            TestWorld.Yes();
         }
         return PopupController.Instance.plainMessage.text;
     }

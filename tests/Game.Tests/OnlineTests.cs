@@ -64,7 +64,7 @@ public class OnlineTests
             {
                 var matchmaking = w.FindMatch();
                 Assert.True(EngineLoop.RunUntil(() => w.Backend.State.Queue.ContainsKey(w.Me.Id), 5));
-                matchmaking.OnBackButton();
+                TestWorld.Tap(matchmaking, "Back");
                 Assert.True(EngineLoop.RunUntil(() => !w.Backend.State.Queue.ContainsKey(w.Me.Id), 5), "the server still has the player waiting");
                 Assert.Equal(1, left);
                 Assert.False(MatchmakingHelper.Instance.IsMatchmaking);
@@ -82,15 +82,15 @@ public class OnlineTests
         using (var w = new OnlineWorld(servers: false))
         {
             w.SetRank(350);
-            var multi = w.Open<MultiplayerMenuController>(MenuState.MULTI, w.Menu.multiMenu);
+            var multi = w.Multi();
             var header = multi.leagueItems[0];
             Assert.Equal("LEAGUE2", header.leagueName.text);
             Assert.Equal("300 - 799", header.trophyRange.text);
             Assert.Equal("10%", header.nextLeagueProgress.text);
             Assert.True(header.progressRoot.activeSelf);
-            multi.OnNextLeague();
+            TestWorld.Tap(multi, "OnNextLeague");
             Assert.Equal("800 - 1499", header.trophyRange.text);
-            for (int i = 0; i < 3; i++) multi.OnNextLeague();  // kept at the last league
+            for (int i = 0; i < 3; i++) TestWorld.Tap(multi, "OnNextLeague");  // kept at the last league
             Assert.Equal("1500+", header.trophyRange.text);
 
             // A player at the top: the season timer instead of the progress, counted on the server's clock to the season's
@@ -99,13 +99,13 @@ public class OnlineTests
             long end = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, TimeSpan.Zero).AddMonths(1).ToUnixTimeSeconds();
             Assert.Equal(end, (int)CloudPlayerPrefs.SharedInstance.GetInt("nextSeasonTimestamp"));
             w.SetRank(1600);
-            multi.OnPreviousLeague();
-            multi.OnNextLeague();
+            TestWorld.Tap(multi, "OnPreviousLeague");
+            TestWorld.Tap(multi, "OnNextLeague");
             Assert.True(header.timerRoot.activeSelf);
             Assert.False(header.progressRoot.activeSelf);
             Assert.Equal("Season ends in " + (end - global::Backend.Instance.ServerTimeStamp) / 86400 + " days", header.seasonTimer.text);
 
-            multi.OnLeagueInfo();
+            TestWorld.Tap(multi, "OnLeagueInfo");
             Assert.True(EngineLoop.RunUntil(() => w.Menu.leagueView.activeSelf, 5));
             EngineLoop.RunFrames(2);
             Assert.Equal(new[] { "0 - 299", "300 - 799", "800 - 1499", "1500+" },
@@ -137,18 +137,18 @@ public class OnlineTests
                 Assert.Equal("PLAYERS: 2/4", lobby.playerCount.text);
 
                 // The host's settings: 4 laps.
-                lobby.OnSettingsButton();
+                TestWorld.Tap(lobby.settingsButton);
                 Assert.True(EngineLoop.RunUntil(() => w.Menu.createRoom.activeSelf, 5));
                 EngineLoop.RunFrames(40);
                 w.Menu.createRoom.GetComponentsInChildren<SliderSelectionController>().Single(s => s.playerPrefsKey == "customRaceLapCount").slider.value = 4;
-                w.Menu.createRoom.GetComponent<RoomCreateController>().OnCreateRoom();
+                TestWorld.Tap(w.Menu.createRoom, "OnCreateRoom");
                 Assert.True(EngineLoop.RunUntil(() => lobby.isActiveAndEnabled, 5));
                 Assert.Equal(4, GameRoom.CurrentRoom.Metadata.GetInt("laps"));
 
                 Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Any(p => !p.IsMe && p.IsReadyForCustomRace), 30), "the guest did not get ready");
                 Assert.True(lobby.items[1].readyIcon.activeSelf);
                 Assert.False(GameRoom.CurrentRoom.IsAllReadyForCustomRace);
-                lobby.OnReadyButton();
+                TestWorld.Tap(lobby.readyButton);
                 Assert.True(EngineLoop.RunUntil(() => lobby.infoText.text.StartsWith("GAME_STARTS"), 5), "no countdown");
                 OnlineWorld.EnterRace(10);
                 Assert.Equal(GameManager.RaceType.CUSTOMRACE, GameManager.GlobalSettings.raceType);
@@ -171,7 +171,7 @@ public class OnlineTests
                 EngineLoop.RunFrames(2);
                 var guestPlayer = GameRoom.CurrentRoom.Players.Single(p => !p.IsMe);
                 lobby.items[1].KickPlayer();  // rows go by player id: the guest came later
-                PopupController.Instance.OnYesButton();
+                TestWorld.Yes();
                 Assert.True(GameRoom.CurrentRoom.IsPlayerKicked(guestPlayer));
                 Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 1, 20), "the guest stayed");
                 Assert.True(EngineLoop.RunUntil(() => guest.Said("refused: You are banned from room."), 30), "the guest was not refused: " + guest);
@@ -193,7 +193,7 @@ public class OnlineTests
             Assert.True(chat.inputRoot.activeSelf);
             Assert.False(chat.connectingRoot.activeSelf);
             chat.chatInput.text = "What the HECK";
-            chat.OnSendButton();
+            TestWorld.Tap(chat.inputRoot, "OnSendButton");
             Assert.Equal("", chat.chatInput.text);
             Assert.True(EngineLoop.RunUntil(() => chat.chatText.gameObject.activeSelf, 10), "the message did not come back");
             Assert.Contains(">Player: </color>", chat.chatText.text);
@@ -284,11 +284,11 @@ sealed class OnlineWorld : IDisposable
         TestWorld.Refresh();
     }
 
-    /// <summary>Opens a menu and waits until it is shown and its opening has run.</summary>
-    public T Open<T>(MenuState state, GameObject screen) where T : Component
+    /// <summary>The bottom bar's multiplayer tab, once the screen is shown and its opening has run.</summary>
+    public MultiplayerMenuController Multi()
     {
-        Menu.OpenMenu(state);
-        return Shown<T>(screen);
+        TestWorld.Tap(Menu.bottomBar, "MULTI");
+        return Shown<MultiplayerMenuController>(Menu.multiMenu);
     }
 
     public static T Shown<T>(GameObject screen) where T : Component
@@ -301,7 +301,7 @@ sealed class OnlineWorld : IDisposable
     /// <summary>The multiplayer screen's find-match button: the server is up, the matchmaking screen opens.</summary>
     public MatchMakingController FindMatch()
     {
-        Open<MultiplayerMenuController>(MenuState.MULTI, Menu.multiMenu).OnFindMatchButton();
+        TestWorld.Tap(Multi(), "OnFindMatchButton");
         return Shown<MatchMakingController>(Menu.matchmaking);
     }
 
@@ -326,14 +326,17 @@ sealed class OnlineWorld : IDisposable
     /// once the room is joined.</summary>
     public CustomRaceController CreateRoom(string password)
     {
-        Open<MultiplayerMenuController>(MenuState.MULTI, Menu.multiMenu).OnCustomButton();
-        Shown<RoomMenuController>(Menu.joinCreate).OnCreateRoom();
+        TestWorld.Tap(Multi(), "OnCustomButton");
+        TestWorld.Tap(Shown<RoomMenuController>(Menu.joinCreate), "OnCreateRoom");
         Shown<RoomCreateController>(Menu.createRoom);
         var pass = Menu.createRoom.GetComponentInChildren<RoomPasswordController>();
-        pass.UsePassword(password != "");
-        pass.passwordEdit.text = password;
-        pass.OnEndEdit();
-        Menu.createRoom.GetComponent<RoomCreateController>().OnCreateRoom();
+        if (password != "")
+        {
+            TestWorld.Tap(pass, "OnEnableButton");
+            pass.passwordEdit.text = password; // typed, then the editing ends
+            pass.passwordEdit.onEndEdit.Invoke(password);
+        }
+        TestWorld.Tap(Menu.createRoom, "OnCreateRoom");
         Assert.True(EngineLoop.RunUntil(() => MultiplayerHelper.IsInRoom && Menu.customRaceLobby.activeSelf, 15), "the room was not made");
         EngineLoop.RunFrames(40);
         return Menu.customRaceLobby.GetComponent<CustomRaceController>();

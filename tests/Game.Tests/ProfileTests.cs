@@ -27,25 +27,28 @@ public class ProfileTests
             Assert.Equal("Racer", data.Username.text);
             Assert.Equal("7", data.statsRoot.GetChild(2).GetComponentsInChildren<TMPro.TextMeshProUGUI>()[1].text); // wins
 
-            profile.OnEditButton();
+            Tap(profile, "OnEditButton");
             Assert.Equal("FREE", profile.namePrice.text);
             profile.nameInput.text = "DarnFast";
-            profile.OnNameChange();
-            PopupController.Instance.OnYesButton();
+            Tap(profile, "OnNameChange");
+            Yes();
             Until(() => EconomyHelper.LatestResponse.GetInt("freeNameChanges") == 0);
             Assert.Equal("****Fast", w.Me.Username);
 
-            profile.OnEditButton();
+            Tap(profile, "OnEditButton");
             Assert.Equal("100", profile.namePrice.text);
             profile.nameInput.text = "Slow";
-            profile.OnNameChange();
-            PopupController.Instance.OnYesButton(); // 20 diamonds
+            Tap(profile, "OnNameChange");
+            Yes(); // 20 diamonds
             Assert.Equal("ERROR_CURRENCY", PopupController.Instance.plainMessage.text);
+            Yes();
 
             w.Me.Diamonds = 150;
             Refresh();
-            profile.OnNameChange();
-            PopupController.Instance.OnYesButton();
+            Tap(profile, "OnEditButton");
+            profile.nameInput.text = "Slow";
+            Tap(profile, "OnNameChange");
+            Yes();
             Until(() => EconomyHelper.LatestResponse.GetInt("diamonds") == 50);
             Assert.Equal("Slow", w.Me.Username);
             Assert.Equal("Slow", data.Username.text);
@@ -68,7 +71,7 @@ public class ProfileTests
         using (var w = new MenuWorld())
         {
             var data = w.OwnProfile();
-            data.GetComponent<ProfileMenuController>().OnFacebookButton();
+            Tap(data, "OnFacebookButton");
             string device = Backend.Instance.myDevice;
             Assert.Equal("https://backend.racing.example/fblogin/" + device + "/" + Utils.MD5(device), EngineLoop.LastOpenedURL);
 
@@ -93,14 +96,14 @@ public class ProfileTests
     {
         using (var w = new MenuWorld())
         {
-            var profile = w.Menu.profile.GetComponent<ProfileMenuController>();
-            profile.OnSocialButton(); // not signed in: refused
+            var profile = w.OwnProfile();
+            Tap(profile, "OnSocialButton"); // not signed in: refused
             EngineLoop.RunFrames(5);
             Assert.Equal("", Profile.GetProfile().root.GetString("social"));
             Assert.Null(Picture(null, "g42"));
 
             Social.TestSignIn("g42", "Gina");
-            profile.OnSocialButton();
+            Tap(profile, "OnSocialButton");
             Until(() => w.Me.Social == "g42" && (string)w.Me.Profile["social"] == "g42");
             Assert.Equal("Gina", w.Me.Username);
             Assert.Equal(96, Picture(null, "g42").texture.width); // the sign-in service's picture
@@ -172,12 +175,12 @@ public class ProfileTests
             Refresh();
             Assert.True(Backend.AccountInUse);
             Until(() => PopupController.Instance.popupHeader.text == "ACCOUNT_IN_USE");
-            PopupController.Instance.OnYesButton();
+            Yes();
 
             var item = w.AccountRow(w.Me.Id);
             Assert.EndsWith("(IN USE!)</color>", item.Username.text);
             Assert.True(AccountHelper.AccountsFetchSuccess);
-            item.OnUseButton();
+            Tap(item.UseButton);
             Until(() => item == null); // logged in: the list is made again
             Assert.EndsWith("(CURRENT)</color>", w.AccountRow(w.Me.Id).Username.text);
             Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)w.Me.Profile["lockDeviceId"]);
@@ -192,11 +195,15 @@ public class ProfileTests
             w.Me.Social = "g42";
             Player other = w.NewPlayer("Oldie", 500);
             other.Social = "g42";
-            w.Menu.OpenMenu(MenuState.ACCOUNT_SELECT);
+            bool logged = false;
+            StartupHelper.Instance.BackendLogin(ok => logged = ok); // the next start reads the accounts again
+            Until(() => logged && AccountHelper.Accounts.Count == 2);
+            w.OwnProfile();
+            Open(w.Menu.profile, "OnSwitchAccount", MenuState.ACCOUNT_SELECT);
             var item = w.AccountRow(other.Id);
             Assert.Equal("500", item.Rank.text);
 
-            item.OnUseButton();
+            Tap(item.UseButton);
             Until(() => Profile.GetProfile().GetUsername() == "Oldie");
             Assert.Equal(other.Device, PlayerPrefs.GetString("backend_device", ""));
             Assert.Equal(SystemInfo.deviceUniqueIdentifier, (string)other.Profile["lockDeviceId"]);
@@ -204,27 +211,34 @@ public class ProfileTests
     }
 
     [Fact]
-    public void PushIsOnWithItsIdInTheProfileAndOptionsStoreEachSettingTellingItsListeners()
+    public void PushIsOnWithItsIdInTheProfileAndOptionsStoreEachSettingOfEachTabTellingItsListeners()
     {
         using (var w = new MenuWorld())
         {
             Assert.Equal(PlayerPrefs.GetString("OneSignalPlayerId", ""), w.Me.OneSignal);
             Assert.True(OneSignal.Subscribed);
             var options = w.Menu.options.GetComponent<OptionsController>();
-            w.Open(MenuState.OPTIONS, w.Menu.options);
+            Open(w.Menu.mainMenu, "OnOptionsButton", MenuState.OPTIONS);
             try
             {
+                Assert.True(options.generalRoot.activeSelf);
                 Click(options.languageSelect, 1); // fr
                 Assert.Equal("fr", (string)CloudPlayerPrefs.Instance.GetString("settinglanguage"));
                 Assert.Equal("French", I2.Loc.LocalizationManager.CurrentLanguage);
-
-                Click(options.generalRoot.GetComponentInChildren<SelectionButtonController>(), 1); // push Off
+                Click(Setting(options.generalRoot, "pushNotifications"), 1); // Off
                 Assert.False(OneSignal.Subscribed);
 
+                Tap(options.topBar, "Tab1"); // graphics
+                Assert.Equal((false, true), (options.generalRoot.activeSelf, options.graphicsRoot.activeSelf));
+                Click(Setting(options.graphicsRoot, "shadows"), 1); // Off
+                Assert.Equal("Off", (string)CloudPlayerPrefs.Instance.GetString("settingshadows"));
+
+                Tap(options.topBar, "Tab2"); // audio
                 options.soundSlider.slider.value = 0.3f;
-                options.soundSlider.OnValueUpdate();
                 Assert.Equal("0.3", (string)CloudPlayerPrefs.Instance.GetString("settingsound_volume"));
                 Assert.Equal(0.3f, SoundManager.Instance.sounds2D.volume);
+                Tap(options.topBar, "Tab3"); // about
+                Assert.Equal((false, true), (options.audioRoot.activeSelf, options.aboutRoot.activeSelf));
             }
             finally { I2.Loc.LocalizationManager.CurrentLanguage = "English"; }
         }
@@ -328,7 +342,12 @@ public class ProfileTests
 
     static void Click(SelectionButtonController select, int button)
     {
-        select.buttonRoot.GetChild(button).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Tap(select.buttonRoot.GetChild(button).GetComponent<UnityEngine.UI.Button>());
+    }
+
+    static SelectionButtonController Setting(GameObject tab, string name)
+    {
+        return tab.GetComponentsInChildren<SelectionButtonController>().Single(s => s.name == name);
     }
 }
 
@@ -347,10 +366,18 @@ sealed class MenuWorld : IDisposable
 
     public void Dispose() { Backend.Dispose(); }
 
-    /// <summary>Opens a menu and waits until its opening has run (no menu opens meanwhile).</summary>
-    public void Open(MenuState state, GameObject screen)
+    /// <summary>Back through the separate windows (their title bar's back) to the bars, the bottom bar's multiplayer tab, then the
+    /// multiplayer screen's button that opens the screen; waits until its opening has run.</summary>
+    public void FromMulti(string button, GameObject screen)
     {
-        Menu.OpenMenu(state);
+        for (int i = 0; i < 5 && !Menu.bottomBar.activeInHierarchy; i++)
+        {
+            Tap(Menu.topBarWindow, "Back");
+            EngineLoop.RunFrames(40);
+        }
+        Tap(Menu.bottomBar, "MULTI");
+        Shown(Menu.multiMenu);
+        Tap(Menu.multiMenu, button);
         Shown(screen);
     }
 
@@ -363,7 +390,7 @@ sealed class MenuWorld : IDisposable
     /// <summary>The header's profile button.</summary>
     public ProfileData OwnProfile()
     {
-        Menu.topBar.GetComponent<MenuHeaderController>().OnProfile();
+        Tap(Menu.topBar, "OnProfile");
         Shown(Menu.profile);
         return Menu.profile.GetComponent<ProfileData>();
     }

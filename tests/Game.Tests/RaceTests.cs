@@ -14,17 +14,25 @@ using Xunit;
 public class RaceTests
 {
     [Fact]
-    public void SingleRaceAgainstBotsPlacesThePlayerByFinishTimeAndStoresTheStats()
+    public void SingleRaceWithItsOptionsAgainstBotsPlacesThePlayerByFinishTimeAndStoresTheStats()
     {
         using (var backend = Races.World())
         {
-            Races.SingleRace(TestWorld.MainMenu());
+            // The options: two bots of difficulty 0.7 (the sliders' values), back to the race screen.
+            var menu = TestWorld.MainMenu();
+            Races.SingleRaceScreen(menu);
+            TestWorld.Open(menu.singleRace, "OnSettingsButton", MenuState.SINGLE_RACE_OPTIONS);
+            var options = menu.singleRaceOptions.GetComponentsInChildren<SliderSelectionController>();
+            options.Single(o => o.name == "singleRaceBotCount").slider.value = 2;
+            options.Single(o => o.name == "singleRaceDifficulty").slider.value = 0.7f;
+            TestWorld.Open(menu.topBarWindow, "Back", MenuState.SINGLE_RACE);
+            TestWorld.Tap(menu.singleRace, "OnStartRaceButton");
             Races.Enter("Jungle_speedway");
             var cars = GameManager.Instance.Cars;
             var player = GameManager.Instance.PlayerCar;
             var bots = cars.Where(c => c.IsBot()).ToList();
-            Assert.Equal(4, cars.Count);
-            Assert.All(bots, b => Assert.Equal(0.5f, b.aiController.difficultySettings.difficulty));
+            Assert.Equal(3, cars.Count);
+            Assert.All(bots, b => Assert.Equal(0.7f, b.aiController.difficultySettings.difficulty));
 
             Races.Drive(bots[0], 3, 20f);  // finishes at 60 s
             Races.Drive(player, 3, 2f);    // finishes at 66 s
@@ -36,7 +44,7 @@ public class RaceTests
             Assert.Equal(Race.State.FINISHED, Race.Instance.RaceState);
             Assert.InRange(bots[0].player.TotalTime, 60f, MyPlayer.Me.TotalTime - 6f);
             Assert.All(bots.Skip(1), b => Assert.True(b.player.TotalTime >= MyPlayer.Me.TotalTime));
-            Assert.Equal(4, UI.Instance.resultsScreen.Root.GetComponentsInChildren<ResultsItem>().Length);
+            Assert.Equal(3, UI.Instance.resultsScreen.Root.GetComponentsInChildren<ResultsItem>().Length);
             Assert.True(CloudPlayerPrefs.Instance.GetFloat("stats_car_time_2.Datsun") > 0);
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("stats_car_wins_2.Datsun"));
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("rewardraceWon"));
@@ -93,7 +101,7 @@ public class RaceTests
             Races.Drive(player, 1, 5f);
             Assert.Equal(2, player.lapCheck.CurrentLap);
 
-            UI.Instance.pauseButton.GetComponent<Button>().onClick.Invoke();
+            TestWorld.Tap(UI.Instance.pauseButton.GetComponent<Button>());
             Assert.True(PauseMenu.IsOpen());
             Races.Tap("Restart");
             Assert.False(PauseMenu.IsOpen());
@@ -102,7 +110,7 @@ public class RaceTests
             Races.Wait(5.5f);
             Assert.Equal(Race.State.STARTED, Race.Instance.RaceState);
 
-            UI.Instance.pauseButton.GetComponent<Button>().onClick.Invoke();
+            TestWorld.Tap(UI.Instance.pauseButton.GetComponent<Button>());
             Races.Tap("Exit");
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 5));
             Assert.True(Race.Instance == null);
@@ -116,18 +124,19 @@ public class RaceTests
         using (Races.World())
         {
             var menu = TestWorld.MainMenu();
-            RaceMenus.Open(menu, MenuState.SINGLE, MenuState.SINGLE_RACE, MenuState.TRACK_SELECT);
-            var buttons = menu.trackSelect.GetComponent<TrackSelectController>().Selectors.GetComponentsInChildren<LevelButton>();
+            Races.SingleRaceScreen(menu);
+            TestWorld.Open(menu.singleRace, "OnTrackButton", MenuState.TRACK_SELECT);
+            var buttons = menu.trackSelect.GetComponent<TrackSelectController>().Selectors.GetComponentsInChildren<Button>();
             Assert.Equal(4, buttons.Length);  // three tracks and the random pick
 
-            buttons[2].Click();
+            TestWorld.Tap(buttons[2]);
             Assert.Equal(2, (int)CloudPlayerPrefs.Instance.GetInt("selected_level"));
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("selected_level_is_random"));
             EngineLoop.RunFrames(30);
             Assert.Equal(MenuState.SINGLE_RACE, menu.GetMenuState());
 
-            RaceMenus.Open(menu, MenuState.TRACK_SELECT);
-            buttons[3].Click();
+            TestWorld.Open(menu.singleRace, "OnTrackButton", MenuState.TRACK_SELECT);
+            TestWorld.Tap(buttons[3]);
             Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("selected_level_is_random"));
             Assert.True(LevelManager.Instance.IsSelectedLevelRandom);
             Races.AssertNoExceptions();
@@ -142,10 +151,12 @@ public class RaceTests
             var track = LevelManager.Instance.careerCup.tracks[0];
             foreach (float time in new[] { 50f, 90f, 70f }) track.crownGhosts.Add(Ghosts.Crown(track.trackName, time));
             CloudPlayerPrefs.Instance.SetInt("TUTORIAL_1", 1);  // the steering tutorial seen before
-            var page = FirstCareerTrack(TestWorld.MainMenu());
+            var menu = TestWorld.MainMenu();
+            TestWorld.Open(menu.mainMenu, "OnCareerButton", MenuState.CAREER);
+            var page = FirstCareerTrack(menu);
             Assert.Equal(Utils.HumanTime(90f, true), page.ghostTimes[0].text);  // slowest crown first
 
-            page.OnRaceButton();
+            TestWorld.Tap(page, "OnRaceButton");
             Races.Enter("Jungle_speedway");
             var bots = GameManager.Instance.Cars.Where(c => c.IsBot()).Select(c => c.aiController.difficultySettings);
             Assert.Equal(track.opponents, bots.OrderBy(d => d.difficulty));
@@ -157,7 +168,6 @@ public class RaceTests
             Assert.Equal(0, MyPlayer.Me.Placement);
             Assert.Equal(5, (int)CloudPlayerPrefs.Instance.GetInt("career_track0_stars"));
             Assert.Equal(5, (int)CloudPlayerPrefs.Instance.GetInt("latest_track_stars"));
-            Assert.True(TutorialSceneController.IsTutorialCompleted);
             Player stored = TestWorld.Me(backend);
             Assert.True(EngineLoop.RunUntil(() => stored.CareerStars.ContainsKey(0), 5));
             Assert.Equal(5, stored.CareerStars[0]);
@@ -182,6 +192,7 @@ public class RaceTests
             Assert.False(TutorialSceneController.IsTutorialCompleted);
             CareerMenuController.CompleteTrack(track, 2, 1);  // second with one crown: 2 + 1
             Assert.Equal(3, CareerMenuController.GetTrackStars(0));
+            Assert.True(TutorialSceneController.IsTutorialCompleted);
             Assert.True(EngineLoop.RunUntil(() => stored.CareerStars.ContainsKey(0) && stored.CareerStars[0] == 3, 5));
             CareerMenuController.CompleteTrack(track, 3, 0);  // third: one star, the best kept
             Assert.Equal(3, CareerMenuController.GetTrackStars(0));
@@ -198,7 +209,7 @@ public class RaceTests
     {
         using (Races.World())
         {
-            TestWorld.Splash().OnPlayButton();  // a new player: straight into the first career track
+            TestWorld.Tap(TestWorld.Splash().playButton);  // a new player: straight into the first career track
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == "Jungle_speedway", 5));
             Races.Wait(6.5f);  // the intro, then the countdown starts with the tutorial
             Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("TUTORIAL_1"));
@@ -218,19 +229,20 @@ public class RaceTests
 
             Races.Drive(GameManager.Instance.PlayerCar, 3, 20f);
             Races.Wait(8f);
-            UI.Instance.resultsScreen.ContinueButton.onClick.Invoke();
+            TestWorld.Tap(UI.Instance.resultsScreen.ContinueButton);
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 5));
             // The career's chest for the stars, then the XP, then the career.
             var menu = MenuStateController.Instance;
             var chest = menu.rewardsController.chestController;
             Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10), "no chest shown");
             Assert.Equal("career_sack", chest.chestHelper.Chest.chestSource);
-            chest.OnCancelChest();
+            TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
             RewardsTests.TapThrough(chest);
             Assert.True(EngineLoop.RunUntil(() => menu.GetMenuState() == MenuState.CAREER && menu.careerMenu.activeSelf, 20), "the career did not open");
             Assert.True(menu.uiCamera.enabled);
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("firstRace"));
 
+            EngineLoop.RunFrames(40);  // the career animates in
             FirstCareerTrack(menu);
             Races.Wait(0.5f);
             Assert.Equal("TUTORIAL_GARAGE", MenuTutorialController.currentID);
@@ -246,8 +258,8 @@ public class RaceTests
             var daily = DailyChallengeHelper.Instance;
             Assert.True(EngineLoop.RunUntil(() => daily.FetchCompleted, 5));
             var menu = TestWorld.MainMenu();
-            RaceMenus.Open(menu, MenuState.DAILY_CHALLENGE);
-            menu.dailyChallenge.GetComponent<DailyChallengeMenuController>().StartRaceButton();
+            TestWorld.Open(menu.mainMenu, "OnDailyChallengeButton", MenuState.DAILY_CHALLENGE);
+            TestWorld.Tap(menu.dailyChallenge, "StartRaceButton");
             Races.Enter(daily.LevelName);
             var player = GameManager.Instance.PlayerCar;
             Assert.Equal(daily.CarName, player.storedCar.prefabName);
@@ -299,11 +311,10 @@ public class RaceTests
         }
     }
 
-    /// <summary>The player opens the career and taps the first track.</summary>
+    /// <summary>In the career, the player taps the first track.</summary>
     static CareerPageMenuController FirstCareerTrack(MenuStateController menu)
     {
-        RaceMenus.Open(menu, MenuState.CAREER);
-        menu.careerMenu.GetComponent<CareerMenuController>().levelRoot.GetComponentsInChildren<CareerButton>()[0].OnClick();
+        TestWorld.Tap(menu.careerMenu.GetComponent<CareerMenuController>().levelRoot.GetComponentsInChildren<Button>()[0]);
         EngineLoop.RunFrames(40);
         Assert.Equal(MenuState.CAREER_PAGE, menu.GetMenuState());
         return menu.careerPage.GetComponent<CareerPageMenuController>();
@@ -370,11 +381,18 @@ static class Races
         }
     }
 
+    /// <summary>From the main menu: the bottom bar's single player tab, then single race.</summary>
+    public static void SingleRaceScreen(MenuStateController menu)
+    {
+        TestWorld.Open(menu.bottomBar, "SINGLE", MenuState.SINGLE);
+        TestWorld.Open(menu.singleMenu, "OnSingleRaceButton", MenuState.SINGLE_RACE);
+    }
+
     /// <summary>From the main menu: single player, single race, and its race button.</summary>
     public static void SingleRace(MenuStateController menu)
     {
-        RaceMenus.Open(menu, MenuState.SINGLE, MenuState.SINGLE_RACE);
-        menu.singleRace.GetComponent<SingleRaceMenuController>().LoadRace();
+        SingleRaceScreen(menu);
+        TestWorld.Tap(menu.singleRace, "OnStartRaceButton");
     }
 
     public static RaceIntro Intro() { return UnityEngine.Object.FindObjectOfType<RaceIntro>(); }
@@ -398,23 +416,5 @@ static class Races
     }
 
     /// <summary>A tap on a button of the open pause menu.</summary>
-    public static void Tap(string button)
-    {
-        PauseMenu.Instance.GetComponentsInChildren<Button>().First(b => b.name == button).onClick.Invoke();
-    }
-}
-
-/// <summary>Taps through the main menu's screens.</summary>
-static class RaceMenus
-{
-    /// <summary>The player taps through the menus, each opening once the one before has animated in.</summary>
-    public static void Open(MenuStateController menu, params MenuState[] path)
-    {
-        foreach (var state in path)
-        {
-            menu.OpenMenu(state);
-            EngineLoop.RunFrames(40);
-            Assert.Equal(state, menu.GetMenuState());
-        }
-    }
+    public static void Tap(string button) { TestWorld.Tap(PauseMenu.Instance.gameObject, button); }
 }

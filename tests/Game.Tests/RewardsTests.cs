@@ -21,7 +21,7 @@ public class RewardsTests
             Assert.Equal("1/3", unlock.keyCount.text);
             Assert.True(unlock.unlockButton.activeSelf);
             Assert.True(unlock.videoButton.activeSelf);
-            chest.OnUpgradeChest();
+            TestWorld.Tap(chest.upgradeRoot, "OnUpgradeChest");
             var shown = TapThrough(chest);
 
             Assert.Equal(0, EconomyHelper.GetChestBoost().getValue());
@@ -54,12 +54,12 @@ public class RewardsTests
             Assert.Equal(ChestType.SILVER, chest.chestHelper.Chest.type);
             Assert.False(unlock.unlockButton.activeSelf);
             Assert.True(unlock.videoButton.activeSelf);
-            chest.OnUpgradeChest(); // no key: nothing happens
+            chest.OnUpgradeChest(); // its button hidden, and with no key it does nothing
             EngineLoop.RunFrames(30);
             Assert.True(chest.upgradeRoot.activeInHierarchy);
             Assert.Equal(2, player.Chests.Count);
 
-            chest.OnVideoCompleted(); // what the ad plug-in calls when the video was watched
+            TestWorld.Tap(chest.upgradeRoot, "OnVideoCompleted"); // the video, watched
             TapThrough(chest);
             Assert.Equal((1300, 23), (player.Coins, player.Diamonds)); // a silver chest, upgraded
             Assert.Equal(0, (int)CloudPlayerPrefs.Instance.GetInt("chestVideoCount", -1));
@@ -68,7 +68,7 @@ public class RewardsTests
             Assert.False(unlock.unlockButton.activeSelf);
             Assert.False(unlock.videoButton.activeSelf);
             Assert.True(unlock.cancelButton.activeSelf);
-            chest.OnCancelChest();
+            TestWorld.Tap(chest.upgradeRoot, "OnCancelChest");
             TapThrough(chest);
             Assert.Empty(player.Chests);
         }
@@ -88,7 +88,7 @@ public class RewardsTests
             {
                 Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10));
                 opened.Add(chest.chestHelper.Chest.chestSource + " " + chest.chestHelper.Chest.type);
-                chest.OnSkipUpgrade();
+                TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
                 TapThrough(chest);
             }
             Assert.Equal(new[] { "career_sack GOLD", "matchmaking WOOD", "bonus WOOD" }, opened);
@@ -115,17 +115,17 @@ public class RewardsTests
             Assert.Equal(150, (int)CloudPlayerPrefs.Instance.GetInt("lastGiveXPShown"));
             Assert.True(EngineLoop.RunUntil(() => rewards.levelRoot.activeInHierarchy, 10));
             Assert.Equal(150, (int)CloudPlayerPrefs.Instance.GetInt("lastLevelXP"));
-            rewards.OnClaimLevelBonus();
+            TestWorld.Tap(rewards.levelRoot, "OnClaimLevelBonus");
             Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10));
             Assert.Equal("levelUp", chest.chestHelper.Chest.chestSource);
-            chest.OnSkipUpgrade();
+            TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
             TapThrough(chest);
 
             Assert.True(EngineLoop.RunUntil(() => rewards.leagueRoot.activeInHierarchy, 10));
-            rewards.OnClaimLeagueBonus();
+            TestWorld.Tap(rewards.leagueRoot, "OnClaimLeagueBonus");
             Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10));
             Assert.Equal(ChestType.SPECIAL, chest.chestHelper.Chest.type);
-            chest.OnSkipUpgrade();
+            TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
             TapThrough(chest);
             Assert.True(EngineLoop.RunUntil(BackInTheMenu, 5));
             Assert.Empty(player.Chests);
@@ -171,7 +171,7 @@ public class RewardsTests
             Assert.Equal(70, CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.HARD));
             Assert.Equal("seen", (string)CloudPlayerPrefs.Instance.GetString("message1"));
             Assert.True(EngineLoop.RunUntil(() => player.Messages.Count == 0, 5));
-            popup.OnYesButton();
+            TestWorld.Yes();
 
             // The same message delivered again (as if the clear had not reached the backend) is not shown again.
             player.Messages.Add(new Message { Id = 1, Type = "diamonds", Amount = 50, Source = "admin", Text = "" });
@@ -199,10 +199,8 @@ public class RewardsTests
             Assert.True(news.HasNewMessages());
 
             var menu = TestWorld.MainMenu();
-            menu.topBar.GetComponent<MenuHeaderController>().OnProfile();
-            EngineLoop.RunFrames(40);
-            menu.profile.GetComponent<ProfileMenuController>().OnMessagesButton();
-            EngineLoop.RunFrames(30);
+            TestWorld.Open(menu.topBar, "OnProfile", MenuState.PROFILE);
+            TestWorld.Open(menu.profile, "OnMessagesButton", MenuState.MESSAGES);
             var rows = menu.messageView.GetComponent<MessageMenuController>().messageRoot.GetComponentsInChildren<MessageItemController>();
             Assert.Equal(new[] { "1.2", "1.1" }, rows.Select(r => r.header.text));
             Assert.Equal("The buggy is here", rows[0].content.text);
@@ -266,12 +264,14 @@ public class RewardsTests
         var shown = new List<string>();
         while (shown.Count < chest.chestHelper.Chest.chestItems.Count)
         {
-            if (chest.duplicateRoot.activeSelf) chest.OnConvertButton();
-            else chest.ShowItemAnimation();
+            Assert.True(EngineLoop.RunUntil(() => tap.interactable || chest.duplicateRoot.activeSelf, 10));
+            if (chest.duplicateRoot.activeSelf) TestWorld.Tap(chest.duplicateRoot, "OnConvertButton");
+            else TestWorld.Tap(tap);
             shown.Add(display.partRoot.activeSelf ? display.titleText.text : display.amountText.text);
         }
         var helper = chest.chestHelper;
-        chest.ShowItemAnimation();
+        Assert.True(EngineLoop.RunUntil(() => tap.interactable, 10));
+        TestWorld.Tap(tap);
         Assert.True(EngineLoop.RunUntil(() => !chest.gameObject.activeSelf || chest.chestHelper != helper, 5)); // closed, or the next one open
         return shown;
     }

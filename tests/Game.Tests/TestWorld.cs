@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Servers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The engine stand-in and the game's singletons are process-wide, so the tests run one at a time.
@@ -53,10 +55,11 @@ public static class TestWorld
         return SplashMenuController.Instance;
     }
 
-    /// <summary>The splash screen's Play button, as a returning player taps it: the main menu opens.</summary>
+    /// <summary>The splash screen's Play button, as a returning player (past the tutorial) taps it: the main menu opens.</summary>
     public static MenuStateController MainMenu()
     {
-        Splash().LoadMainMenu();
+        TutorialSceneController.IsTutorialCompleted = true;
+        Tap(Splash().playButton);
         Until(() => MenuStateController.Instance != null && MenuStateController.Instance.mainMenu.activeSelf);
         EngineLoop.RunFrames(40);
         return MenuStateController.Instance;
@@ -86,6 +89,36 @@ public static class TestWorld
     }
 
     public static void Until(Func<bool> condition, float seconds = 5) { Assert.True(EngineLoop.RunUntil(condition, seconds)); }
+
+    /// <summary>The player taps the button: it is shown and takes taps.</summary>
+    public static void Tap(Button button)
+    {
+        Assert.True(button.gameObject.activeInHierarchy && button.IsInteractable(), button.name + " can't be tapped");
+        button.onClick.Invoke();
+    }
+
+    /// <summary>The player taps the button of that name on a screen, bar, popup or row.</summary>
+    public static void Tap(GameObject screen, string button) { Tap(screen.GetComponentsInChildren<Button>(true).Single(b => b.name == button)); }
+
+    public static void Tap(Component screen, string button) { Tap(screen.gameObject, button); }
+
+    /// <summary>The popup's yes button.</summary>
+    public static void Yes() { Tap(PopupController.Instance.YesButton); }
+
+    /// <summary>The player opens the drop-down and picks the item.</summary>
+    public static void Pick(MyDropDown dropDown, string item)
+    {
+        Tap(dropDown.GetComponent<Button>());
+        Tap(dropDown.dropDownPanel.GetComponentsInChildren<DropDownMenuItem>().Single(i => i.value == item).GetComponent<Button>());
+    }
+
+    /// <summary>The player taps a screen's button, and the menu it opens has animated in.</summary>
+    public static void Open(GameObject screen, string button, MenuState opens)
+    {
+        Tap(screen, button);
+        EngineLoop.RunFrames(40);
+        Assert.Equal(opens, MenuStateController.Instance.GetMenuState());
+    }
 
     /// <summary>A screen's component, with the references its prefab would hold wired, made active.</summary>
     public static T Screen<T>(Action<T> inspector = null) where T : Component

@@ -24,8 +24,9 @@ public class TimeTrialTests
             Ghosts.Rival(backend, "Fast", "SE", "1.Mini", 50f);        // the world record, in another car
             Ghosts.Rival(backend, "Local", me.Country, "2.Datsun", 75f); // the ghost to race
             var menu = TestWorld.MainMenu();
-            RaceMenus.Open(menu, MenuState.SINGLE, MenuState.TIME_TRIAL);
-            menu.timeTrial.GetComponent<TimeTrialMenuController>().LoadRace();
+            TestWorld.Open(menu.bottomBar, "SINGLE", MenuState.SINGLE);
+            TestWorld.Open(menu.singleMenu, "OnTimeTrialButton", MenuState.TIME_TRIAL);
+            TestWorld.Tap(menu.timeTrial, "OnStartRaceButton");
             Races.Enter("Jungle_speedway");
             Assert.Equal("Local", GameManager.GlobalSettings.Ghost.player);
             var ghost = GameManager.Instance.GetGhost();
@@ -89,11 +90,11 @@ public class TimeTrialTests
             Ghosts.Rival(backend, "Rival", "FI", "2.Datsun", 70f, samples: 150);
             var board = Leaderboard();
             Assert.Equal(new[] { "1. Rival" }, Rows(board));
-            board.itemRoot.GetComponentInChildren<LeaderboardItem>().Click();
+            TestWorld.Tap(board.itemRoot.GetComponentInChildren<Button>());
             var popup = PopupController.Instance.timeTrialRoot.GetComponent<TimeTrialPopupHelper>();
             Assert.True(popup.gameObject.activeSelf);
 
-            popup.OnWatchButton();
+            TestWorld.Tap(popup, "OnWatchButton");
             Races.Enter("Jungle_speedway");
             Assert.Equal(GameManager.RaceType.VIEW_GHOST, GameManager.Instance.Settings.raceType);
             Assert.Null(GameManager.Instance.PlayerCar);
@@ -101,7 +102,11 @@ public class TimeTrialTests
             Races.Wait(6f);  // 3 s of samples, then back to the menu
             Assert.Equal(Singleton.mainmenuScene, SceneManager.GetActiveScene().name);
 
-            popup.OnRaceButton();  // the ghost is loaded now
+            // Back on the leaderboard, the row again, and race the ghost, loaded now.
+            board = MenuStateController.Instance.leaderboards.GetComponent<LeaderboardController>();
+            Assert.Equal(new[] { "1. Rival" }, Rows(board));
+            TestWorld.Tap(board.itemRoot.GetComponentInChildren<Button>());
+            TestWorld.Tap(popup, "OnRaceButton");
             Races.Enter("Jungle_speedway");
             Assert.Equal(GameManager.RaceType.TIMETRIAL, GameManager.Instance.Settings.raceType);
             Assert.Equal("Rival", GameManager.Instance.ghostData.player);
@@ -123,18 +128,18 @@ public class TimeTrialTests
             var board = Leaderboard();
             Assert.Equal(new[] { "1. Bo", "2. Ana" }, Rows(board));  // the player's car only, everyone
 
-            board.SelectTab(1);
+            TestWorld.Tap(board.topBar.gameObject, "Tab1");
             Assert.Equal(new[] { "1. Cy", "2. Bo", "3. Ana" }, Rows(board));
-            board.OnFilter("LOCAL");
+            TestWorld.Pick(board.dropDownFilter, "LOCAL");
             Assert.Equal(new[] { "1. Cy", "2. Ana" }, Rows(board));
-            board.OnFilter("FRIENDS");
+            TestWorld.Pick(board.dropDownFilter, "FRIENDS");
             Assert.Equal(new[] { "1. Ana" }, Rows(board));
 
             Ghosts.Rival(backend, "Dee", me.Country, "2.Datsun", 55f);
-            board.OnFilter("LOCAL");
+            TestWorld.Pick(board.dropDownFilter, "LOCAL");
             Assert.Equal(new[] { "1. Cy", "2. Ana" }, Rows(board));  // answered from the cache
             EngineLoop.PassRealTime(61f);
-            board.OnFilter("LOCAL");
+            TestWorld.Pick(board.dropDownFilter, "LOCAL");
             Assert.Equal(new[] { "1. Dee", "2. Cy", "3. Ana" }, Rows(board));
             Assert.Equal("LOCAL", (string)CloudPlayerPrefs.Instance.GetString("timeTrialFilter"));
             Assert.Equal(0, PlayerPrefs.GetInt("myCarOnlyLeaderboards"));
@@ -146,7 +151,9 @@ public class TimeTrialTests
     static LeaderboardController Leaderboard()
     {
         var menu = TestWorld.MainMenu();
-        RaceMenus.Open(menu, MenuState.SINGLE, MenuState.TIME_TRIAL, MenuState.LEADERBOARDS);
+        TestWorld.Open(menu.bottomBar, "SINGLE", MenuState.SINGLE);
+        TestWorld.Open(menu.singleMenu, "OnTimeTrialButton", MenuState.TIME_TRIAL);
+        TestWorld.Open(menu.timeTrial, "OnLeaderboardButton", MenuState.LEADERBOARDS);
         return menu.leaderboards.GetComponent<LeaderboardController>();
     }
 

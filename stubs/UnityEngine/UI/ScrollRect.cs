@@ -8,7 +8,7 @@ namespace UnityEngine.UI
     {
         [NonSerialized] Vector2 m_Position = new Vector2(0f, 1f);
 
-        public RectTransform content { get; }
+        public RectTransform content { get; set; }
         public RectTransform viewport { get; }
 
         public void StopMovement() { }

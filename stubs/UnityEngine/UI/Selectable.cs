@@ -84,7 +84,14 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
+        [Serializable]
+        public class SubmitEvent : UnityEvent<string> { }
+
         [SerializeField] string m_Text = "";
+        [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
+
+        // Raised when the player ends editing (leaves the field or presses return), with the text.
+        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } }
 
         public string text
         {
