@@ -280,7 +280,7 @@ public static class MainMenuScene
             c.topBar = Tabs(c.transform, 2, Look, c.OnTabButton); // my clan, browse
             c.priceController = Part<PriceController>(c.transform, p => Text(p.transform));
             c.clanBrowseContent = Part<ClanBrowseController>(c.transform, b => {
-                b.scroll = Part<CustomScroll>(b.transform, s => s.ScrollItemPrefab = Asset<ClanBrowseItem>());
+                b.scroll = Part<CustomScroll>(b.transform, s => s.ScrollItemPrefab = Asset<ClanBrowseItem>(i => Tap(i.gameObject, i.Click)));
                 Taps(b, b.OnSearch);
             }).gameObject;
             c.myClanContent = Part<ClanLobbyController>(c.transform, l => {
@@ -346,6 +346,7 @@ public static class MainMenuScene
             {
                 var row = Part<CustomRacePlayerItem>(l.transform);
                 row.gameObject.AddComponent<Image>();
+                Tap(row.gameObject, row.KickPlayer);
                 l.items.Add(row);
             }
             l.customSettingsButton = Part<CustomRaceSettingsButton>(l.transform);

@@ -31,12 +31,12 @@ public class ClanTests
             Tap(browse, "OnSearch");
             Until(() => browse.scroll.currentIndex == 1);
             Assert.Equal(ranked, browse.scroll.ScrollDataKeysSorted.Select(rank => Clan(browse, rank).name));
+            Assert.Equal("Iron Vipers", TopRow(browse).currentData.name);
             browse.searchInput.text = "zzz";
             Tap(browse, "OnSearch");
-            EngineLoop.RunFrames(30);
-            Assert.Equal((1, 3), (browse.scroll.currentIndex, browse.scroll.ScrollData.Count));
+            Assert.False(EngineLoop.RunUntil(() => browse.scroll.currentIndex != 1 || browse.scroll.ScrollData.Count != 3, 1));
 
-            Clan(browse, 1).onClick();
+            Tap(TopRow(browse).GetComponent<Button>());
             Shown(w.Menu.clanProfileMenu);
             var profile = w.Menu.clanProfileMenu.GetComponent<ClanProfileMenuController>();
             Assert.Equal("Iron Vipers", profile.clanName.text);
@@ -109,10 +109,11 @@ public class ClanTests
             Player ann = Join(w, clan, "Ann", 0);
             Join(w, clan, "Bob", 0);
             Tap(OpenLobby(w, 10).requestButton.GetComponent<Button>());
-            Shown(w.Menu.clanRequests); // the rows from the cached clan, then again from its refresh
             Func<string, RequestItemController> row = name => w.Menu.clanRequests.GetComponentsInChildren<RequestItemController>()
                 .SingleOrDefault(r => r.text.text.StartsWith(name + " wants to join"));
-            Until(() => row("Ann") != null && row("Bob") != null);
+            RequestItemController first = null;
+            Until(() => (first = row("Ann")) != null); // the cached clan's rows, made again when its refresh answers
+            Until(() => first == null && row("Ann") != null && row("Bob") != null);
 
             Tap(row("Ann").acceptButton.GetComponent<Button>());
             Until(() => row("Ann") == null);
@@ -262,6 +263,9 @@ public class ClanTests
 
     static ClanBrowseItem.ClanData Clan(ClanBrowseController browse, int rank) { return (ClanBrowseItem.ClanData)browse.scroll.ScrollData[rank]; }
 
+    /// <summary>The row the list shows first (where it is scrolled to).</summary>
+    static ClanBrowseItem TopRow(ClanBrowseController browse) { return (ClanBrowseItem)browse.scroll.ScrollItems[0]; }
+
     /// <summary>Create pressed: the text of the popup it ends with.</summary>
     static string Create(ClanMenuController clans, string name, string tag)
     {
@@ -273,13 +277,12 @@ public class ClanTests
         return PopupController.Instance.plainMessage.text;
     }
 
-    /// <summary>The browse tab, then a tap on the clan.</summary>
+    /// <summary>The browse tab, then a tap on the clan the list shows.</summary>
     static ClanProfileMenuController OpenClan(MenuWorld w, string name)
     {
         var browse = Browse(w);
-        ClanBrowseItem.ClanData clan = null;
-        Until(() => (clan = browse.scroll.ScrollData.Values.Cast<ClanBrowseItem.ClanData>().FirstOrDefault(c => c.name == name)) != null);
-        clan.onClick();
+        Until(() => TopRow(browse).currentData?.name == name);
+        Tap(TopRow(browse).GetComponent<Button>());
         Shown(w.Menu.clanProfileMenu);
         return w.Menu.clanProfileMenu.GetComponent<ClanProfileMenuController>();
     }

@@ -170,7 +170,7 @@ public class OnlineTests
                 Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 2 && GameRoom.CurrentRoom.Players.All(p => p.CarName != ""), 60), "the guest did not join");
                 EngineLoop.RunFrames(2);
                 var guestPlayer = GameRoom.CurrentRoom.Players.Single(p => !p.IsMe);
-                lobby.items[1].KickPlayer();  // rows go by player id: the guest came later
+                TestWorld.Tap(lobby.items[1].GetComponent<UnityEngine.UI.Button>());  // rows go by player id: the guest came later
                 TestWorld.Yes();
                 Assert.True(GameRoom.CurrentRoom.IsPlayerKicked(guestPlayer));
                 Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom.Players.Count == 1, 20), "the guest stayed");
