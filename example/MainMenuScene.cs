@@ -54,12 +54,18 @@ public static class MainMenuScene
         Tap(m.topBarWindow.transform, m.OnBackButtonPressed, "Back");
         m.tabController.transform.SetParent(m.bottomBar.transform, false);
         foreach (MenuState state in new[] { MenuState.MAINMENU, MenuState.SINGLE, MenuState.MULTI, MenuState.GARAGE, MenuState.SHOP })
-            Button<ButtonHelper>(m.tabController.transform, b => {
-                b.name = state.ToString();
-                var tab = Wire(b.gameObject.AddComponent<TabButton>());
-                tab.menuState = state;
-                Tap(b.gameObject, tab.OnClick);
-            });
+            Tab(m.tabController.transform, state.ToString(), tab => tab.menuState = state);
+    }
+
+    /// <summary>A tab of a TabController's bar (a TabButton with its look and label), its Button joined to TabButton.OnClick.</summary>
+    static void Tab(Transform bar, string name, Action<TabButton> state)
+    {
+        Button<ButtonHelper>(bar, b => {
+            b.name = name;
+            var tab = Wire(b.gameObject.AddComponent<TabButton>());
+            state(tab);
+            Tap(b.gameObject, tab.OnClick);
+        });
     }
 
     static void Screens(MenuStateController m)
@@ -98,12 +104,7 @@ public static class MainMenuScene
             foreach (ShopState state in new[] { ShopState.RECOMMENDED, ShopState.COINS, ShopState.DIAMONDS, ShopState.KEYS })
             {
                 tabs.tabContent.Add(Root(pages.GetComponent<ScrollRect>().content, state.ToString()).gameObject);
-                Button<ButtonHelper>(tabs.transform, b => {
-                    b.name = state.ToString();
-                    var tab = Wire(b.gameObject.AddComponent<TabButton>());
-                    tab.shopState = state;
-                    Tap(b.gameObject, tab.OnClick);
-                });
+                Tab(tabs.transform, state.ToString(), tab => tab.shopState = state);
             }
             foreach (string item in new[] { "bundlepack1:REAL:0", "coinConversion:SOFT:1", "diamonds1:REAL:2", "keyConversion:KEY:3", "keyConversionTimed:KEY:3" })
                 Button<ButtonHelper>(tabs.tabContent[int.Parse(item.Split(':')[2])].transform, b => {
@@ -310,7 +311,7 @@ public static class MainMenuScene
     /// <summary>
     /// The multiplayer screen (its league header), matchmaking (its player slots), the custom race screens (the room list,
     /// the room settings with their sliders and password, the lobby with its player rows and chat) and the league list.
-    /// The screens' own references are wired one level deep; the multiplayer screen holds only its league header.
+    /// The screens' own references are wired one level deep; the multiplayer screen holds only its league header and buttons.
     /// </summary>
     static void Online(MenuStateController m)
     {
