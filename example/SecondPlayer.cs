@@ -55,11 +55,12 @@ public static class SecondPlayer
             }
             if (room == null)
                 continue;
-            // The custom race guest: from the splash to the menu, the room list, the room, ready.
+            // The custom race guest, a returning player past the tutorial, taps: Play, the room list, the room, ready.
             if (scene == Singleton.splashScene && SplashMenuController.Instance != null && sceneTime > 2f)
             {
                 sceneTime = float.MinValue;  // once
-                SplashMenuController.Instance.LoadMainMenu();
+                TutorialSceneController.IsTutorialCompleted = true;
+                SplashMenuController.Instance.playButton.onClick.Invoke();
             }
             if (scene != Singleton.mainmenuScene || MenuStateController.Instance == null)
                 continue;
@@ -67,14 +68,14 @@ public static class SecondPlayer
             if (popup.inputRoot.activeInHierarchy)
             {
                 popup.inputField.text = password;
-                popup.OnYesButton();
+                popup.YesButton.onClick.Invoke();
             }
             if (MultiplayerHelper.IsInRoom || MultiplayerHelper.IsJoiningRoom)
             {
                 var lobby = MenuStateController.Instance.customRaceLobby;
                 if (MultiplayerHelper.IsInRoom && lobby.activeInHierarchy && GameRoom.CurrentRoom.Players.Count > 1 && !MyPlayer.Me.IsReadyForCustomRace)
                 {
-                    lobby.GetComponent<CustomRaceController>().OnReadyButton();
+                    lobby.GetComponent<CustomRaceController>().readyButton.onClick.Invoke();
                     Say("ready with " + GameRoom.CurrentRoom.Players.Count + " players, laps " + GameRoom.CurrentRoom.Metadata.GetInt("laps"));
                 }
                 continue;
@@ -82,12 +83,12 @@ public static class SecondPlayer
             if (MenuStateController.Instance.GetMenuState() == MenuState.MAINMENU && sceneTime > 1f)
             {
                 sceneTime = 0f;
-                MenuStateController.Instance.OpenMenu(MenuState.MULTI);
+                Tap(MenuStateController.Instance.bottomBar, "MULTI");
             }
             else if (MenuStateController.Instance.GetMenuState() == MenuState.MULTI && sceneTime > 1f)
             {
                 sceneTime = 0f;
-                MenuStateController.Instance.multiMenu.GetComponent<MultiplayerMenuController>().OnCustomButton();
+                Tap(MenuStateController.Instance.multiMenu, "OnCustomButton");
             }
             var item = MenuStateController.Instance.joinCreate.GetComponentsInChildren<RoomItemHelper>().FirstOrDefault(r => r.roomInfo != null && r.roomInfo.ID == room);
             if (item != null && tries < 2 && sceneTime > 1f)
@@ -95,12 +96,18 @@ public static class SecondPlayer
                 sceneTime = 0f;
                 tries++;
                 popup.plainMessage.text = "";
-                item.OnJoin();
+                item.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 if (popup.plainMessage.text != "")
                     Say("refused: " + popup.plainMessage.text);
             }
         }
         return 0;
+    }
+
+    /// <summary>A tap on the button of that name on a screen or bar.</summary>
+    static void Tap(GameObject screen, string button)
+    {
+        screen.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == button).onClick.Invoke();
     }
 
     static void Say(string line)
