@@ -127,8 +127,9 @@ public static class MainMenuScene
         m.garage = Part<GarageController>(m.transform, g => {
             var unlock = Part<CarUnlockMenuController>(g.transform, u => {
                 u.garage = g;
+                u.partRoot = Root(u.transform, "partRoot").gameObject; // the part buttons, hidden with it at a level gate
                 foreach (CarManager.CarPart part in Enum.GetValues(typeof(CarManager.CarPart)))
-                    u.partButtons.Add(Button<UnlockButtonHelper>(u.transform, b => {
+                    u.partButtons.Add(Button<UnlockButtonHelper>(u.partRoot.transform, b => {
                         b.partType = part;
                         b.currencyType = CurrencyManager.CurrencyType.HARD;
                         b.priceTag = new GameObject("Price");
@@ -178,6 +179,7 @@ public static class MainMenuScene
                 }).gameObject;
                 c.duplicateRoot = Root(c.transform, "duplicateRoot").gameObject;
                 Tap(c.duplicateRoot.transform, c.OnConvertButton);
+                c.duplicateRoot.SetActive(false); // shown for a duplicate item only
                 c.chestController = Part<ChestController>(c.transform, chests => {
                     foreach (ChestType type in Enum.GetValues(typeof(ChestType)))
                         chests.chests.Add(new ChestController.Reward { type = type, root = Part<Animator>(chests.transform).gameObject, openAnimationClip = "Open" });

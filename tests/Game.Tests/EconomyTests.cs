@@ -105,6 +105,7 @@ public class EconomyTests
             var unlock = garage.unlockRoot.GetComponent<CarUnlockMenuController>();
             Tap(garage.carSelector, "OnNextButton"); // 3.Buggy, from level 3
             Assert.False(unlock.partRoot.activeSelf);
+            Assert.DoesNotContain(unlock.partButtons, b => b.gameObject.activeInHierarchy);
             Assert.True(unlock.availableRoot.activeSelf);
 
             player.Xp = 500; // level 3, 100 XP short of 4

@@ -18,6 +18,7 @@ public class RewardsTests
             var chest = StartRewards(player, new Chest { Source = "matchmaking", Placement = 0 });
             var unlock = chest.upgradeRoot.GetComponent<ChestUnlockController>();
             Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 5));
+            Assert.False(chest.duplicateRoot.activeSelf); // Convert shows for a duplicate item only
             Assert.Equal("1/3", unlock.keyCount.text);
             Assert.True(unlock.unlockButton.activeSelf);
             Assert.True(unlock.videoButton.activeSelf);

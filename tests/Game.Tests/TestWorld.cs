@@ -90,10 +90,11 @@ public static class TestWorld
 
     public static void Until(Func<bool> condition, float seconds = 5) { Assert.True(EngineLoop.RunUntil(condition, seconds)); }
 
-    /// <summary>The player taps the button: it is shown and takes taps.</summary>
+    /// <summary>The player taps the button: it is shown and takes taps (a popup's button only while the popup is up).</summary>
     public static void Tap(Button button)
     {
-        Assert.True(button.gameObject.activeInHierarchy && button.IsInteractable(), button.name + " can't be tapped");
+        var popup = button.GetComponentInParent<PopupController>();
+        Assert.True(button.gameObject.activeInHierarchy && button.IsInteractable() && (popup == null || popup.enabled), button.name + " can't be tapped");
         button.onClick.Invoke();
     }
 

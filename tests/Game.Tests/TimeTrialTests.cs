@@ -101,6 +101,14 @@ public class TimeTrialTests
             Assert.Equal(150, GameManager.Instance.GetGhost().ghost.positionData.Count);
             Races.Wait(6f);  // 3 s of samples, then back to the menu
             Assert.Equal(Singleton.mainmenuScene, SceneManager.GetActiveScene().name);
+            // A race off the career cup may roll a bonus chest: the menu shows it first, and the player taps it through.
+            if (TestWorld.Me(backend).Chests.Any(c => c.Source == "bonus"))
+            {
+                var chest = MenuStateController.Instance.rewardsController.chestController;
+                Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10), "the bonus chest was not shown");
+                TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
+                RewardsTests.TapThrough(chest);
+            }
 
             // Back on the leaderboard, the row again, and race the ghost, loaded now.
             board = MenuStateController.Instance.leaderboards.GetComponent<LeaderboardController>();
