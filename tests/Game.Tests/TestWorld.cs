@@ -27,7 +27,7 @@ public static class TestWorld
         MenuStateController.init = MenuStateController.initMainMenu = false;
         MenuStateController.rootTabs.Clear();
         MenuStateController.garageMenus.Clear();
-        PopupController.ForceKeepOpen = false; // LoginCheck's blocking popup (an old version) holds it for the process
+        PopupController.ForceKeepOpen = LoginCheck.active = false; // LoginCheck's popups hold them for the process
         ((System.Collections.IDictionary)typeof(HighscoreHelper).GetField("HighscoreCache", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         foreach (var cache in new[] { (typeof(ClanHelper), "requestCache"), (typeof(Profile), "ProfilePictureCache") })
             ((System.Collections.IDictionary)cache.Item1.GetField(cache.Item2, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
