@@ -80,7 +80,7 @@ public class EconomyTests
             Yes();
             Assert.True(EngineLoop.RunUntil(() => player.Cars["2.Datsun"].Skins.Contains("red"), 5));
             Assert.Equal((500, 20), (player.Coins, player.Diamonds));
-            EngineLoop.RunFrames(5);
+            Until(() => paint.selectionButton.text.text == I2.Loc.ScriptLocalization.Get("EQUIP")); // the answer has come back
             Tap(select); // owned now: selected without a popup
             Assert.Equal(1, (int)CloudPlayerPrefs.Instance.GetInt("selected_skin2.Datsun"));
 
@@ -213,8 +213,7 @@ public class EconomyTests
                 Tap(shop.openRoot, "OnFreeVideoCompleted"); // the video, watched
                 Assert.True(EngineLoop.RunUntil(() => player.Diamonds == 20 + 8 * i, 5));
             }
-            EngineLoop.RunFrames(5);
-            Assert.False(shop.openRoot.activeSelf);
+            Until(() => !shop.openRoot.activeSelf); // the third answer has come back
             Assert.True(shop.closedRoot.activeSelf);
             shop.OnFreeVideoCompleted(); // a late video's callback
             EngineLoop.RunFrames(30);
