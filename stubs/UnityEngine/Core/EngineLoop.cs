@@ -121,8 +121,14 @@ namespace UnityEngine
             return true;
         }
 
-        // The real clock (realtimeSinceStartup) moves on by seconds at once, as if the device had waited that long.
-        public static void PassRealTime(float seconds) { Time.s_RealtimePassed += seconds; }
+        // The real clock (realtimeSinceStartup) moves on by seconds at once, as if the device had waited that long: the
+        // requests in flight get that long, on the real clock, to be answered.
+        public static void PassRealTime(float seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (WWW.s_InFlight > 0 && clock.Elapsed.TotalSeconds < seconds) Thread.Sleep(1);
+            Time.s_RealtimePassed += Math.Max(0, seconds - clock.Elapsed.TotalSeconds);
+        }
 
         // What the OS does when the app goes to or comes from the background: OnApplicationPause(paused) to every active script.
         public static void ApplicationPause(bool paused)

@@ -17,6 +17,8 @@ namespace UnityEngine
             AutomaticDecompression = DecompressionMethods.None, UseProxy = false, UseCookies = false
         });
 
+        // Requests sent and not yet answered, which a wait on the real clock lets finish.
+        internal static int s_InFlight;
         volatile bool m_Done;
         byte[] m_Bytes = new byte[0];
         string m_Error;
@@ -26,6 +28,7 @@ namespace UnityEngine
         {
             this.url = url;
             var sent = new Dictionary<string, string>(headers ?? new Dictionary<string, string>());
+            System.Threading.Interlocked.Increment(ref s_InFlight);
             Task.Run(() => Send(url, postData, sent));
         }
 
@@ -68,7 +71,7 @@ namespace UnityEngine
             {
                 m_Error = e.InnerException != null ? e.InnerException.Message : e.Message;
             }
-            finally { m_Done = true; }
+            finally { m_Done = true; System.Threading.Interlocked.Decrement(ref s_InFlight); }
         }
 
         public string url { get; private set; }
