@@ -201,6 +201,7 @@ public static class MainMenuScene
             r.leagueRoot = Panel<CanvasGroup>(r.transform, p => Tap(p.transform, r.OnClaimLeagueBonus)).gameObject;
             r.leagueProgressRoot = Part<LeagueProgressController>(r.transform).gameObject;
             r.leagueProgressRoot.AddComponent<CanvasGroup>();
+            r.leagueProgressRoot.AddComponent<VallaNex.ActionHandler>();
             r.leagueProgressRoot.SetActive(false);
         });
         rewards.chestController.gameObject.SetActive(false);

@@ -49,6 +49,40 @@ public class OnlineTests
             EngineLoop.RunFrames(10);
             Assert.Equal(Race.State.FINISHED, Race.Instance.RaceState);
             Assert.Equal(game.Scene, SceneManager.GetActiveScene().name);
+
+            // The results' Continue, then the rewards: each chest tapped through, the league progress, the league-up claim.
+            var results = UI.Instance.resultsScreen;
+            Assert.True(EngineLoop.RunUntil(() => results.ContinueButton.gameObject.activeInHierarchy && results.ContinueButton.IsInteractable(), 15), "the results did not take taps");
+            TestWorld.Tap(results.ContinueButton);
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().name == Singleton.mainmenuScene, 5));
+            var rewards = MenuStateController.Instance.rewardsController;
+            var chest = rewards.chestController;
+            var progress = rewards.leagueProgressRoot.GetComponent<LeagueProgressController>();
+            var opened = new System.Collections.Generic.List<string>();
+            bool progressShown = false, rolled = false;
+            while (true)
+            {
+                Assert.True(EngineLoop.RunUntil(() => {
+                    progressShown |= progress.gameObject.activeInHierarchy;
+                    rolled |= progress.gameObject.activeInHierarchy && progress.currentTrophies.text == "320" && !progress.trophyChange.gameObject.activeSelf;
+                    return chest.upgradeRoot.activeInHierarchy || rewards.leagueRoot.activeInHierarchy;
+                }, 20), "no chest and no league-up shown");
+                if (rewards.leagueRoot.activeInHierarchy) break;
+                opened.Add(chest.chestHelper.Chest.chestSource);
+                TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
+                RewardsTests.TapThrough(chest);
+            }
+            Assert.Equal("matchmaking", opened[0]);
+            // The panel shows only where the matchmaking chest was the last one opened (a bonus chest may follow it).
+            if (opened.Last() == "matchmaking") Assert.True(rolled, "the league progress did not roll to 320");
+            else Assert.False(progressShown);
+            TestWorld.Tap(rewards.leagueRoot, "OnClaimLeagueBonus");
+            Assert.True(EngineLoop.RunUntil(() => chest.upgradeRoot.activeInHierarchy, 10));
+            Assert.Equal("leagueUp", chest.chestHelper.Chest.chestSource);
+            TestWorld.Tap(chest.upgradeRoot, "OnSkipUpgrade");
+            RewardsTests.TapThrough(chest);
+            Assert.True(EngineLoop.RunUntil(RewardsTests.BackInTheMenu, 10), "the menu did not return to MULTI");
+            Races.AssertNoExceptions();
         }
     }
 
@@ -255,6 +289,7 @@ sealed class OnlineWorld : IDisposable
             Backend = TestWorld.StartLoggedIn();
             Me = TestWorld.Me(Backend);
             Menu = TestWorld.MainMenu();
+            Races.WatchExceptions();
         }
         catch
         {

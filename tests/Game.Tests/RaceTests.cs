@@ -331,6 +331,9 @@ static class Races
         Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + "\n" + stack); };
     }
 
+    /// <summary>The world has started: exceptions are collected from now on.</summary>
+    public static void WatchExceptions() { exceptions.Clear(); }
+
     /// <summary>No exception was logged since the world started.</summary>
     public static void AssertNoExceptions() { Assert.True(exceptions.Count == 0, string.Join("\n", exceptions)); }
 
@@ -339,7 +342,7 @@ static class Races
     {
         var backend = TestWorld.StartLoggedIn();
         TestWorld.Splash();
-        exceptions.Clear();
+        WatchExceptions();
         return backend;
     }
 

@@ -251,7 +251,7 @@ public class RewardsTests
         return MenuStateController.Instance.rewardsController.chestController;
     }
 
-    static bool BackInTheMenu()
+    internal static bool BackInTheMenu()
     {
         return MenuStateController.Instance.GetMenuState() == MenuState.MULTI && MenuStateController.Instance.multiMenu.activeSelf;
     }
