@@ -537,9 +537,10 @@ namespace ALRALOR
                 // leave the same reply to be handled again.
                 NetDllWrapper.u2_popRecvTask(taskLoopName);
 
-                // The callback entry is never removed after it runs, so _CallbackMap keeps one
-                // entry for each guid that was posted.
+                // The callback entry is removed after it runs, so _CallbackMap only keeps
+                // entries for guids still awaiting a reply.
                 _InvokeHttpCallback(resp);
+                _RemoveHttpCallback(taskGuid);
             }
         }
 
@@ -600,8 +601,8 @@ namespace ALRALOR
                                 Debugger.Log("[u2] ws reconnect, times = " + _nWsReconnectCount + ", reason = WsConnectError");
                                 RunTaskLoop(taskLoopName);
                                 // continue skips u2_popRecvTask at the end of the loop, so this
-                                // reply stays at the front of the queue while the loop is run
-                                // again. A later reply can therefore still read this same entry.
+                                // reply is popped here before the loop moves on.
+                                NetDllWrapper.u2_popRecvTask(taskLoopName);
                                 continue;
                             }
                         }
@@ -665,6 +666,7 @@ namespace ALRALOR
                             {
                                 Debugger.Log("[u2] ws reconnect, times = " + _nWsReconnectCount + ", reason = " + errorMsg);
                                 RunTaskLoop(taskLoopName);
+                                NetDllWrapper.u2_popRecvTask(taskLoopName);
                                 continue;
                             }
                         }
@@ -778,8 +780,9 @@ namespace ALRALOR
                             {
                                 Debugger.Log("[u2] udp reconnect, times = " + _nUdpReconnectCount + ", reason = UdpConnectError");
                                 RunTaskLoop(taskLoopName);
-                                // As in the WebSocket branch, the reply is not popped before the
+                                // As in the WebSocket branch, the reply is popped before the
                                 // retry.
+                                NetDllWrapper.u2_popRecvTask(taskLoopName);
                                 continue;
                             }
                         }
@@ -829,6 +832,7 @@ namespace ALRALOR
                             {
                                 Debugger.Log("[u2] udp reconnect, times = " + _nUdpReconnectCount + ", reason = " + errorMsg);
                                 RunTaskLoop(taskLoopName);
+                                NetDllWrapper.u2_popRecvTask(taskLoopName);
                                 continue;
                             }
                         }
