@@ -412,9 +412,10 @@ namespace ALRALOR
         }
         void IMsgLoop.Join()
         {
-            if (m_Thread != null)
+            Thread thread = m_Thread;
+            if (thread != null)
             {
-                m_Thread.Join();
+                thread.Join();
             }
         }
         bool IMsgLoop.IsRunning()
