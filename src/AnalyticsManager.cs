@@ -319,14 +319,16 @@ public class AnalyticsManager : MonoBehaviour
                 break;
         }
 
-        // pings.Average() throws on an empty list, so a race in a room that ends before the first
-        // 5 second sample would throw here.
+        // pings.Average() throws on an empty list, so the average is left out when a race in a
+        // room ends before the first 5 second sample.
         if (MultiplayerHelper.IsInRoom)
         {
-            GameAnalytics.NewDesignEvent("Multiplayer:AveragePing", (float)pings.Average());
+            if (pings.Count > 0)
+                GameAnalytics.NewDesignEvent("Multiplayer:AveragePing", (float)pings.Average());
             GameAnalytics.NewDesignEvent("Multiplayer:PlayerCount", GameRoom.CurrentRoom.TotalPlayerCount);
 
-            data["AveragePing"] = (float)pings.Average();
+            if (pings.Count > 0)
+                data["AveragePing"] = (float)pings.Average();
             data["PlayerCount"] = GameRoom.CurrentRoom.TotalPlayerCount;
             data["waitTime"] = MatchmakingHelper.Instance.SearchTime;
             Analytics.Instance.Event(Analytics.EventType.DESIGN, "Multiplayer:Metadata", data);
