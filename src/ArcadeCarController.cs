@@ -1023,12 +1023,12 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
         velocityXZ = velocity;
         velocityXZ.y = 0f;
         velocityMagnitudeXZ = velocityXZ.magnitude;
-        velocityXZNormalized = velocityXZ / velocityMagnitudeXZ;
+        velocityXZNormalized = velocityXZ.normalized;
         transformUp = transform.up;
         transformForward = transform.forward;
         transformRight = transform.right;
         Vector3 redundantVel = Vector3.Project(velocity, transformRight);
-        sidewaysSpeed = redundantVel.magnitude / velocityMagnitude;
+        sidewaysSpeed = velocityMagnitude > 0f ? redundantVel.magnitude / velocityMagnitude : 0f;
     }
 
     int splineBalanceTimer = 0;
@@ -1801,8 +1801,8 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
         {
             int id = GameManager.Instance.GetMultiplayerStartPosition(player);
 
-            Vector3 spawnPos = SceneReferences.Instance.GetSpawnPosition(0);
-            Quaternion spawnRot = SceneReferences.Instance.GetSpawnOrientation(0);
+            Vector3 spawnPos = SceneReferences.Instance.GetSpawnPosition(id);
+            Quaternion spawnRot = SceneReferences.Instance.GetSpawnOrientation(id);
             Vector3 raycastPos = spawnPos;
             Vector3 oldPos = transform.position;
 
