@@ -67,6 +67,12 @@ public class AsyncSceneManager : MonoBehaviour
 				}
 
 			}
+			else if (asyncOperation == null)
+			{
+				// The operation could not be started for this queue item, drop it and move on
+				asyncItems.RemoveAt(0);
+				delayTimer = delayTime;
+			}
 			else if (asyncOperation.progress >= 1)
 			{
 				// Async operation for the current queite item has finished, remove item from queue and check if queue is empty after that
@@ -98,6 +104,8 @@ public class AsyncSceneManager : MonoBehaviour
 	IEnumerator LoadScene()
 	{
 		asyncOperation = SceneManager.LoadSceneAsync(currentScene, LoadSceneMode.Additive);
+		if (asyncOperation == null)
+			yield break;
 		asyncOperation.allowSceneActivation = true;
 		yield return asyncOperation;
 	}
@@ -105,6 +113,8 @@ public class AsyncSceneManager : MonoBehaviour
 	IEnumerator UnloadScene()
 	{
 		asyncOperation = SceneManager.UnloadSceneAsync(currentScene);
+		if (asyncOperation == null)
+			yield break;
 		asyncOperation.allowSceneActivation = true;
 		yield return asyncOperation;
 	}
