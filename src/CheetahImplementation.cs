@@ -53,6 +53,10 @@ public class CheetahImplementation : MonoBehaviour
 
     private void OnDisable()
     {
+        if (Instance != this)
+        {
+            return;
+        }
         MultiplayerHelper.DisconnectFunc -= Disconnect;
         MultiplayerHelper.JoinRoomFunc -= JoinRoom;
         MultiplayerHelper.GetRoomListFunc -= GetRoomList;
@@ -64,6 +68,7 @@ public class CheetahImplementation : MonoBehaviour
         NetHandler.OnDisconnected -= OnDisconnected;
         ReceiveSocketData.OnReceivedData -= OnReceiveData;
         NetHandler.Instance.disConnectHttp();
+        Instance = null;
     }
 
     private void OnReceiveData(string taskLoopName, byte[] data, long receiveTime)
@@ -101,9 +106,9 @@ public class CheetahImplementation : MonoBehaviour
 
                 case 2:
                 case 4:
-                    // The metadata payload is everything after the 2-byte type, decoded as ASCII
+                    // The metadata payload is everything after the 2-byte type, decoded as UTF-8
                     // JSON.
-                    string metaString = Encoding.ASCII.GetString(data, 2, data.Length - 2);
+                    string metaString = Encoding.UTF8.GetString(data, 2, data.Length - 2);
                     try
                     {
                         SimpleJson.JsonObject metadata = SimpleJson.SimpleJson.DeserializeObject<SimpleJson.JsonObject>(metaString);

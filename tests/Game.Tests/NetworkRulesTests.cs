@@ -75,6 +75,8 @@ public class NetworkRulesTests
             Control(4, Encoding.ASCII.GetBytes("{\"id\":2002,\"username\":\"Ann\",\"car\":\"1.Mini\"}"));
             Assert.Equal("Ann", ann.Username);
             Assert.Equal("1.Mini", ann.CarName);
+            Control(4, Encoding.UTF8.GetBytes("{\"id\":2002,\"username\":\"Änne\",\"car\":\"1.Mini\"}"));
+            Assert.Equal("Änne", ann.Username);  // the name as the other game sent it, in UTF-8
             Control(2, Encoding.ASCII.GetBytes("{\"laps\":5}"));
             Assert.NotEqual(5, GameRoom.CurrentRoom.Metadata.GetInt("laps"));  // the master's own room data stays
 
