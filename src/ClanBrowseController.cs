@@ -62,7 +62,8 @@ public class ClanBrowseController : MonoBehaviour {
 		Debug.Log("Clan Search");
 
 		if(searchInput.text.Length > 0) {
-			ClanHelper.SearchClan(searchInput.text, startRank, count, HandleResponse);
+			// A name search starts from the first rank, so no match above the browsed page is skipped.
+			ClanHelper.SearchClan(searchInput.text, 0, count, HandleResponse);
 		}
 		else {
 			ClanHelper.SearchClan(string.Empty, startRank, count, HandleResponse);
