@@ -146,8 +146,11 @@ public class CustomConsole : MonoBehaviour
 					playerJson.Remove("upgrades");
 					playerJson.Remove("botMetadata");
 					playerJson["isMaster"] = player.IsMaster;
-					// Throws for a player without a car.
-					playerJson["useDefaultSpline"] = player.Car.aiController.useDefaultSpline;
+					// Only a player with a car has this value.
+					if (player.Car != null)
+					{
+						playerJson["useDefaultSpline"] = player.Car.aiController.useDefaultSpline;
+					}
 					WriteLine(playerJson.ToString());
 				}
 			}
