@@ -117,7 +117,7 @@ public class EngineSoundController : MonoBehaviour {
 		float gear = Mathf.Clamp01 (gearTimer / curGear.time);
 		rpm = Mathf.Lerp (curGear.lowRPM, curGear.highRPM, gear);
 
-		for(int i=0;i<engineSamples.Count;i++)
+		for(int i=0;i<engineSources.Count;i++)
 		{
 			AudioSource curSound = engineSources [i];
 			EngineSoundSample sample = engineSamples [i];
