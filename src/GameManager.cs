@@ -651,8 +651,6 @@ public class GameManager : MonoBehaviour {
             return;
         }
 
-        int botCounter = 0;
-
         List<MyPlayer> players = GameRoom.CurrentRoom.Players;
 
         // Offline players are shuffled, so the player's grid slot is random. Online order comes
@@ -696,10 +694,9 @@ public class GameManager : MonoBehaviour {
                 car.GetComponent<CarInputController>().controlType = ControlType.AI;
                 car.multiplayerCar.playerName.SetActive(false);
                 car.tag = "BotCar";
-                // botCounter follows spawn order, not the shuffled player index, so each bot takes
-                // the BotCars entries in sequence.
-                car.GetComponent<CarAIController>().SetBotDifficulty(Settings.BotCars[botCounter]);
-                botCounter++;
+                // Bot IDs were assigned as BotCars index + 2, so each bot takes the BotCars entry
+                // its car and upgrades came from, whatever the shuffled order.
+                car.GetComponent<CarAIController>().SetBotDifficulty(Settings.BotCars[players[i].ID - 2]);
             } else if (players[i].PlayerType == MyPlayer.Type.PLAYER) {
                 car.name = "PlayerCar";
                 PlayerCar = car;

@@ -160,6 +160,8 @@ public class RaceTests
             Races.Enter("Jungle_speedway");
             var bots = GameManager.Instance.Cars.Where(c => c.IsBot()).Select(c => c.aiController.difficultySettings);
             Assert.Equal(track.opponents, bots.OrderBy(d => d.difficulty));
+            // Each bot drives with the settings of the opponent its car and upgrades came from, whatever the grid order.
+            Assert.All(GameManager.Instance.Cars.Where(c => c.IsBot()), c => Assert.Same(track.opponents[c.player.ID - 2], c.aiController.difficultySettings));
             Assert.Equal(3, GameManager.Instance.ghostCars.Count);
             Races.Drive(GameManager.Instance.PlayerCar, 3, 20f);  // 60 s: first, faster than two crowns
             Races.Wait(8f);
