@@ -16,6 +16,7 @@ public class InfocNativeUtil : MonoBehaviour
     public AndroidJavaClass infoc_unity;
 
     Dictionary<string, object> RaceData = new Dictionary<string, object>();
+    bool waitingFailReported = false;
 
     void Awake()
     {
@@ -125,13 +126,14 @@ public class InfocNativeUtil : MonoBehaviour
 
     void OnLeftMatchmaking()
     {
-        // A connection failure already recorded as status 2 is kept instead of being overwritten
+        // A connection failure already reported as status 2 is kept instead of being overwritten
         // by a leave.
-        if (!RaceData.ContainsKey("waiting_status") || (int)RaceData["waiting_status"] != 2)
+        if (!waitingFailReported)
         {
             RaceData["waiting_status"] = 4;
             UploadData();
         }
+        waitingFailReported = false;
     }
 
     void OnFailedToConnect()
@@ -139,6 +141,7 @@ public class InfocNativeUtil : MonoBehaviour
         if (SceneManager.GetActiveScene().name == Singleton.mainmenuScene)
         {
             RaceData["waiting_status"] = 2;
+            waitingFailReported = true;
         }
         else
         {
@@ -152,6 +155,7 @@ public class InfocNativeUtil : MonoBehaviour
         if (SceneManager.GetActiveScene().name == Singleton.mainmenuScene)
         {
             RaceData["waiting_status"] = 2;
+            waitingFailReported = true;
         }
         else
         {
@@ -171,6 +175,7 @@ public class InfocNativeUtil : MonoBehaviour
     void OnRaceStart()
     {
         RaceData["waiting_status"] = 1;
+        waitingFailReported = false;
         RaceData["track"] = LevelManager.Instance.GetLevel(SceneManager.GetActiveScene().name).FriendlyName;
         var car = CarManager.Instance.FindCar(GameManager.GlobalSettings.CarName);
         RaceData["car_name"] = car.carDisplayName;
