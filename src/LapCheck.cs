@@ -55,6 +55,7 @@ public class LapCheck : MonoBehaviour
 		NextCheckpoint = 1;
 		CurrentLap = 1;
 		LatestCheckpoint = SceneReferences.Instance.Checkpoints[0];
+		totalTime = 0;
 	}
 
 	void OnPlayerFinished(ArcadeCarController car, float time)
