@@ -26,6 +26,7 @@ public class LeaderboardController : BaseMenuController {
     private LayoutElement layoutElement;
     private int currentIndex;
     private bool updateOnRequest;
+    private int requestId;
     private int currentStart;
     private int startRank = 1;
     private int rankCount = 100;
@@ -131,8 +132,12 @@ public class LeaderboardController : BaseMenuController {
 
         string levelName = LevelManager.Instance.GetSelectedLevel().SceneName;
         bool friends = (countryFilter == "friends");
+        int request = requestId;
 
         GetScores(friends, (list) => {
+            // A response from before the latest refresh belongs to an older filter or tab.
+            if (request != requestId)
+                return;
             int rankCounter = -1;
 
             foreach (Highscore score in list) {
@@ -322,6 +327,7 @@ public class LeaderboardController : BaseMenuController {
     private void RefreshLeaderboard(int startRank, int count) {
         this.startRank = startRank;
         this.rankCount = count;
+        requestId++;
         maxReached = true;
         loadingIcon.SetActive(true);
         for (int i = 0; i < itemList.Count; ++i)

@@ -135,6 +135,10 @@ public class TimeTrialTests
             me.Friends.Add("g-ana");
             var board = Leaderboard();
             Assert.Equal(new[] { "1. Bo", "2. Ana" }, Rows(board));  // the player's car only, everyone
+            TestWorld.Pick(board.dropDownFilter, "LOCAL");
+            TestWorld.Tap(board.topBar.gameObject, "Tab1");  // before the local answer is in: only the latest list shows
+            Assert.Equal(new[] { "1. Cy", "2. Ana" }, Rows(board));
+            TestWorld.Pick(board.dropDownFilter, "GLOBAL");
 
             TestWorld.Tap(board.topBar.gameObject, "Tab1");
             Assert.Equal(new[] { "1. Cy", "2. Bo", "3. Ana" }, Rows(board));
