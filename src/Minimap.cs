@@ -258,10 +258,10 @@ public class Minimap : MonoBehaviour
 		for (int k = 0; k < lineCount; k++)
 		{
 			index = i + k * step0;
-			// Only one wrap is applied, so index stays valid only while the spacing keeps it
-			// within one lap.
+			// Closed tracks get only one wrap, so index stays valid only while the spacing keeps it
+			// within one lap; open tracks clamp at the last vertex.
 			if (index >= midVertices.Count)
-				index -= midVertices.Count;
+				index = spline.closedSpline ? index - midVertices.Count : midVertices.Count - 1;
 			linePoints[k] = midVertices[index];
 		}
 		minimapLine.SetPositions(linePoints);
