@@ -32,7 +32,7 @@ public class MinimapIcon : MonoBehaviour
 		iconColor = ((!car.IsPlayer()) ? OtherColor : PlayerColor);
 		base.transform.SetParent(minimapInstance.transform, false);
 		// The player's icon, or the ghost's in ghost view, is drawn last so it stays on top.
-		if (car.IsPlayer() || GameManager.Instance.Settings.GhostViewMode)
+		if (car.IsPlayer() || (car.IsGhost() && GameManager.Instance.Settings.GhostViewMode))
 		{
 			base.transform.SetAsLastSibling();
 			minimapInstance.PlayerIcon = base.transform;
