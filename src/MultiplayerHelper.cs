@@ -149,8 +149,13 @@ public class MultiplayerHelper : MonoBehaviour
 
   private void OnRaceReset()
   {
+    if (GameRoom.CurrentRoom == null)
+      return;
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
-      player.Car.lapCheck.TotalTime = 0.0f;
+    {
+      if ((UnityEngine.Object) player.Car != (UnityEngine.Object) null)
+        player.Car.lapCheck.TotalTime = 0.0f;
+    }
   }
 
   private void OnDestroy()
@@ -196,6 +201,8 @@ public class MultiplayerHelper : MonoBehaviour
 
   private void OnRaceEnd()
   {
+    if (GameRoom.CurrentRoom == null)
+      return;
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
     {
       // Only local players are clamped; remote times come from their own clients.
