@@ -59,6 +59,8 @@ public class MusicManager : MonoBehaviour {
 					musicSource.clip = currentTrack.intro;
 					musicSource.Play();
 					musicSource.loop = false;
+				} else {
+					musicSource.Stop();
 				}
 				break;
 			}

@@ -41,6 +41,8 @@ namespace UnityEngine
             m_StartTime = Time.unscaledTime;
         }
 
+        public void Stop() { m_Playing = false; }
+
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
