@@ -260,8 +260,8 @@ public class NetHandler:IWsListener,IUdpListener
 	{
 		if(getSocketState(taskLoopName).netState == NETState.NET_Opend)
 		{
-			// The len argument is not used; the whole content array is sent.
-			_NetSdkBridge.PostWsTask(taskLoopName,content,content.Length,isBinary);
+			// Only the first len bytes of content are sent.
+			_NetSdkBridge.PostWsTask(taskLoopName,content,len,isBinary);
 		}
 		else
 		{
@@ -307,12 +307,12 @@ public class NetHandler:IWsListener,IUdpListener
 
 	public virtual void OnWsOpend(string taskLoopName, int reconnectCount)
 	{
-		// Elapsed time is reported before the state becomes opened, so handlers still see the
-		// previous state.
+		// The state becomes opened before elapsed time is reported, so handlers can send at once.
+		changeNetState(taskLoopName,NETState.NET_Opend);
+
 		if (OnConnected != null)
 			OnConnected(taskLoopName, Time.realtimeSinceStartup - connectionTimes[taskLoopName]);
 
-		changeNetState(taskLoopName,NETState.NET_Opend);
 		Debugger.Log ("OnWsOpend---"+taskLoopName);
 
 	}
@@ -441,10 +441,10 @@ public class NetHandler:IWsListener,IUdpListener
 	
 	public virtual void OnUdpOpend(string taskLoopName, int reconnectCount)
 	{
+		_UdpState.netState = NETState.NET_Opend;
 		if (OnConnected != null)
 			OnConnected(taskLoopName, Time.realtimeSinceStartup - connectionTimes[taskLoopName]);
 
-		_UdpState.netState = NETState.NET_Opend;
 		Debugger.Log ("OnUdpOpend---"+taskLoopName);
 		
 	}
