@@ -202,7 +202,7 @@ public class Race : MonoBehaviour
 					StartAt(MultiplayerHelper.ServerTime + StartDelay);
 				}
 			}
-			else if (startAt >= MultiplayerHelper.ServerTime)
+			else if (startAt > 0)
 			{
 				StartAt(startAt);
 			}
