@@ -365,6 +365,7 @@ public class RaceIntro : MonoBehaviour
 
         raceFinishedStripe.SetActive(true);
         placementRoot.SetActive(true);
+        placementText.gameObject.SetActive(true);
 
 
 
