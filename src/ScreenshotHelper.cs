@@ -139,6 +139,7 @@ public class ScreenshotHelper : MonoBehaviour
         RenderTexture.active = null;
 
         var bytes = screenshot.EncodeToPNG();
+        GameObject.Destroy(screenshot);
         string path;
         path = Application.persistentDataPath + "/testScreenshot.png";
         File.WriteAllBytes(path, bytes);
