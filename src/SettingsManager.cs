@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using System;
+using System.Globalization;
 
 public class SettingsManager : MonoBehaviour
 {
@@ -54,7 +55,7 @@ public class SettingsManager : MonoBehaviour
             float res = 0;
             // Commas are replaced with dots for locales that write "0,5"; values that fail to
             // parse give 0.
-            float.TryParse(GetValue().Replace(",", "."), out res);
+            float.TryParse(GetValue().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out res);
             return res;
         }
     }
