@@ -96,6 +96,7 @@ public class SkinAtlasRenderer : MonoBehaviour
             {
                 kvp.Value.uvDirty = true;
             }
+            uvDirty = true;
         }
 
         UpdateUVs();
