@@ -102,9 +102,9 @@ public class Spline : MonoBehaviour
 	{
 		Vector3 aToP = p - a;
 		Vector3 aTob = (b - a);
-		// The dot product is divided by the length once, not squared, so t is a projected length
-		// in world units; the 0..1 end tests only match a unit-length segment.
-		float t = Vector3.Dot(aToP, aTob) / aTob.magnitude;
+		// The dot product is divided by the squared length, so t is the 0..1 fraction along the
+		// segment.
+		float t = Vector3.Dot(aToP, aTob) / aTob.sqrMagnitude;
 		if (t <= 0)
 			return a;
 		if (t >= 1)
@@ -119,9 +119,9 @@ public class Spline : MonoBehaviour
 		distance = Vector3.Dot(aToP, aTob) / aTob.magnitude;
 		if (distance <= 0)
 			return a;
-		if (distance >= 1)
+		if (distance >= aTob.magnitude)
 			return b;
-		return a + aTob * distance;
+		return a + aTob.normalized * distance;
 	}
 
 	public void AddPoint(Vector3 p)
