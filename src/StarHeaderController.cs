@@ -46,6 +46,13 @@ public class StarHeaderController : MonoBehaviour
 					stars[i].SetSprite(crownSprite);
 				}
 			}
+			else
+			{
+				for (int i = 0; i < stars.Count; ++i)
+				{
+					stars[i].SetSprite(starSprite);
+				}
+			}
 
 			for (int i = 0; i < count; ++i)
 			{
