@@ -173,8 +173,8 @@ public class TireMarkGenerator : MonoBehaviour
             {
                 Vector3 widthVector2 = Vector3.Cross((mesh.vertices[vertLen - 1] - mesh.vertices[vertLen - 5]).normalized, Vector3.up) * width;
                 
-                mesh.vertices[vertLen - 3] = vertexPositions[vertexPositions.Count-1] - widthVector2;
-                mesh.vertices[vertLen - 4] = vertexPositions[vertexPositions.Count-1] + widthVector2;
+                mesh.vertices[vertLen - 3] = vertexPositions[vertexPositions.Count-2] - widthVector2;
+                mesh.vertices[vertLen - 4] = vertexPositions[vertexPositions.Count-2] + widthVector2;
             }
         }
 	}
