@@ -70,6 +70,10 @@ public class TopPlayersController : BaseMenuController
     /// fill dataList.
     /// </summary>
     bool updateOnRequest = false;
+    /// <summary>
+    /// Raised by RefreshLeaderboard so responses to requests made for an earlier list are ignored.
+    /// </summary>
+    int listVersion = 0;
 
     /// <summary>
     /// Only this many rows exist; UpdateData recycles them as the list scrolls.
@@ -169,7 +173,9 @@ public class TopPlayersController : BaseMenuController
         if(currentState == ListState.PLAYERS || currentState == ListState.HALL_OF_FAME)
         {
             bool friends = countryFilter == "friends";
+            int version = listVersion;
             GetRanks(friends, (JsonArray ranks) => {
+                if (version != listVersion) return;
                 bool playerFound = false;
                 // Local copy, so numbering inside this callback does not move the field that
                 // drives paging.
@@ -210,7 +216,9 @@ public class TopPlayersController : BaseMenuController
         else if(currentState == ListState.CLANS)
         {
             // The clan call takes a zero-based offset, so rank 1 maps to offset 0.
+            int version = listVersion;
             ClanHelper.ListClans(Mathf.Max(startRank-1,0), rankCount, (Backend.JsonResponse response) => {
+                if (version != listVersion) return;
                 Debug.Log("clans from "+startRank+" to "+(startRank+rankCount));
                 Debug.Log(response.json.ToString());
                 int listStart = startRank;
@@ -493,6 +501,7 @@ public class TopPlayersController : BaseMenuController
         // Old rows are hidden and data cleared before the request, so stale entries never mix with
         // the new list.
         dataList.Clear();
+        listVersion++;
         updateOnRequest = true;
 
         UpdateLeaderboards();
