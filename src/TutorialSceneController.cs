@@ -128,7 +128,7 @@ public class TutorialSceneController : ActionBehaviour {
         interpolate.ResetPosition();
         interpolate.ResetRotation();
 
-		Vector3 targetPos = Vector3.zero;
+		Vector3 targetPos = startPos;
 		//slowly focus in on the player car
 		actionHandler.Func (camera.gameObject, null, (GameObject go, float t) => {
             go.transform.position = Vector3.Lerp(startPosInterp, targetPos, t);
