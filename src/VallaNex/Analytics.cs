@@ -67,7 +67,7 @@ namespace VallaNex
 
     private void Awake()
     {
-      if (!((UnityEngine.Object) Analytics.Instance == (UnityEngine.Object) null))
+      if ((UnityEngine.Object) Analytics._instance != (UnityEngine.Object) null && (UnityEngine.Object) Analytics._instance != (UnityEngine.Object) this)
         return;
       Analytics.Instance = this;
       SceneManager.sceneLoaded += new UnityAction<Scene, LoadSceneMode>(this.OnSceneLoaded);
