@@ -25,7 +25,8 @@ public class Server
     public Server(string room)
     {
 		rooms.Add(room);
-		allServers.Add (this);
+		lock (allServers)
+			allServers.Add (this);
 
 		Debug.Log("Created chat server " + this.ToString());
     }
@@ -60,9 +61,12 @@ public class Server
     /// </summary>
     public static void UpdateConnections()
     {
-        for (int i = 0; i < allServers.Count; i++)
+        lock (allServers)
         {
-            allServers[i].connection.Update();
+            for (int i = 0; i < allServers.Count; i++)
+            {
+                allServers[i].connection.Update();
+            }
         }
     }
 
@@ -118,12 +122,15 @@ public class Server
     {
         fakeThreadActive = false;
 
-		for (int i = 0; i < allServers.Count; i++) 
+		lock (allServers)
 		{
-			allServers [i].connection.CloseConnection ();
-		}
+			for (int i = 0; i < allServers.Count; i++) 
+			{
+				allServers [i].connection.CloseConnection ();
+			}
 
-		allServers.Clear ();
+			allServers.Clear ();
+		}
 
         if (isThreadingEnabled)
         {
@@ -154,7 +161,8 @@ public class Server
 			// A server is closed and dropped from the registry when its last room leaves.
 			if (server.rooms.Count == 0)
 			{
-				allServers.Remove (server);
+				lock (allServers)
+					allServers.Remove (server);
                 server.connection.CloseConnection();
                 Debug.Log("Removed server because no rooms");
             }
@@ -216,6 +224,7 @@ namespace VallaNex
         public JsonObject userData;
 
         byte[] overflow;
+        Dictionary<TcpConnection, byte[]> overflows = new Dictionary<TcpConnection, byte[]>();
         /// <summary>
         /// Maximum number of chat messages kept per room. Older ones are trimmed on arrival.
         /// </summary>
@@ -372,7 +381,9 @@ namespace VallaNex
         /// </summary>
         void OnDataReceived(TcpConnection conn, byte[] data)
         {
+            overflows.TryGetValue(conn, out overflow);
             var messages = ChatMessage.ParseMessages(data, ref overflow);
+            overflows[conn] = overflow;
 
             foreach (var msg in messages)
             {
@@ -414,7 +425,8 @@ namespace VallaNex
         /// </summary>
         public void SendChatMessage(ChatMessage msg)
         {
-            if (connections.ContainsKey(msg.Room))
+            var current = Server.Find(msg.Room);
+            if (current != null && connections.ContainsKey(msg.Room) && connections[msg.Room] == current.connection)
             {
                 var data = msg.Serialize();
 
