@@ -33,7 +33,7 @@ public class NetworkRulesTests
             byte[] data = (byte[])MyPlayer.Me.Serialize().Clone();
             Assert.Equal(3 * 29, data.Length);
             Assert.Equal(new[] { MyPlayer.Me.ID, bots[1].player.ID, bots[0].player.ID }, new[] { 0, 29, 58 }.Select(at => BitConverter.ToInt32(data, at)));
-            Assert.Equal((double)MultiplayerHelper.ServerTime, BitConverter.ToDouble(data, 4 + 17), 1);
+            Assert.Equal((double)MultiplayerHelper.ServerTime, BitConverter.ToDouble(data, 4 + 17), 0.05);  // the real clock moved on since
 
             // A remote car reads the record at its offset, as the records of a received packet are read.
             var reader = bots[2];
