@@ -7,7 +7,7 @@ using Xunit;
 using static MenuWorld;
 using static TestWorld;
 
-/// <summary>Clans, the clan lobby, top players (gaps/jobs.md 19, 22) and the clan admin panel TestCanvas.</summary>
+/// <summary>Clans, the clan lobby, top players and the clan admin panel TestCanvas.</summary>
 public class ClanTests
 {
     [Fact]

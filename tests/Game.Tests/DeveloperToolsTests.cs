@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>The makers' tools (gaps/jobs.md 31-40), each started from where its user starts it.</summary>
+/// <summary>The makers' tools, each started from where its user starts it.</summary>
 public class DeveloperToolsTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using static TestWorld;
 
-/// <summary>The garage, upgrades, paint, car unlocks and the shop (gaps/jobs.md 12-16), each from its screen's button.</summary>
+/// <summary>The garage, upgrades, paint, car unlocks and the shop, each from its screen's button.</summary>
 public class EconomyTests
 {
     [Fact]

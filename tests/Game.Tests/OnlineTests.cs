@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
-/// Online races and chat (gaps/jobs.md 9, 10, 11, 20, 35): the league race from the find-match button, league info,
+/// Online races and chat: the league race from the find-match button, league info,
 /// custom race rooms with a second game process, lobby chat, and the MultiplayerTestClient bot.
 /// </summary>
 public class OnlineTests

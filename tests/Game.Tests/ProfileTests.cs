@@ -11,7 +11,7 @@ using Xunit;
 using static Prefab;
 using static TestWorld;
 
-/// <summary>Profile, pictures, sign-in, cloud save, accounts, options, push, analytics (gaps/jobs.md 23-25, 28, 29).</summary>
+/// <summary>Profile, pictures, sign-in, cloud save, accounts, options, push, analytics.</summary>
 public class ProfileTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Offline races from the menus' entries (gaps/jobs.md 2, 3, 7, 8, 26, 27): single race, track select, career, daily
+/// Offline races from the menus' entries: single race, track select, career, daily
 /// challenge, the in-race tutorial and achievements; and the rules they rest on.
 /// </summary>
 public class RaceTests

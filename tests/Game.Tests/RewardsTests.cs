@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Chests, the post-race rewards, messages and news, the remote config (gaps/jobs.md 17, 18, 21, 30) and ChestTester.</summary>
+/// <summary>Chests, the post-race rewards, messages and news, the remote config and ChestTester.</summary>
 public class RewardsTests
 {
     [Fact]

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// Time trials (gaps/jobs.md 4-6): the ghost from the server, the recorded run posted with its record flags, the score
+/// Time trials: the ghost from the server, the recorded run posted with its record flags, the score
 /// queued while the backend is down, leaderboard ghosts raced or watched, and the leaderboard lists.
 /// </summary>
 public class TimeTrialTests
