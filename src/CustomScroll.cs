@@ -29,8 +29,8 @@ public class CustomScroll : MonoBehaviour, IBeginDragHandler, IDragHandler, IEnd
 	}
 
 	/// <summary>
-	/// Called with true when the view nears the bottom while moving down, false when near the top
-	/// while moving up.
+	/// Called with true when the view nears the top while moving up, false when near the bottom
+	/// while moving down.
 	/// </summary>
 	public Action<bool> OnRequestMore;
 
@@ -163,11 +163,11 @@ public class CustomScroll : MonoBehaviour, IBeginDragHandler, IDragHandler, IEnd
 
 		if(OnRequestMore != null){
 			var scroll = GetScroll();
-			bool requestMore = (scroll < 0.2f) && vel.y < 0f;
-			bool requestLess = (scroll > 0.8f) && vel.y > 0f;
-			if(requestMore){
+			bool requestTop = (scroll < 0.2f) && vel.y < 0f;
+			bool requestBottom = (scroll > 0.8f) && vel.y > 0f;
+			if(requestTop){
 				OnRequestMore(true);
-			}else if(requestLess){
+			}else if(requestBottom){
 				OnRequestMore(false);
 			}
 		}
