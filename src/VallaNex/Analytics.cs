@@ -1,7 +1,6 @@
 using System;
 using SimpleJson;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace VallaNex
@@ -23,7 +22,7 @@ namespace VallaNex
     {
       get
       {
-        if ((UnityEngine.Object) Analytics._instance == (UnityEngine.Object) null)
+        if (Analytics._instance == null)
           Analytics._instance = UnityEngine.Object.FindObjectOfType<Analytics>();
         return Analytics._instance;
       }
@@ -59,7 +58,7 @@ namespace VallaNex
 
     private void SaveCache()
     {
-      if ((UnityEngine.Object) CloudPlayerPrefs.Instance == (UnityEngine.Object) null)
+      if (CloudPlayerPrefs.Instance == null)
         return;
       CloudPlayerPrefs.Instance.SetString("analytics_cache", this.cache.ToString());
       CloudPlayerPrefs.Instance.Save();
@@ -67,20 +66,20 @@ namespace VallaNex
 
     private void Awake()
     {
-      if ((UnityEngine.Object) Analytics._instance != (UnityEngine.Object) null && (UnityEngine.Object) Analytics._instance != (UnityEngine.Object) this)
+      if (Analytics._instance != null && Analytics._instance != this)
         return;
       Analytics.Instance = this;
-      SceneManager.sceneLoaded += new UnityAction<Scene, LoadSceneMode>(this.OnSceneLoaded);
+      SceneManager.sceneLoaded += this.OnSceneLoaded;
     }
 
     private void OnDestroy()
     {
-      SceneManager.sceneLoaded -= new UnityAction<Scene, LoadSceneMode>(this.OnSceneLoaded);
+      SceneManager.sceneLoaded -= this.OnSceneLoaded;
     }
 
     private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
-      if (!(scene.name != Singleton.mainmenuScene))
+      if (scene.name == Singleton.mainmenuScene)
         return;
       this.SaveCache();
     }
@@ -92,14 +91,14 @@ namespace VallaNex
         return;
       long milliseconds = (long) Utils.TimestampSpan().TotalMilliseconds;
       JsonObject saveObject = new JsonObject();
-      saveObject["event_type"] = (object) type.ToString();
-      saveObject["event_data"] = (object) event_data;
-      saveObject["metadata"] = (object) metadata;
-      saveObject["timestamp"] = (object) (milliseconds + (long) this.timestampDiff);
-      saveObject["event_id"] = (object) (milliseconds.ToString() + UnityEngine.Random.Range(0, 999999).ToString());
-      saveObject["version"] = (object) Application.version;
+      saveObject["event_type"] = type.ToString();
+      saveObject["event_data"] = event_data;
+      saveObject["metadata"] = metadata;
+      saveObject["timestamp"] = milliseconds + this.timestampDiff;
+      saveObject["event_id"] = milliseconds.ToString() + UnityEngine.Random.Range(0, 999999).ToString();
+      saveObject["version"] = Application.version;
       // New events are persisted only on the next non-menu scene load or after an upload response.
-      this.cache.Add((object) saveObject);
+      this.cache.Add(saveObject);
     }
 
     private void Upload()
@@ -110,34 +109,34 @@ namespace VallaNex
       string SecretKey = "YOUR_ANALYTICS_SECRET_KEY";
       JsonArray itemsToSend = new JsonArray();
       JsonArray itemsLeft = new JsonArray();
-      int num = 0;
+      int batchLength = 0;
       for (int index = 0; index < this.cache.Count; ++index)
       {
         // Size is checked before an event is added, so a batch can overrun MaxPacketBytes by one
         // event. The first event is always sent. With a limit of 4096 and 1000-character events,
         // five are sent, totalling 5000 characters.
-        if (num < this.MaxPacketBytes)
+        if (batchLength < this.MaxPacketBytes)
         {
           itemsToSend.Add(this.cache[index]);
-          num += ((JsonObject) this.cache[index]).ToString().Length;
+          batchLength += ((JsonObject) this.cache[index]).ToString().Length;
         }
         else
           itemsLeft.Add(this.cache[index]);
       }
       // Events queued while the request is pending sit past this index and are kept after the
       // response.
-      int sentCount = this.cache.Count;
+      int countAtSend = this.cache.Count;
       JsonObject dataToHash = new JsonObject();
-      dataToHash["device_id"] = (object) Backend.Instance.myDevice;
-      dataToHash["platform"] = (object) (int) Application.platform;
-      dataToHash["rank"] = (object) Profile.GetProfile().root.GetInt("rank", 0);
-      dataToHash["events"] = (object) itemsToSend;
+      dataToHash["device_id"] = Backend.Instance.myDevice;
+      dataToHash["platform"] = (int) Application.platform;
+      dataToHash["rank"] = Profile.GetProfile().root.GetInt("rank", 0);
+      dataToHash["events"] = itemsToSend;
       // The hash covers the object as it stands before "hash" is set, with SecretKey appended.
-      dataToHash["hash"] = (object) Utils.MD5(dataToHash.ToString() + SecretKey);
+      dataToHash["hash"] = Utils.MD5(dataToHash.ToString() + SecretKey);
       float startTime = Time.realtimeSinceStartup;
       byte[] bytes = System.Text.Encoding.UTF8.GetBytes(dataToHash.ToString());
-      Debug.Log((object) ("Uploading analytics: " + (object) bytes.Length + " bytes"));
-      HttpHelper.Instance.WebRequestJson(this.ServerUrl, bytes, (System.Collections.Generic.Dictionary<string, string>) null, (Action<JsonObject>) (response =>
+      Debug.Log("Uploading analytics: " + bytes.Length + " bytes");
+      HttpHelper.Instance.WebRequestJson(this.ServerUrl, bytes, null, response =>
       {
         this.updating = false;
         if (response != null && response.GetString("status", string.Empty) == "success")
@@ -145,17 +144,17 @@ namespace VallaNex
           long now = (long) Utils.TimestampSpan().TotalMilliseconds;
           // This offset shifts the timestamps of later events toward server time.
           this.timestampDiff = (int) (response.GetLong("server_ts", 0L) - now);
-          Debug.Log((object) "Analytics sent ok");
+          Debug.Log("Analytics sent ok");
         }
         else
-          itemsLeft.AddRange((System.Collections.Generic.IEnumerable<object>) itemsToSend);
-        for (int newIndex = sentCount; newIndex < this.cache.Count; ++newIndex)
+          itemsLeft.AddRange(itemsToSend);
+        for (int newIndex = countAtSend; newIndex < this.cache.Count; ++newIndex)
           itemsLeft.Add(this.cache[newIndex]);
         this.cache = itemsLeft;
         this.SaveCache();
         if (Analytics.OnResponse != null)
           Analytics.OnResponse(Time.realtimeSinceStartup - startTime);
-      }));
+      });
     }
 
     private void Update()
@@ -170,7 +169,7 @@ namespace VallaNex
         this.updateTimer += Time.deltaTime;
         // Uploads happen only in the main menu. With an empty cache Upload returns at once, so it
         // is retried every frame until an event is queued.
-        if ((double) this.updateTimer <= (double) this.UploadInterval || !(SceneManager.GetActiveScene().name == Singleton.mainmenuScene))
+        if (this.updateTimer <= this.UploadInterval || SceneManager.GetActiveScene().name != Singleton.mainmenuScene)
           return;
         this.Upload();
       }
