@@ -129,16 +129,16 @@ public class MultiplayerHelper : MonoBehaviour
 
   private void Awake()
   {
-    if (!((UnityEngine.Object) MultiplayerHelper.Instance == (UnityEngine.Object) null))
+    if (MultiplayerHelper.Instance != null)
       return;
     MultiplayerHelper.Instance = this;
     // Only the first instance subscribes to race and garage events.
-    Race.OnCountdownStart += new Action<float>(MultiplayerHelper.OnCountdownStart);
-    Race.OnPlayerFinished += new Action<ArcadeCarController, float>(MultiplayerHelper.OnPlayerFinished);
-    Race.OnRaceEnd += new Action(this.OnRaceEnd);
-    Race.OnResetGame += new Action(this.OnRaceReset);
-    GarageController.OnGarageClosed += new Action(this.OnGarageClosed);
-    RankSystem.OnRankUpdate += new Action<int>(this.OnRankUpdate);
+    Race.OnCountdownStart += MultiplayerHelper.OnCountdownStart;
+    Race.OnPlayerFinished += MultiplayerHelper.OnPlayerFinished;
+    Race.OnRaceEnd += this.OnRaceEnd;
+    Race.OnResetGame += this.OnRaceReset;
+    GarageController.OnGarageClosed += this.OnGarageClosed;
+    RankSystem.OnRankUpdate += this.OnRankUpdate;
   }
 
   private void OnRankUpdate(int deltaRank)
@@ -153,19 +153,19 @@ public class MultiplayerHelper : MonoBehaviour
       return;
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
     {
-      if ((UnityEngine.Object) player.Car != (UnityEngine.Object) null)
+      if (player.Car != null)
         player.Car.lapCheck.TotalTime = 0.0f;
     }
   }
 
   private void OnDestroy()
   {
-    Race.OnCountdownStart -= new Action<float>(MultiplayerHelper.OnCountdownStart);
-    Race.OnPlayerFinished -= new Action<ArcadeCarController, float>(MultiplayerHelper.OnPlayerFinished);
-    Race.OnRaceEnd -= new Action(this.OnRaceEnd);
-    Race.OnResetGame -= new Action(this.OnRaceReset);
-    GarageController.OnGarageClosed -= new Action(this.OnGarageClosed);
-    RankSystem.OnRankUpdate -= new Action<int>(this.OnRankUpdate);
+    Race.OnCountdownStart -= MultiplayerHelper.OnCountdownStart;
+    Race.OnPlayerFinished -= MultiplayerHelper.OnPlayerFinished;
+    Race.OnRaceEnd -= this.OnRaceEnd;
+    Race.OnResetGame -= this.OnRaceReset;
+    GarageController.OnGarageClosed -= this.OnGarageClosed;
+    RankSystem.OnRankUpdate -= this.OnRankUpdate;
   }
 
   private void Update()
@@ -182,7 +182,7 @@ public class MultiplayerHelper : MonoBehaviour
     this.metadataTimer += Time.deltaTime;
     // Subtracting the rate instead of zeroing keeps the leftover time, so the cadence does not
     // drift. With a rate of 1 and a timer of 1.02, the next interval starts at 0.02.
-    if ((double) this.metadataTimer < (double) this.metadataSyncRate)
+    if (this.metadataTimer < this.metadataSyncRate)
       return;
     this.metadataTimer -= this.metadataSyncRate;
     // In the main menu metadata is pushed on every tick. Elsewhere it is pushed only when it has
@@ -206,7 +206,7 @@ public class MultiplayerHelper : MonoBehaviour
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
     {
       // Only local players are clamped; remote times come from their own clients.
-      if (player.IsLocal && (double) player.TotalTime < 0.0)
+      if (player.IsLocal && player.TotalTime < 0.0f)
         player.TotalTime = 0.0f;
     }
   }
@@ -226,12 +226,12 @@ public class MultiplayerHelper : MonoBehaviour
     if (car.player.IsLocal)
       car.player.TotalTime = time;
     else
-      Debug.LogError((object) ("Player not local: " + car.name));
+      Debug.LogError("Player not local: " + car.name);
   }
 
   public static void ClearMetadata()
   {
-    Debug.Log((object) "Clear metadata");
+    Debug.Log("Clear metadata");
     // With no room, only our own metadata is cleared.
     if (GameRoom.CurrentRoom != null)
     {
@@ -240,12 +240,12 @@ public class MultiplayerHelper : MonoBehaviour
         if (player.IsLocal)
         {
           player.ClearMetadata();
-          Debug.Log((object) ("Clear metadata for " + player.ToString()));
+          Debug.Log("Clear metadata for " + player.ToString());
         }
       }
       // Only the master owns and resets room results.
       if (MyPlayer.Me.IsMaster)
-        GameRoom.CurrentRoom.Results = (SimpleJson.JsonObject) null;
+        GameRoom.CurrentRoom.Results = null;
       GameRoom.CurrentRoom.DisconnectedPlayers.Clear();
     }
     else
@@ -263,10 +263,10 @@ public class MultiplayerHelper : MonoBehaviour
   public static void JoinRoom(string region, string room)
   {
     if (MultiplayerHelper.IsInRoom)
-      Debug.LogError((object) "Cannot join room, already in room");
+      Debug.LogError("Cannot join room, already in room");
     else if (MultiplayerHelper.IsJoiningRoom)
     {
-      Debug.LogError((object) "Cannot join room, already joining room");
+      Debug.LogError("Cannot join room, already joining room");
     }
     else
     {
@@ -289,10 +289,10 @@ public class MultiplayerHelper : MonoBehaviour
   public static void KickPlayer(MyPlayer player)
   {
     if (!MultiplayerHelper.IsInRoom)
-      Debug.LogError((object) "Cannot kick player, not in room");
+      Debug.LogError("Cannot kick player, not in room");
     else if (!MyPlayer.Me.IsMaster)
     {
-      Debug.LogError((object) "Cannot kick player, not master");
+      Debug.LogError("Cannot kick player, not master");
     }
     else
     {
@@ -314,7 +314,7 @@ public class MultiplayerHelper : MonoBehaviour
     if (MyPlayer.Me.IsMaster)
       MultiplayerHelper.UpdateRoomMetadataFunc();
     else
-      Debug.LogError((object) "Cannot update room metadata because not master");
+      Debug.LogError("Cannot update room metadata because not master");
   }
 
   private static void Reset()
@@ -370,16 +370,13 @@ public class MultiplayerHelper : MonoBehaviour
 
   public static void _OnPlayerConnected(MyPlayer player)
   {
-    using (List<MyPlayer>.Enumerator enumerator = GameRoom.CurrentRoom.Players.GetEnumerator())
+    foreach (MyPlayer roomPlayer in GameRoom.CurrentRoom.Players)
     {
-      while (enumerator.MoveNext())
+      // A duplicate ID is logged and dropped, and no OnPlayerConnected event is raised.
+      if (roomPlayer.ID == player.ID)
       {
-        // A duplicate ID is logged and dropped, and no OnPlayerConnected event is raised.
-        if (enumerator.Current.ID == player.ID)
-        {
-          Debug.LogError((object) ("Player joined, but already in room! " + player.ToString()));
-          return;
-        }
+        Debug.LogError("Player joined, but already in room! " + player.ToString());
+        return;
       }
     }
     GameRoom.CurrentRoom.Players.Add(player);
@@ -414,7 +411,7 @@ public class MultiplayerHelper : MonoBehaviour
     GameRoom.CurrentRoom.DisconnectedPlayers.Add(player);
     player.IsConnected = false;
     // After the race finishes, the car stays visible so it can still appear in results.
-    if ((UnityEngine.Object) player.Car != (UnityEngine.Object) null && Race.Instance.RaceState != Race.State.FINISHED)
+    if (player.Car != null && Race.Instance.RaceState != Race.State.FINISHED)
       player.Car.gameObject.SetActive(false);
     if (MyPlayer.Me.IsMaster)
       GameRoom.CurrentRoom.UpdateMetadata();
@@ -445,15 +442,15 @@ public class MultiplayerHelper : MonoBehaviour
       return;
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
     {
-      if ((UnityEngine.Object) player.Car != (UnityEngine.Object) null && player.IsMultiplayerBot)
+      if (player.Car != null && player.IsMultiplayerBot)
       {
         player.Car.ActivateBot(player.Metadata.GetFloat("difficulty", 0.0f));
         // A bot taken over mid-race, past lap 1 or more than 3 s into the timer, may miss one
         // checkpoint without penalty.
-        if (Race.Instance.RaceState == Race.State.STARTED && (player.Car.lapCheck.CurrentLap > 1 || (double) Race.Instance.Timer > 3.0))
+        if (Race.Instance.RaceState == Race.State.STARTED && (player.Car.lapCheck.CurrentLap > 1 || Race.Instance.Timer > 3.0f))
         {
           player.Car.lapCheck.allowNextMissedCheckpoint = true;
-          Debug.Log((object) ("Set allow next checkpoint miss to " + player.Username));
+          Debug.Log("Set allow next checkpoint miss to " + player.Username);
         }
         // Bots take our ready state so a pending start is not blocked by them.
         if (Race.Instance.RaceState == Race.State.WAITING && MyPlayer.Me.IsReadyToRace)
@@ -468,7 +465,7 @@ public class MultiplayerHelper : MonoBehaviour
   {
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
     {
-      if ((UnityEngine.Object) player.Car != (UnityEngine.Object) null && player.IsMultiplayerBot)
+      if (player.Car != null && player.IsMultiplayerBot)
         player.Car.DisableBot();
     }
     MyPlayer.Me.IncludePlayersInData.Clear();
@@ -492,17 +489,17 @@ public class MultiplayerHelper : MonoBehaviour
   {
     if (GameRoom.CurrentRoom == null)
       return;
-    List<MyPlayer> myPlayerList = new List<MyPlayer>();
+    List<MyPlayer> humanPlayers = new List<MyPlayer>();
     // The player list is rebuilt with humans only, and their bot inclusion lists are emptied.
     foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
     {
       if (!player.IsMultiplayerBot)
       {
         player.IncludePlayersInData.Clear();
-        myPlayerList.Add(player);
+        humanPlayers.Add(player);
       }
     }
-    GameRoom.CurrentRoom.Players = myPlayerList;
+    GameRoom.CurrentRoom.Players = humanPlayers;
     MyPlayer.UpdateMasterBotMetadata();
   }
 
@@ -510,18 +507,18 @@ public class MultiplayerHelper : MonoBehaviour
   {
     // Fills the room up to MaxPlayers. With MaxPlayers 8 and 3 players, five bots are added with
     // IDs 100 to 500, named "#1" to "#5" after the localized BOT label.
-    int num = GameRoom.CurrentRoom.MaxPlayers - GameRoom.CurrentRoom.Players.Count;
-    if (num <= 0)
+    int botCount = GameRoom.CurrentRoom.MaxPlayers - GameRoom.CurrentRoom.Players.Count;
+    if (botCount <= 0)
       return;
-    CustomConsole.Log("Creating " + num.ToString() + " multiplayer bots.", false);
-    for (int index = 1; index <= num; ++index)
-      GameRoom.CurrentRoom.Players.Add(MyPlayer.CreateMultiplayerBot(index * 100, ScriptLocalization.Get("BOT") + " #" + (object) index));
+    CustomConsole.Log("Creating " + botCount.ToString() + " multiplayer bots.", false);
+    for (int index = 1; index <= botCount; ++index)
+      GameRoom.CurrentRoom.Players.Add(MyPlayer.CreateMultiplayerBot(index * 100, ScriptLocalization.Get("BOT") + " #" + index));
     MyPlayer.UpdateMasterBotMetadata();
   }
 
   public static void CreateRacingLeagueBots(JsonArray botDefinitions)
   {
-    CustomConsole.Log("Creating " + (object) botDefinitions.Count + " multiplayer bots.", false);
+    CustomConsole.Log("Creating " + botDefinitions.Count + " multiplayer bots.", false);
     for (int index = 0; index < botDefinitions.Count; ++index)
     {
       JsonObject botDefinition = (JsonObject) botDefinitions[index];
@@ -535,17 +532,17 @@ public class MultiplayerHelper : MonoBehaviour
 
   public static JsonObject GetMultiplayerBotScores()
   {
-    JsonObject jsonObject = new JsonObject();
+    JsonObject botScores = new JsonObject();
     // A non-master gets an empty object. Scores are keyed by the bot ID as a string.
     if (MyPlayer.Me.IsMaster)
     {
       foreach (MyPlayer player in GameRoom.CurrentRoom.Players)
       {
         if (player.PlayerType == MyPlayer.Type.ONLINE_BOT)
-          jsonObject[player.ID.ToString()] = (object) player.TotalTime;
+          botScores[player.ID.ToString()] = player.TotalTime;
       }
     }
-    return jsonObject;
+    return botScores;
   }
 
   /// <summary>
@@ -555,7 +552,7 @@ public class MultiplayerHelper : MonoBehaviour
   {
     Stats stats = new Stats();
     foreach (int ping in MultiplayerHelper.pingHistory)
-      stats.AddValue((float) ping);
+      stats.AddValue(ping);
     return stats.Calculate();
   }
 }
