@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 
 public class Stats
 {
@@ -20,21 +19,18 @@ public class Stats
     // -1 marks "no value yet" for min and max.
     this.min = -1f;
     this.max = -1f;
-    using (List<float>.Enumerator enumerator = this.values.GetEnumerator())
+    foreach (float value in this.values)
     {
-      while (enumerator.MoveNext())
-      {
-        // Values are truncated to whole numbers before they are summed.
-        int current = (int) enumerator.Current;
-        this.sum += (float) current;
-        if ((double) this.min == -1.0 || (double) current < (double) this.min)
-          this.min = (float) current;
-        if ((double) this.max == -1.0 || (double) current > (double) this.max)
-          this.max = (float) current;
-      }
+      // Values are truncated to whole numbers before they are summed.
+      int current = (int) value;
+      this.sum += current;
+      if (this.min == -1f || current < this.min)
+        this.min = current;
+      if (this.max == -1f || current > this.max)
+        this.max = current;
     }
     // With no values this is 0/0, giving NaN.
-    this.avg = this.sum / (float) this.values.Count<float>();
+    this.avg = this.sum / this.values.Count;
     return this;
   }
 

@@ -29,19 +29,19 @@ public class TrackProperties : MonoBehaviour
 	/// </summary>
 	private void InitFastAccess()
 	{
-		int[] triangles = GetComponent<MeshCollider>().sharedMesh.triangles;
-		int num = triangles.Length / 3;
-		fastAccess = new int[num];
+		int[] meshTriangles = GetComponent<MeshCollider>().sharedMesh.triangles;
+		int triangleCount = meshTriangles.Length / 3;
+		fastAccess = new int[triangleCount];
 		for (int i = 0; i < fastAccess.Length; i++)
 		{
 			fastAccess[i] = 0;
 		}
 		for (int j = 0; j < this.triangles.Count; j++)
 		{
-			int num2 = this.triangles[j];
-			if (num2 >= 0 && num2 < fastAccess.Length)
+			int triangleIndex = this.triangles[j];
+			if (triangleIndex >= 0 && triangleIndex < fastAccess.Length)
 			{
-				fastAccess[num2] = trackType[j];
+				fastAccess[triangleIndex] = trackType[j];
 			}
 		}
 	}
