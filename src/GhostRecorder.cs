@@ -112,8 +112,8 @@ public class GhostRecorder : MonoBehaviour
 		}
 		// Fully transparent when touching the player, fully opaque from 20 units away, e.g. 10
 		// units gives 0.5.
-		float num = Mathf.Clamp01((car.transform.position - GameManager.Instance.PlayerCar.transform.position).magnitude / 20f);
-		float num2 = 1f;
+		float distanceFade = Mathf.Clamp01((car.transform.position - GameManager.Instance.PlayerCar.transform.position).magnitude / 20f);
+		float crownFade = 1f;
 		if (GameManager.currentCupTrack != null)
 		{
 			// In a cup the ghost stays hidden until the player has led for crownGhostShowTime
@@ -125,29 +125,27 @@ public class GhostRecorder : MonoBehaviour
 				if (crownGhostTimer >= crownGhostShowTime)
 				{
 					crownGhostEnabled = true;
-					float num3 = 3f;
-					float t = Mathf.Clamp01((crownGhostTimer - crownGhostShowTime) / num3);
-					num2 = t;
+					crownFade = Mathf.Clamp01((crownGhostTimer - crownGhostShowTime) / 3f);
 				}
 				else
 				{
-					num2 = 0f;
+					crownFade = 0f;
 				}
 			}
 			else if (!crownGhostEnabled)
 			{
-				num2 = 0f;
+				crownFade = 0f;
 			}
 		}
 		if (!finished)
 		{
-			car.SetAlpha(num * num2);
+			car.SetAlpha(distanceFade * crownFade);
 			return;
 		}
 		// After the ghost ends, alpha falls from 1 to 0 over one second; finishFade is not clamped
 		// and goes negative after that.
 		finishFade -= Time.deltaTime;
-		car.SetAlpha(num * finishFade);
+		car.SetAlpha(distanceFade * finishFade);
 	}
 
 	private void OnDestroy()
@@ -192,10 +190,10 @@ public class GhostRecorder : MonoBehaviour
 			// drives the rigidbody directly.
 			Vector3 spawnPosition = SceneReferences.Instance.GetSpawnPosition(0);
 			Quaternion spawnOrientation = SceneReferences.Instance.GetSpawnOrientation(0);
-			base.transform.position = spawnPosition;
-			base.transform.rotation = spawnOrientation;
+			transform.position = spawnPosition;
+			transform.rotation = spawnOrientation;
 			car.Reset();
-			car.SetCarPositionRaycast(base.transform.position);
+			car.SetCarPositionRaycast(transform.position);
 			car.carRigidBody.useGravity = false;
 		}
 	}
@@ -215,7 +213,7 @@ public class GhostRecorder : MonoBehaviour
 	public void LoadData(byte[] ghostData, float fixedFrameTime)
 	{
 		frameTime = fixedFrameTime;
-		base.gameObject.name = "Ghost";
+		gameObject.name = "Ghost";
 		// Four bytes is the minimum, the size of the sample count that GetPositions reads first.
 		if (ghostData != null && ghostData.Length >= 4)
 		{
@@ -223,9 +221,9 @@ public class GhostRecorder : MonoBehaviour
 			positionData = GetPositions(ghostData, ref byteOffset);
 			if (positionData.Count > 0)
 			{
-				Debug.Log("loaded ghost: dt: " + fixedFrameTime + " count: " + positionData.Count + " length: " + (float)positionData.Count * fixedFrameTime);
+				Debug.Log("loaded ghost: dt: " + fixedFrameTime + " count: " + positionData.Count + " length: " + positionData.Count * fixedFrameTime);
 				mode = GhostMode.Playback;
-				SetLayer(base.gameObject);
+				SetLayer(gameObject);
 				car.input.enabled = false;
 				car.InitMaterials();
 				// Needs at least two samples, since UpdateGhost reads index + 1.
@@ -249,7 +247,7 @@ public class GhostRecorder : MonoBehaviour
 			Debug.Log("<color=green>ghost time: " + debugTimer + "</color>");
 			// This uses fixedDeltaTime, not frameTime, so in cups it shows a quarter of the real
 			// recorded length.
-			Debug.Log("<color=white>ghost time (from data): " + (float)positionData.Count * Time.fixedDeltaTime + "</color>");
+			Debug.Log("<color=white>ghost time (from data): " + positionData.Count * Time.fixedDeltaTime + "</color>");
 			started = false;
 		}
 	}
@@ -261,7 +259,7 @@ public class GhostRecorder : MonoBehaviour
 		finishFade = 1f;
 		car.input.enabled = true;
 		car.SwitchToAI();
-		((InterpolateController)car.interpolateRoot.GetComponent(typeof(InterpolateController))).enabled = true;
+		car.interpolateRoot.GetComponent<InterpolateController>().enabled = true;
 		if (GameManager.GlobalSettings.Ghosts == null)
 		{
 			for (int i = 0; i < car.tires.Count; i++)
@@ -283,12 +281,12 @@ public class GhostRecorder : MonoBehaviour
 	public void UpdateGhost(int index, float t)
 	{
 		Position position = positionData[index];
-		Position position2 = positionData[index + 1];
-		car.carRigidBody.position = Vector3.Lerp(position.pos, position2.pos, t);
-		car.carRigidBody.rotation = Quaternion.Slerp(position.rot, position2.rot, t);
+		Position nextPosition = positionData[index + 1];
+		car.carRigidBody.position = Vector3.Lerp(position.pos, nextPosition.pos, t);
+		car.carRigidBody.rotation = Quaternion.Slerp(position.rot, nextPosition.rot, t);
 		// Velocity is the distance between samples divided by the time between them, so tire
 		// effects and physics see plausible motion.
-		car.carRigidBody.velocity = (position2.pos - position.pos) / frameTime;
+		car.carRigidBody.velocity = (nextPosition.pos - position.pos) / frameTime;
 		if (car.IsVisible() && !car.IsAlphaHidden())
 		{
 			for (int i = 0; i < 4; i++)
@@ -311,11 +309,11 @@ public class GhostRecorder : MonoBehaviour
 			raceTimer += Time.fixedDeltaTime;
 			// Sample index and the fraction past it, e.g. raceTimer 0.25 with frameTime 0.08 gives
 			// index 3 and t 0.125.
-			int num = (int)(raceTimer / frameTime);
-			float t = (raceTimer - (float)num * frameTime) / frameTime;
-			if (positionData.Count > num + 1)
+			int index = (int)(raceTimer / frameTime);
+			float t = (raceTimer - index * frameTime) / frameTime;
+			if (positionData.Count > index + 1)
 			{
-				UpdateGhost(num, t);
+				UpdateGhost(index, t);
 			}
 			else if (positionData.Count > 0)
 			{
@@ -362,14 +360,14 @@ public class GhostRecorder : MonoBehaviour
 	public static List<Position> GetPositions(byte[] bytes, ref int byteOffset)
 	{
 		List<Position> list = new List<Position>();
-		int num = BitConverter.ToInt32(bytes, byteOffset);
+		int count = BitConverter.ToInt32(bytes, byteOffset);
 		byteOffset += 4;
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < count; i++)
 		{
 			Position position = new Position();
 			position.pos = MultiplayerCar.CompressedVector.GetWorldPosition(MultiplayerCar.CompressedVector.DeSerialize(bytes, ref byteOffset));
-			int num2 = Utils.BytesToInt(bytes, ref byteOffset);
-			position.rot = Quaternion.Euler(MultiplayerCar.DeserializeRotation(num2, out position.boost, out position.drift));
+			int packedRotation = Utils.BytesToInt(bytes, ref byteOffset);
+			position.rot = Quaternion.Euler(MultiplayerCar.DeserializeRotation(packedRotation, out position.boost, out position.drift));
 			list.Add(position);
 		}
 		return list;

@@ -26,20 +26,20 @@ public class MinimapIcon : MonoBehaviour
 		// Ghost cars get no icon in cups.
 		if (minimapInstance == null || car == null || (car.IsGhost() && GameManager.currentCupTrack != null))
 		{
-			base.gameObject.SetActive(false);
+			gameObject.SetActive(false);
 			return;
 		}
-		iconColor = ((!car.IsPlayer()) ? OtherColor : PlayerColor);
-		base.transform.SetParent(minimapInstance.transform, false);
+		iconColor = car.IsPlayer() ? PlayerColor : OtherColor;
+		transform.SetParent(minimapInstance.transform, false);
 		// The player's icon, or the ghost's in ghost view, is drawn last so it stays on top.
 		if (car.IsPlayer() || (car.IsGhost() && GameManager.Instance.Settings.GhostViewMode))
 		{
-			base.transform.SetAsLastSibling();
-			minimapInstance.PlayerIcon = base.transform;
+			transform.SetAsLastSibling();
+			minimapInstance.PlayerIcon = transform;
 		}
 		else
 		{
-			base.transform.SetAsFirstSibling();
+			transform.SetAsFirstSibling();
 		}
 	}
 
@@ -47,7 +47,7 @@ public class MinimapIcon : MonoBehaviour
 	{
 		if (!car.gameObject.activeInHierarchy)
 		{
-			base.gameObject.SetActive(false);
+			gameObject.SetActive(false);
 			return;
 		}
 		float roadT = car.GetRoadT();
@@ -66,13 +66,13 @@ public class MinimapIcon : MonoBehaviour
 			return;
 		}
 		// Fades over the last 0.05 of road at either edge of the range.
-		float num = Mathf.Min(Mathf.Abs(minimapInstance.start - roadT), Mathf.Abs(minimapInstance.end - roadT)) / 0.05f;
-		iconColor.a = Mathf.Clamp01(num) * minimapInstance.canvasGroup.alpha * minimapInstance.baseAlpha;
+		float edgeFade = Mathf.Min(Mathf.Abs(minimapInstance.start - roadT), Mathf.Abs(minimapInstance.end - roadT)) / 0.05f;
+		iconColor.a = Mathf.Clamp01(edgeFade) * minimapInstance.canvasGroup.alpha * minimapInstance.baseAlpha;
 		image.color = iconColor;
 		Vector3 localPosition = defaultSpline.transform.InverseTransformPoint(car.transform.position);
 		// Spline-local XZ is mapped to the minimap's XY.
 		localPosition.y = localPosition.z;
 		localPosition.z = 0f;
-		base.transform.localPosition = localPosition;
+		transform.localPosition = localPosition;
 	}
 }
