@@ -29,8 +29,8 @@ public class ChestHelper
     {
         if (!HasChest(BonusChests))
         {
-            int num = UnityEngine.Random.Range(0, 3);
-            if (num == 1)
+            int roll = UnityEngine.Random.Range(0, 3);
+            if (roll == 1)
             {
                 EconomyHelper.BonusChest(null);
             }

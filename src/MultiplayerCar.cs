@@ -282,29 +282,29 @@ public class MultiplayerCar : MonoBehaviour
     /// </summary>
     private byte GetSteeringByte(float steering, bool sleeping, int lap)
     {
-        int flag = 0;
-        flag |= (lap << 4);
+        int packed = 0;
+        packed |= (lap << 4);
 
         if (steering > 0)
         {
-            flag |= (1 << 2);
+            packed |= (1 << 2);
         }
         else if (steering < 0)
         {
-            flag |= (1 << 3);
+            packed |= (1 << 3);
         }
 
         if (car.player.IsFinished)
         {
-            flag |= (1 << 1);
+            packed |= (1 << 1);
         }
 
         if (sleeping)
         {
-            flag |= (1 << 0);
+            packed |= (1 << 0);
         }
 
-        return (byte)flag;
+        return (byte)packed;
     }
 
     /// <summary>
@@ -315,14 +315,14 @@ public class MultiplayerCar : MonoBehaviour
     {
         lap = (data >> 4);
 
-        bool left = (data & (1 << 2)) != 0;
-        bool right = (data & (1 << 3)) != 0;
+        bool steeringAboveZero = (data & (1 << 2)) != 0;
+        bool steeringBelowZero = (data & (1 << 3)) != 0;
 
-        if (left)
+        if (steeringAboveZero)
         {
             steering = 1;
         }
-        else if (right)
+        else if (steeringBelowZero)
         {
             steering = -1;
         }

@@ -57,7 +57,7 @@ public class ProfanityFilter : MonoBehaviour {
 			// Each word is searched in a fresh lowercase copy, so one word's masking does not
 			// affect the next search.
 			var toCheck = text.ToLower();
-			int num = 0;
+			int hitCount = 0;
 			while (toCheck.Contains (bannedWords[i]))
 			{
 				int pos = toCheck.IndexOf(bannedWords[i]);
@@ -70,10 +70,10 @@ public class ProfanityFilter : MonoBehaviour {
 					filteredPoints.Add(pos+j);
 				}
 				
-				num++;
+				hitCount++;
 				
 				// At most 11 hits per word are masked.
-				if (num > 10)
+				if (hitCount > 10)
 				{
 					break;
 				}

@@ -169,10 +169,10 @@ public class RoomMenuController : BaseMenuController
 	{
 		for (int i = 0; i < 2; ++i)
 		{
-			bool flag = index == i;
+			bool selected = index == i;
 
 			var bi = topBar.GetChild(i).GetComponent<ButtonHelper>();
-			topBar.GetChild(i).GetComponent<TextMeshProUGUI>().color = flag ? new Color(1f, 1f, 1f) : new Color(0.5f, 0.5f, 0.5f);
+			topBar.GetChild(i).GetComponent<TextMeshProUGUI>().color = selected ? new Color(1f, 1f, 1f) : new Color(0.5f, 0.5f, 0.5f);
 			bi.UpdateColors();
 		}
 	}
