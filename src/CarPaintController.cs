@@ -24,9 +24,9 @@ public class CarPaintController : BaseMenuController
     {
         // A chest may have granted a skin while this menu was hidden, so the 3D preview is
         // refreshed once and the flag is cleared so it won't refresh again.
-        if (ChestOpenController.chestPurkka)
+        if (ChestOpenController.chestOpened)
         {
-            ChestOpenController.chestPurkka = false;
+            ChestOpenController.chestOpened = false;
             carSelector.UpdateSkin();
         }
         car = CarManager.Instance.GetSelectedCar();

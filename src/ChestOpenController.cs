@@ -48,7 +48,7 @@ public class ChestOpenController : ActionBehaviour
 
 	public GameObject loadingIndicator;
 
-	public static bool chestPurkka = false;
+	public static bool chestOpened = false;
 
 	Vector3 displayRootPosition = Vector3.zero;
 
@@ -89,7 +89,7 @@ public class ChestOpenController : ActionBehaviour
 			trophyRender.gameObject.SetActive(false);
 			upgradeRoot.gameObject.SetActive(false);
 			Debug.Log("Chest found");
-			chestPurkka = true;
+			chestOpened = true;
 			lockIcon.SetActive(!chestHelper.Chest.isUpgraded);
 
 			var cSource = chestHelper.Chest.chestSource;

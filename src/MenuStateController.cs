@@ -503,8 +503,8 @@ public class MenuStateController : MonoBehaviour
 		// menus can open again.
 		if(isOpening)
 		{
-			purkkaTimer += Time.deltaTime;
-			if(purkkaTimer > 0.5f)
+			openingTimer += Time.deltaTime;
+			if(openingTimer > 0.5f)
 			{
 				isOpening = false;
 			}
@@ -677,7 +677,7 @@ public class MenuStateController : MonoBehaviour
 		tabController.SelectTabButtonMenu(menuState);
 
 		isOpening = true;
-		purkkaTimer = 0f;
+		openingTimer = 0f;
 		
 		CloseCurrent(delegate
 		{
@@ -772,7 +772,7 @@ public class MenuStateController : MonoBehaviour
         OpenMenu(career);
     }
 
-    private float purkkaTimer;
+    private float openingTimer;
 
 	public class LinkedMenuItem
 	{

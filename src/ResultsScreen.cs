@@ -63,7 +63,7 @@ public class ResultsScreen : MonoBehaviour
         MyPlayer.OnMetadataChanged -= OnMetadataChanged;
     }
 
-    bool dailyPurkka = true;
+    bool dailyAutoContinuePending = true;
 
     bool resultsDirty = true;
 
@@ -71,9 +71,9 @@ public class ResultsScreen : MonoBehaviour
     {
         // In a daily challenge the screen continues automatically once and never fills in its
         // rows.
-        if (DailyChallengeHelper.Instance.IsDailyChallenge && dailyPurkka)
+        if (DailyChallengeHelper.Instance.IsDailyChallenge && dailyAutoContinuePending)
         {
-            dailyPurkka = false;
+            dailyAutoContinuePending = false;
             UI.Instance.OnContinueButton();
         }
         else

@@ -24,7 +24,6 @@ public class MyReward
         get { return CloudPlayerPrefs.Instance.GetInt("reward" + name, 0); }
         private set { CloudPlayerPrefs.Instance.SetInt("reward" + name, value); }
     }
-    static Action<bool> baq;
 
     private string GetSocialId()
     {

@@ -32,8 +32,8 @@ public class UpgradeItemController : MonoBehaviour
 
         if (data.count < data.countTotal)
         {
-            // upgradeSauna is computed here but not used.
-            int upgradeSauna = (int)(price * CloudPlayerPrefs.SharedInstance.GetFloat("upgradeExperiencePerGold", 1f));
+            // upgradeExperience is computed here but not used.
+            int upgradeExperience = (int)(price * CloudPlayerPrefs.SharedInstance.GetFloat("upgradeExperiencePerGold", 1f));
             float fromV = data.defaultValue;
 
             // Gain of one step out of countTotal, e.g. default 10, max 20, total 5 gives 12, i.e.

@@ -18,9 +18,9 @@ public class UpgradeMenuController : BaseMenuController
 
         // The skin is refreshed only once after a chest was opened; the flag is cleared before
         // use.
-        if (ChestOpenController.chestPurkka)
+        if (ChestOpenController.chestOpened)
         {
-            ChestOpenController.chestPurkka = false;
+            ChestOpenController.chestOpened = false;
             carSelector.UpdateSkin();
         }
         UpdateItems();
