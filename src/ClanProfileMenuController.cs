@@ -65,7 +65,7 @@ public class ClanProfileMenuController : BaseMenuController{
 		var clanID = clanJson.GetInt("clanId", 0);
 		var activeClanID = ClanHelper.LatestResponse.GetInt("clanId", 0);
 		var playerInClan = ClanHelper.LatestResponse.GetBool("isPlayerInClan", false);
-		var rank = 0;
+		var permissions = 0;
 		if(playerInClan) {
 			var members = ClanHelper.LatestResponse.GetArray("members");
 			for(int i = 0; i < members.Count; i++) {
@@ -73,17 +73,17 @@ public class ClanProfileMenuController : BaseMenuController{
 				var memberID = member.GetInt("player", 0);
 				var myID = Profile.GetProfile().root.GetInt("id", 0);
 				if(memberID > 0 && myID > 0 && memberID == myID) {
-					rank = member.GetInt("permissions", 0);
+					permissions = member.GetInt("permissions", 0);
 					break;
 				}
 			}
 		}
 		// The ids only match when both are positive, so a missing id never counts as the player's
 		// own clan.
-		if(playerInClan && clanID > 0 && activeClanID > 0 && clanID == activeClanID && rank > 0) {
+		if(playerInClan && clanID > 0 && activeClanID > 0 && clanID == activeClanID && permissions > 0) {
 			return ClanStatus.MY_OWN_CLAN;
 		}
-		else if(playerInClan && rank > 0) {
+		else if(playerInClan && permissions > 0) {
 			return ClanStatus.ALREADY_IN_CLAN;
 		}
 		else if(clanJson.GetInt("memberCount", 0) >= clanJson.GetInt("clanSize", 0)) {

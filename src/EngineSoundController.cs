@@ -107,10 +107,10 @@ public class EngineSoundController : MonoBehaviour {
 		float random = 1f + Mathf.Sin (randomTimer) * 0.01f;
 
 		GearData curGear = gears [currentGear];
-		bool decelerating = false;
+		bool gearTimerRising = false;
 		// The flag is set when gearTimer rose since the previous frame.
 		if (gearTimer > gearTimerPrevious) {
-			decelerating = true;
+			gearTimerRising = true;
 		}
 		gearTimerPrevious = gearTimer;
 		gearTimer = Mathf.Clamp (gearTimer, 0, curGear.time);
@@ -135,7 +135,7 @@ public class EngineSoundController : MonoBehaviour {
 					minVol = Mathf.Lerp (0f, minVol, (rpm - sample.rpmStart) / crossSampleVol);
 				}
 				if (rpm > sample.rpmEnd - crossSampleVol * 0.25f && i < engineSamples.Count-1) {
-					if (decelerating) {
+					if (gearTimerRising) {
 						minVol = Mathf.Lerp (minVol, 0f, (sample.rpmEnd - rpm) / (crossSampleVol * 0.25f));
 					} else {
 						minVol = Mathf.Lerp (0f, minVol, (sample.rpmEnd - rpm) / (crossSampleVol * 0.25f));

@@ -212,11 +212,11 @@ public class NetHandler:IWsListener,IUdpListener
 		}
 	}
 
-	public void onAppFocus(bool isPause)
+	public void onAppFocus(bool hasFocus)
 	{
 		if(_NetSdkBridge != null)
 		{
-			_NetSdkBridge.OnApplicationFocus (isPause);
+			_NetSdkBridge.OnApplicationFocus (hasFocus);
 		}
 	}
 

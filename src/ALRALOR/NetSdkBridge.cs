@@ -187,7 +187,7 @@ namespace ALRALOR
             }
         }
 
-        public void OnApplicationFocus(bool isPause)
+        public void OnApplicationFocus(bool hasFocus)
         {
             if (_EMgrState != EManagerState.MgrState_Inited)
             {
