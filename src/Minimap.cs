@@ -207,7 +207,7 @@ public class Minimap : MonoBehaviour
 		// vertices.
 		float step = (1f / spline.RealPoints.Count) * scale;
 		Spline.SplinePosition splinePosition;
-		Vector3 right;
+		Vector3 left;
 		float t = 0;
 		leftVertices.Clear();
 		rightVertices.Clear();
@@ -223,13 +223,13 @@ public class Minimap : MonoBehaviour
 			splinePosition.dir.z = 0;
 			splinePosition.dir = splinePosition.dir.normalized;
 
-			right = Vector3.Cross(splinePosition.dir, -Vector3.forward);
+			left = Vector3.Cross(splinePosition.dir, -Vector3.forward);
 
-			Vector3 R = splinePosition.pos + right * width;
-			Vector3 L = splinePosition.pos - right * width;
+			Vector3 leftEdge = splinePosition.pos + left * width;
+			Vector3 rightEdge = splinePosition.pos - left * width;
 
-			leftVertices.Add(R);
-			rightVertices.Add(L);
+			leftVertices.Add(leftEdge);
+			rightVertices.Add(rightEdge);
 			midVertices.Add(splinePosition.pos);
 
 			t += 0.001f;
