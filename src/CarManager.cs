@@ -334,17 +334,17 @@ public class CarManager : MonoBehaviour {
     /// </summary>
     public CarProperties.Values GetUpgrades(StoredCar values)
     {
-        CarProperties.Values udpated = new CarProperties.Values();
-        udpated.normalMaxSpeed = Mathf.Lerp(values.defaultValues.normalMaxSpeed, values.maxValues.normalMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 0) / (float)values.speedCount));
-        udpated.acceleration = Mathf.Lerp(values.defaultValues.acceleration, values.maxValues.acceleration, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 1) / (float)values.accelerationCount));
-        udpated.driftFriction = Mathf.Lerp(values.defaultValues.driftFriction, values.maxValues.driftFriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
-        udpated.normalfriction = Mathf.Lerp(values.defaultValues.normalfriction, values.maxValues.normalfriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
-        udpated.turnSpeed = Mathf.Lerp(values.defaultValues.turnSpeed, values.maxValues.turnSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
-        udpated.boostMaxSpeed = Mathf.Lerp(values.defaultValues.boostMaxSpeed, values.maxValues.boostMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 3) / (float)values.nitroCount));
-        udpated.boostPerSecond = Mathf.Lerp(values.defaultValues.boostPerSecond, values.maxValues.boostPerSecond, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 3) / (float)values.nitroCount));
-        udpated.offroad = Mathf.Lerp(values.defaultValues.offroad, values.maxValues.offroad, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 4) / (float)values.offroadCount));
+        CarProperties.Values upgraded = new CarProperties.Values();
+        upgraded.normalMaxSpeed = Mathf.Lerp(values.defaultValues.normalMaxSpeed, values.maxValues.normalMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 0) / (float)values.speedCount));
+        upgraded.acceleration = Mathf.Lerp(values.defaultValues.acceleration, values.maxValues.acceleration, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 1) / (float)values.accelerationCount));
+        upgraded.driftFriction = Mathf.Lerp(values.defaultValues.driftFriction, values.maxValues.driftFriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
+        upgraded.normalfriction = Mathf.Lerp(values.defaultValues.normalfriction, values.maxValues.normalfriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
+        upgraded.turnSpeed = Mathf.Lerp(values.defaultValues.turnSpeed, values.maxValues.turnSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
+        upgraded.boostMaxSpeed = Mathf.Lerp(values.defaultValues.boostMaxSpeed, values.maxValues.boostMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 3) / (float)values.nitroCount));
+        upgraded.boostPerSecond = Mathf.Lerp(values.defaultValues.boostPerSecond, values.maxValues.boostPerSecond, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 3) / (float)values.nitroCount));
+        upgraded.offroad = Mathf.Lerp(values.defaultValues.offroad, values.maxValues.offroad, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 4) / (float)values.offroadCount));
 
-        return udpated;
+        return upgraded;
     }
 
     /// <summary>
@@ -353,17 +353,17 @@ public class CarManager : MonoBehaviour {
     /// </summary>
     public CarProperties.Values GetUpgrades(StoredCar values, float t)
     {
-        CarProperties.Values udpated = new CarProperties.Values();
+        CarProperties.Values upgraded = new CarProperties.Values();
         float minValue = 0.75f;
-        udpated.normalMaxSpeed = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.normalMaxSpeed), values.maxValues.normalMaxSpeed, t);
-        udpated.acceleration = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.acceleration), values.maxValues.acceleration, t);
-        udpated.driftFriction = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.driftFriction), values.maxValues.driftFriction, t);
-        udpated.normalfriction = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.normalfriction), values.maxValues.normalfriction, t);
-        udpated.turnSpeed = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.turnSpeed), values.maxValues.turnSpeed, t);
-        udpated.boostMaxSpeed = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.boostMaxSpeed), values.maxValues.boostMaxSpeed, t);
-        udpated.boostPerSecond = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.boostPerSecond), values.maxValues.boostPerSecond, t);
-        udpated.offroad = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.offroad), values.maxValues.offroad, t);
-        return udpated;
+        upgraded.normalMaxSpeed = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.normalMaxSpeed), values.maxValues.normalMaxSpeed, t);
+        upgraded.acceleration = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.acceleration), values.maxValues.acceleration, t);
+        upgraded.driftFriction = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.driftFriction), values.maxValues.driftFriction, t);
+        upgraded.normalfriction = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.normalfriction), values.maxValues.normalfriction, t);
+        upgraded.turnSpeed = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.turnSpeed), values.maxValues.turnSpeed, t);
+        upgraded.boostMaxSpeed = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.boostMaxSpeed), values.maxValues.boostMaxSpeed, t);
+        upgraded.boostPerSecond = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.boostPerSecond), values.maxValues.boostPerSecond, t);
+        upgraded.offroad = Mathf.Lerp(Mathf.Max(0f, minValue * values.defaultValues.offroad), values.maxValues.offroad, t);
+        return upgraded;
     }
     
     public bool IsCarUnlocked(string carName)

@@ -79,16 +79,16 @@ public class CarShadow : MonoBehaviour
             light = SceneReferences.Instance.CarShadowLight;
             // Tilted 20% toward straight down so a low light doesn't stretch the shadow too far.
             lightForward = Vector3.Slerp(light.forward, -Vector3.up, 0.2f);
-            MeshShadowReceiver reciever = GetComponent<MeshShadowReceiver>();
-            reciever.meshTransform = SceneReferences.Instance.MeshTransform;
-            reciever.meshTree = SceneReferences.Instance.MeshTree;
+            MeshShadowReceiver receiver = GetComponent<MeshShadowReceiver>();
+            receiver.meshTransform = SceneReferences.Instance.MeshTransform;
+            receiver.meshTree = SceneReferences.Instance.MeshTree;
             float texWidth = sprite.texture.width;
             float texHeight = sprite.texture.height;
             Rect rect = sprite.textureRect;
-            reciever.uvRect = new Rect(rect.x / texWidth, rect.y / texHeight, rect.width / texWidth, rect.height / texHeight);
-            reciever.uvID = uvId;
-            reciever.uvWidthCount = widthCount;
-            reciever.uvHeightCount = heightCount;
+            receiver.uvRect = new Rect(rect.x / texWidth, rect.y / texHeight, rect.width / texWidth, rect.height / texHeight);
+            receiver.uvID = uvId;
+            receiver.uvWidthCount = widthCount;
+            receiver.uvHeightCount = heightCount;
         }
     }
 

@@ -60,11 +60,11 @@ public class GarageRotateController : MonoBehaviour {
         target.Rotate(new Vector3(0, currentSpeed * rotateSpeed, 0));
     }
 
-    public void StartRotate(Vector2 posititon) {
+    public void StartRotate(Vector2 position) {
 
         inputCache.Clear();
 
-        oldPosition = posititon;
+        oldPosition = position;
         rotating = true;
         rotateTimer = 3;
 

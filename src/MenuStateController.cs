@@ -244,8 +244,8 @@ public class MenuStateController : MonoBehaviour
 		l2_single_item.AddNode(MenuState.GARAGE);
 		l2_single_item.AddNode(MenuState.SINGLE_RACE_OPTIONS);
 
-		LinkedMenuItem l2_profile_tem = multiPlayer.AddNode(MenuState.PROFILE);
-		l2_profile_tem.AddNode(MenuState.ACCOUNT_SELECT);
+		LinkedMenuItem l2_profile_item = multiPlayer.AddNode(MenuState.PROFILE);
+		l2_profile_item.AddNode(MenuState.ACCOUNT_SELECT);
 
 		multiPlayer.AddNode(MenuState.GARAGE);
 		multiPlayer.AddNode(MenuState.TOP_PLAYERS);

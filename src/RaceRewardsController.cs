@@ -121,7 +121,7 @@ public class RaceRewardsController: MonoBehaviour {
 			Debug.Log ("SR: experience check end");
 			LevelUpAnimation (delegate {
 				Debug.Log ("SR: level up check end");
-				LeagueProgessAnimation (delegate {
+				LeagueProgressAnimation (delegate {
 					Debug.Log ("SR: league progress check");
 					LeagueUpAnimation (delegate {
 						Debug.Log ("SR: league up check");
@@ -195,7 +195,7 @@ public class RaceRewardsController: MonoBehaviour {
 	/// <summary>
 	/// The stripe leaves together with the progress panel, on the same 3 second delay.
 	/// </summary>
-	private void LeagueProgessAnimation (Action callback) {
+	private void LeagueProgressAnimation (Action callback) {
 		if (chestController.WasLeagueGame) {
 			experienceGain.SetActive (false);
 			leagueRoot.SetActive (false);

@@ -24,11 +24,11 @@ public class ShopPopupContent : MonoBehaviour
 
 	}
 
-	public void SetInfo(string title, string coinAmount, Sprite itemImage, Sprite currecyIcon)
+	public void SetInfo(string title, string coinAmount, Sprite itemImage, Sprite currencyIcon)
 	{
 		shopPopupName.text = title;
 		shopCoinAmount.text = coinAmount;
 		shopPopupImage.sprite = itemImage;
-		currencyImage.sprite = currecyIcon;
+		currencyImage.sprite = currencyIcon;
 	}
 }

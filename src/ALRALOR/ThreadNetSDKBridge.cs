@@ -67,20 +67,20 @@ namespace ALRALOR
                 {
                     continue;
                 }
-                ETaskLoopType tasdkLoopType = _TaskLoopMap[taskLoopName];
-                if (tasdkLoopType == ETaskLoopType.TaskLoopType_Http)
+                ETaskLoopType taskLoopType = _TaskLoopMap[taskLoopName];
+                if (taskLoopType == ETaskLoopType.TaskLoopType_Http)
                 {
                     _UpdateHttp(taskLoopName);
                 }
-                else if (tasdkLoopType == ETaskLoopType.TaskLoopType_WebSocket)
+                else if (taskLoopType == ETaskLoopType.TaskLoopType_WebSocket)
                 {
                     _UpdateWs(taskLoopName);
                 }
-                else if (tasdkLoopType == ETaskLoopType.TaskLoopType_Udp)
+                else if (taskLoopType == ETaskLoopType.TaskLoopType_Udp)
                 {
                     _UpdateUdp(taskLoopName);
                 }
-                else if (tasdkLoopType == ETaskLoopType.TaskLoopType_Socket)
+                else if (taskLoopType == ETaskLoopType.TaskLoopType_Socket)
                 {
                     Debugger.Log("[u2] Socket not support now, task loop name = " + taskLoopName);
                 }
