@@ -91,7 +91,7 @@ public class CheetahImplementation : MonoBehaviour
             short type = BitConverter.ToInt16(data, 0);
             switch (type)
             {
-                case 5:
+                case GameConfig.WS_GetNetTime:
                     // Half the round trip since the request in GetServerTime is taken as the
                     // one-way delay. For example, a reply 0.12 s after the request gives 0.06 s,
                     // so Ping becomes 60.
@@ -104,8 +104,8 @@ public class CheetahImplementation : MonoBehaviour
                     MultiplayerHelper.Ping = (int)(singlePingTime * 1000.0);
                     break;
 
-                case 2:
-                case 4:
+                case GameConfig.WS_GetRoomData:
+                case GameConfig.WS_GetPlayerData:
                     // The metadata payload is everything after the 2-byte type, decoded as UTF-8
                     // JSON.
                     string metaString = Encoding.UTF8.GetString(data, 2, data.Length - 2);
@@ -113,7 +113,7 @@ public class CheetahImplementation : MonoBehaviour
                     {
                         SimpleJson.JsonObject metadata = SimpleJson.SimpleJson.DeserializeObject<SimpleJson.JsonObject>(metaString);
                         // Type 4 carries player metadata and type 2 carries room metadata.
-                        if (type == 4)
+                        if (type == GameConfig.WS_GetPlayerData)
                         {
                             int userId = MyExtensions.GetInt(metadata, "id", -1);
                             if (userId != MyPlayer.Me.ID)
@@ -151,14 +151,14 @@ public class CheetahImplementation : MonoBehaviour
                 // .08 = player joined room
                 // .09 = player disconnected
                 // 2bytes: type, 8 bytes: userId
-                case 8:
-                case 9:
+                case GameConfig.WS_PlayerIn:
+                case GameConfig.WS_PlayerOut:
                     {
                         // The 8-byte user id is truncated to int to match MyPlayer.ID.
                         int userId = (int)BitConverter.ToInt64(data, 2);
                         if (userId != MyPlayer.Me.ID)
                         {
-                            if (type == 8)
+                            if (type == GameConfig.WS_PlayerIn)
                             {
                                 UpdatePlayer(userId);
                             }
@@ -180,7 +180,7 @@ public class CheetahImplementation : MonoBehaviour
 
                 // .10 = master switch
                 // 2bytes: type, byte: userCountLeftInRoom, 8bytes: playerId
-                case 10:
+                case GameConfig.WS_OnMasterChanged:
                     byte playerCount = data[2];
                     // The master id follows the one-byte player count, so it starts at offset 3,
                     // not 2.
@@ -202,7 +202,7 @@ public class CheetahImplementation : MonoBehaviour
                     }
                     break;
 
-                case 10000:
+                case GameConfig.WS_Heart:
                     break;
 
                 default:
@@ -300,7 +300,7 @@ public class CheetahImplementation : MonoBehaviour
             return;
         }
         // This sends a 4-byte int type, while the server's replies use a 2-byte type.
-        byte[] type = BitConverter.GetBytes(2);
+        byte[] type = BitConverter.GetBytes(GameConfig.WS_GetRoomData);
         NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", type, type.Length, isBinary: true);
     }
 
@@ -308,7 +308,7 @@ public class CheetahImplementation : MonoBehaviour
     {
         // The id is narrowed to one byte, so only ids 0–255 reach the request intact.
         byte userId = (byte)player.ID;
-        byte[] type = BitConverter.GetBytes(4);
+        byte[] type = BitConverter.GetBytes(GameConfig.WS_GetPlayerData);
         byte[] bytes = new byte[type.Length + 1];
         Buffer.BlockCopy(type, 0, bytes, 0, type.Length);
         bytes[type.Length] = userId;
@@ -529,7 +529,7 @@ public class CheetahImplementation : MonoBehaviour
     private void JoinRoomHttp(string room, Action<bool> callback)
     {
         Debug.Log("Cheetah join room: " + room);
-        int key = 6;
+        int key = GameConfig.HTTP_JoinOrCreateRoom;
         string password = string.Empty;
         int maxPlayers = 8;
 
@@ -562,7 +562,7 @@ public class CheetahImplementation : MonoBehaviour
 
     public void GetRoomList()
     {
-        int key = 3;
+        int key = GameConfig.HTTP_GetRoonList;
 
         string url = GameConfig.GetHttpUrl(MultiplayerHelper.CurrentRegion) + "?userId=" + MyPlayer.Me.ID
             + "&key=" + key
@@ -620,7 +620,7 @@ public class CheetahImplementation : MonoBehaviour
         GameRoom.CurrentRoom.MaxPlayers = SettingsManager.GetInt("customRaceMaxPlayers");
         string json = GameRoom.CurrentRoom.Metadata.ToString();
 
-        short type = (short)1;
+        short type = GameConfig.WS_WriteRoomData;
         byte[] typeBytes = BitConverter.GetBytes(type);
         byte[] metaBytes = Encoding.UTF8.GetBytes(json);
         byte[] bytes = new byte[typeBytes.Length + metaBytes.Length];
@@ -636,7 +636,7 @@ public class CheetahImplementation : MonoBehaviour
         MyPlayer.Me.Metadata["id"] = MyPlayer.Me.ID;
         string json = MyPlayer.Me.Metadata.ToString();
 
-        short type = (short)3;
+        short type = GameConfig.WS_WritePlayerData;
         byte[] typeBytes = BitConverter.GetBytes(type);
         byte[] metaBytes = Encoding.UTF8.GetBytes(json);
         byte[] bytes = new byte[typeBytes.Length + metaBytes.Length];
@@ -784,7 +784,7 @@ public class CheetahImplementation : MonoBehaviour
     private void GetServerTime()
     {
         serverTimeStart = Time.realtimeSinceStartup;
-        short type = 5;
+        short type = GameConfig.WS_GetNetTime;
         byte[] bytes = BitConverter.GetBytes(type);
         NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, isBinary: true);
     }
@@ -793,7 +793,7 @@ public class CheetahImplementation : MonoBehaviour
     {
         CustomConsole.Log("Cheetah connect udp, fetch server");
         string room = GameRoom.CurrentRoom.ID;
-        int key = 5;
+        int key = GameConfig.HTTP_GetUDPUrl;
 
         string url = GameConfig.GetHttpUrl(MultiplayerHelper.CurrentRegion) + "?key=" + key + "&roomId=" + room + "&version=" + Backend.Instance.MultiplayerVersion;
         Debug.Log(url);
