@@ -335,14 +335,14 @@ public class CarManager : MonoBehaviour {
     public CarProperties.Values GetUpgrades(StoredCar values)
     {
         CarProperties.Values upgraded = new CarProperties.Values();
-        upgraded.normalMaxSpeed = Mathf.Lerp(values.defaultValues.normalMaxSpeed, values.maxValues.normalMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 0) / (float)values.speedCount));
-        upgraded.acceleration = Mathf.Lerp(values.defaultValues.acceleration, values.maxValues.acceleration, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 1) / (float)values.accelerationCount));
-        upgraded.driftFriction = Mathf.Lerp(values.defaultValues.driftFriction, values.maxValues.driftFriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
-        upgraded.normalfriction = Mathf.Lerp(values.defaultValues.normalfriction, values.maxValues.normalfriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
-        upgraded.turnSpeed = Mathf.Lerp(values.defaultValues.turnSpeed, values.maxValues.turnSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 2) / (float)values.handlingCount));
-        upgraded.boostMaxSpeed = Mathf.Lerp(values.defaultValues.boostMaxSpeed, values.maxValues.boostMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 3) / (float)values.nitroCount));
-        upgraded.boostPerSecond = Mathf.Lerp(values.defaultValues.boostPerSecond, values.maxValues.boostPerSecond, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 3) / (float)values.nitroCount));
-        upgraded.offroad = Mathf.Lerp(values.defaultValues.offroad, values.maxValues.offroad, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, 4) / (float)values.offroadCount));
+        upgraded.normalMaxSpeed = Mathf.Lerp(values.defaultValues.normalMaxSpeed, values.maxValues.normalMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.SPEED) / (float)values.speedCount));
+        upgraded.acceleration = Mathf.Lerp(values.defaultValues.acceleration, values.maxValues.acceleration, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.ACCELERATION) / (float)values.accelerationCount));
+        upgraded.driftFriction = Mathf.Lerp(values.defaultValues.driftFriction, values.maxValues.driftFriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.HANDLING) / (float)values.handlingCount));
+        upgraded.normalfriction = Mathf.Lerp(values.defaultValues.normalfriction, values.maxValues.normalfriction, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.HANDLING) / (float)values.handlingCount));
+        upgraded.turnSpeed = Mathf.Lerp(values.defaultValues.turnSpeed, values.maxValues.turnSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.HANDLING) / (float)values.handlingCount));
+        upgraded.boostMaxSpeed = Mathf.Lerp(values.defaultValues.boostMaxSpeed, values.maxValues.boostMaxSpeed, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.NITRO) / (float)values.nitroCount));
+        upgraded.boostPerSecond = Mathf.Lerp(values.defaultValues.boostPerSecond, values.maxValues.boostPerSecond, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.NITRO) / (float)values.nitroCount));
+        upgraded.offroad = Mathf.Lerp(values.defaultValues.offroad, values.maxValues.offroad, Mathf.Clamp01((float)GetUpgradeCount(values.prefabName, (int)CarUpgradeManager.UpgradeType.OFFROAD) / (float)values.offroadCount));
 
         return upgraded;
     }

@@ -106,7 +106,7 @@ public class CarUpgradeManager : MonoBehaviour {
             case UpgradeType.SPEED:
             // Stored upgrade count is clamped to the car's maximum, so count never exceeds
             // countTotal even if saved data holds more.
-            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, 0), car.speedCount);
+            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, (int)UpgradeType.SPEED), car.speedCount);
             data.countTotal = car.speedCount;
             data.multiplier = settings.speedPriceMultiplier;
             data.defaultValue = car.defaultValues.normalMaxSpeed;
@@ -115,7 +115,7 @@ public class CarUpgradeManager : MonoBehaviour {
 
             break;
             case UpgradeType.ACCELERATION:
-            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, 1), car.accelerationCount);
+            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, (int)UpgradeType.ACCELERATION), car.accelerationCount);
             data.countTotal = car.accelerationCount;
             data.multiplier = settings.accelerationPriceMultiplier;
             data.defaultValue = car.defaultValues.acceleration;
@@ -124,7 +124,7 @@ public class CarUpgradeManager : MonoBehaviour {
 
             break;
             case UpgradeType.HANDLING:
-            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, 2), car.handlingCount);
+            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, (int)UpgradeType.HANDLING), car.handlingCount);
             data.countTotal = car.handlingCount;
             data.multiplier = settings.handlingPriceMultiplier;
             data.defaultValue = car.defaultValues.turnSpeed;
@@ -132,7 +132,7 @@ public class CarUpgradeManager : MonoBehaviour {
 
             break;
             case UpgradeType.NITRO:
-            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, 3), car.nitroCount);
+            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, (int)UpgradeType.NITRO), car.nitroCount);
             data.countTotal = car.nitroCount;
             data.multiplier = settings.nitroPriceMultiplier;
             data.defaultValue = car.defaultValues.boostPerSecond;
@@ -140,7 +140,7 @@ public class CarUpgradeManager : MonoBehaviour {
 
             break;
             case UpgradeType.OFFROAD:
-            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, 4), car.offroadCount);
+            data.count = Mathf.Min(CarManager.Instance.GetUpgradeCount(car.prefabName, (int)UpgradeType.OFFROAD), car.offroadCount);
             data.countTotal = car.offroadCount;
             data.multiplier = settings.offroadPriceMultiplier;
             data.defaultValue = car.defaultValues.offroad;
