@@ -614,7 +614,7 @@ public class ArcadeCarController : MonoBehaviour, IComparable<ArcadeCarControlle
 
     public void CheckTires()
     {
-        int normalTrackType = 0;
+        int normalTrackType = (int)TrackType.NORMAL;
         for ( int x = 0; x < tires.Count; x ++)
         {
             if (tires[x].GetTrackType() == normalTrackType)

@@ -135,7 +135,7 @@ public class ClanMenuController : BaseMenuController {
                                                                     // The localized success text takes the name with its
                                                                     // tag as argument {0}.
                                                                     PopupController.Instance.ShowPlainText(I2.Loc.ScriptLocalization.Get("CREATE_A_CLAN"), string.Format(message, Utils.UsernameWithClanTag(clanName.text, clanTag.text)), null, true);
-                                                                    OnTabButton(0);
+                                                                    OnTabButton((int)ClanTabSelection.MY_CLAN);
                                                                 },
                                                                 "CREATING_CLAN",
                                                                 "WAITING_FOR_SERVER",
