@@ -195,8 +195,8 @@ public class CarAIController : MonoBehaviour {
 
             var prePosDot = Vector3.Lerp(predictPosition, pos + forw * 19f, 0.5f);
             var preDir = prePosDot - targetPos;
-            var dot = Vector3.Dot(lN, preDir);
-            var a1 = Mathf.Abs(dot);
+            var lateralOffset = Vector3.Dot(lN, preDir);
+            var lateralDistance = Mathf.Abs(lateralOffset);
 
 
             var cars = GameManager.Instance.Cars;
@@ -217,13 +217,13 @@ public class CarAIController : MonoBehaviour {
                         var disSqr = dif.sqrMagnitude;
 
                         if(disSqr < 15 * 15) {
-                            float dot2 = Vector3.Dot(forw, dif);
+                            float aheadDistance = Vector3.Dot(forw, dif);
 
-                            if(dot2 > 0.35) {
-                                var dot3 = Vector3.Dot(lN, oPos - targetPos);
+                            if(aheadDistance > 0.35) {
+                                var otherLateralOffset = Vector3.Dot(lN, oPos - targetPos);
                                 // Saturates to ±1 once the other car is 0.01 units off the aim
                                 // line.
-                                avoidX = Mathf.Clamp(dot3 * 100, -1, 1);
+                                avoidX = Mathf.Clamp(otherLateralOffset * 100, -1, 1);
                             }
                         }
                     }
@@ -231,23 +231,23 @@ public class CarAIController : MonoBehaviour {
             }
 
             var steer = 0.0f;
-            if(a1 > 0.001f) {
+            if(lateralDistance > 0.001f) {
 
                 if(Mathf.Abs(avoidX) > 0.01f) {
                     // While avoiding, avoidance gives 85% and the racing line only 15% of the
                     // usual pull.
-                    steer = avoidX * 0.85f + Mathf.Sign(dot) * a1 * 1.4f * 0.15f;
+                    steer = avoidX * 0.85f + Mathf.Sign(lateralOffset) * lateralDistance * 1.4f * 0.15f;
                 } else {
-                    steer = Mathf.Sign(dot) * a1 * 1.4f;
+                    steer = Mathf.Sign(lateralOffset) * lateralDistance * 1.4f;
                 }
 
                 if(carController.IsBoosting()) {
-                    // Scrubs speed every step in proportion to how far off line the car is. At a1
-                    // 0.5 without boost, the factor is 0.9925. At a1 of 1 or more it is 0.975 when
+                    // Scrubs speed every step in proportion to how far off line the car is. At a lateral
+                    // distance of 0.5 without boost, the factor is 0.9925. At 1 or more it is 0.975 when
                     // boosting.
-                    carController.carRigidBody.velocity = carController.carRigidBody.velocity * (0.975f + (1f - Mathf.Clamp01(a1)) * 0.025f);
+                    carController.carRigidBody.velocity = carController.carRigidBody.velocity * (0.975f + (1f - Mathf.Clamp01(lateralDistance)) * 0.025f);
                 } else {
-                    carController.carRigidBody.velocity = carController.carRigidBody.velocity * (0.985f + (1f - Mathf.Clamp01(a1)) * 0.015f);
+                    carController.carRigidBody.velocity = carController.carRigidBody.velocity * (0.985f + (1f - Mathf.Clamp01(lateralDistance)) * 0.015f);
                 }
 
             } else {
