@@ -377,7 +377,7 @@ namespace ALRALOR
             if (_CallbackMap.ContainsKey(resp.szReqTaskGuid))
             {
                 HttpCallback callback = _CallbackMap[resp.szReqTaskGuid];
-                // A null callback stays in the map and only logs when its reply arrives.
+                // A null callback only logs when its reply arrives; the entry is removed after it either way.
                 if (callback == null)
                 {
                     //没有设置回调
