@@ -37,21 +37,16 @@ public class StarHeaderController : MonoBehaviour
 
 			string prefix = "STAR_";
 			int count = starCount;
+			Sprite sprite = starSprite;
 			if(starCount > 3)
 			{
 				prefix = "CROWN_";
 				count = starCount - 3;
-				for (int i = 0; i < stars.Count; ++i)
-				{
-					stars[i].SetSprite(crownSprite);
-				}
+				sprite = crownSprite;
 			}
-			else
+			for (int i = 0; i < stars.Count; ++i)
 			{
-				for (int i = 0; i < stars.Count; ++i)
-				{
-					stars[i].SetSprite(starSprite);
-				}
+				stars[i].SetSprite(sprite);
 			}
 
 			for (int i = 0; i < count; ++i)
