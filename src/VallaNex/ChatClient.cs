@@ -223,7 +223,6 @@ namespace VallaNex
         
         public JsonObject userData;
 
-        byte[] overflow;
         Dictionary<TcpConnection, byte[]> overflows = new Dictionary<TcpConnection, byte[]>();
         /// <summary>
         /// Maximum number of chat messages kept per room. Older ones are trimmed on arrival.
@@ -376,11 +375,12 @@ namespace VallaNex
         }
 
         /// <summary>
-        /// One overflow buffer carries incomplete trailing bytes into the next call, where they are
+        /// Each connection's overflow buffer carries incomplete trailing bytes into its next call, where they are
         /// prepended to the new chunk.
         /// </summary>
         void OnDataReceived(TcpConnection conn, byte[] data)
         {
+            byte[] overflow;
             overflows.TryGetValue(conn, out overflow);
             var messages = ChatMessage.ParseMessages(data, ref overflow);
             overflows[conn] = overflow;
