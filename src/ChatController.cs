@@ -58,8 +58,8 @@ public class ChatController : MonoBehaviour
 
     /// <summary>
     /// The channel list is replaced, but connecting rooms are appended. Each channel leaves
-    /// connectingRooms only when its AddServer callback runs, and for a new server that happens
-    /// only after its socket connects.
+    /// connectingRooms when its AddServer callback runs, and for a new server that happens only
+    /// after its socket connects, or when ConnectIfNeeded finds its server gone.
     /// </summary>
     public void ConnectAndSubscribe(params string[] newChannels)
     {
@@ -80,6 +80,11 @@ public class ChatController : MonoBehaviour
     {
         foreach (string channel in newChannels)
         {
+            // A channel whose server was closed before it connected (the menu paused, the scene
+            // changed) will never call back, so it is no longer connecting.
+            if (Server.Find(channel) == null)
+                connectingRooms.Remove(channel);
+
             // Channels that are already connected or still connecting are skipped, so repeated
             // calls do not open a second server for the same room.
             if (!CanChatInChannel(channel) && !IsConnectingToChannel(channel))

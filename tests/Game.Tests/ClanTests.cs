@@ -153,16 +153,22 @@ public class ClanTests
     [Fact]
     public void TheClanLobbyShowsTheClanAndWhoIsOnlineInItsChat()
     {
-        using (var chat = new ChatServer())
         using (var w = new MenuWorld())
         {
-            chat.Start();
             var clan = NewClan(w, "Racers", "RC", 40, w.Me);
             var lobby = OpenLobby(w, 10);
             Assert.Equal("Racers", lobby.clanName.text);
             Assert.Equal("<color=#00FF00FF>[RC]</color> ", lobby.clanTag.text);
             Assert.Equal("REQUESTS", lobby.requestsText.text);
-            Until(() => lobby.playersOnline.text == "Players online: 1", 10);
+            // The chat host is down, and the game goes to the background before the chat connects: its socket is closed.
+            EngineLoop.RunFrames(10);
+            EngineLoop.ApplicationPause(true);
+            EngineLoop.ApplicationPause(false);
+            using (var chat = new ChatServer())
+            {
+                chat.Start();
+                Until(() => lobby.playersOnline.text == "Players online: 1", 10);
+            }
             Assert.Equal("clanChatChannel" + clan.Id, lobby.chatController.channelID);
         }
     }
