@@ -130,7 +130,7 @@ public class CloudPlayerPrefs : MonoBehaviour
     public void DeleteKey(string key)
     {
         floats.Remove(key); strings.Remove(key); ints.Remove(key);
-        intList.Remove(key); floatList.Remove(key); stringList.Remove(key);
+        intList.Remove(key); floatList.Remove(key); stringList.Remove(key); jsonCache.Remove(key);
     }
 
     // get the current value or default if key not found
@@ -337,52 +337,55 @@ public class CloudPlayerPrefs : MonoBehaviour
 
         try
         {
-            // Each section is cleared just before it is read, so a failure partway through leaves
-            // earlier sections replaced and later ones unchanged.
-            floats.Clear();
+            // Every section is read into a new dictionary first, so a failure partway through leaves
+            // all of them, and the JSON cache, unchanged.
+            var loadedFloats = new Dictionary<string, ObscuredFloat>();
             foreach (var kvp in bytes.GetDictionary(ref index))
             {
                 var _index = 0;
                 var value = kvp.Value.ReadFloat(ref _index);
-                floats.Add(kvp.Key, value);
+                loadedFloats.Add(kvp.Key, value);
             }
 
-            ints.Clear();
+            var loadedInts = new Dictionary<string, ObscuredInt>();
             foreach (var kvp in bytes.GetDictionary(ref index))
             {
                 var _index = 0;
                 var value = kvp.Value.ReadInt(ref _index);
-                ints.Add(kvp.Key, value);
+                loadedInts.Add(kvp.Key, value);
             }
 
-            strings.Clear();
+            var loadedStrings = new Dictionary<string, ObscuredString>();
             foreach (var kvp in bytes.GetDictionary(ref index))
             {
                 var bytesToEncode = kvp.Value;
                 var value = System.Text.Encoding.UTF8.GetString(bytesToEncode, 0, bytesToEncode.Length);
-                strings.Add(kvp.Key, value);
+                loadedStrings.Add(kvp.Key, value);
             }
 
-            floatList.Clear();
+            var loadedFloatList = new Dictionary<string, List<ObscuredFloat>>();
             foreach (var kvp in bytes.GetDictionary(ref index))
             {
                 var _index = 0;
-                floatList.Add(kvp.Key, kvp.Value.GetFloatListFromBytes(ref _index));
+                loadedFloatList.Add(kvp.Key, kvp.Value.GetFloatListFromBytes(ref _index));
             }
 
-            intList.Clear();
+            var loadedIntList = new Dictionary<string, List<ObscuredInt>>();
             foreach (var kvp in bytes.GetDictionary(ref index))
             {
                 var _index = 0;
-                intList.Add(kvp.Key, kvp.Value.GetIntListFromBytes(ref _index));
+                loadedIntList.Add(kvp.Key, kvp.Value.GetIntListFromBytes(ref _index));
             }
 
-            stringList.Clear();
+            var loadedStringList = new Dictionary<string, List<ObscuredString>>();
             foreach (var kvp in bytes.GetDictionary(ref index))
             {
                 var _index = 0;
-                stringList.Add(kvp.Key, kvp.Value.GetStringListFromBytes(ref _index));
+                loadedStringList.Add(kvp.Key, kvp.Value.GetStringListFromBytes(ref _index));
             }
+
+            floats = loadedFloats; ints = loadedInts; strings = loadedStrings;
+            floatList = loadedFloatList; intList = loadedIntList; stringList = loadedStringList;
 
             // The cache is dropped after loading so that GetJson parses the newly loaded strings
             // and not objects from the earlier data.

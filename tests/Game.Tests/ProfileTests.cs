@@ -164,6 +164,14 @@ public class ProfileTests
         Assert.Equal(new[] { 3, 4 }, prefs.GetIntList("il").Select(x => (int)x));
         Assert.Equal("a", (string)prefs.GetStringList("sl").Single());
         Assert.Equal(1, prefs.GetJson("j").GetInt("k"));
+
+        prefs.DeleteKey("j");  // after a read through the JSON accessor
+        Assert.True(prefs.LoadFromBytes(prefs.CreateBytes()));
+        Assert.False(prefs.HasKey("j"));
+
+        prefs.SetInt("i", 5);  // a save cut short: nothing of it is taken
+        Assert.False(prefs.LoadFromBytes(bytes.Take(bytes.Length - 3).ToArray()));
+        Assert.Equal(5, (int)prefs.GetInt("i"));
     }
 
     [Fact]
