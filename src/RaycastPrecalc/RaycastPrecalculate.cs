@@ -108,9 +108,7 @@ namespace RaycastPrecalc
 
 			for (int i=0;i<indices.Length;i+=3) {
 				Triangle tri = new Triangle ();
-				// The index is stored as a short, so meshes with more than 32767 triangles
-				// overflow it.
-				tri.index = (short)(i/3);
+				tri.index = i/3;
 				var point1 = verts[indices[i+0]];
 				var point2 = verts[indices[i+1]];
 				var point3 = verts[indices[i+2]];
@@ -162,7 +160,7 @@ namespace RaycastPrecalc
 						}
 					}
 					if (sharedCount >= 2) {
-						tri.connectedTriangles.Add ((short)(triangle / 3));
+						tri.connectedTriangles.Add (triangle / 3);
 					}
 
 				}
@@ -209,7 +207,7 @@ namespace RaycastPrecalc
 			for (int x=0;x<gridWidth;x++) {
 				for (int y=0;y<gridHeight;y++) {
 					gridData [y * gridWidth + x] = new TriangleList();
-					List<short> list = new List<short> ();
+					List<int> list = new List<int> ();
 					float triangleStartX = x * rectWidth;
 					float triangleStartZ = y * rectHeight;
 					MyRect gridRect = new MyRect ();
@@ -232,7 +230,7 @@ namespace RaycastPrecalc
 						tri.Encapsulate (new Vector3(point3.x, point3.y, point3.z));
 
 						if (gridRect.Intersect (tri)) {
-							list.Add ((short)i);
+							list.Add (i);
                             triIndex++;
                             total++;
 						}

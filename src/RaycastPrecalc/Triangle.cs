@@ -8,13 +8,13 @@ namespace RaycastPrecalc
     {
         public Vector3 normal;
 
-        public short index;
+        public int index;
 
         [SerializeField]
         public MyRect rect;
 
         [SerializeField]
-        public List<short> connectedTriangles = new List<short>();
+        public List<int> connectedTriangles = new List<int>();
 
         /// <summary>
         /// Plane distances stored next to the edge planes so point-in-triangle tests can skip
@@ -39,6 +39,6 @@ namespace RaycastPrecalc
         public bool hasTrackProperty;
 
         [SerializeField]
-        public short[] triangles;
+        public int[] triangles;
     }
 }
