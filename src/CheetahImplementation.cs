@@ -306,12 +306,12 @@ public class CheetahImplementation : MonoBehaviour
 
     private void RequestPlayerData(MyPlayer player)
     {
-        // The id is narrowed to one byte, so only ids 0–255 reach the request intact.
-        byte userId = (byte)player.ID;
+        // The whole 4-byte id follows the type, as backend user ids do not fit in one byte.
+        byte[] userId = BitConverter.GetBytes(player.ID);
         byte[] type = BitConverter.GetBytes(GameConfig.WS_GetPlayerData);
-        byte[] bytes = new byte[type.Length + 1];
+        byte[] bytes = new byte[type.Length + userId.Length];
         Buffer.BlockCopy(type, 0, bytes, 0, type.Length);
-        bytes[type.Length] = userId;
+        Buffer.BlockCopy(userId, 0, bytes, type.Length, userId.Length);
         NetHandler.Instance.postWsTask("WS_Skidstorm_OutSide", bytes, bytes.Length, isBinary: true);
     }
 

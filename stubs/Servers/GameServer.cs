@@ -266,7 +266,7 @@ namespace Servers
 			}
 		}
 
-		/// <summary>Control frames: a 2-byte type (2 and 4 come as 4-byte ints, 4 then has one byte of player id), then the payload.</summary>
+		/// <summary>Control frames: a 2-byte type (2 and 4 come as 4-byte ints, 4 then has the 4-byte player id), then the payload.</summary>
 		void OnControl(Room room, Member me, Conn conn, byte[] data)
 		{
 			if (data.Length < 2) return;
@@ -287,8 +287,8 @@ namespace Servers
 						Notify(room, Message(4, payload), me);
 						break;
 					case 4:
-						if (data.Length < 5) return;
-						foreach (var m in room.Members) if (m != me && m.Meta != null && (byte)m.Id == data[4]) conn.Send(Message(4, m.Meta));
+						if (data.Length < 8) return;
+						foreach (var m in room.Members) if (m != me && m.Meta != null && m.Id == BitConverter.ToInt32(data, 4)) conn.Send(Message(4, m.Meta));
 						break;
 					case 5:
 						conn.Send(Message(5, BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())));

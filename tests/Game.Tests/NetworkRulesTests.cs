@@ -95,6 +95,27 @@ public class NetworkRulesTests
     }
 
     [Fact]
+    public void AJoiningPlayerAsksTheGameServerForThePlayersAlreadyInTheRoomByTheirWholeIds()
+    {
+        using (new OnlineWorld())
+        using (var http = new System.Net.Http.HttpClient())
+        using (var ann = new System.Net.WebSockets.ClientWebSocket())
+        {
+            // Ann (2002, an id past one byte) is in room 4242 first, with her car written; the time request after it
+            // is answered once the server has taken her data.
+            http.GetStringAsync(GameConfig.GetHttpUrl("us") + "?key=" + GameConfig.HTTP_JoinOrCreateRoom + "&userId=2002&roomId=4242").Wait();
+            ann.ConnectAsync(new Uri(GameConfig.GetSocketUrl("us") + "/4242/2002/control"), default).Wait();
+            byte[] meta = BitConverter.GetBytes((short)3).Concat(Encoding.ASCII.GetBytes("{\"id\":2002,\"username\":\"Ann\",\"car\":\"1.Mini\"}")).ToArray();
+            ann.SendAsync(meta, System.Net.WebSockets.WebSocketMessageType.Binary, true, default).Wait();
+            ann.SendAsync(BitConverter.GetBytes((short)GameConfig.WS_GetNetTime), System.Net.WebSockets.WebSocketMessageType.Binary, true, default).Wait();
+            ann.ReceiveAsync(new byte[64], default).Wait();
+
+            MultiplayerHelper.JoinRoom("us", "4242");
+            Assert.True(EngineLoop.RunUntil(() => GameRoom.CurrentRoom?.FindPlayer(2002)?.CarName == "1.Mini", 10), "Ann's data did not come");
+        }
+    }
+
+    [Fact]
     public void ChatFramesSplitAnywhereAcrossReadsComeOutWholeAndInOrderAndABrokenFrameIsSkipped()
     {
         byte[] first = new ChatMessage("lobby42", "{\"sender\":\"Ann\",\"message\":\"héllo\"}").Serialize();
