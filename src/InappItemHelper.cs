@@ -84,14 +84,14 @@ public class InappItemHelper : MonoBehaviour
                             if (!result.success)
                             {
                                 // purchase failed
-                                if (OnCoinConversion != null) {
-                                    OnCoinConversion(price, reward);
-                                }
                                 PopupController.Instance.ShowPlainText(ScriptLocalization.Get("ERROR"), ScriptLocalization.Get("ERROR_GENERIC"));
                                 Debug.LogError(result.json.ToString());
                             }
                             else
                             {
+                                if (OnCoinConversion != null) {
+                                    OnCoinConversion(price, reward);
+                                }
                                 SoundManager.Instance.PlaySound("PURCHASE");
                             }
                         });

@@ -143,10 +143,15 @@ public class EconomyTests
 
             var coins = Item(menu, "coinConversion");
             Assert.Equal("10", coins.priceText.text);
+            var conversions = new List<int>();
+            Action<int, int> onConversion = (price, reward) => conversions.Add(price);
+            InappItemHelper.OnCoinConversion += onConversion;
             Tap(coins.GetComponent<Button>());
             Yes();
             Assert.True(EngineLoop.RunUntil(() => CurrencyManager.Instance.GetCurrencyAmount(CurrencyManager.CurrencyType.SOFT) == 2000, 5));
             Assert.Equal(10, player.Diamonds);
+            Assert.Equal(new[] { 10 }, conversions);  // the conversion event, for analytics, on success
+            InappItemHelper.OnCoinConversion -= onConversion;
 
             int keys = EconomyHelper.GetChestBoost().getValue();
             Tap(Item(menu, "keyConversion").GetComponent<Button>());
