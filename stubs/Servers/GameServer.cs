@@ -288,7 +288,8 @@ namespace Servers
 						break;
 					case 4:
 						if (data.Length < 8) return;
-						foreach (var m in room.Members) if (m != me && m.Meta != null && m.Id == BitConverter.ToInt32(data, 4)) conn.Send(Message(4, m.Meta));
+						int asked = BitConverter.ToInt32(data, 4);
+						foreach (var m in room.Members) if (m != me && m.Meta != null && m.Id == asked) conn.Send(Message(4, m.Meta));
 						break;
 					case 5:
 						conn.Send(Message(5, BitConverter.GetBytes(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())));
